@@ -1,0 +1,256 @@
+namespace zenrelin.S7Simulator
+{
+    using System;
+    using System.Collections.Generic;
+    internal sealed class LogicVar
+    {
+        public string Name;
+        // ── 地址本体（声明解析阶段一次定，运行路径只带引用） ──
+        public S7Address Address;       // null ⇒ 非地址变量
+        public LogicVarType Type = LogicVarType.None;
+        public string Key;
+        // ── 命名空间解析标记 ──
+        public bool DeclaredInVar;
+        public bool IsFrameLocal;
+        public string OwnerBlock;
+        public int LOffset;
+        public string Kind;
+        /// <summary>地址文本（展示/日志用；运行路径只读 Address 引用）。</summary>
+        public string AddressText => Address?.Text ?? Key;
+    }
+
+    /// <summary>解析阶段的确定诊断条目。</summary>
+    internal sealed class LogicDiagnostic
+    {
+        public int Line;
+        /// <summary>发生诊断的块名（跨块诊断区分来源）。</summary>
+        public string BlockName;
+        public string Message;
+        public LogicDiagnostic(int line, string message) { Line = line; Message = message; }
+        public LogicDiagnostic(int line, string blockName, string message) { Line = line; BlockName = blockName; Message = message; }
+        /// <summary>
+        /// The block name is appended only when it is non-empty.
+        /// </summary>
+        public override string ToString() => "第 " + Line + " 行: " + Message
+            + (string.IsNullOrEmpty(BlockName) ? "" : "（" + BlockName + "）");
+    }
+
+    internal abstract class LogicExpr
+    {
+        /// <summary>计算；运行时错误抛 LogicRunException。</summary>
+        public abstract double Eval(PlcRuntime rt);
+        public int Line;
+    }
+
+    internal sealed class ConstExpr : LogicExpr { public double Value; public override double Eval(PlcRuntime rt) => Value; }
+
+    /// <summary>
+    /// Text evaluates to 0 and is used only by the concatenation check in BinaryExpr.
+    /// </summary>
+    internal sealed class StringExpr : LogicExpr { public string Text; public override double Eval(PlcRuntime rt) => 0; }
+
+    internal sealed class VarExpr : LogicExpr
+    {
+        public LogicVar Var;
+        public override double Eval(PlcRuntime rt) => rt.ReadLogicVar(Var);
+    }
+
+    internal sealed class UnaryExpr : LogicExpr
+    {
+        public string Op;   // "NEG" | "NOT"
+        public LogicExpr Operand;
+        /// <summary>
+        /// NOT is a bitwise complement of the integer from ToInt, and NEG negates the double
+        /// without a NaN check.
+        /// </summary>
+        public override double Eval(PlcRuntime rt) => Op == "NOT" ? (~rt.ToInt(Operand.Eval(rt))) : (-Operand.Eval(rt));
+    }
+
+    internal sealed class BinaryExpr : LogicExpr
+    {
+        public string Op;   // "+ - * / DIV MOD ** = <> <= >= < > AND OR XOR & && ||"
+        public LogicExpr Left, Right;
+        // 置位时两侧操作数一律先求值。
+        public bool EvaluateBoth;
+        public override double Eval(PlcRuntime rt)
+        {
+            if (EvaluateBoth) { Left.Eval(rt); Right.Eval(rt); }
+            // Both operands are always evaluated before Op is checked, so AND, OR, && and || never
+            // short-circuit and any side effects of Right always run.
+            double a = Left.Eval(rt); double b = Right.Eval(rt);
+            if (Op == "AND" || Op == "OR" || Op == "XOR")
+            {
+                // BOOL × BOOL 走 BOOL 代数；其余整型走位运算。
+                bool aBool = a == 0 || a == 1, bBool = b == 0 || b == 1;
+                if (aBool && bBool)
+                    return Op == "AND" ? ((a == 1 && b == 1) ? 1 : 0)
+                         : Op == "XOR" ? ((a != b) ? 1 : 0)
+                         : ((a == 1 || b == 1) ? 1 : 0);
+                int x = rt.ToInt(a), y = rt.ToInt(b);
+                return Op == "AND" ? (x & y) : Op == "OR" ? (x | y) : (x ^ y);
+            }
+            if (Op == "&&" || Op == "||")
+            {
+                // 非空文本与变量连接 → 运行时错误；纯数值不受影响。
+                bool lTxt = Left is StringExpr ls && !string.IsNullOrEmpty(ls.Text);
+                bool rTxt = Right is StringExpr rs && !string.IsNullOrEmpty(rs.Text);
+                // Only direct operands are checked, so a non-empty literal nested deeper under a
+                // variable does not throw here.
+                if ((lTxt || rTxt) && (Left is VarExpr || Right is VarExpr))
+                    throw new LogicRunException(CpuErrors.RtCannotConcat);
+                // The operands are truncated toward zero. With "&&", a=1, b=1 gives 3 and a=2, b=1
+                // gives 5; "||" always yields 1.
+                return Op == "&&" ? (((int)a * 2) | (int)b) : 1;   // 数值参与时兜底
+            }
+            // 比较：非数值参与 → 类型不匹配
+            if (Op == "=" || Op == "<>" || Op == "<" || Op == ">" || Op == "<=" || Op == ">=")
+            {
+                // A value differs from itself only when it is NaN.
+                if (a != a || b != b) throw new LogicRunException(CpuErrors.RtMismatchTypes); // NaN：非数值参与
+                bool r;
+                switch (Op)
+                {
+                    case "=": r = a == b; break;
+                    case "<>": r = a != b; break;
+                    case "<": r = a < b; break;
+                    case ">": r = a > b; break;
+                    case "<=": r = a <= b; break;
+                    default: r = a >= b; break;
+                }
+                return r ? 1 : 0;
+            }
+            // 算术
+            if (Op == "**") return Math.Pow(a, b);
+            if (a != a || b != b) throw new LogicRunException(CpuErrors.RtMismatchTypes); // NaN：非数值参与算术
+            // DIV floors rather than truncates, so -7 DIV 2 = -4.
+            if (Op == "DIV") { if (b == 0) throw new LogicRunException(CpuErrors.RtZeroDivide); return Math.Floor(a / b); }
+            // The result takes the divisor's sign: -7 MOD 2 = 1 and 7 MOD -2 = -1.
+            if (Op == "MOD") { if (b == 0) throw new LogicRunException(CpuErrors.RtZeroDivide); return a - Math.Floor(a / b) * b; }
+            // The zero check applies only to "/" here; DIV and MOD are handled above, and +, - and
+            // * accept zero.
+            if (b == 0 && Op == "/") throw new LogicRunException(CpuErrors.RtZeroDivide);
+            double r2 = Op == "+" ? a + b : Op == "-" ? a - b : Op == "*" ? a * b : a / b;
+            // 自动类型提升：一侧为 DInt/UDInt 常量且另一侧为 LReal 变量 → 按 LREAL 计算。
+            LocalVar lvar = null;
+            // Promotion needs an integral r2, two variable operands, exactly one of them a
+            // non-address DInt/UDInt (the != acts as XOR), and a hit from TryGetLRealVar.
+            if (r2 == Math.Floor(r2)
+                && Left is VarExpr le && Right is VarExpr rve
+                && ((le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.UDInt) && le.Var.Address == null)
+                    != ((rve.Var.Type == LogicVarType.DInt || rve.Var.Type == LogicVarType.UDInt) && rve.Var.Address == null)
+                && rt.TryGetLRealVar(le.Var, rve.Var, out lvar))
+            {
+                // 用目标变量真实类型读出 LREAL 值参与运算。
+                PlcAddress la = rt.MapAddress(lvar.Addr.Text, rt.CurrentLogicBlock);
+                // This reads the variable's current stored value with its declared type, so a NaN
+                // in storage raises a type mismatch.
+                double lRead = rt.ReadTypedData(lvar.Addr.Type, la.Write, out _);
+                if (lRead != lRead) throw new LogicRunException(CpuErrors.RtMismatchTypes);
+                double cv = (le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.UDInt) ? a : b;
+                return Op == "+" ? lRead + cv : Op == "-" ? lRead - cv : Op == "*" ? lRead * cv : lRead / cv;
+            }
+            // Real 变量与 DInt 地址变量运算 → 浮点结果。
+            if (lvar != null || (r2 == Math.Floor(r2)
+                && Left is VarExpr pl && pl.Var.Type == LogicVarType.Real && pl.Var.Address == null
+                && Right is VarExpr pr && (pr.Var.Type == LogicVarType.DInt || pr.Var.Type == LogicVarType.UDInt) && pr.Var.Address != null))
+            {
+                double ra = 0, rb = 0;
+                string rtExpr = null, rcExpr = null;   // 用户值日志尾缀
+                if (lvar != null)
+                {
+                    ra = rt.ReadTypedData(lvar.Addr.Type, rt.MapAddress(lvar.Addr.Text, rt.CurrentLogicBlock).Write, out _); rb = b;
+                    rtExpr = lvar.Name; rcExpr = rb.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+                } else { ra = a; rb = ((VarExpr)Right).Var.Address.Number; }
+                double rr2 = Op == "+" ? ra + rb : Op == "-" ? ra - rb : Op == "*" ? ra * rb : ra / rb;
+                // The "R" format with invariant culture gives round-trippable text that does not
+                // depend on the machine locale.
+                if (lvar != null) rt.NoteRealDouble(rr2, rr2.ToString("R", System.Globalization.CultureInfo.InvariantCulture), rtExpr, rcExpr);
+                return rr2;
+            }
+            return r2;
+        }
+    }
+
+    internal sealed class FuncExpr : LogicExpr
+    {
+        public string Name;
+        public List<LogicExpr> Args = new List<LogicExpr>();
+        public override double Eval(PlcRuntime rt) { return rt.EvalCompiledFunction(Name, Args); }
+    }
+
+    /// <summary>
+    /// 系统时间函数：GET_DIAGNOSTIC / RD_LOC_T / RD_SYS_T。
+    /// </summary>
+    internal sealed class SysTimeFuncExpr : LogicExpr
+    {
+        public LogicVar Target;     // 首参地址必须是变量
+        public override double Eval(PlcRuntime rt) { return 1; }
+    }
+
+    internal sealed class ByteAccessExpr : LogicExpr
+    {
+        public LogicVar Var; public int ByteIndex;
+        public override double Eval(PlcRuntime rt) { return 0; }
+    }
+
+    internal sealed class ReturnStmt : LogicStmt { public override void Exec(PlcRuntime rt){} }
+
+    internal sealed class ByteAssignStmt : LogicStmt
+    {
+        public LogicVar Target; public int ByteIndex; public LogicExpr Value;
+        public override void Exec(PlcRuntime rt) { }
+    }
+
+    internal sealed class SysBitExpr : LogicExpr
+    {
+        public string Name;
+        public override double Eval(PlcRuntime rt) { return 0; }
+    }
+
+    internal sealed class ProbeExpr : LogicExpr { public string Key; public LogicExpr Operand; public bool Negated; public override double Eval(PlcRuntime rt) { return 0; } }
+
+    internal sealed class NotFlowExpr : LogicExpr { public string Key; public LogicExpr Operand; public List<string> Slots; public override double Eval(PlcRuntime rt) { return 0; } }
+
+    internal abstract class LogicStmt
+    {
+        public int Line;
+        public abstract void Exec(PlcRuntime rt);
+    }
+
+    internal sealed class AssignStmt : LogicStmt
+    {
+        public LogicVar Target;
+        public LogicExpr Value;
+        public override void Exec(PlcRuntime rt) { }
+    }
+
+    internal sealed class BoxStmt : LogicStmt
+    {
+        public string Cmd;     // MOVE | FILL | SET_BF | RESET_BF | ASSERT
+        public string Src, Dst;
+        public LogicVar Target;
+        public LogicExpr In1, In2, In3;
+        public override void Exec(PlcRuntime rt) { }
+    }
+
+    internal sealed class IfStmt : LogicStmt
+    {
+        public LogicExpr Condition;
+        public List<LogicStmt> ThenBody = new List<LogicStmt>();
+        public List<LogicStmt> ElseBody = new List<LogicStmt>();
+        public override void Exec(PlcRuntime rt) { }
+    }
+
+    internal sealed class BlockStmt : LogicStmt { public List<LogicStmt> Items = new List<LogicStmt>(); public override void Exec(PlcRuntime rt){} }
+
+    internal sealed class CallArgBind { public string Param; public LogicExpr Value; public LogicVar Target; }
+
+    internal sealed class CallStmt : LogicStmt
+    {
+        public string Target;                 // FC/FB 名
+        public LogicExpr Enable;
+        public List<CallArgBind> Binds = new List<CallArgBind>();
+        public override void Exec(PlcRuntime rt) { }
+    }
+
+}

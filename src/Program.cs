@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
-using ImportBootstrap;
 
 namespace zenrelin.S7Simulator
 {

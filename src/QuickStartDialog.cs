@@ -51,7 +51,7 @@ namespace zenrelin.S7Simulator
             this.BuildDocument();
             // Only controls without a Font of their own inherit this. The labels and button set
             // theirs explicitly.
-            this.Font = GlobalFonts.App;
+            this.Font = Ui.Normal;
         }
 
         // ---- card surface -------------------------------------------------
@@ -204,7 +204,7 @@ namespace zenrelin.S7Simulator
             this.StartPosition = FormStartPosition.CenterParent;
             this.BackColor = Color.FromArgb(22, 19, 21);
             this.ForeColor = Color.FromArgb(232, 224, 210);
-            this.Font = GlobalFonts.App;
+            this.Font = Ui.Normal;
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -215,7 +215,7 @@ namespace zenrelin.S7Simulator
                 Location = new Point(12, 2),
                 Size = new Size(524, 20),
                 ForeColor = Color.FromArgb(232, 224, 210),
-                Font = GlobalFonts.App
+                Font = Ui.Normal
             };
             this.Controls.Add(_lblTitle);
 
@@ -224,7 +224,7 @@ namespace zenrelin.S7Simulator
                 Location = new Point(12, 24),
                 Size = new Size(524, 14),
                 ForeColor = Color.FromArgb(168, 156, 146),
-                Font = GlobalFonts.Small
+                Font = Ui.Small
             };
             this.Controls.Add(_lblSub);
 
@@ -246,10 +246,10 @@ namespace zenrelin.S7Simulator
             };
             _cardOpen.Controls.Add(_lblOpenTitle);
 
-            _openStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _openStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _openStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _openStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
+            _openStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
             _cardOpen.Controls.Add(_openStep1);
             _cardOpen.Controls.Add(_openStep2);
             _cardOpen.Controls.Add(_openStep3);
@@ -273,12 +273,12 @@ namespace zenrelin.S7Simulator
             };
             _cardRun.Controls.Add(_lblRunTitle);
 
-            _runStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _runStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _runStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _runStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _runStep5 = new Label { Location = new Point(12, 140), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
-            _runStep6 = new Label { Location = new Point(12, 164), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = GlobalFonts.Small };
+            _runStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep5 = new Label { Location = new Point(12, 140), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep6 = new Label { Location = new Point(12, 164), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
             _cardRun.Controls.Add(_runStep1);
             _cardRun.Controls.Add(_runStep2);
             _cardRun.Controls.Add(_runStep3);
@@ -292,7 +292,7 @@ namespace zenrelin.S7Simulator
                 Size = new Size(100, 24),
                 BackColor = Color.FromArgb(66, 58, 61),
                 ForeColor = Color.FromArgb(232, 224, 210),
-                Font = GlobalFonts.App
+                Font = Ui.Normal
             };
             _btnClose.FlatAppearance.BorderColor = Color.FromArgb(26, 22, 24);
             _btnClose.FlatAppearance.BorderSize = 1;

@@ -37,7 +37,7 @@ internal static class SclLexer
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex AddressPattern =
         new System.Text.RegularExpressions.Regex(
-            @"^([%][QqIiMmEeAa])(\d+)\.(\d+)|([QqIiMmEeAa])(\d+)\.(\d+)",
+            @"\G(?:([%][QqIiMmEeAa])(\d+)\.(\d+)|([QqIiMmEeAa])(\d+)\.(\d+))",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase |
             System.Text.RegularExpressions.RegexOptions.Compiled);
 
@@ -161,7 +161,7 @@ internal static class SclLexer
                 while (i < src.Length && (char.IsLetterOrDigit(src[i]) || src[i] == '_'))
                     i++;
                 string word = src.Substring(start, i - start);
-                var kind = Keywords.Contains(word) ? SclTokenKind.Keyword : SclTokenKind.Identifier;
+                var kind = Keywords.Contains(word) ? SclTokenKind.Keyword : SclTokenKind.Ident;
                 tokens.Add(new SclToken(kind, word, startLine, start, i - start));
                 continue;
             }
@@ -173,7 +173,7 @@ internal static class SclLexer
                 if (two == ":=" || two == "<=" || two == ">=" || two == "<>" || two == "**" || two == "=>")
                 {
                     i += 2;
-                    tokens.Add(new SclToken(SclTokenKind.Operator, two, startLine, start, 2));
+                    tokens.Add(new SclToken(SclTokenKind.Symbol, two, startLine, start, 2));
                     continue;
                 }
             }
@@ -181,8 +181,8 @@ internal static class SclLexer
             // Single-character operators and punctuation
             i++;
             // Every other character, including ';' and non-ASCII punctuation, becomes a
-            // one-character Operator token.
-            tokens.Add(new SclToken(SclTokenKind.Operator, c.ToString(), startLine, start, 1));
+            // one-character Symbol token.
+            tokens.Add(new SclToken(SclTokenKind.Symbol, c.ToString(), startLine, start, 1));
         }
 
         return tokens;

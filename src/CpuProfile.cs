@@ -10,10 +10,10 @@ namespace zenrelin.S7Simulator
         {
             switch (type)
             {
-                case SimCpuType.S7_200_Smart: return "S7-200 SMART";
-                case SimCpuType.S7_300: return "S7-300";
-                case SimCpuType.S7_400: return "S7-400";
-                // S7_1200_1500 and any value not listed above both display as S7-1200 / S7-1500.
+                case SimCpuType.S7200Smart: return "S7-200 SMART";
+                case SimCpuType.S7300: return "S7-300";
+                case SimCpuType.S7400: return "S7-400";
+                // S71200, S71500, S71200G2 and any value not listed above display as S7-1200 / S7-1500.
                 default: return "S7-1200 / S7-1500";
             }
         }
@@ -27,7 +27,7 @@ namespace zenrelin.S7Simulator
         public static bool UsesRackSlotTsap(SimCpuType type)
         {
             // S7-300 and S7-400 return false.
-            return type == SimCpuType.S7_1200_1500 || type == SimCpuType.S7_200_Smart;
+            return type != SimCpuType.S7300 && type != SimCpuType.S7400;
         }
 
 
@@ -36,14 +36,10 @@ namespace zenrelin.S7Simulator
         {
             // With fewer than two bytes, the result is a dash placeholder.
             if (tsap == null || tsap.Length < 2) return "—";
-            string peer = "";
-            if (tsap.Length >= 3)
-            {
-                // The third byte packs the rack into its top 3 bits and the slot into its low 5
-                // bits. For example, 0x01 gives rack 0, slot 1, and 0x23 gives rack 1, slot 3.
-                int rack = tsap[2] >> 5, slot = tsap[2] & 0x1F;
-                peer = "，本端 机架 " + rack + "/槽 " + slot;
-            }
+            // The second byte packs the rack into its top 3 bits and the slot into its low 5
+            // bits. For example, 0x01 gives rack 0, slot 1, and 0x23 gives rack 1, slot 3.
+            int rack = tsap[1] >> 5, slot = tsap[1] & 0x1F;
+            string peer = "，本端 机架 " + rack + "/槽 " + slot;
             // The first byte selects the label. Only the 0x01 and 0x02 branches append the
             // rack/slot suffix.
             switch (tsap[0])
@@ -62,10 +58,10 @@ namespace zenrelin.S7Simulator
             // because the dropdown position is the shared key.
             return new string[]
             {
-                DisplayName(SimCpuType.S7_1200_1500),
-                DisplayName(SimCpuType.S7_300),
-                DisplayName(SimCpuType.S7_400),
-                DisplayName(SimCpuType.S7_200_Smart),
+                DisplayName(SimCpuType.S71200),
+                DisplayName(SimCpuType.S7300),
+                DisplayName(SimCpuType.S7400),
+                DisplayName(SimCpuType.S7200Smart),
             };
         }
 
@@ -74,12 +70,12 @@ namespace zenrelin.S7Simulator
         {
             switch (index)
             {
-                case 1: return SimCpuType.S7_300;
-                case 2: return SimCpuType.S7_400;
-                case 3: return SimCpuType.S7_200_Smart;
+                case 1: return SimCpuType.S7300;
+                case 2: return SimCpuType.S7400;
+                case 3: return SimCpuType.S7200Smart;
                 // Any index outside 1..3 falls back to S7-1200/1500, including CpuModel.Unknown
                 // (-1).
-                default: return SimCpuType.S7_1200_1500;
+                default: return SimCpuType.S71200;
             }
         }
     }

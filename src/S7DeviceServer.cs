@@ -128,12 +128,13 @@ namespace zenrelin.S7Simulator
             // _running must be true before the accept thread starts, or AcceptLoop exits at once.
             _running = true;
             _startedAt = DateTime.Now;
-            Port = port;
+            // With port 0 the system picks a free port; Port is the one actually bound.
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             _acceptThread = new Thread(AcceptLoop);
             _acceptThread.Name = "S7Accept";
             _acceptThread.IsBackground = true;
             _acceptThread.Start();
-            WriteLog("开始监听 TCP " + port + "。");
+            WriteLog("开始监听 TCP " + Port + "。");
         }
 
         /// <summary>停止服务器并断开所有客户端</summary>
@@ -219,8 +220,9 @@ namespace zenrelin.S7Simulator
                 var worker = new Thread(delegate ()
                 {
                     string reason;
-                    // A normal return from Run is reported as the peer closing the connection.
-                    try { session.Run(); reason = "对端关闭连接"; }
+                    // A normal return from Run is reported as the peer closing the connection, or as
+                    // the idle timeout when the session ended waiting for a request.
+                    try { session.Run(); reason = session.IdleTimedOut ? "KeepAlive 空闲超时" : "对端关闭连接"; }
                     catch (ThreadAbortException) { throw; }
                     catch (Exception ex)
                     {
@@ -292,11 +294,12 @@ namespace zenrelin.S7Simulator
 
         long NextPacketIndex() { return Interlocked.Increment(ref _packetIndex); }
 
+        /// <summary>有人订阅报文记录时会话记录每个报文，否则只统计</summary>
+        internal bool PacketLogOn { get { return PacketRecorded != null; } }
+
         /// <summary>仅统计字节数，不生成报文记录</summary>
         internal void RecordBytes(int inbound, int outbound)
         {
-            Interlocked.Add(ref _stats.BytesIn, inbound);
-            Interlocked.Add(ref _stats.BytesOut, outbound);
             _stats.AddTraffic(inbound, outbound);
         }
 
@@ -308,16 +311,16 @@ namespace zenrelin.S7Simulator
             // response.Length unchanged.
             Interlocked.Add(ref _stats.BytesIn, s7.Length + 7);
 
-            // 0xFF marks a PDU too short (under 10 bytes) to carry a type.
+            // 0xFF marks a PDU too short (10 bytes or fewer) to carry a type and a function.
             S7PduType pduType = (S7PduType)0xFF;
             byte fn = 0;
             string svcDetail = null;
-            if (s7.Length >= 10)
+            if (s7.Length > 10)
             {
                 pduType = (S7PduType)s7[1];
                 if (pduType == S7PduType.Job || pduType == S7PduType.UserData)
                 {
-                    fn = s7[10 + 2];
+                    fn = s7[10];
                     svcDetail = S7PduParser.DescribeService(fn, pduType);
                 }
             }
@@ -339,7 +342,7 @@ namespace zenrelin.S7Simulator
             RaisePacket(rec);
         }
 
-        void CountOnly(byte[] s7)
+        internal void CountOnly(byte[] s7)
         {
             // Only an AckData PDU of at least 10 bytes counts as an ack. Null, short or other PDUs
             // count as errors.

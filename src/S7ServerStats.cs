@@ -13,32 +13,45 @@ namespace zenrelin.S7Simulator
         private long _reads;
         private long _writes;
         private long _errors;
-        private long _bytesIn;
-        private long _bytesOut;
         private long _setups;
         private long _szl;
+        private long _acks;
+        private long _connections;
+        private long _closed;
+        private long _protocolErrors;
+        /// <summary>Fields, so the server can add to them with Interlocked.Add(ref ...).</summary>
+        public long BytesIn;
+        public long BytesOut;
 
         public long TotalRequests { get { return Interlocked.Read(ref _requests); } }
         public long ReadRequests { get { return Interlocked.Read(ref _reads); } }
         public long WriteRequests { get { return Interlocked.Read(ref _writes); } }
         public long FailedRequests { get { return Interlocked.Read(ref _errors); } }
-        public long BytesIn { get { return Interlocked.Read(ref _bytesIn); } }
-        public long BytesOut { get { return Interlocked.Read(ref _bytesOut); } }
         public long SetupCount { get { return Interlocked.Read(ref _setups); } }
         public long SzlCount { get { return Interlocked.Read(ref _szl); } }
+        public long AckCount { get { return Interlocked.Read(ref _acks); } }
+        public long TotalConnections { get { return Interlocked.Read(ref _connections); } }
+        public long ClosedConnections { get { return Interlocked.Read(ref _closed); } }
+        public long ProtocolErrors { get { return Interlocked.Read(ref _protocolErrors); } }
+        /// <summary>Set by the server under its client lock.</summary>
+        public int PeakClients { get; set; }
 
         internal void AddRequest() { Interlocked.Increment(ref _requests); }
         internal void AddRead() { Interlocked.Increment(ref _reads); }
         internal void AddWrite() { Interlocked.Increment(ref _writes); }
-        internal void AddError() { Interlocked.Increment(ref _errors); }
+        internal void IncError() { Interlocked.Increment(ref _errors); }
         internal void AddSetup() { Interlocked.Increment(ref _setups); }
         internal void AddSzl() { Interlocked.Increment(ref _szl); }
-        internal void AddBytes(int inbound, int outbound)
+        internal void IncAck() { Interlocked.Increment(ref _acks); }
+        internal void IncTotalConnections() { Interlocked.Increment(ref _connections); }
+        internal void IncClosedConnections() { Interlocked.Increment(ref _closed); }
+        internal void IncProtocolError() { Interlocked.Increment(ref _protocolErrors); }
+        internal void AddTraffic(int inbound, int outbound)
         {
             // The two totals are added separately, so a reader can briefly see the inbound bytes
             // counted without the outbound bytes.
-            Interlocked.Add(ref _bytesIn, inbound);
-            Interlocked.Add(ref _bytesOut, outbound);
+            Interlocked.Add(ref BytesIn, inbound);
+            Interlocked.Add(ref BytesOut, outbound);
         }
 
         /// <summary>
@@ -51,10 +64,15 @@ namespace zenrelin.S7Simulator
             Interlocked.Exchange(ref _reads, 0);
             Interlocked.Exchange(ref _writes, 0);
             Interlocked.Exchange(ref _errors, 0);
-            Interlocked.Exchange(ref _bytesIn, 0);
-            Interlocked.Exchange(ref _bytesOut, 0);
+            Interlocked.Exchange(ref BytesIn, 0);
+            Interlocked.Exchange(ref BytesOut, 0);
             Interlocked.Exchange(ref _setups, 0);
             Interlocked.Exchange(ref _szl, 0);
+            Interlocked.Exchange(ref _acks, 0);
+            Interlocked.Exchange(ref _connections, 0);
+            Interlocked.Exchange(ref _closed, 0);
+            Interlocked.Exchange(ref _protocolErrors, 0);
+            PeakClients = 0;
         }
     }
 
@@ -70,6 +88,18 @@ namespace zenrelin.S7Simulator
         public int PduLength { get; set; }
         public string State { get; set; }
         public long RequestCount { get { return Interlocked.Read(ref _requestCount); } }
+        /// <summary>Last read or write, set by the session: "读"/"写", area ("DB1", "M"...), address, byte count.</summary>
+        public string LastOpKind { get; set; }
+        public string LastOpArea { get; set; }
+        public string LastOpAddress { get; set; }
+        public int LastOpLength { get; set; }
+
+        public S7ClientInfo(int id, string remote)
+        {
+            Id = id;
+            Remote = remote;
+            ConnectedAt = LastActiveAt = DateTime.Now;
+        }
 
         /// <summary>
         /// Only the request count is atomic. LastActiveAt is a plain DateTime assignment, and with
@@ -102,12 +132,16 @@ namespace zenrelin.S7Simulator
         public long Index { get; set; }
         public DateTime Time { get; set; }
         public string Direction { get; set; }
-        public string Remote { get; set; }
-        public string Function { get; set; }
+        public string ClientAddress { get; set; }
+        public byte[] RawBytes { get; set; }
+        public S7PduType PduType { get; set; }
+        public byte FunctionCode { get; set; }
+        /// <summary>Service name from S7PduParser.DescribeService.</summary>
+        public string Service { get; set; }
         public string Address { get; set; }
         public int Length { get; set; }
-        public string Detail { get; set; }
-        public string Hex { get; set; }
+        public string DecodedS7Pdu { get; set; }
+        public string S7Hex { get; set; }
         public bool IsError { get; set; }
     }
 }

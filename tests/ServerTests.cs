@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace zenrelin.S7Simulator.Tests
+{
+    /// <summary>A raw ISO-on-TCP S7 client: TPKT/COTP frames and S7 PDUs built by hand.</summary>
+    internal sealed class RawS7Client : IDisposable
+    {
+        private readonly TcpClient _tcp;
+        private readonly NetworkStream _stream;
+
+        internal RawS7Client(int port)
+        {
+            _tcp = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 };
+            _stream = _tcp.GetStream();
+        }
+
+        /// <summary>Connection request to TSAP 01 02 (PG, rack 0, slot 2), then setup communication asking for a PDU of 2000 bytes.</summary>
+        internal byte[] Connect()
+        {
+            byte[] cc = Frame(new byte[] { 0x11, 0xE0, 0, 0, 0, 1, 0, 0xC0, 1, 0x0A, 0xC1, 2, 1, 0, 0xC2, 2, 1, 2 });
+            Assert.Equal(0xD0, cc[1]);
+            return Pdu(Job(new byte[] { 0xF0, 0, 0, 1, 0, 1, 0x07, 0xD0 }, new byte[0]));
+        }
+
+        internal byte[] Pdu(byte[] s7)
+        {
+            byte[] dt = Frame(new byte[] { 2, 0xF0, 0x80 }.Concat(s7).ToArray());
+            return dt.Skip(3).ToArray();
+        }
+
+        private byte[] Frame(byte[] cotp)
+        {
+            int len = cotp.Length + 4;
+            _stream.Write(new byte[] { 3, 0, (byte)(len >> 8), (byte)len }.Concat(cotp).ToArray(), 0, len);
+            byte[] head = Read(4);
+            return Read(((head[2] << 8) | head[3]) - 4);
+        }
+
+        private byte[] Read(int n)
+        {
+            var buf = new byte[n];
+            for (int got = 0; got < n; got += _stream.Read(buf, got, n - got)) { }
+            return buf;
+        }
+
+        internal static byte[] Job(byte[] par, byte[] data)
+        {
+            return new byte[] { 0x32, 1, 0, 0, 0, 7, 0, (byte)par.Length, 0, (byte)data.Length }.Concat(par).Concat(data).ToArray();
+        }
+
+        /// <summary>Item: 12 0A 10, transport size, count, DB, area, bit address.</summary>
+        internal static byte[] Item(byte ts, int count, int db, byte area, int bit)
+        {
+            return new byte[] { 0x12, 0x0A, 0x10, ts, 0, (byte)count, (byte)(db >> 8), (byte)db, area, (byte)(bit >> 16), (byte)(bit >> 8), (byte)bit };
+        }
+
+        internal static byte[] Read(params byte[][] items)
+        {
+            return Job(new byte[] { 4, (byte)items.Length }.Concat(items.SelectMany(i => i)).ToArray(), new byte[0]);
+        }
+
+        public void Dispose() { _tcp.Close(); }
+    }
+
+    public class ServerTests : IDisposable
+    {
+        private readonly PlcMemory _memory = new PlcMemory();
+        private readonly S7DeviceServer _server;
+
+        public ServerTests()
+        {
+            _server = new S7DeviceServer(_memory);
+            _server.Start(0);
+        }
+
+        public void Dispose() { _server.Dispose(); }
+
+        private static byte[] Data(byte[] s7) { return s7.Skip(14).ToArray(); }
+
+        [Fact]
+        public void ClientNegotiatesThePduAndReadsAndWritesEveryAreaAndABit()
+        {
+            using (var c = new RawS7Client(_server.Port))
+            {
+                byte[] setup = c.Connect();
+                Assert.Equal(new byte[] { 0x32, 3, 0, 0, 0, 7, 0, 8, 0, 0, 0, 0, 0xF0, 0, 0, 1, 0, 1, 0x03, 0xC0 }, setup);
+
+                // DB1.DBW10 = 12 34 and M5.3 = 1 in one request.
+                byte[] par = new byte[] { 5, 2 }.Concat(RawS7Client.Item(4, 1, 1, 0x84, 80)).Concat(RawS7Client.Item(1, 1, 0, 0x83, 43)).ToArray();
+                byte[] w = c.Pdu(RawS7Client.Job(par, new byte[] { 0, 4, 0, 16, 0x12, 0x34, 0, 3, 0, 1, 1 }));
+                Assert.Equal(new byte[] { 0xFF, 0xFF }, Data(w));
+                Assert.Equal(new byte[] { 0x12, 0x34 }, _memory.GetDb(1).Skip(10).Take(2));
+                Assert.True(_memory.ReadBit(0x83, 0, 43, out bool bit) && bit);
+
+                _memory.Write(0x81, 0, 0, 8, new byte[] { 0x11 });
+                _memory.Write(0x82, 0, 8, 8, new byte[] { 0x22 });
+                _memory.Write(0x83, 0, 16, 8, new byte[] { 0x33 });
+                byte[] r = c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 1, 0, 0x81, 0), RawS7Client.Item(2, 1, 0, 0x82, 8),
+                    RawS7Client.Item(2, 1, 0, 0x83, 16), RawS7Client.Item(1, 1, 0, 0x83, 43), RawS7Client.Item(2, 2, 1, 0x84, 80)));
+                Assert.Equal(new byte[] { 4, 5 }, r.Skip(12).Take(2));
+                Assert.Equal(new byte[] { 0xFF, 4, 0, 8, 0x11, 0, 0xFF, 4, 0, 8, 0x22, 0, 0xFF, 4, 0, 8, 0x33, 0,
+                    0xFF, 3, 0, 1, 1, 0, 0xFF, 4, 0, 16, 0x12, 0x34 }, Data(r));
+            }
+            Assert.Equal(3, _server.Stats.TotalRequests);
+            Assert.Equal(3, _server.Stats.AckCount);
+            Assert.True(_server.Stats.BytesIn > 0 && _server.Stats.BytesOut > 0);
+        }
+
+        [Fact]
+        public void ItemOutsideMemoryOrMissingDbAnswersAnItemErrorAndTheConnectionStays()
+        {
+            _memory.Write(0x84, 1, 0, 8, new byte[] { 0x5A });
+            _memory.AutoCreateDb = false;
+            using (var c = new RawS7Client(_server.Port))
+            {
+                c.Connect();
+                byte[] r = c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 1, 1, 0x84, 9000 * 8), RawS7Client.Item(2, 1, 99, 0x84, 0), RawS7Client.Item(2, 1, 1, 0x84, 0)));
+                Assert.Equal(new byte[] { 5, 0, 0, 0, 0x0A, 0, 0, 0, 0xFF, 4, 0, 8, 0x5A }, Data(r));
+                byte[] w = c.Pdu(RawS7Client.Job(new byte[] { 5, 1 }.Concat(RawS7Client.Item(2, 1, 99, 0x84, 0)).ToArray(), new byte[] { 0, 4, 0, 8, 1 }));
+                Assert.Equal(new byte[] { 0x0A }, Data(w));
+            }
+        }
+
+        [Fact]
+        public void SzlReadGivesModuleAndComponentIdentification()
+        {
+            _server.CpuType = SimCpuType.S7300;
+            using (var c = new RawS7Client(_server.Port))
+            {
+                c.Connect();
+                foreach (int id in new[] { 0x0011, 0x001C })
+                {
+                    byte[] r = c.Pdu(new byte[] { 0x32, 7, 0, 0, 0, 9, 0, 8, 0, 8, 0, 1, 0x12, 4, 0x11, 0x44, 1, 0, 0xFF, 9, 0, 4, 0, (byte)id, 0, 0 });
+                    Assert.Equal(new byte[] { 0, 1, 0x12, 8, 0x12, 0x84, 1, 0, 0, 0, 0, 0 }, r.Skip(10).Take(12));
+                    byte[] list = r.Skip(26).ToArray();
+                    Assert.Equal(id, list[1]);
+                    Assert.True(list.Length - 8 >= (id == 0x11 ? 32 : 24));
+                    Assert.Equal("S7-300", Encoding.ASCII.GetString(list, 10, 20).Trim());
+                }
+                byte[] bad = c.Pdu(new byte[] { 0x32, 7, 0, 0, 0, 9, 0, 8, 0, 8, 0, 1, 0x12, 4, 0x11, 0x44, 1, 0, 0xFF, 9, 0, 4, 0x01, 0x31, 0, 0 });
+                Assert.Equal(new byte[] { 0xD4, 1, 0x0A }, bad.Skip(20).Take(3));
+            }
+            Assert.Equal(2, _server.Stats.SzlCount);
+        }
+
+        [Fact]
+        public void PacketRecordsStatsAndClientInfoFollowTheTraffic()
+        {
+            var records = new List<S7PacketRecord>();
+            _server.PacketRecorded += rec => { lock (records) records.Add(rec); };
+            using (var c = new RawS7Client(_server.Port))
+            {
+                c.Connect();
+                c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 4, 1, 0x84, 16)));
+                S7ClientInfo info = _server.GetClients().Single();
+                Assert.Equal("PG，本端 机架 0/槽 2", info.Tsap);
+                Assert.Equal(960, info.PduLength);
+                Assert.Equal(2, info.RequestCount);
+                Assert.Equal("读 DB1 2.0 4", info.LastOpKind + " " + info.LastOpArea + " " + info.LastOpAddress + " " + info.LastOpLength);
+                c.Pdu(RawS7Client.Job(new byte[] { 0x29, 0 }, new byte[0]));
+            }
+            lock (records)
+            {
+                Assert.Equal(new[] { "请求", "响应", "请求", "响应", "请求", "错误响应" }, records.Select(r => r.Direction));
+                Assert.Equal(0x04, records[2].FunctionCode);
+                Assert.Equal("读变量", records[2].Service);
+                Assert.Contains("DB1 2.0 BYTE×4", records[2].DecodedS7Pdu);
+                Assert.Equal(S7PduType.Job, records[2].PduType);
+            }
+            for (int i = 0; i < 50 && _server.ClientCount > 0; i++) Thread.Sleep(20);
+            Assert.Equal(0, _server.ClientCount);
+            Assert.Equal(1, _server.Stats.ClosedConnections);
+            Assert.Equal(1, _server.Stats.ReadRequests);
+            Assert.Equal(1, _server.Stats.FailedRequests);
+        }
+    }
+}

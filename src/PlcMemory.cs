@@ -15,11 +15,11 @@ namespace zenrelin.S7Simulator
     public class PlcMemory
     {
         /// <summary>输入I 区</summary>
-        public const byte AreaPE = 0x81;
+        public const byte AreaI = 0x81;
         /// <summary>输出Q 区</summary>
-        public const byte AreaPA = 0x82;
+        public const byte AreaQ = 0x82;
         /// <summary>M区</summary>
-        public const byte AreaMK = 0x83;
+        public const byte AreaM = 0x83;
         /// <summary>DB块</summary>
         public const byte AreaDB = 0x84;
         /// <summary>背景数据块DI，本仿真器与DB块共用存储</summary>
@@ -95,9 +95,9 @@ namespace zenrelin.S7Simulator
         {
             switch (area)
             {
-                case AreaPE: return _input;
-                case AreaPA: return _output;
-                case AreaMK: return _flag;
+                case AreaI: return _input;
+                case AreaQ: return _output;
+                case AreaM: return _flag;
                 case AreaT: return _timer;
                 case AreaC: return _counter;
                 case AreaDB:
@@ -199,13 +199,13 @@ namespace zenrelin.S7Simulator
             int end = bitAddress / 8 + needBytes;
             switch (area)
             {
-                case AreaPE:
+                case AreaI:
                     if (!AutoGrow) return end <= _input.Length;
                     return GrowBuffer(ref _input, end, MaxIoSize);
-                case AreaPA:
+                case AreaQ:
                     if (!AutoGrow) return end <= _output.Length;
                     return GrowBuffer(ref _output, end, MaxIoSize);
-                case AreaMK:
+                case AreaM:
                     if (!AutoGrow) return end <= _flag.Length;
                     return GrowBuffer(ref _flag, end, MaxFlagSize);
                 case AreaDB:
@@ -262,6 +262,54 @@ namespace zenrelin.S7Simulator
             // The value sits in bit 0 because CopyBits reads the source from bit offset 0.
             byte[] one = { (byte)(value ? 1 : 0) };
             return Write(area, dbNumber, bitAddress, 1, one);
+        }
+
+        /// <summary>读取单个位，越界时为 false</summary>
+        public bool ReadBit(byte area, int dbNumber, int bitAddress)
+        {
+            bool value;
+            ReadBit(area, dbNumber, bitAddress, out value);
+            return value;
+        }
+
+        /// <summary>读取连续字节，越界时返回全零</summary>
+        public byte[] ReadBytes(byte area, int dbNumber, int byteOffset, int count)
+        {
+            byte[] data = new byte[count];
+            Read(area, dbNumber, byteOffset * 8, count * 8, data);
+            return data;
+        }
+
+        /// <summary>写入连续字节，必要时自动增大存储区</summary>
+        public bool WriteBytes(byte area, int dbNumber, int byteOffset, byte[] data)
+        {
+            return Write(area, dbNumber, byteOffset * 8, data.Length * 8, data);
+        }
+
+        /// <summary>按观测变量的类型、长度与编码读取当前值文本</summary>
+        public string Read(S7Address addr, WatchItem item, bool s7StringHeader)
+        {
+            return S7ValueCodec.Read(this, addr, item.DataType, item.StringLength, s7StringHeader, item.GetEncoding());
+        }
+
+        /// <summary>按规则的类型写入仿真值，返回写入的文本</summary>
+        public string Write(S7Address addr, S7DataType type, SimRule rule, double value, bool s7StringHeader)
+        {
+            string text = S7ValueCodec.FormatNumber(type, value);
+            S7ValueCodec.Write(this, addr, type, rule.StringLength, s7StringHeader, text, rule.GetEncoding());
+            return text;
+        }
+
+        /// <summary>整数类型（含 BOOL）的仿真值取整</summary>
+        public static bool IsIntegerType(S7DataType type)
+        {
+            return type != S7DataType.Real && type != S7DataType.LReal && type != S7DataType.String;
+        }
+
+        /// <summary>编码的显示名，例如 UTF-8、GB2312</summary>
+        public static string EncodingLabel(string name)
+        {
+            return S7ValueCodec.ParseStringEncoding(name).WebName.ToUpperInvariant();
         }
 
         /// <summary>

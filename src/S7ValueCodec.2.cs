@@ -38,11 +38,12 @@ namespace zenrelin.S7Simulator
                 case "UTF8":
                     return Encoding.UTF8;
                 default:
-                    // Any other name is taken as a numeric code page, e.g. "936"; a non-number
-                    // such as "GBK" or an unknown code page falls back to ASCII.
+                    // Any other name is a code page number such as "936" or an encoding name such
+                    // as "GB2312"; an unknown one falls back to ASCII.
                     try
                     {
-                        return Encoding.GetEncoding(int.Parse(key));
+                        int codePage;
+                        return int.TryParse(key, out codePage) ? Encoding.GetEncoding(codePage) : Encoding.GetEncoding(key);
                     }
                     catch
                     {
@@ -249,13 +250,16 @@ namespace zenrelin.S7Simulator
         {
             switch (type)
             {
-                // Fractional parts are dropped toward zero, e.g. 12.7 as INT gives 12; DWORD and
-                // DINT widen to long so large values print in full.
-                case S7DataType.Byte: return ((int)(byte)value).ToString(Inv);
-                case S7DataType.Word: return ((int)(ushort)value).ToString(Inv);
-                case S7DataType.Int: return ((int)(short)value).ToString(Inv);
-                case S7DataType.DWord: return ((long)(uint)value).ToString(Inv);
-                case S7DataType.DInt: return ((long)(int)value).ToString(Inv);
+                // Any non-zero value is TRUE.
+                case S7DataType.Bool: return value != 0 ? "1" : "0";
+                // Values are clamped to the type's range, then fractional parts are dropped toward
+                // zero, e.g. 12.7 as INT gives 12 and 70000 as WORD gives 65535; DWORD and DINT
+                // widen to long so large values print in full.
+                case S7DataType.Byte: return ((int)(byte)Math.Max(0, Math.Min(255, value))).ToString(Inv);
+                case S7DataType.Word: return ((int)(ushort)Math.Max(0, Math.Min(65535, value))).ToString(Inv);
+                case S7DataType.Int: return ((int)(short)Math.Max(-32768, Math.Min(32767, value))).ToString(Inv);
+                case S7DataType.DWord: return ((long)(uint)Math.Max(0, Math.Min(uint.MaxValue, value))).ToString(Inv);
+                case S7DataType.DInt: return ((long)(int)Math.Max(int.MinValue, Math.Min(int.MaxValue, value))).ToString(Inv);
                 case S7DataType.Real: return value.ToString("R", Inv);
                 case S7DataType.LReal: return value.ToString("R", Inv);
                 default: return value.ToString("R", Inv);

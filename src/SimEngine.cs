@@ -74,7 +74,7 @@ namespace zenrelin.S7Simulator
         {
             switch (rule.Kind)
             {
-                case SimRuleKind.FixedValue:
+                case SimRuleKind.Fixed:
                     return rule.FixedValue;
                 case SimRuleKind.Random:
                     // Min and Max are accepted in either order.
@@ -92,7 +92,7 @@ namespace zenrelin.S7Simulator
                         + (Math.Max(rule.Min, rule.Max) - Math.Min(rule.Min, rule.Max)) * (raw2 + 1) / 2);
                     return PlcMemory.IsIntegerType(rule.DataType) ? Math.Round(value)
                         : Math.Round(value, 2);
-                case SimRuleKind.Increment:
+                case SimRuleKind.Ramp:
                     // For integer types the sum is rounded half up. Current 3 with Step 1.4 gives
                     // Floor(4.9) = 4. Current carries over between ticks.
                     rule.Current = PlcMemory.IsIntegerType(rule.DataType)

@@ -9,8 +9,9 @@ namespace zenrelin.S7Simulator
     {
         public string Address { get; set; } = "DB1.DBW0";
         public string VariableName { get; set; }
+        public bool Enabled { get; set; } = true;
         public S7DataType DataType { get; set; } = S7DataType.Word;
-        public SimRuleKind Kind { get; set; } = SimRuleKind.FixedValue;
+        public SimRuleKind Kind { get; set; } = SimRuleKind.Fixed;
         public double Min { get; set; } = 0;
         public double Max { get; set; } = 100;
         public double FixedValue { get; set; } = 0;
@@ -21,9 +22,13 @@ namespace zenrelin.S7Simulator
         public string StringEncodingName { get; set; } = "utf-8";
         public string Remark { get; set; }
 
-        [JsonIgnore] public S7Address Parsed { get; set; }
         /// <summary>
-        /// This is the running total for Increment rules. It is not saved, so it starts again at 0
+        /// Parsed from Address on each read, as WatchItem.Reparse does; a bad address throws
+        /// FormatException, which the engine records in Error.
+        /// </summary>
+        [JsonIgnore] public S7Address Parsed { get { return S7Address.Parse(Address, DataType, StringLength); } }
+        /// <summary>
+        /// This is the running total for Ramp rules. It is not saved, so it starts again at 0
         /// after loading.
         /// </summary>
         [JsonIgnore] public double Current { get; set; }
@@ -41,12 +46,12 @@ namespace zenrelin.S7Simulator
         public string KindName
         {
             // Any kind other than the first three shows the increment label.
-            get { return Kind == SimRuleKind.FixedValue ? "固定值" : Kind == SimRuleKind.Random ? "随机" : Kind == SimRuleKind.Sine ? "正弦" : "递增"; }
+            get { return Kind == SimRuleKind.Fixed ? "固定值" : Kind == SimRuleKind.Random ? "随机" : Kind == SimRuleKind.Sine ? "正弦" : "递增"; }
         }
 
         public Encoding GetEncoding()
         {
-            return PlcMemory.ResolveEncoding(StringEncodingName, false);
+            return S7ValueCodec.ParseStringEncoding(StringEncodingName);
         }
 
         public string GetEncodingLabel()

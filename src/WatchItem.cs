@@ -64,7 +64,7 @@ namespace zenrelin.S7Simulator
 
         public Encoding GetEncoding()
         {
-            return PlcMemory.ResolveEncoding(StringEncodingName, false);
+            return S7ValueCodec.ParseStringEncoding(StringEncodingName);
         }
 
         public string GetEncodingLabel()

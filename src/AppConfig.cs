@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Newtonsoft.Json;
-using Formatting = Newtonsoft.Json.Formatting;
 
 namespace zenrelin.S7Simulator
 {
@@ -81,9 +79,9 @@ namespace zenrelin.S7Simulator
                 Make("转速", "DB1.DBW2", S7DataType.Int, "值 rpm"),
                 Make("压力", "DB1.DBW4", S7DataType.Int, "值/100 MPa"),
                 Make("进度", "DB1.DBW6", S7DataType.Int, "0~100 %"),
-                Make("מעיר", "DB1.DBC16", S7DataType.AsciiString, "缓冲件号(变长)"),
-                Make("批号", "DB1.DBC64", S7DataType.AsciiString, "固定5 %16"),
-                Make("设备名", "DB1.DBSTR160", S7DataType.S7String, "定长 %16"),
+                Make("件号", "DB1.DBB16", S7DataType.String, "缓冲件号(变长)"),
+                Make("批号", "DB1.DBB64", S7DataType.String, "固定5 %16"),
+                Make("设备名", "DB1.DBB160", S7DataType.String, "定长 %16"),
                 Make("状态", "DB1.DBX200.0", S7DataType.Bool, ""),
                 Make("报警", "DB1.DBX200.1", S7DataType.Bool, ""),
             };
@@ -98,78 +96,57 @@ namespace zenrelin.S7Simulator
             WatchItem w = new WatchItem();
             w.Name = name;
             w.Address = address;
-            w.Type = type;
+            w.DataType = type;
             w.Remark = remark;
             return w;
         }
 
         /// <summary>
-        /// Builds four rules whose feedback addresses are the first four word addresses of the
-        /// watch list. The first two have an empty CoilAddress, the last two use the Bool at
-        /// DB1.DBX200.0, and the third also reads the Bool at DB1.DBX200.1 as its discrete fault.
+        /// Builds four ramp rules on the first four word addresses of the watch list. Each adds
+        /// its Step once per IntervalMs (one second); Max holds the value the ramp aims at.
         /// </summary>
         private static List<SimRule> DefaultRules()
         {
             List<SimRule> list = new List<SimRule>();
 
             SimRule r0 = new SimRule();
-            r0.Name = "温度爬坡(自动+手动兜底)";
+            r0.VariableName = "温度爬坡(自动+手动兜底)";
             r0.Enabled = true;
-            r0.FeedbackAddress = "DB1.DBW0";
-            r0.Type = S7DataType.Int;
-            r0.CoilAddress = "";   // 空=仅当PLC未写温度时自动爬坡(与PLC非同一DB时仍能生效); 按实际PLC程序改为 DB1.DBX200.0
-            r0.FaultDiscreteAddress = "";
-            r0.FaultAnalogAddress = "";
-            r0.FaultAnalogThreshold = 0;
-            r0.ValueWhenDisabled = 0;
-            r0.TargetValue = 1000;
-            r0.RampPerSecond = 80;
-            r0.ConnectDelayMs = 2000;
+            r0.Address = "DB1.DBW0";
+            r0.DataType = S7DataType.Int;
+            r0.Kind = SimRuleKind.Ramp;
+            r0.Max = 1000;
+            r0.Step = 80;
             list.Add(r0);
 
             SimRule r1 = new SimRule();
-            r1.Name = "转速(写PLC后高速,否则手动)";
+            r1.VariableName = "转速(写PLC后高速,否则手动)";
             r1.Enabled = true;
-            r1.FeedbackAddress = "DB1.DBW2";
-            r1.Type = S7DataType.Int;
-            r1.CoilAddress = "";   // 按实际PLC程序改为 DB1.DBX200.0
-            r1.FaultDiscreteAddress = "";
-            r1.FaultAnalogAddress = "";
-            r1.FaultAnalogThreshold = 0;
-            r1.ValueWhenDisabled = 0;
-            r1.TargetValue = 3000;
-            r1.RampPerSecond = 150;
-            r1.ConnectDelayMs = 2000;
+            r1.Address = "DB1.DBW2";
+            r1.DataType = S7DataType.Int;
+            r1.Kind = SimRuleKind.Ramp;
+            r1.Max = 3000;
+            r1.Step = 150;
             list.Add(r1);
 
             SimRule r2 = new SimRule();
-            r2.Name = "压力爬坡";
+            r2.VariableName = "压力爬坡";
             r2.Enabled = true;
-            r2.FeedbackAddress = "DB1.DBW4";
-            r2.Type = S7DataType.Int;
-            r2.CoilAddress = "DB1.DBX200.0";
-            r2.FaultDiscreteAddress = "DB1.DBX200.1";
-            r2.FaultAnalogAddress = "";
-            r2.FaultAnalogThreshold = 0;
-            r2.ValueWhenDisabled = 0;
-            r2.TargetValue = 800;
-            r2.RampPerSecond = 40;
-            r2.ConnectDelayMs = 3000;
+            r2.Address = "DB1.DBW4";
+            r2.DataType = S7DataType.Int;
+            r2.Kind = SimRuleKind.Ramp;
+            r2.Max = 800;
+            r2.Step = 40;
             list.Add(r2);
 
             SimRule r3 = new SimRule();
-            r3.Name = "进度条(模拟分析仪)";
+            r3.VariableName = "进度条(模拟分析仪)";
             r3.Enabled = true;
-            r3.FeedbackAddress = "DB1.DBW6";
-            r3.Type = S7DataType.Int;
-            r3.CoilAddress = "DB1.DBX200.0";
-            r3.FaultDiscreteAddress = "";
-            r3.FaultAnalogAddress = "";
-            r3.FaultAnalogThreshold = 0;
-            r3.ValueWhenDisabled = 0;
-            r3.TargetValue = 100;
-            r3.RampPerSecond = 25;
-            r3.ConnectDelayMs = 3000;
+            r3.Address = "DB1.DBW6";
+            r3.DataType = S7DataType.Int;
+            r3.Kind = SimRuleKind.Ramp;
+            r3.Max = 100;
+            r3.Step = 25;
             list.Add(r3);
 
             return list;
@@ -179,7 +156,7 @@ namespace zenrelin.S7Simulator
         {
             // Writes only the properties that are not ignored, so the output holds the seven
             // general settings and nothing from the watch list, the rules or the logic designer.
-            return Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
+            return JsonConvert.SerializeObject(this, Formatting.Indented);
         }
 
         #region 解析 / 读写
@@ -189,7 +166,7 @@ namespace zenrelin.S7Simulator
             // Missing properties keep their initializers. A document that is just the JSON literal
             // null deserializes to null, so the next line throws and Load turns that into
             // defaults.
-            AppConfig c = Newtonsoft.Json.JsonConvert.DeserializeObject<AppConfig>(json);
+            AppConfig c = JsonConvert.DeserializeObject<AppConfig>(json);
             // WatchItems and Rules are ignored by the serializer, so they are always null here and
             // are always replaced by fresh defaults.
             if (c.WatchItems == null) c.WatchItems = DefaultWatchItems();

@@ -14,6 +14,7 @@ namespace zenrelin.S7Simulator
         private readonly StatusStrip _statusBar = new StatusStrip();
         private readonly ToolStripStatusLabel _lblStatus = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Panel _work = new Panel { Dock = DockStyle.Fill, BackColor = Ui.Surface };
+        private AppConfig _config = AppConfig.Load(AppConfig.DefaultPath);
 
         public FrmMain()
         {
@@ -31,6 +32,7 @@ namespace zenrelin.S7Simulator
             Controls.Add(_statusBar);
             Controls.Add(_menu);
             MainMenuStrip = _menu;
+            FormClosed += (s, e) => _config.Save(AppConfig.DefaultPath);
         }
 
         /// <summary>状态栏左侧的提示文本；面板的 Status 事件都接到这里。</summary>

@@ -110,4 +110,40 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal(new[] { 7 }, memory.GetDbNumbers());
         }
     }
+
+    public class SettingsTests
+    {
+        [Fact]
+        public void SettingsRoundTripThroughTheFile()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                AppConfig config = AppConfig.CreateDefault();
+                config.RefreshIntervalMs = 250;
+                config.Port = 1102;
+                config.Save(path);
+                string text = File.ReadAllText(path);
+                Assert.Contains("\"RefreshIntervalMs\": 250", text);
+                Assert.DoesNotContain("Port", text);
+                Assert.DoesNotContain("WatchItems", text);
+
+                AppConfig loaded = AppConfig.Load(path);
+                Assert.Equal(250, loaded.RefreshIntervalMs);
+                Assert.Equal(102, loaded.Port);
+                Assert.Equal(9, loaded.WatchItems.Count);
+                Assert.Equal(4, loaded.Rules.Count);
+                var memory = new PlcMemory();
+                Assert.All(loaded.WatchItems, w => Assert.True(w.Refresh(memory, loaded.UseS7StringHeader), w.Address));
+                Assert.All(loaded.Rules, r => Assert.Equal(PlcMemory.AreaDB, r.Parsed.Area));
+
+                File.WriteAllText(path, "not json");
+                Assert.Equal(500, AppConfig.Load(path).RefreshIntervalMs);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
 }

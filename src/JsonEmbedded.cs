@@ -257,7 +257,10 @@ namespace zenrelin.S7Simulator
                     if (i >= s.Length) break;
                     if (s[i] == ']') { i++; break; }
                     if (s[i] == ',') { i++; continue; }
+                    int at = i;
                     list.Add(ReadValue(s, ref i, itemType, enclosingType));
+                    // A value that reads nothing would never move past its text.
+                    if (i == at) throw new FormatException("JSON: unexpected '" + s[i] + "' at " + i);
                 }
                 if (targetType.IsArray)
                 {

@@ -139,6 +139,8 @@ namespace zenrelin.S7Simulator.Tests
 
                 File.WriteAllText(path, "not json");
                 Assert.Equal(500, AppConfig.Load(path).RefreshIntervalMs);
+                File.WriteAllText(path, "{ \"RefreshIntervalMs\": 250, \"x\": [x");
+                Assert.Equal(500, AppConfig.Load(path).RefreshIntervalMs);
             }
             finally
             {

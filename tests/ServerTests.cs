@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace zenrelin.S7Simulator.Tests
@@ -84,6 +87,12 @@ namespace zenrelin.S7Simulator.Tests
 
         private static byte[] Data(byte[] s7) { return s7.Skip(14).ToArray(); }
 
+        /// <summary>The server records a response and closes a session on its own threads, just after the client sees it.</summary>
+        private static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(20);
+        }
+
         [Fact]
         public void ClientNegotiatesThePduAndReadsAndWritesEveryAreaAndABit()
         {
@@ -108,6 +117,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal(new byte[] { 0xFF, 4, 0, 8, 0x11, 0, 0xFF, 4, 0, 8, 0x22, 0, 0xFF, 4, 0, 8, 0x33, 0,
                     0xFF, 3, 0, 1, 1, 0, 0xFF, 4, 0, 16, 0x12, 0x34 }, Data(r));
             }
+            WaitFor(() => _server.Stats.AckCount == 3);
             Assert.Equal(3, _server.Stats.TotalRequests);
             Assert.Equal(3, _server.Stats.AckCount);
             Assert.True(_server.Stats.BytesIn > 0 && _server.Stats.BytesOut > 0);
@@ -166,6 +176,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal("读 DB1 2.0 4", info.LastOpKind + " " + info.LastOpArea + " " + info.LastOpAddress + " " + info.LastOpLength);
                 c.Pdu(RawS7Client.Job(new byte[] { 0x29, 0 }, new byte[0]));
             }
+            WaitFor(() => { lock (records) return records.Count == 6; });
             lock (records)
             {
                 Assert.Equal(new[] { "请求", "响应", "请求", "响应", "请求", "错误响应" }, records.Select(r => r.Direction));
@@ -174,11 +185,51 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Contains("DB1 2.0 BYTE×4", records[2].DecodedS7Pdu);
                 Assert.Equal(S7PduType.Job, records[2].PduType);
             }
-            for (int i = 0; i < 50 && _server.ClientCount > 0; i++) Thread.Sleep(20);
+            WaitFor(() => _server.Stats.ClosedConnections == 1);
             Assert.Equal(0, _server.ClientCount);
             Assert.Equal(1, _server.Stats.ClosedConnections);
             Assert.Equal(1, _server.Stats.ReadRequests);
             Assert.Equal(1, _server.Stats.FailedRequests);
+        }
+    }
+
+    public class MainWindowServerTests
+    {
+        private static T Get<T>(FrmMain f, string name)
+        {
+            return (T)typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        }
+
+        [Fact]
+        public void MainWindowServesItsMemoryOnThePortAndShowsLogAndStats()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            using (var f = new FrmMain())
+            {
+                f.Show();
+                var server = Get<S7DeviceServer>(f, "_server");
+                var run = Get<ToolStripMenuItem>(f, "_mnuRun");
+                // AutoStart may have bound the default port 102: stop, then start on the free port.
+                if (server.IsRunning) run.PerformClick();
+                Get<ToolStripTextBox>(f, "_txtPort").Text = port.ToString();
+                run.PerformClick();
+                Assert.Equal(port, server.Port);
+                using (var c = new RawS7Client(port))
+                {
+                    c.Connect();
+                    c.Pdu(RawS7Client.Job(new byte[] { 5, 1 }.Concat(RawS7Client.Item(2, 1, 1, 0x84, 0)).ToArray(), new byte[] { 0, 4, 0, 8, 0x7E }));
+                }
+                Assert.Equal(0x7E, Get<PlcMemory>(f, "_memory").GetDb(1)[0]);
+                var stats = Get<ToolStripStatusLabel>(f, "_lblStats");
+                for (int i = 0; i < 40 && !stats.Text.Contains("写 1"); i++) { Application.DoEvents(); Thread.Sleep(25); }
+                Assert.Contains("写 1", stats.Text);
+                Assert.Contains(Get<ListBox>(f, "_log").Items.Cast<string>(), line => line.Contains("开始监听 TCP " + port));
+                f.Close();
+                Assert.False(server.IsRunning);
+            }
         }
     }
 }

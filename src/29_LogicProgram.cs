@@ -77,8 +77,7 @@ namespace zenrelin.S7Simulator
 
         /// <summary>
         /// 列出本程序读写的所有地址键（初始化/commit 时用来保证 Db/M 条目存在）。
-        /// 显式 DB 变量的键 = AddrKey；M 区变量的键 = OperandKey("M", n, Bit)。
-        /// 数组变量逐元素展开。
+        /// 地址变量的键 = LogicTypes.Key(Address)；M 区数值变量每字节一个键。
         /// </summary>
         public List<string> GetAddressKeys()
         {
@@ -87,26 +86,18 @@ namespace zenrelin.S7Simulator
             for (int i = 0; i < Vars.Count; i++)
             {
                 LogicVar v = Vars[i];
-                int count = v.IsArray ? v.Size : 1;
-                for (int k = 0; k < count; k++)
+                if (v.Address == null) continue;
+                // M 区非位的数值变量占连续多字节，每字节建一个 M 键。
+                if (v.Type != LogicVarType.Bool && v.Address.Area == PlcMemory.AreaMK)
                 {
-                    // Bool arrays pass the declared index (ArrayLo + k), while other arrays pass
-                    // the 0-based position k. A Bool array with ArrayLo 1 and Size 3 yields
-                    // indices 1, 2 and 3.
-                    int idx = k + ((v.IsArray && v.IsBool) ? v.ArrayLo : 0);
-                    string key = v.ElementAddrKey(idx);
-                    if (key != null) { keys.Add(key); continue; }
-                    // M 区非数组、非位的数值变量占连续多字节，每字节建一个 M 键。
-                    if (v.ByteAddr.HasValue && v.BitAddr == null && !v.IsBool && v.RegionCode == 'M')
-                    {
-                        int width = v.IsReal ? 4 : 2;       // Real 占 4 字节，其余占 2 字节
-                        // A Real at byte 10 yields M keys for bytes 10, 11, 12 and 13, and any
-                        // other type there yields 10 and 11. Keys are not deduplicated, so
-                        // overlapping variables add the same key twice.
-                        for (int j = 0; j < width; j++)
-                            keys.Add(S7RegionResolver.OperandKey("M", v.ByteAddr.Value + j, 0, false));
-                    }
+                    // A Real or DInt at byte 10 yields M keys for bytes 10, 11, 12 and 13. Keys are
+                    // not deduplicated, so overlapping variables add the same key twice.
+                    int width = S7DataTypes.ByteCount(LogicTypes.ToS7(v.Type), 0);
+                    for (int j = 0; j < width; j++)
+                        keys.Add(LogicTypes.Key(new S7Address { Area = v.Address.Area, ByteOffset = v.Address.ByteOffset + j }));
+                    continue;
                 }
+                keys.Add(LogicTypes.Key(v.Address));
             }
             return keys;
         }

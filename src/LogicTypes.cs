@@ -13,23 +13,19 @@ namespace zenrelin.S7Simulator
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         /// <summary>
-        /// Unsigned types map to the unsigned S7 size of the same width (USInt→Byte, UInt→Word,
-        /// UDInt→DWord). Any unlisted type falls back to Word.
+        /// Each type maps to the S7 size of the same width (USINT is Byte, UINT is Word, UDINT is
+        /// DWord here). Any unlisted type falls back to Word.
         /// </summary>
         public static S7DataType ToS7(LogicVarType t)
         {
             switch (t)
             {
-                case LogicVarType.Bool: return S7DataType.Bit;
+                case LogicVarType.Bool: return S7DataType.Bool;
                 case LogicVarType.Byte: return S7DataType.Byte;
                 case LogicVarType.Word: return S7DataType.Word;
                 case LogicVarType.DWord: return S7DataType.DWord;
-                case LogicVarType.SInt: return S7DataType.SInt;
-                case LogicVarType.USInt: return S7DataType.Byte;
                 case LogicVarType.Int: return S7DataType.Int;
-                case LogicVarType.UInt: return S7DataType.Word;
                 case LogicVarType.DInt: return S7DataType.DInt;
-                case LogicVarType.UDInt: return S7DataType.DWord;
                 case LogicVarType.Real: return S7DataType.Real;
                 default: return S7DataType.Word;
             }
@@ -43,12 +39,8 @@ namespace zenrelin.S7Simulator
                 case LogicVarType.Byte: return "BYTE (无符号 8 位 0~255)";
                 case LogicVarType.Word: return "WORD (无符号 16 位 0~65535)";
                 case LogicVarType.DWord: return "DWORD (无符号 32 位)";
-                case LogicVarType.SInt: return "SINT (有符号 8 位 -128~127)";
-                case LogicVarType.USInt: return "USINT (无符号 8 位 0~255)";
                 case LogicVarType.Int: return "INT (有符号 16 位 -32768~32767)";
-                case LogicVarType.UInt: return "UINT (无符号 16 位 0~65535)";
                 case LogicVarType.DInt: return "DINT (有符号 32 位)";
-                case LogicVarType.UDInt: return "UDINT (无符号 32 位)";
                 case LogicVarType.Real: return "REAL (32 位浮点小数)";
                 default: return t.ToString();
             }
@@ -75,14 +67,14 @@ namespace zenrelin.S7Simulator
         /// <summary>
         /// Any size not tested below yields Word.
         /// </summary>
-        public static LogicVarType Infer(S7Address a)
+        public static LogicVarType Infer(S7DataType size)
         {
-            if (a.Size == S7DataType.Bit) return LogicVarType.Bool;
-            if (a.Size == S7DataType.Byte) return LogicVarType.Byte;
-            if (a.Size == S7DataType.Int) return LogicVarType.Int;
-            if (a.Size == S7DataType.DInt) return LogicVarType.DInt;
-            if (a.Size == S7DataType.Real) return LogicVarType.Real;
-            if (a.Size == S7DataType.SInt) return LogicVarType.SInt;
+            if (size == S7DataType.Bool) return LogicVarType.Bool;
+            if (size == S7DataType.Byte) return LogicVarType.Byte;
+            if (size == S7DataType.Int) return LogicVarType.Int;
+            if (size == S7DataType.DInt) return LogicVarType.DInt;
+            if (size == S7DataType.Real) return LogicVarType.Real;
+            if (size == S7DataType.DWord) return LogicVarType.DWord;
             return LogicVarType.Word;
         }
 
@@ -96,9 +88,8 @@ namespace zenrelin.S7Simulator
         }
 
         /// <summary>
-        /// Unsigned and 8-bit types are clamped to their range, with in-range values rounded half
-        /// away from zero. Example: Byte 300 gives "255", Byte 2.5 gives "3", and SInt -130 gives
-        /// "-128".
+        /// Unsigned types are clamped to their range, with in-range values rounded half away from
+        /// zero. Example: Byte 300 gives "255" and Byte 2.5 gives "3".
         /// </summary>
         public static string Format(LogicVarType t, double v)
         {
@@ -107,14 +98,10 @@ namespace zenrelin.S7Simulator
                 case LogicVarType.Bool: return (v != 0 ? "TRUE" : "FALSE");
                 // The "R" format round-trips, so the text parses back to the same double.
                 case LogicVarType.Real: return v.ToString("R", Inv);
-                case LogicVarType.SInt: return ((sbyte)Clamp(v, -128, 127)).ToString(Inv);
-                case LogicVarType.USInt: return ((byte)Clamp(v, 0, 255)).ToString(Inv);
                 case LogicVarType.Byte: return ((byte)Clamp(v, 0, 255)).ToString(Inv);
                 case LogicVarType.Int: return ((short)v).ToString(Inv);
-                case LogicVarType.UInt: return ((ushort)Clamp(v, 0, 65535)).ToString(Inv);
                 case LogicVarType.Word: return ((ushort)Clamp(v, 0, 65535)).ToString(Inv);
                 case LogicVarType.DInt: return ((int)v).ToString(Inv);
-                case LogicVarType.UDInt: return ((uint)Clamp(v, 0, 4294967295d)).ToString(Inv);
                 case LogicVarType.DWord: return ((uint)Clamp(v, 0, 4294967295d)).ToString(Inv);
                 default: return v.ToString("R", Inv);
             }

@@ -12,6 +12,7 @@ namespace zenrelin.S7Simulator
         Word,
         Int,
         DInt,
-        Real
+        Real,
+        DWord
     }
 }

@@ -11,49 +11,27 @@ namespace zenrelin.S7Simulator
     /// </summary>
     internal static class SclCompletion
     {
-        // 关键字 -> 中文释义
-        private static readonly Dictionary<string, string> KeywordDesc = new
-            Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        // 关键词及其一句话说明
+        private static readonly Dictionary<string, string> KeywordDesc =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            {"IF"      , "IF 条件表达式  THEN ... END_IF;"},
-            {"THEN"    , "分支条件成立时执行"},
-            {"ELSIF"   , "附加分支条件"},
-            {"ELSE"    , "分支条件不成立时执行"},
-            {"END_IF"  , "IF 语句结束"},
-            {"CASE"    , "CASE 变量 OF 值: ... ELSE ...; END_CASE;"},
-            {"OF"      , "CASE ... OF"},
-            {"FOR"     , "FOR i := 起始 TO 结束 BY 步长 DO ... END_FOR;"},
-            {"TO"      , "FOR ... TO 终值/TO 范围边界"},
-            {"BY"      , "FOR ... BY 步长"},
-            {"DO"      , "FOR/WHILE 循环体起始"},
-            {"END_FOR" , "FOR 循环结束"},
-            {"WHILE"   , "WHILE 条件 DO ... END_WHILE;"},
-            {"END_WHILE", "WHILE 循环结束"},
-            {"RETURN"  , "无条件返回调用者"},
-            {"EXIT"    , "退出当前循环"},
+            { "IF", "条件分支" }, { "THEN", "分支体起始" }, { "ELSIF", "的否则如果分支" }, { "ELSE", "的否则分支" },
+            { "END_IF", "结束 IF" }, { "CASE", "多分支选择" }, { "OF", "CASE 分支起始" }, { "END_CASE", "结束 CASE" },
+            { "FOR", "计数循环" }, { "TO", "循环终值" }, { "BY", "循环步长" }, { "DO", "循环体起始" },
+            { "END_FOR", "结束 FOR" }, { "WHILE", "条件循环" }, { "END_WHILE", "结束 WHILE" }, { "REPEAT", "直到循环" }
         };
 
-        // 内置函数 -> 释义
-        private static readonly Dictionary<string, string> FunctionDesc = new
-            Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        // 标准函数及其一句话说明
+        private static readonly Dictionary<string, string> FunctionDesc =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            {"USINT_TO_INT"  , "USINT→INT 类型转换"},
-            {"INT_TO_DINT"   , "INT→DINT"},
-            {"DINT_TO_INT"   , "DINT→INT（截断）"},
-            {"INT_TO_REAL"   , "INT→REAL"},
-            {"REAL_TO_INT"   , "REAL→INT（四舍五入到最近整数）"},
-            {"REAL_TO_DINT"  , "REAL→DINT"},
-            {"TRUNC"         , "REAL→INT（截断小数）"},
-            {"ROUND"         , "REAL→INT（四舍五入）"},
-            {"BOOL_TO_INT"   , "BOOL→INT（TRUE=1, FALSE=0）"},
-            {"ABS"           , "绝对值"},
-            {"SQRT"          , "平方根"},
+            { "SQRT", "平方根" }, { "ABS", "绝对值" }, { "SIN", "正弦(弧度)" }, { "COS", "余弦(弧度)" },
+            { "TAN", "正切(弧度)" }, { "LN", "自然对数" }, { "LOG", "常用对数(底10)" }, { "EXP", "自然指数" },
+            { "MIN", "最小值(不定个数)" }, { "MAX", "最大值(不定个数)" }, { "LIMIT", "限幅(MN,X,MX)" }
         };
 
-        // 基本类型名（用于构建池）
-        private static readonly string[] TypeNames = {
-            "INT","DINT","USINT","UINT","REAL","LREAL"
-        };
+        // 数据类型名
+        private static readonly string[] TypeNames = { "BOOL", "INT", "DINT", "REAL", "WORD", "STRING" };
 
         // ===== 构建补全池 =====
         public static List<SclCompletionItem> Build(List<LogicVar> externalVars, string source)
@@ -69,21 +47,21 @@ namespace zenrelin.S7Simulator
             foreach (var kv in KeywordDesc)
                 AddItem(pool, seen, new SclCompletionItem
                 {
-                    Text = kv.Key, Type = SclTokenType.Keyword, Description = kv.Value
+                    Display = kv.Key, Insert = kv.Key, Kind = SclCompletionKind.Keyword, Detail = kv.Value
                 });
 
             // 2. 基本类型
             foreach (var t in TypeNames)
                 AddItem(pool, seen, new SclCompletionItem
                 {
-                    Text = t, Type = SclTokenType.Type, Description = "数据类型"
+                    Display = t, Insert = t, Kind = SclCompletionKind.Type, Detail = "数据类型"
                 });
 
             // 3. 内置函数
             foreach (var kv in FunctionDesc)
                 AddItem(pool, seen, new SclCompletionItem
                 {
-                    Text = kv.Key, Type = SclTokenType.Function, Description = kv.Value
+                    Display = kv.Key, Insert = kv.Key, Kind = SclCompletionKind.Function, Detail = kv.Value
                 });
 
             // 4. 外部变量（同名已存在时不重复加入）
@@ -93,11 +71,10 @@ namespace zenrelin.S7Simulator
                 {
                     var item = new SclCompletionItem
                     {
-                        Text       = v.Name,
-                        Type       = SclTokenType.Variable,
-                        Description = v.TypeName + (string.IsNullOrEmpty(v.Comment) ? "" : " // " + v.Comment),
-                        SourceType  = v.TypeName,
-                        Comment     = v.Comment
+                        Display    = v.Name,
+                        Insert     = v.Name,
+                        Kind       = SclCompletionKind.Variable,
+                        Detail     = v.TypeName + (string.IsNullOrEmpty(v.Comment) ? "" : " // " + v.Comment)
                     };
                     // A variable is dropped when its name matches a keyword, type, function or
                     // earlier variable, ignoring case. For example, a variable named "Round" never
@@ -243,8 +220,8 @@ namespace zenrelin.S7Simulator
         {
             // The first entry added under a name is kept, and later duplicates are silently
             // ignored.
-            if (seen.Contains(item.Text)) return;
-            seen.Add(item.Text);
+            if (seen.Contains(item.Display)) return;
+            seen.Add(item.Display);
             pool.Add(item);
         }
 
@@ -273,19 +250,19 @@ namespace zenrelin.S7Simulator
         private static bool Matches(SclCompletionItem item, string word, bool prefixOnly)
         {
             if (prefixOnly)
-                return item.Text.StartsWith(word, StringComparison.OrdinalIgnoreCase);
-            return item.Text.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
+                return item.Display.StartsWith(word, StringComparison.OrdinalIgnoreCase);
+            return item.Display.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
-        /// Ordering follows the numeric value of SclTokenType, not the order items were added. Ties
+        /// Ordering follows the numeric value of SclCompletionKind, not the order items were added. Ties
         /// are sorted by text, ignoring case.
         /// </summary>
         private static int Compare(SclCompletionItem a, SclCompletionItem b)
         {
-            int ra = (int) a.Type, rb = (int) b.Type;
+            int ra = (int) a.Kind, rb = (int) b.Kind;
             if (ra != rb) return ra.CompareTo(rb);
-            return string.Compare(a.Text, b.Text, StringComparison.OrdinalIgnoreCase);
+            return string.Compare(a.Display, b.Display, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

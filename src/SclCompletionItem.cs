@@ -17,7 +17,7 @@ namespace zenrelin.S7Simulator
         public int CaretOffset;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override string ToString() { return null; }
+        public override string ToString() { return Display; }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public SclCompletionItem() { }

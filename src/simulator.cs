@@ -7,8 +7,10 @@ namespace zenrelin.S7Simulator
         public string Name;
         // ── 地址本体（声明解析阶段一次定，运行路径只带引用） ──
         public S7Address Address;       // null ⇒ 非地址变量
-        public LogicVarType Type = LogicVarType.None;
+        public LogicVarType Type;       // 未设 ⇒ Bool
         public string Key;
+        public string Symbol;           // 符号名（地址表名称）
+        public string Comment;
         // ── 命名空间解析标记 ──
         public bool DeclaredInVar;
         public bool IsFrameLocal;
@@ -16,7 +18,9 @@ namespace zenrelin.S7Simulator
         public int LOffset;
         public string Kind;
         /// <summary>地址文本（展示/日志用；运行路径只读 Address 引用）。</summary>
-        public string AddressText => Address?.Text ?? Key;
+        public string AddressText => Address?.ToDisplay() ?? Key;
+        /// <summary>类型名，如 INT。</summary>
+        public string TypeName => Type.ToString().ToUpperInvariant();
     }
 
     /// <summary>解析阶段的确定诊断条目。</summary>
@@ -52,7 +56,7 @@ namespace zenrelin.S7Simulator
     internal sealed class VarExpr : LogicExpr
     {
         public LogicVar Var;
-        public override double Eval(PlcRuntime rt) => rt.ReadLogicVar(Var);
+        public override double Eval(PlcRuntime rt) => rt.ReadVar(Var);
     }
 
     internal sealed class UnaryExpr : LogicExpr
@@ -60,10 +64,15 @@ namespace zenrelin.S7Simulator
         public string Op;   // "NEG" | "NOT"
         public LogicExpr Operand;
         /// <summary>
-        /// NOT is a bitwise complement of the integer from ToInt, and NEG negates the double
-        /// without a NaN check.
+        /// NOT of a BOOL (0 or 1) is its logical negation, like AND/OR below; any other value gets
+        /// the bitwise complement of its integer. NEG negates the double without a NaN check.
         /// </summary>
-        public override double Eval(PlcRuntime rt) => Op == "NOT" ? (~rt.ToInt(Operand.Eval(rt))) : (-Operand.Eval(rt));
+        public override double Eval(PlcRuntime rt)
+        {
+            if (Op != "NOT") return -Operand.Eval(rt);
+            double v = Operand.Eval(rt);
+            return v == 0 || v == 1 ? 1 - v : ~PlcRuntime.ToDWord(v);
+        }
     }
 
     internal sealed class BinaryExpr : LogicExpr
@@ -74,7 +83,6 @@ namespace zenrelin.S7Simulator
         public bool EvaluateBoth;
         public override double Eval(PlcRuntime rt)
         {
-            if (EvaluateBoth) { Left.Eval(rt); Right.Eval(rt); }
             // Both operands are always evaluated before Op is checked, so AND, OR, && and || never
             // short-circuit and any side effects of Right always run.
             double a = Left.Eval(rt); double b = Right.Eval(rt);
@@ -86,7 +94,7 @@ namespace zenrelin.S7Simulator
                     return Op == "AND" ? ((a == 1 && b == 1) ? 1 : 0)
                          : Op == "XOR" ? ((a != b) ? 1 : 0)
                          : ((a == 1 || b == 1) ? 1 : 0);
-                int x = rt.ToInt(a), y = rt.ToInt(b);
+                int x = PlcRuntime.ToDWord(a), y = PlcRuntime.ToDWord(b);
                 return Op == "AND" ? (x & y) : Op == "OR" ? (x | y) : (x ^ y);
             }
             if (Op == "&&" || Op == "||")
@@ -130,41 +138,37 @@ namespace zenrelin.S7Simulator
             // * accept zero.
             if (b == 0 && Op == "/") throw new LogicRunException(CpuErrors.RtZeroDivide);
             double r2 = Op == "+" ? a + b : Op == "-" ? a - b : Op == "*" ? a * b : a / b;
-            // 自动类型提升：一侧为 DInt/UDInt 常量且另一侧为 LReal 变量 → 按 LREAL 计算。
-            LocalVar lvar = null;
+            // 自动类型提升：一侧为 DInt/DWord 常量且另一侧为 LReal 变量 → 按 LREAL 计算。
+            LogicVar lvar = null;
             // Promotion needs an integral r2, two variable operands, exactly one of them a
-            // non-address DInt/UDInt (the != acts as XOR), and a hit from TryGetLRealVar.
+            // non-address DInt/DWord (the != acts as XOR), and a hit from TryGetLRealVar.
             if (r2 == Math.Floor(r2)
                 && Left is VarExpr le && Right is VarExpr rve
-                && ((le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.UDInt) && le.Var.Address == null)
-                    != ((rve.Var.Type == LogicVarType.DInt || rve.Var.Type == LogicVarType.UDInt) && rve.Var.Address == null)
+                && ((le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.DWord) && le.Var.Address == null)
+                    != ((rve.Var.Type == LogicVarType.DInt || rve.Var.Type == LogicVarType.DWord) && rve.Var.Address == null)
                 && rt.TryGetLRealVar(le.Var, rve.Var, out lvar))
             {
                 // 用目标变量真实类型读出 LREAL 值参与运算。
-                PlcAddress la = rt.MapAddress(lvar.Addr.Text, rt.CurrentLogicBlock);
                 // This reads the variable's current stored value with its declared type, so a NaN
                 // in storage raises a type mismatch.
-                double lRead = rt.ReadTypedData(lvar.Addr.Type, la.Write, out _);
+                double lRead = rt.ReadVar(lvar);
                 if (lRead != lRead) throw new LogicRunException(CpuErrors.RtMismatchTypes);
-                double cv = (le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.UDInt) ? a : b;
+                double cv = (le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.DWord) ? a : b;
                 return Op == "+" ? lRead + cv : Op == "-" ? lRead - cv : Op == "*" ? lRead * cv : lRead / cv;
             }
             // Real 变量与 DInt 地址变量运算 → 浮点结果。
             if (lvar != null || (r2 == Math.Floor(r2)
                 && Left is VarExpr pl && pl.Var.Type == LogicVarType.Real && pl.Var.Address == null
-                && Right is VarExpr pr && (pr.Var.Type == LogicVarType.DInt || pr.Var.Type == LogicVarType.UDInt) && pr.Var.Address != null))
+                && Right is VarExpr pr && (pr.Var.Type == LogicVarType.DInt || pr.Var.Type == LogicVarType.DWord) && pr.Var.Address != null))
             {
                 double ra = 0, rb = 0;
                 string rtExpr = null, rcExpr = null;   // 用户值日志尾缀
                 if (lvar != null)
                 {
-                    ra = rt.ReadTypedData(lvar.Addr.Type, rt.MapAddress(lvar.Addr.Text, rt.CurrentLogicBlock).Write, out _); rb = b;
+                    ra = rt.ReadVar(lvar); rb = b;
                     rtExpr = lvar.Name; rcExpr = rb.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-                } else { ra = a; rb = ((VarExpr)Right).Var.Address.Number; }
+                } else { ra = a; rb = b; }
                 double rr2 = Op == "+" ? ra + rb : Op == "-" ? ra - rb : Op == "*" ? ra * rb : ra / rb;
-                // The "R" format with invariant culture gives round-trippable text that does not
-                // depend on the machine locale.
-                if (lvar != null) rt.NoteRealDouble(rr2, rr2.ToString("R", System.Globalization.CultureInfo.InvariantCulture), rtExpr, rcExpr);
                 return rr2;
             }
             return r2;
@@ -175,7 +179,7 @@ namespace zenrelin.S7Simulator
     {
         public string Name;
         public List<LogicExpr> Args = new List<LogicExpr>();
-        public override double Eval(PlcRuntime rt) { return rt.EvalCompiledFunction(Name, Args); }
+        public override double Eval(PlcRuntime rt) { return rt.CallFunc(Name, Args, Line); }
     }
 
     /// <summary>
@@ -184,32 +188,60 @@ namespace zenrelin.S7Simulator
     internal sealed class SysTimeFuncExpr : LogicExpr
     {
         public LogicVar Target;     // 首参地址必须是变量
-        public override double Eval(PlcRuntime rt) { return 1; }
+        public override double Eval(PlcRuntime rt) { return rt.ReadSysTime(Target); }
     }
 
     internal sealed class ByteAccessExpr : LogicExpr
     {
         public LogicVar Var; public int ByteIndex;
-        public override double Eval(PlcRuntime rt) { return 0; }
+        // 字节 0 为最低字节（x.%B0）。
+        public override double Eval(PlcRuntime rt) { return ((long)rt.ReadVar(Var) >> (8 * ByteIndex)) & 0xFF; }
     }
 
-    internal sealed class ReturnStmt : LogicStmt { public override void Exec(PlcRuntime rt){} }
+    internal sealed class ReturnStmt : LogicStmt { public override void Exec(PlcRuntime rt){ rt.RequestReturn(); } }
 
     internal sealed class ByteAssignStmt : LogicStmt
     {
         public LogicVar Target; public int ByteIndex; public LogicExpr Value;
-        public override void Exec(PlcRuntime rt) { }
+        public override void Exec(PlcRuntime rt)
+        {
+            int shift = 8 * ByteIndex;
+            long v = (long)rt.ReadVar(Target) & ~(0xFFL << shift);
+            rt.WriteVar(Target, v | (((long)Value.Eval(rt) & 0xFF) << shift));
+        }
     }
 
     internal sealed class SysBitExpr : LogicExpr
     {
         public string Name;
-        public override double Eval(PlcRuntime rt) { return 0; }
+        public override double Eval(PlcRuntime rt) { return rt.SystemBit(Name); }
     }
 
-    internal sealed class ProbeExpr : LogicExpr { public string Key; public LogicExpr Operand; public bool Negated; public override double Eval(PlcRuntime rt) { return 0; } }
+    /// <summary>能流探针：取操作数（Negated 时取反）的能流，记入 Key 供监控显示。</summary>
+    internal sealed class ProbeExpr : LogicExpr
+    {
+        public string Key; public LogicExpr Operand; public bool Negated;
+        public override double Eval(PlcRuntime rt)
+        {
+            double v = Operand.Eval(rt) != 0 ? 1 : 0;
+            if (Negated) v = 1 - v;
+            rt.SetProbe(Key, v);
+            return v;
+        }
+    }
 
-    internal sealed class NotFlowExpr : LogicExpr { public string Key; public LogicExpr Operand; public List<string> Slots; public override double Eval(PlcRuntime rt) { return 0; } }
+    /// <summary>能流取反（NOT 触点）：结果记入 Key 及它跨过的各格 Slots。</summary>
+    internal sealed class NotFlowExpr : LogicExpr
+    {
+        public string Key; public LogicExpr Operand; public List<string> Slots;
+        public override double Eval(PlcRuntime rt)
+        {
+            double v = Operand.Eval(rt) != 0 ? 0 : 1;
+            if (Key != null) rt.SetProbe(Key, v);
+            if (Slots != null) foreach (var k in Slots) rt.SetProbe(k, v);
+            return v;
+        }
+    }
 
     internal abstract class LogicStmt
     {
@@ -221,7 +253,7 @@ namespace zenrelin.S7Simulator
     {
         public LogicVar Target;
         public LogicExpr Value;
-        public override void Exec(PlcRuntime rt) { }
+        public override void Exec(PlcRuntime rt) { rt.WriteVar(Target, Value.Eval(rt)); }
     }
 
     internal sealed class BoxStmt : LogicStmt
@@ -230,7 +262,7 @@ namespace zenrelin.S7Simulator
         public string Src, Dst;
         public LogicVar Target;
         public LogicExpr In1, In2, In3;
-        public override void Exec(PlcRuntime rt) { }
+        public override void Exec(PlcRuntime rt) { rt.ExecBox(this); }
     }
 
     internal sealed class IfStmt : LogicStmt
@@ -238,10 +270,23 @@ namespace zenrelin.S7Simulator
         public LogicExpr Condition;
         public List<LogicStmt> ThenBody = new List<LogicStmt>();
         public List<LogicStmt> ElseBody = new List<LogicStmt>();
-        public override void Exec(PlcRuntime rt) { }
+        public override void Exec(PlcRuntime rt) { BlockStmt.Run(rt, Condition.Eval(rt) != 0 ? ThenBody : ElseBody); }
     }
 
-    internal sealed class BlockStmt : LogicStmt { public List<LogicStmt> Items = new List<LogicStmt>(); public override void Exec(PlcRuntime rt){} }
+    internal sealed class BlockStmt : LogicStmt
+    {
+        public List<LogicStmt> Items = new List<LogicStmt>();
+        public override void Exec(PlcRuntime rt) { Run(rt, Items); }
+        /// <summary>顺序执行，RETURN 之后的语句不再执行。</summary>
+        internal static void Run(PlcRuntime rt, List<LogicStmt> items)
+        {
+            foreach (var s in items)
+            {
+                if (rt.ReturnRequested) return;
+                s.Exec(rt);
+            }
+        }
+    }
 
     internal sealed class CallArgBind { public string Param; public LogicExpr Value; public LogicVar Target; }
 
@@ -250,7 +295,24 @@ namespace zenrelin.S7Simulator
         public string Target;                 // FC/FB 名
         public LogicExpr Enable;
         public List<CallArgBind> Binds = new List<CallArgBind>();
-        public override void Exec(PlcRuntime rt) { }
+        public override void Exec(PlcRuntime rt)
+        {
+            if (Enable == null || Enable.Eval(rt) != 0) rt.CallBlock(Target, Line, Binds);
+        }
+    }
+
+    /// <summary>扫描中的运行时错误：本次扫描中止并记录，下一周期照常执行。</summary>
+    internal sealed class LogicRunException : Exception
+    {
+        public LogicRunException(string message) : base(message) { }
+    }
+
+    /// <summary>运行时错误文本。</summary>
+    internal static class CpuErrors
+    {
+        public const string RtZeroDivide = "除数为 0";
+        public const string RtMismatchTypes = "非数值参与运算（类型不匹配）";
+        public const string RtCannotConcat = "文本不能与变量连接";
     }
 
 }

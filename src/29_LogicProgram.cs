@@ -88,7 +88,7 @@ namespace zenrelin.S7Simulator
                 LogicVar v = Vars[i];
                 if (v.Address == null) continue;
                 // M 区非位的数值变量占连续多字节，每字节建一个 M 键。
-                if (v.Type != LogicVarType.Bool && v.Address.Area == PlcMemory.AreaMK)
+                if (v.Type != LogicVarType.Bool && v.Address.Area == PlcMemory.AreaM)
                 {
                     // A Real or DInt at byte 10 yields M keys for bytes 10, 11, 12 and 13. Keys are
                     // not deduplicated, so overlapping variables add the same key twice.

@@ -10,25 +10,42 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<LogicVar> FromWatchItems(List<WatchItem> items)
         {
-            return null;
+            // Null gives an empty list; rows whose address does not parse are left out.
+            var list = new List<LogicVar>();
+            if (items != null)
+                foreach (var w in items)
+                {
+                    var v = LogicVar.From(w);
+                    if (v != null) list.Add(v);
+                }
+            return list;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsValidIdent(string name)
         {
+            // A letter or '_' first, then letters, digits or '_'.
+            if (string.IsNullOrEmpty(name) || !(char.IsLetter(name[0]) || name[0] == '_')) return false;
+            foreach (char c in name)
+                if (!char.IsLetterOrDigit(c) && c != '_') return false;
             return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static LogicVar Find(List<LogicVar> vars, string token)
         {
+            // By name, ignoring case; the first match wins.
+            if (vars == null || token == null) return null;
+            token = token.Trim();
+            foreach (var v in vars)
+                if (string.Equals(v.Name, token, StringComparison.OrdinalIgnoreCase)) return v;
             return null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsAbsoluteAddress(string token)
         {
-            return true;
+            return TryParseAbsolute(token, out _, out _);
         }
 
         /// <summary>
@@ -77,7 +94,7 @@ namespace zenrelin.S7Simulator
                                 // Split always yields at least one element, so parts[0] exists
                                 // even when the type text is empty.
                                 string[] parts = text4.Split('.');
-                                if (!S7Address.IsKnownType(parts[0]))
+                                if (!TryType(parts[0], out _))
                                 {
                                     error = "不支持的数据类型: " + parts[0];
                                     return false;
@@ -105,9 +122,9 @@ namespace zenrelin.S7Simulator
                                     bit = result3;
                                 }
 
-                                // The type text is passed on exactly as written, so its original
+                                // The type text stays in Raw exactly as written, so its original
                                 // case is kept.
-                                addr = new S7Address(parts[0], result, result2, bit, S7Address.AreaName.DataBlock, 1);
+                                addr = new S7Address { Area = PlcMemory.AreaDB, DbNumber = result, ByteOffset = result2, BitIndex = bit ?? 0, Raw = token };
                                 return true;
                             }
                         }
@@ -129,17 +146,17 @@ namespace zenrelin.S7Simulator
                                 // "M0.0.1" both end in the generic error.
                                 if (array.Length == 2)
                                 {
-                                    S7Address.AreaName area;
+                                    byte area;
                                     switch (areaChar)
                                     {
                                         case 'M':
-                                            area = S7Address.AreaName.Memory;
+                                            area = PlcMemory.AreaM;
                                             break;
                                         case 'I':
-                                            area = S7Address.AreaName.Input;
+                                            area = PlcMemory.AreaI;
                                             break;
                                         default:
-                                            area = S7Address.AreaName.Output;
+                                            area = PlcMemory.AreaQ;
                                             break;
                                     }
 
@@ -150,7 +167,7 @@ namespace zenrelin.S7Simulator
                                     {
                                         // Area addresses are always BOOL with block number 0. For
                                         // example, "Q2.5" gives Output, byte 2, bit 5.
-                                        addr = new S7Address("BOOL", 0, byteOffset, bitOffset, area, 1);
+                                        addr = new S7Address { Area = area, ByteOffset = byteOffset, BitIndex = bitOffset, Raw = token };
                                         return true;
                                     }
                                 }
@@ -172,13 +189,45 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static LogicVar ResolveStrict(List<LogicVar> vars, string token)
         {
-            return null;
+            // A name in vars, else an absolute address (the var at that address when vars holds
+            // one); null when neither.
+            var v = Find(vars, token);
+            if (v != null) return v;
+            v = Absolute(token);
+            if (v == null || vars == null) return v;
+            return vars.Find(x => x.Key == v.Key) ?? v;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static LogicVar Resolve(string token, List<LogicVar> external, Dictionary<string, LogicVar> byKey, LogicProgram program)
         {
-            return null;
+            // Order as the unrecognised-target message says: a local (program) variable, an
+            // external item, then an absolute address. One address gives one variable: byKey
+            // holds it, and a new one joins the program's variables so its keys are reported.
+            var v = Find(program?.Vars, token) ?? Find(external, token);
+            if (v != null) return v;
+            v = Absolute(token);
+            if (v == null) return null;
+            LogicVar known;
+            if (byKey.TryGetValue(v.Key, out known)) return known;
+            byKey[v.Key] = v;
+            program?.Vars?.Add(v);
+            return v;
+        }
+
+        /// <summary>绝对地址作逻辑变量：I/Q/M 为 BOOL，DB 取地址里写的类型。</summary>
+        static LogicVar Absolute(string token)
+        {
+            if (!TryParseAbsolute(token, out var a, out _)) return null;
+            LogicVarType t = LogicVarType.Bool;
+            if (a.Area == PlcMemory.AreaDB) TryType(a.Raw.Split('.')[1], out t);
+            return new LogicVar { Name = a.Raw, Address = a, Type = t, Key = LogicTypes.Key(a) };
+        }
+
+        /// <summary>DB 地址的类型词（BOOL、BYTE、WORD、DWORD、INT、DINT、REAL，不分大小写）。</summary>
+        static bool TryType(string text, out LogicVarType t)
+        {
+            return Enum.TryParse(text, true, out t) && char.IsLetter(text[0]);
         }
     }
 }

@@ -18,8 +18,56 @@ namespace zenrelin.S7Simulator
                 if (kinds != want) throw new InvalidOperationException(kinds);
                 return t.Count + " tokens";
             });
-            list.Add(new SelfTestItem { Name = "SclCompletion", Skipped = true, Detail = "not in this build" });
+            Check(list, "SclCompletion", () =>
+            {
+                var pool = SclCompletion.Build(new List<LogicVar> { new LogicVar { Name = "Speed", Type = LogicVarType.Int, Comment = "rpm" } }, "");
+                string fn = SclCompletion.Query(pool, "sq", 5)[0].Display, v = SclCompletion.Query(pool, "pee", 5)[0].Display;
+                string word = SclCompletion.CurrentWord("x := Spe", 8, out int start);
+                if (fn != "SQRT" || v != "Speed" || word != "Spe" || start != 5 || !SclCompletion.IsInCommentOrString("a // b", 6))
+                    throw new InvalidOperationException(fn + "," + v + "," + word + "," + start);
+                return pool.Count + " items";
+            });
+            Check(list, "LogicExpr", () =>
+            {
+                var rt = new PlcRuntime(new PlcMemory());
+                double not1 = new UnaryExpr { Op = "NOT", Operand = C(1) }.Eval(rt), div = B(C(-7), "DIV", C(2)).Eval(rt);
+                double cmp = B(B(C(5), ">", C(3)), "AND", C(1)).Eval(rt), lim = new FuncExpr { Name = "LIMIT", Args = { C(0), C(12), C(10) } }.Eval(rt);
+                if (not1 != 0 || div != -4 || cmp != 1 || lim != 10) throw new InvalidOperationException(not1 + "," + div + "," + cmp + "," + lim);
+                try { B(C(1), "/", C(0)).Eval(rt); }
+                catch (LogicRunException ex) { return "NOT 1=0, -7 DIV 2=-4, LIMIT=10, 1/0: " + ex.Message; }
+                throw new InvalidOperationException("1/0");
+            });
+            Check(list, "PlcRuntime", () =>
+            {
+                var mem = new PlcMemory();
+                var rt = Scan(mem, new AssignStmt { Target = Bit("Q0.0"), Value = new VarExpr { Var = Bit("I0.0") } });
+                mem.WriteBit(PlcMemory.AreaI, 0, 0, true);
+                rt.ScanOnce();
+                if (rt.ReadVar(Bit("Q0.0")) != 1) throw new InvalidOperationException("Q0.0 = 0");
+                return "I0.0 -> Q0.0";
+            });
+            Check(list, "TON", () =>
+            {
+                var rt = Scan(new PlcMemory(), new AssignStmt { Target = Bit("Q0.1"), Value = new FuncExpr { Name = "TON", Args = { new StringExpr { Text = "T1" }, C(1), C(500) } } });
+                rt.SetInterval(100);
+                for (int i = 0; i < 5; i++) rt.Step();
+                double before = rt.ReadVar(Bit("Q0.1"));
+                rt.Step();
+                if (before != 0 || rt.ReadVar(Bit("Q0.1")) != 1) throw new InvalidOperationException(before + "");
+                return "PT 500 ms: Q after 6 cycles of 100 ms";
+            });
             return list.ToArray();
+        }
+
+        private static ConstExpr C(double v) => new ConstExpr { Value = v };
+        private static BinaryExpr B(LogicExpr l, string op, LogicExpr r) => new BinaryExpr { Left = l, Op = op, Right = r };
+        private static LogicVar Bit(string addr) => new LogicVar { Name = addr, Address = S7Address.Parse(addr) };
+
+        private static PlcRuntime Scan(PlcMemory mem, LogicStmt stmt)
+        {
+            var rt = new PlcRuntime(mem);
+            rt.SetProgram(new LogicProgram { Vars = new List<LogicVar>(), Body = new BlockStmt { Items = { stmt } } });
+            return rt;
         }
 
         private static void Check(List<SelfTestItem> list, string name, Func<string> run)

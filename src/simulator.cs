@@ -21,6 +21,20 @@ namespace zenrelin.S7Simulator
         public string AddressText => Address?.ToDisplay() ?? Key;
         /// <summary>类型名，如 INT。</summary>
         public string TypeName => Type.ToString().ToUpperInvariant();
+
+        /// <summary>监视表一行作逻辑变量（符号 = 名称，注释 = 备注）；地址解析不了则为 null。</summary>
+        public static LogicVar From(WatchItem w)
+        {
+            if (!S7Address.TryParse(w.Address, out var a, out _)) return null;
+            return new LogicVar { Name = string.IsNullOrEmpty(w.Name) ? a.ToDisplay() : w.Name, Symbol = w.Name, Comment = w.Remark,
+                Address = a, Type = LogicTypes.Infer(w.DataType), Key = LogicTypes.Key(a) };
+        }
+
+        /// <summary>监视表一行的地址键（同 From 的 Key）；地址解析不了时为地址原文。</summary>
+        public static string KeyForWatchAddress(WatchItem w)
+        {
+            return S7Address.TryParse(w.Address, out var a, out _) ? LogicTypes.Key(a) : w.Address;
+        }
     }
 
     /// <summary>解析阶段的确定诊断条目。</summary>

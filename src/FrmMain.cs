@@ -15,6 +15,9 @@ namespace zenrelin.S7Simulator
         private readonly ToolStripStatusLabel _lblStatus = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Panel _work = new Panel { Dock = DockStyle.Fill, BackColor = Ui.Surface };
         private AppConfig _config = AppConfig.Load(AppConfig.DefaultPath);
+        private readonly PlcMemory _memory = new PlcMemory();
+        private readonly WatchControl _watch = new WatchControl { Dock = DockStyle.Fill };
+        private readonly Timer _uiTimer = new Timer();
 
         public FrmMain()
         {
@@ -33,6 +36,16 @@ namespace zenrelin.S7Simulator
             Controls.Add(_menu);
             MainMenuStrip = _menu;
             FormClosed += (s, e) => _config.Save(AppConfig.DefaultPath);
+
+            _watch.Init(_memory, () => _config.UseS7StringHeader);
+            _watch.SetItems(_config.WatchItems);
+            _watch.Status += SetStatus;
+            _watch.ItemsChanged += () => _config.WatchItems = _watch.GetItems();
+            _work.Controls.Add(_watch);
+            _uiTimer.Interval = _config.RefreshIntervalMs;
+            _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); };
+            _uiTimer.Start();
+            FormClosed += (s, e) => _uiTimer.Dispose();
         }
 
         /// <summary>状态栏左侧的提示文本；面板的 Status 事件都接到这里。</summary>

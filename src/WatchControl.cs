@@ -104,7 +104,7 @@ namespace zenrelin.S7Simulator
             _grid.SelectionChanged += (s, e) =>
             {
                 var w = SelectedItem();
-                // Copies the item's stored Value, not the value currently shown in the grid.
+                // Copies the item's Value as of the last refresh.
                 if (w != null) _txtWriteValue.Text = w.Value;
             };
         }
@@ -136,11 +136,11 @@ namespace zenrelin.S7Simulator
             row.Cells[0].Value = index + 1;
             row.Cells[1].Value = w.Name;
             row.Cells[2].Value = w.Address;
-            row.Cells[3].Value = w.Type;
-            row.Cells[4].Value = w.Length;
+            row.Cells[3].Value = S7DataTypes.Name(w.DataType);
+            row.Cells[4].Value = w.StringLength;
             row.Cells[5].Value = w.Value;
             row.Cells[6].Value = w.Remark;
-            row.Cells[7].Value = w.Encoding;
+            row.Cells[7].Value = w.DataType == S7DataType.String ? w.GetEncodingLabel() : "";
             // SelectedItem and the double-click handler find the item behind a row through this
             // Tag.
             row.Tag = w;
@@ -161,10 +161,12 @@ namespace zenrelin.S7Simulator
                 WatchItem w = _items[i];
                 try
                 {
-                    byte[] data = _memory.Read(w.Area, w.OffsetByte,
-                        TypeCodec.StorageLen(w.Type, w.Length));
-                    row.Cells[5].Value = TypeCodec.Decode(
-                        w.Type, w.Length, data, s7header, w.Encoding);
+                    string before = w.Value;
+                    // Refresh reports a bad address or a failed read by returning false.
+                    if (!w.Refresh(_memory, s7header)) throw new InvalidDataException(w.Error);
+                    row.Cells[5].Value = w.Value;
+                    // A value that changed since the last refresh is highlighted.
+                    row.Cells[5].Style.BackColor = w.Value != before ? Ui.Changed : Color.Empty;
                     row.Cells[6].Value = w.Remark;
                     row.DefaultCellStyle.ForeColor = Color.Black;
                 }
@@ -199,9 +201,9 @@ namespace zenrelin.S7Simulator
         {
             try
             {
-                // Validate runs before Add, so an invalid item throws, is never added, and its
-                // exception text goes into the message.
-                item.Validate();
+                // The address is parsed before Add, so an invalid item throws, is never added, and
+                // its exception text goes into the message.
+                S7Address.Parse(item.Address);
                 _items.Add(item);
                 RebuildGrid();
                 int last = _grid.Rows.Count - 1;
@@ -230,12 +232,12 @@ namespace zenrelin.S7Simulator
 
         private void AddItem()
         {
-            using (var f = new WatchItemForm(null))
+            using (var f = WatchItemDialog.Create(null))
             {
                 if (f.ShowDialog() != DialogResult.OK) return;
                 try
                 {
-                    WatchItem w = f.ToItem(true);
+                    WatchItem w = f.Item;
                     _items.Add(w);
                     RebuildGrid();
                     int last = _grid.Rows.Count - 1;
@@ -257,12 +259,12 @@ namespace zenrelin.S7Simulator
         {
             WatchItem old = SelectedItem();
             if (old == null) return;
-            using (var f = new WatchItemForm(old))
+            using (var f = WatchItemDialog.Create(old))
             {
                 if (f.ShowDialog() != DialogResult.OK) return;
                 try
                 {
-                    WatchItem nw = f.ToItem(false);
+                    WatchItem nw = f.Item;
                     // The grid row index is used as the list index, which holds only while rows
                     // stay in the order RebuildGrid added them.
                     int idx = _grid.CurrentRow.Index;
@@ -331,15 +333,13 @@ namespace zenrelin.S7Simulator
             try
             {
                 bool s7header = _useS7StringHeader();
-                // Encoding runs before anything is written, so text that fails to encode leaves
-                // memory unchanged.
-                byte[] data = TypeCodec.Encode(w.Type, w.Length, text, s7header, w.Encoding);
-                _memory.Write(w.Area, w.OffsetByte, data);
-                // Touch gets the same span that RefreshValues reads for this item.
-                _memory.Touch(w.Area, w.OffsetByte, TypeCodec.StorageLen(w.Type, w.Length));
+                // The address and the text are parsed before anything is written, so text that
+                // fails to parse leaves memory unchanged.
+                S7ValueCodec.Write(_memory, S7Address.Parse(w.Address), w.DataType, w.StringLength,
+                    s7header, text, w.GetEncoding());
                 if (rowIndex >= 0 && rowIndex < _grid.Rows.Count)
                     _grid.Rows[rowIndex].Cells[5].Value = text;
-                RaiseStatus(string.Format("写入 {0} @{1} = {2}", w.Address, w.Type, text));
+                RaiseStatus(string.Format("写入 {0} @{1} = {2}", w.Address, S7DataTypes.Name(w.DataType), text));
             }
             catch (Exception ex)
             {
@@ -371,7 +371,7 @@ namespace zenrelin.S7Simulator
                 return;
             }
             using (var f = new InputBox("监控·写入键值",
-                string.Format("{0} @{1}\r\n输入要下发的值：", w.Address, w.Type),
+                string.Format("{0} @{1}\r\n输入要下发的值：", w.Address, S7DataTypes.Name(w.DataType)),
                 _grid.Rows[e.RowIndex].Cells[5].Value == null
                     ? "" : _grid.Rows[e.RowIndex].Cells[5].Value.ToString()))
             {
@@ -388,18 +388,14 @@ namespace zenrelin.S7Simulator
             if (e.Value == null) return;
             string v = e.Value.ToString();
             // Exact, case-sensitive match. Any other encoding text keeps the default cell style.
-            if (v == S7Encoding.Gbk)
+            if (v == PlcMemory.EncodingLabel("GBK"))
             { e.CellStyle.BackColor = Color.LightSalmon; e.CellStyle.ForeColor = Color.Black; }
-            else if (v == S7Encoding.Big5)
+            else if (v == PlcMemory.EncodingLabel("Big5"))
             { e.CellStyle.BackColor = Color.Khaki; e.CellStyle.ForeColor = Color.Black; }
-            else if (v == S7Encoding.LatinOrUtf16)
-            { e.CellStyle.BackColor = Color.LightGreen; e.CellStyle.ForeColor = Color.Black; }
-            else if (v == S7Encoding.Latin1)
+            else if (v == PlcMemory.EncodingLabel("ISO-8859-1"))
             { e.CellStyle.BackColor = Color.LightSkyBlue; e.CellStyle.ForeColor = Color.Black; }
-            else if (v == S7Encoding.Utf16)
+            else if (v == PlcMemory.EncodingLabel("UTF-16"))
             { e.CellStyle.BackColor = Color.MediumPurple; e.CellStyle.ForeColor = Color.White; }
-            else if (v == S7Encoding.Hex)
-            { e.CellStyle.BackColor = Color.LightGray; e.CellStyle.ForeColor = Color.Black; }
         }
 
         // ========== CSV 导入 / 导出 ==========
@@ -414,16 +410,16 @@ namespace zenrelin.S7Simulator
                     using (var sw = new StreamWriter(sfd.FileName, false, System.Text.Encoding.UTF8))
                     {
                         // Remark and encoding are not exported, so a round trip through CSV resets
-                        // the remark to empty and the encoding to the type's default. The value
-                        // column holds the stored Value, not the value shown in the grid.
+                        // the remark to empty and the encoding to the default. The value column
+                        // holds the item's Value as of the last refresh.
                         sw.WriteLine("序号,变量名称,内存地址,数据类型,数据长度,键值");
                         for (int i = 0; i < _items.Count; i++)
                         {
                             WatchItem w = _items[i];
                             sw.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}",
                                 (i + 1),
-                                Csv(w.Name), Csv(w.Address), Csv(w.Type.ToString()),
-                                w.Length, Csv(w.Value)));
+                                Csv(w.Name), Csv(w.Address), Csv(S7DataTypes.Name(w.DataType)),
+                                w.StringLength, Csv(w.Value)));
                         }
                     }
                     RaiseStatus("监控表已导出：" + sfd.FileName);
@@ -462,16 +458,16 @@ namespace zenrelin.S7Simulator
                             {
                                 Name = f[1],
                                 Address = f[2],
-                                Type = type,
-                                Length = length,
+                                DataType = type,
+                                StringLength = length,
                                 Value = f[5],
                                 Remark = f.Length >= 7 ? f[6] : "",
-                                Encoding = (f.Length >= 8 && !string.IsNullOrWhiteSpace(f[7]))
-                                           ? f[7] : TypeCodec.DefaultEncodingFor(type, length)
+                                StringEncodingName = (f.Length >= 8 && !string.IsNullOrWhiteSpace(f[7]))
+                                           ? f[7] : "utf-8"
                             };
                             // Used only for its exception: an unparseable address counts the row
                             // as failed instead of adding it.
-                            _memory.ParseAddress(w.Address);
+                            S7Address.Parse(w.Address);
                             list.Add(w);
                             ok++;
                         }
@@ -619,6 +615,9 @@ namespace zenrelin.S7Simulator
             this._bar.Controls.Add(this._btnAdd);
             this._bar.Dock = DockStyle.Top;
             this._bar.Height = 34;
+            this._bar.Padding = new Padding(4);
+            // Docked left in reverse order of addition: 添加 first, the hint fills the rest.
+            foreach (Control c in this._bar.Controls) c.Dock = DockStyle.Left;
             // _btnAdd
             this._btnAdd.Text = "添加";
             // _btnEdit
@@ -645,6 +644,8 @@ namespace zenrelin.S7Simulator
             this._lblHint.AutoSize = true;
             this._lblHint.Left = 4;
             this._lblHint.Top = 8;
+            this._lblHint.Dock = DockStyle.Fill;
+            this._lblHint.TextAlign = ContentAlignment.MiddleLeft;
             this._lblHint.Text = "";
             this._lblHint.ForeColor = Color.DimGray;
 

@@ -43,7 +43,7 @@ namespace zenrelin.S7Simulator
             this.SuspendLayout();
 
             this.Text = "监控变量";
-            this.ClientSize = new Size(470, 210);
+            this.ClientSize = new Size(470, 280);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.StartPosition = FormStartPosition.CenterParent;
             this.BackColor = Color.FromArgb(243, 245, 248);
@@ -69,7 +69,7 @@ namespace zenrelin.S7Simulator
             this._cboType.Location = new Point(100, 90);
             this._cboType.Size = new Size(340, 20);
             this._cboType.DropDownStyle = ComboBoxStyle.DropDownList;
-            this._cboType.Items.AddRange(new object[] { "BOOL", "BYTE", "WORD", "DINT", "REAL", "STRING" });
+            this._cboType.Items.AddRange(S7DataTypes.Names);
 
             this._lblLength.Text = "长度";
             this._lblLength.Location = new Point(14, 128);

@@ -29,12 +29,11 @@ namespace zenrelin.S7Simulator
             if (source != null)
             {
                 _txtName.Text = source.Name;
-                // TagString is preferred over Address.
-                _txtAddress.Text = source.TagString ?? source.Address;
-                _cboType.SelectedItem = source.DataType.ToString();
-                // NumericUpDown throws if Length falls outside 1 to 65535.
-                _numLength.Value = source.Length;
-                _cboEnc.SelectedItem = source.StringEncoding == StringEncoding.UTF8 ? "UTF-8" : "ASCII";
+                _txtAddress.Text = source.Address;
+                _cboType.SelectedItem = S7DataTypes.Name(source.DataType);
+                // NumericUpDown throws if StringLength falls outside 1 to 65535.
+                _numLength.Value = source.StringLength;
+                _cboEnc.SelectedItem = source.GetEncodingLabel() == "UTF-8" ? "UTF-8" : "ASCII";
                 _txtRemark.Text = source.Remark ?? "";
             }
             else
@@ -62,10 +61,11 @@ namespace zenrelin.S7Simulator
                 _btnOk.Enabled = false;
                 return;
             }
-            var resolved = S7AddressParser.Resolve(text);
-            if (resolved != null)
+            S7Address resolved;
+            string error;
+            if (S7Address.TryParse(text, out resolved, out error))
             {
-                _lblCheck.Text = $"S7-1500 绝对地址: DB{resolved.DbNumber}.DBX{resolved.ByteOffset}.{resolved.BitOffset}";
+                _lblCheck.Text = "S7-1500 绝对地址: " + resolved.ToDisplay();
                 _lblCheck.ForeColor = Color.FromArgb(0, 140, 0);
                 _btnOk.Enabled = true;
             }
@@ -80,26 +80,23 @@ namespace zenrelin.S7Simulator
         private void Save()
         {
             var addr = _txtAddress.Text.Trim();
-            // Enum.Parse relies on the type combo items being spelled exactly as S7DataType member
-            // names.
-            var type = (S7DataType)Enum.Parse(typeof(S7DataType), _cboType.SelectedItem.ToString());
+            // The type combo items are the S7DataType member names in capitals.
+            var type = (S7DataType)Enum.Parse(typeof(S7DataType), _cboType.SelectedItem.ToString(), true);
             int len = (int)_numLength.Value;
-            var enc = _cboEnc.SelectedItem.ToString() == "UTF-8" ? StringEncoding.UTF8 : StringEncoding.ASCII;
+            var enc = _cboEnc.SelectedItem.ToString();
 
             var item = new WatchItem
             {
                 Name = _txtName.Text.Trim(),
                 Address = addr,
-                TagString = addr,
                 DataType = type,
-                Length = len,
-                StringEncoding = enc,
-                Remark = _txtRemark.Text ?? "",
-                Value = new object[1],
-                Id = _source != null ? _source.Id : Guid.NewGuid().ToString("N")
+                StringLength = len,
+                StringEncodingName = enc,
+                Remark = _txtRemark.Text ?? ""
             };
 
-            if (item.Resolved == null)
+            item.Reparse();
+            if (item.Parsed == null)
             {
                 MessageBox.Show("地址格式错误，请检查。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 // The OK button's own DialogResult would close the form after this handler runs;

@@ -25,7 +25,8 @@ namespace zenrelin.S7Simulator
         private readonly ListBox _log = new ListBox { Dock = DockStyle.Bottom, Height = 150, Font = Ui.MonoSmall, IntegralHeight = false };
         /// <summary>服务器日志来自套接字线程，先入队，由界面定时器移入 _log。</summary>
         private readonly ConcurrentQueue<string> _pendingLog = new ConcurrentQueue<string>();
-        private readonly Timer _uiTimer = new Timer { Interval = 500 };
+        private readonly Timer _uiTimer = new Timer();
+        private readonly WatchControl _watch = new WatchControl { Dock = DockStyle.Fill };
 
         public FrmMain()
         {
@@ -48,7 +49,6 @@ namespace zenrelin.S7Simulator
             _menu.Items.Add(_mnuRun);
             _mnuRun.Click += (s, e) => ToggleServer();
             _uiTimer.Tick += (s, e) => RefreshServerView();
-            _uiTimer.Start();
             Load += (s, e) => { if (_config.AutoStart) ToggleServer(); };
             FormClosed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); };
 
@@ -58,6 +58,15 @@ namespace zenrelin.S7Simulator
             Controls.Add(_menu);
             MainMenuStrip = _menu;
             FormClosed += (s, e) => _config.Save(AppConfig.DefaultPath);
+
+            _watch.Init(_memory, () => _config.UseS7StringHeader);
+            _watch.SetItems(_config.WatchItems);
+            _watch.Status += SetStatus;
+            _watch.ItemsChanged += () => _config.WatchItems = _watch.GetItems();
+            _work.Controls.Add(_watch);
+            _uiTimer.Interval = _config.RefreshIntervalMs;
+            _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); };
+            _uiTimer.Start();
         }
 
         /// <summary>状态栏左侧的提示文本；面板的 Status 事件都接到这里。</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using zenrelin.S7Simulator;
 
@@ -7,7 +8,8 @@ namespace zenrelin.S7Simulator
     internal sealed class ScanScheduler : IDisposable
     {
         private readonly SimEngine _engine;
-        private readonly PlcRuntime _logic;
+        // The logic scan (PlcRuntime _logic, constructor parameter logic, its ScanOnce in RunCycles
+        // while _logicEnabled) joins once PlcRuntime is in the build.
         /// <summary>
         /// _sync guards the fields that are not volatile: _scanCount, _lastScanMs and _lastError.
         /// </summary>
@@ -32,26 +34,36 @@ namespace zenrelin.S7Simulator
         private bool _disposed;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public ScanScheduler(SimEngine engine, PlcRuntime logic)
+        public ScanScheduler(SimEngine engine)
         {
             _engine = engine;
-            _logic = logic;
             _sync = new object();
+            _intervalMs = 100;
         }
 
-        public bool IsRunning { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return true; } }
-        public bool EngineEnabled { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return true; } }
-        public bool LogicEnabled { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return true; } }
+        public bool IsRunning { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return _running; } }
+        public bool EngineEnabled { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return _engineEnabled; } }
+        public bool LogicEnabled { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return _logicEnabled; } }
 
-        public int IntervalMs { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return 0; } }
+        public int IntervalMs { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return _intervalMs; } }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInterval(int ms) { }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void SetEngineEnabled(bool on) { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInterval(int ms) { _intervalMs = ms; SyncThread(); }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void SetLogicEnabled(bool on) { }
+        public void SetEngineEnabled(bool on)
+        {
+            // SimEngine.Tick returns at once while the engine is stopped.
+            _engineEnabled = on;
+            if (on) _engine.Start(); else _engine.Stop();
+            SyncThread();
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetLogicEnabled(bool on)
+        {
+            _logicEnabled = on;
+            SyncThread();
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void GetStatus(out bool running, out long scans, out double lastMs, out string error)
@@ -67,18 +79,65 @@ namespace zenrelin.S7Simulator
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void SyncThread() { }
+        private void SyncThread()
+        {
+            // The thread runs while the engine or the logic is enabled.
+            bool want = (_engineEnabled || _logicEnabled) && !_disposed;
+            if (want && !_running)
+            {
+                _running = true;
+                _thread = new Thread(Loop) { IsBackground = true, Name = "ScanScheduler" };
+                _thread.Start();
+            }
+            else if (!want && _running) Stop();
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Loop() { }
+        private void Loop()
+        {
+            while (_running)
+            {
+                RunCycles(1);
+                Thread.Sleep(_intervalMs);
+            }
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void RunCycles(int count) { }
+        public void RunCycles(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                string error = null;
+                try
+                {
+                    if (_engineEnabled) _engine.Tick();
+                }
+                catch (Exception ex) { error = ex.Message; }
+                lock (_sync)
+                {
+                    _scanCount++;
+                    _lastScanMs = watch.Elapsed.TotalMilliseconds;
+                    if (error != null) _lastError = error;
+                }
+            }
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Stop() { }
+        public void Stop()
+        {
+            _running = false;
+            Thread t = _thread;
+            _thread = null;
+            if (t != null && t != Thread.CurrentThread) t.Join();
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Dispose() { }
+        public void Dispose()
+        {
+            if (_disposed) return;
+            _disposed = true;
+            Stop();
+        }
     }
 }

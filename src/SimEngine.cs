@@ -94,9 +94,9 @@ namespace zenrelin.S7Simulator
                         : Math.Round(value, 2);
                 case SimRuleKind.Ramp:
                     // For integer types the sum is rounded half up. Current 3 with Step 1.4 gives
-                    // Floor(4.9) = 4. Current carries over between ticks.
-                    rule.Current = PlcMemory.IsIntegerType(rule.DataType)
-                        ? Math.Floor((rule.Current + rule.Step + 0.5)) : rule.Current + rule.Step;
+                    // Floor(4.9) = 4. Current carries over between ticks and stops at Max.
+                    rule.Current = Math.Min(rule.Max, PlcMemory.IsIntegerType(rule.DataType)
+                        ? Math.Floor((rule.Current + rule.Step + 0.5)) : rule.Current + rule.Step);
                     return rule.Current;
                 default:
                     return 0;

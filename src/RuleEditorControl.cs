@@ -55,7 +55,7 @@ namespace zenrelin.S7Simulator
             _btnEngine.Click += (s, e) => ToggleEngine?.Invoke();
             _grid.CellDoubleClick += (s, e) => EditRule();
             _grid.SelectionChanged += (s, e) => UpdateMoveButtons();
-            _grid.KeyDown += Grid_KeyDown;     // 列表（含注释行）内 Delete/Enter 删除/编辑
+            _grid.KeyDown += Grid_KeyDown;     // 列表内 Delete/Enter 删除/编辑
         }
 
         /// <summary>
@@ -79,46 +79,33 @@ namespace zenrelin.S7Simulator
 
         private void FillRow(int index, SimRule r)
         {
-            var onlySource = r.SourceKind == SimRuleKind.Simple && r.PeriodSeconds > 0 &&
-                r.DataType.EqualsText("BOOL") && r.Addresses.Count <= 1;
-            // Shows the rule's own Index, not its position, so it may differ from the placeholder
-            // i + 1.
-            _grid.Rows[index].Cells[_colNo.Index].Value = r.Index;
-            _grid.Rows[index].Cells[_colName.Index].Value = r.Name;
-            var addr = r.SourceKind == SimRuleKind.Comment ? r.CommentText : (r.Addresses.Count > 0 ? r.Addresses[0] : "");
-            _grid.Rows[index].Cells[_colAddr.Index].Value = addr;
-            _grid.Rows[index].Cells[_col2.Index].Value = onlySource ? r.SourceAddress : (r.SourceKind == SimRuleKind.Comment ? "" : r.SourceAddress);
-            _grid.Rows[index].Cells[_colEnc.Index].Value = r.SourceKind == SimRuleKind.Comment ? (object)"" : r.Encoding;
-            _grid.Rows[index].Cells[_col3.Index].Value = r.SourceKind == SimRuleKind.Comment ? "" : r.DataType;
-            _grid.Rows[index].Cells[_col4.Index].Value = r.SourceKind == SimRuleKind.Comment ? "" : r.DefaultValueText;
-            _grid.Rows[index].Cells[_col5.Index].Value = r.SourceKind == SimRuleKind.Comment ? (object)"" : r.MinValue;
-            _grid.Rows[index].Cells[_col6.Index].Value = r.SourceKind == SimRuleKind.Comment ? (object)"" : r.MaxValue;
-            _grid.Rows[index].Cells[_col7.Index].Value = r.SourceKind == SimRuleKind.Comment ? "" : r.StepText;
-            _grid.Rows[index].Cells[_col8.Index].Value = r.SourceKind == SimRuleKind.Comment ? (object)"" : r.PeriodSeconds;
-            var lbl = r.SourceKind == SimRuleKind.Comment ? "启用" : (r.Enabled ? "启用" : "禁用");
-            if (r.SourceKind != SimRuleKind.Comment) lbl += r.ForceMode ? " 强制" : " 无";
-            _grid.Rows[index].Cells[_col9.Index].Value = lbl;
+            _grid.Rows[index].Cells[_colName.Index].Value = r.VariableName;
+            _grid.Rows[index].Cells[_colAddr.Index].Value = r.Address;
+            _grid.Rows[index].Cells[_col2.Index].Value = r.KindName;
+            _grid.Rows[index].Cells[_colEnc.Index].Value = r.DataType == S7DataType.String ? r.GetEncodingLabel() : "";
+            _grid.Rows[index].Cells[_col3.Index].Value = S7DataTypes.Name(r.DataType);
+            _grid.Rows[index].Cells[_col4.Index].Value = r.FixedValue;
+            _grid.Rows[index].Cells[_col5.Index].Value = r.Min;
+            _grid.Rows[index].Cells[_col6.Index].Value = r.Max;
+            _grid.Rows[index].Cells[_col7.Index].Value = r.Step;
+            _grid.Rows[index].Cells[_col8.Index].Value = r.PeriodSeconds;
+            _grid.Rows[index].Cells[_col9.Index].Value = r.Enabled ? "启用" : "禁用";
             // SelectedRule reads the rule back from here.
             _grid.Rows[index].Tag = r;
-            bool comment = r.SourceKind == SimRuleKind.Comment;
-            // Color.Empty falls back to the grid's default cell colour.
-            _grid.Rows[index].DefaultCellStyle.ForeColor = comment ? Color.FromArgb(0x20, 0xA5, 0x6C) : Color.Empty;
-            if (comment)
-                _grid.Rows[index].Height = 20;     // 注释行更窄
         }
 
         /// <summary>
-        /// 刷新各行运行态显示：状态列（启用/禁用 + 强制/无），仿真运行中生效的规则以绿色文字标出。
+        /// 刷新各行运行态显示：状态列（启用/禁用 + 最近写入值/错误），仿真运行中生效的规则以绿色文字标出。
         /// </summary>
         public void RefreshRuntime()
         {
             for (int i = 0; i < _rules.Count; i++)
             {
                 var r = _rules[i];
-                if (r.SourceKind == SimRuleKind.Comment) continue;   // 注释行不显示运行态
                 string state = r.Enabled ? "启用" : "禁用";
-                state += "  " + (r.ForceMode ? "强制" : "无");
+                state += "  " + (r.Error ?? r.LastValue);
                 _grid.Rows[i].Cells[_col9.Index].Value = state;
+                _grid.Rows[i].Cells[_col9.Index].Style.ForeColor = r.Error != null ? Color.Red : Color.Empty;
 
                 // ReadOnly is set only by SetEngineState, so here it means the simulation is
                 // running.
@@ -163,10 +150,13 @@ namespace zenrelin.S7Simulator
 
         private void AddRule()
         {
-            var r = SimRule.CreateDefault();
-            // The rule is added only when the dialog returns OK; on cancel the default rule is
-            // dropped.
-            if (EditRuleDialog.Show(this, r, VarCatalog.LoadDbVariables()) != DialogResult.OK) return;
+            SimRule r;
+            // The rule is added only when the dialog returns OK; on cancel nothing is made.
+            using (var dlg = SimRuleDialog.Create(null, WatchSource?.Invoke(), _rules))
+            {
+                if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
+                r = dlg.Rule;
+            }
             _rules.Add(r);
             Rebuild();
             // Rebuild selected row 0; move the selection to the new last row.
@@ -179,7 +169,8 @@ namespace zenrelin.S7Simulator
         {
             var r = SelectedRule();
             if (r == null) return;
-            if (EditRuleDialog.Show(this, r, VarCatalog.LoadDbVariables()) != DialogResult.OK) return;
+            using (var dlg = SimRuleDialog.Create(r, WatchSource?.Invoke(), _rules))
+                if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
             r.ClearOutput();                 // 允许内外读取变化立即重新决定输出，不被旧循环状态粘住
             Rebuild();
             RaiseChanged("已修改规则");
@@ -433,6 +424,7 @@ namespace zenrelin.S7Simulator
             _grid.BorderStyle = BorderStyle.None;
             _grid.GridColor = Color.FromArgb(233, 236, 239);
             headerStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            headerStyle.Font = Ui.Normal;     // Mono 的单元格样式不继承表格字体
             headerStyle.BackColor = Color.FromArgb(248, 249, 250);
             headerStyle.ForeColor = Color.FromArgb(52, 58, 64);
             headerStyle.SelectionBackColor = Color.FromArgb(248, 249, 250);
@@ -444,6 +436,7 @@ namespace zenrelin.S7Simulator
                 _colNo, _colName, _colAddr, _col2, _colEnc, _col3,
                 _col4, _col5, _col6, _col7, _col8, _col9 });
             cellStyle.BackColor = Color.White;
+            cellStyle.Font = Ui.Normal;
             cellStyle.ForeColor = Color.FromArgb(52, 58, 64);
             cellStyle.SelectionBackColor = Color.FromArgb(222, 235, 255);
             cellStyle.SelectionForeColor = Color.FromArgb(52, 58, 64);
@@ -487,7 +480,7 @@ namespace zenrelin.S7Simulator
             //
             // _col2
             //
-            _col2.HeaderText = "源地址";
+            _col2.HeaderText = "方式";
             _col2.Name = "_col2";
             _col2.ReadOnly = true;
             _col2.SortMode = DataGridViewColumnSortMode.NotSortable;
@@ -555,7 +548,7 @@ namespace zenrelin.S7Simulator
             _col9.Name = "_col9";
             _col9.ReadOnly = true;
             _col9.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col9.Width = 80;
+            _col9.Width = 140;
             //
             // RuleEditorControl
             //

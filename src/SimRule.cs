@@ -49,6 +49,15 @@ namespace zenrelin.S7Simulator
             get { return Kind == SimRuleKind.Fixed ? "固定值" : Kind == SimRuleKind.Random ? "随机" : Kind == SimRuleKind.Sine ? "正弦" : "递增"; }
         }
 
+        /// <summary>清除运行态（编辑后）：递增从 0 重新开始，下一轮立即写入</summary>
+        public void ClearOutput()
+        {
+            Current = 0;
+            LastRun = DateTime.MinValue;
+            LastValue = "";
+            Error = null;
+        }
+
         public Encoding GetEncoding()
         {
             return S7ValueCodec.ParseStringEncoding(StringEncodingName);

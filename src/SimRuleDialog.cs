@@ -63,30 +63,19 @@ namespace zenrelin.S7Simulator
             _cboType.Items.Clear();
             foreach (S7DataType dt in Enum.GetValues(typeof(S7DataType)))
             {
-                var item = new NamedItem(dt.s7_name(), (object)dt);
+                var item = new NamedItem(S7DataTypes.Name(dt), (object)dt);
                 _cboType.Items.Add(item);
             }
 
             _cboKind.Items.Clear();
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.IncRandom), SimKind.IncRandom));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.IncFormulaRandom), SimKind.IncFormulaRandom));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.RandomInRange), SimKind.RandomInRange));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.RandomOneOf), SimKind.RandomOneOf));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.Fixed), SimKind.Fixed));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.StepUp), SimKind.StepUp));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.StepDown), SimKind.StepDown));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.ToggleWord), SimKind.ToggleWord));
-            _cboKind.Items.Add(new NamedItem(SimRuleEngine.kind_label(SimKind.TimedPulse), SimKind.TimedPulse));
+            // The kinds SimEngine computes, labelled by SimRule.KindName.
+            foreach (SimRuleKind k in new[] { SimRuleKind.Fixed, SimRuleKind.Random, SimRuleKind.Sine, SimRuleKind.Ramp })
+                _cboKind.Items.Add(new NamedItem(new SimRule { Kind = k }.KindName, k));
 
             _cboEnc.Items.Clear();
-            // The stored int goes straight into bcd_encode on save, so the order and numbers here
-            // must stay in step with it.
-            _cboEnc.Items.Add(new NamedItem("(无编码)", 0));
-            _cboEnc.Items.Add(new NamedItem("BCD 编码 BYTE1", 1));
-            _cboEnc.Items.Add(new NamedItem("BCD 编码 BYTE2", 2));
-            _cboEnc.Items.Add(new NamedItem("BCD 编码 BYTE3", 3));
-            _cboEnc.Items.Add(new NamedItem("BCD 编码 BYTE4", 4));
-            _cboEnc.Items.Add(new NamedItem("编码 0 为黑码", 5));
+            // The stored name goes straight into StringEncodingName on save (STRING rules only).
+            _cboEnc.Items.Add(new NamedItem("ASCII", "ascii"));
+            _cboEnc.Items.Add(new NamedItem("UTF-8", "utf-8"));
 
             // Events are bound before the fields are filled, so setting the address text below
             // already runs CheckAddress. If the text is unchanged from empty, TextChanged does not
@@ -95,36 +84,35 @@ namespace zenrelin.S7Simulator
 
             if (_source != null)
             {
-                _txtAddress.Text = _source.address;
-                _txtName.Text = _source.name;
-                SelectByValue(_cboType, _source.s7_type);
-                SelectByValue(_cboKind, _source.kind);
-                _txtMin.Text = _source.min.ToString();
-                _txtMax.Text = _source.max.ToString();
-                _txtFixed.Text = SimRuleEngine.format_value(_source.value, _source.s7_type);
+                _txtAddress.Text = _source.Address;
+                _txtName.Text = _source.VariableName;
+                SelectByValue(_cboType, _source.DataType);
+                SelectByValue(_cboKind, _source.Kind);
+                _txtMin.Text = _source.Min.ToString();
+                _txtMax.Text = _source.Max.ToString();
+                _txtFixed.Text = S7ValueCodec.FormatNumber(_source.DataType, _source.FixedValue);
                 // The step is always shown positive. A stored step of zero or less shows as 1.
-                _txtStep.Text = SimRuleEngine.format_value(Math.Abs(_source.step <= 0 ? 1 : _source.step), _source.s7_type);
-                // This is the inverse of Save, e.g. 2500 ms shows as "2.5". A non-positive stored
-                // period shows as the default 5 s.
-                _txtPeriod.Text = _source.period_ms <= 0 ? "5" : (_source.period_ms / 1000m).ToString();
+                _txtStep.Text = Math.Abs(_source.Step <= 0 ? 1 : _source.Step).ToString(CultureInfo.InvariantCulture);
+                // A non-positive stored period shows as the default 5 s.
+                _txtPeriod.Text = _source.PeriodSeconds <= 0 ? "5" : _source.PeriodSeconds.ToString(CultureInfo.InvariantCulture);
                 // Assigning a NumericUpDown value outside its Minimum/Maximum throws, so the
                 // stored interval is clamped first.
-                _numInterval.Value = Math.Max(100, Math.Min(600000, _source.interval_ms));
-                _txtRemark.Text = _source.note;
-                SelectByValue(_cboEnc, _source.bcd_encode);
+                _numInterval.Value = Math.Max(100, Math.Min(600000, _source.IntervalMs));
+                _txtRemark.Text = _source.Remark;
+                SelectByValue(_cboEnc, _source.StringEncodingName);
             }
             else
             {
                 _txtAddress.Text = "DB1.DBW0";
                 _txtName.Text = "新预设规则";
-                SelectByValue(_cboType, S7DataType.S7_INT);
-                SelectByValue(_cboKind, SimKind.IncRandom);
+                SelectByValue(_cboType, S7DataType.Int);
+                SelectByValue(_cboKind, SimRuleKind.Random);
                 _txtMin.Text = "0";
                 _txtMax.Text = "5";
                 _txtStep.Text = "1";
                 _txtPeriod.Text = "5";
                 _numInterval.Value = 5000;
-                SelectByValue(_cboEnc, 0);
+                SelectByValue(_cboEnc, "utf-8");
                 _txtRemark.Text = "";
             }
             // If SelectByValue matched nothing, fall back to the first entry, so later casts of
@@ -143,8 +131,8 @@ namespace zenrelin.S7Simulator
             {
                 var item = combo.Items[i] as NamedItem;
                 // Equals on boxed values needs the same runtime type: an int never matches an
-                // S7DataType or SimKind item. _cboEnc stores ints, so it must be looked up with an
-                // int.
+                // S7DataType or SimRuleKind item. _cboEnc stores names, so it must be looked up
+                // with a string.
                 if (item != null && Equals(item.value, value))
                 {
                     combo.SelectedIndex = i;
@@ -213,38 +201,21 @@ namespace zenrelin.S7Simulator
             var c4 = new DataGridViewTextBoxColumn();
             c4.HeaderText = "备注";
             c4.Width = 130;
-            var c5 = new DataGridViewTextBoxColumn();
-            c5.HeaderText = "说明";
-            c5.Width = 120;
-            var c6 = new DataGridViewTextBoxColumn();
-            c6.HeaderText = "阈值";
-            c6.Width = 70;
-            c6.DefaultCellStyle.Format = "0.###";
-            var c7 = new DataGridViewTextBoxColumn();
-            c7.HeaderText = "仿真地址";
-            c7.Width = 100;
             grid.Columns.Add(c1);
             grid.Columns.Add(c2);
             grid.Columns.Add(c3);
             grid.Columns.Add(c4);
-            grid.Columns.Add(c5);
-            grid.Columns.Add(c6);
-            grid.Columns.Add(c7);
 
-            // One row per variable, in list order. The last column shows the simulation address
-            // that picking the row writes into the address box.
+            // One row per variable, in list order. Picking a row writes its address into the
+            // address box.
             for (int i = 0; i < _variables.Count; i++)
             {
                 var v = _variables[i];
-                var sim = S7Util.get_sim_table(v);
                 var row = grid.Rows[grid.Rows.Add()];
-                row.Cells[0].Value = v.address_text;
-                row.Cells[1].Value = S7Util.datatype_display(v);
-                row.Cells[2].Value = v.name ?? "";
-                row.Cells[3].Value = S7Util.remark(v);
-                row.Cells[4].Value = v.explain ?? "";
-                row.Cells[5].Value = v.threshold;
-                row.Cells[6].Value = SimRuleEngine.format_address(sim);
+                row.Cells[0].Value = v.Address;
+                row.Cells[1].Value = S7DataTypes.Name(v.DataType);
+                row.Cells[2].Value = v.Name ?? "";
+                row.Cells[3].Value = v.Remark ?? "";
             }
 
             var btnOk = new Button();
@@ -276,55 +247,41 @@ namespace zenrelin.S7Simulator
                 // Rows were added in the same order as _variables, and row.Index is used as the
                 // list index.
                 var v = _variables[row.Index];
-                var sim = S7Util.get_sim_table(v);
-                _txtAddress.Text = SimRuleEngine.format_address(sim);
+                _txtAddress.Text = v.Address;
                 // A variable without a name keeps the name already typed.
-                _txtName.Text = v.name ?? _txtName.Text;
-                SelectByValue(_cboType, S7Util.get_sim_table(v));
-                _txtRemark.Text = S7Util.remark(v);
+                _txtName.Text = v.Name ?? _txtName.Text;
+                SelectByValue(_cboType, v.DataType);
+                _txtRemark.Text = v.Remark ?? "";
                 _txtStep.Text = "1";
             }
         }
 
         private void UpdateKindState()
         {
-            // With no kind selected, the panels follow IncRandom, the same default Save uses.
+            // With no kind selected, the panels follow Random, the same default Save uses.
             var kindItem = _cboKind.SelectedItem as NamedItem;
-            SimKind k;
+            SimRuleKind k;
             if (kindItem != null)
             {
-                k = (SimKind)kindItem.value;
+                k = (SimRuleKind)kindItem.value;
             }
             else
             {
-                k = SimKind.IncRandom;
+                k = SimRuleKind.Random;
             }
-            // 复杂定时脉冲：节拍（周期）+ 输出（间隔）
-            _pnlTiming.Enabled = k == SimKind.TimedPulse;
-            // 范围+步中：范围
-            _pnlRange.Enabled = k == SimKind.IncRandom
-                || k == SimKind.IncFormulaRandom || k == SimKind.RandomInRange;
-            // 指定值 / 与上一次比较+1
-            _txtFixed.Enabled = k == SimKind.Fixed || k == SimKind.RandomOneOf || k == SimKind.StepUp || k == SimKind.StepDown;
-            // 指定值填充：标题改为「数值 / 填充取值」
-            _lblFixed.Text = k == SimKind.RandomOneOf ? "数值 / 填充取值" : "数值";
+            // 正弦：周期
+            _pnlTiming.Enabled = k == SimRuleKind.Sine;
+            // 随机/正弦取范围，递增到最大值为止
+            _pnlRange.Enabled = k == SimRuleKind.Random
+                || k == SimRuleKind.Sine || k == SimRuleKind.Ramp;
+            // 固定值
+            _txtFixed.Enabled = k == SimRuleKind.Fixed;
         }
 
         private void CheckAddress()
         {
-            var addr = S7Util.tryParse(_txtAddress.Text);
+            var addr = TryParse(_txtAddress.Text);
             if (addr == null)
-            {
-                _btnOk.Enabled = false;
-                _lblCheck.Text = "地址格式不对（例: DB1.DBD0、I0.0、M5.2、DB45.DBW10）";
-                _lblCheck.ForeColor = Color.Red;
-                return;
-            }
-
-            // An address that parses but has no simulation type is rejected the same way as a
-            // parse failure.
-            var sim = S7Util.get_sim_table(addr);
-            if (sim == S7DataType.S7_NONE)
             {
                 _btnOk.Enabled = false;
                 _lblCheck.Text = "地址格式不对（例: DB1.DBD0、I0.0、M5.2、DB45.DBW10）";
@@ -344,7 +301,7 @@ namespace zenrelin.S7Simulator
             }
             _lblCheck.ForeColor = Color.Green;
             _lblCheck.Visible = true;
-            _lblCheck.Text = "S7: " + S7Util.to_direct_s7(addr.type) + "  " + S7Util.col(addr);
+            _lblCheck.Text = "S7: " + addr.ToDisplay();
             _btnOk.Enabled = true;
         }
 
@@ -354,15 +311,23 @@ namespace zenrelin.S7Simulator
             {
                 return "";
             }
-            // The key joins type, DB number, start and bit, e.g. "<type>:1:10:0" for a word at DB1
-            // offset 10. An unparsable address gives "", which never equals a real key.
-            return ((int)a.type).ToString() + ":" + a.dbnumber.ToString() + ":" +
-                   a.start.ToString() + ":" + a.bit.ToString();
+            // The key joins area, DB number, byte and bit, e.g. "132:1:10:0" for DB1 offset 10.
+            // An unparsable address gives "", which never equals a real key.
+            return ((int)a.Area).ToString() + ":" + a.DbNumber.ToString() + ":" +
+                   a.ByteOffset.ToString() + ":" + a.BitIndex.ToString();
         }
 
         private static string AddressKey(string raw)
         {
-            return AddressKey(S7Util.tryParse(raw ?? ""));
+            return AddressKey(TryParse(raw ?? ""));
+        }
+
+        /// <summary>解析地址，格式不对时为 null</summary>
+        private static S7Address TryParse(string text)
+        {
+            S7Address addr;
+            string error;
+            return S7Address.TryParse(text, out addr, out error) ? addr : null;
         }
 
         private string FindDuplicate(S7Address addr)
@@ -382,12 +347,12 @@ namespace zenrelin.S7Simulator
                     // The rule being edited is skipped by reference, so keeping its own address is
                     // not reported as a duplicate. Keys are compared rather than raw text, so two
                     // spellings that parse to the same address still match.
-                    if (string.Equals(AddressKey(src.address), key, StringComparison.Ordinal)
+                    if (string.Equals(AddressKey(src.Address), key, StringComparison.Ordinal)
                         && !ReferenceEquals(src, _source))
                     {
-                        var a = S7Util.tryParse(src.address);
-                        return S7Util.col(a) + " " +
-                               (string.IsNullOrEmpty(src.name) ? "(无名)" : src.name);
+                        var a = TryParse(src.Address);
+                        return a.ToDisplay() + " " +
+                               (string.IsNullOrEmpty(src.VariableName) ? "(无名)" : src.VariableName);
                     }
                 }
             }
@@ -410,7 +375,7 @@ namespace zenrelin.S7Simulator
 
         private void Save()
         {
-            var addr = S7Util.tryParse(_txtAddress.Text);
+            var addr = TryParse(_txtAddress.Text);
             if (addr == null)
             {
                 MessageBox.Show(this, "地址格式不对（例: DB1.DBD0、I0.0、M5.2、DB45.DBW10）", (string)null, MessageBoxButtons.OK, MessageBoxIcon.None);
@@ -420,8 +385,8 @@ namespace zenrelin.S7Simulator
             var item = _cboType.SelectedItem as NamedItem;
             var kindItem = _cboKind.SelectedItem as NamedItem;
             var encItem = _cboEnc.SelectedItem as NamedItem;
-            S7DataType type = item != null ? (S7DataType)item.value : S7DataType.S7_INT;
-            SimKind kind = kindItem != null ? (SimKind)kindItem.value : SimKind.IncRandom;
+            S7DataType type = item != null ? (S7DataType)item.value : S7DataType.Int;
+            SimRuleKind kind = kindItem != null ? (SimRuleKind)kindItem.value : SimRuleKind.Random;
 
             if (_txtName.Text.Trim().Length == 0)
             {
@@ -430,49 +395,13 @@ namespace zenrelin.S7Simulator
                 _txtName.Text = _txtAddress.Text.Trim() + " " + (item != null ? item.text : "") + " " + (kindItem != null ? kindItem.text : "");
             }
 
-            // Type and kind are checked before the other validations, so a mismatched pair is
-            // reported first.
-            if (!SimRuleEngine.is_compatible(type, kind))
-            {
-                MessageBox.Show(this, $"该数字类型「{_cboType.Text}」不能配「{_cboKind.Text}」生成。\n" +
-                                    "可选的仿真方式：" +
-                                    (SimRuleEngine.is_sim_bool(type)
-                                        ? "1 与上一次取反"
-                                        : (SimRuleEngine.is_sim_int(type) ? "取范围内随机整数 / 固定值 / 逐步+1 / 逐步-1 / 位域循环翻转 / 复杂定时脉冲"
-                                                 : "取范围内随机数 / 固定值 / 逐步+1 / 逐步-1 / 位域循环翻转 / 复杂定时脉冲")),
-                                    "选择类型与方式",
-                                    MessageBoxButtons.OK,
-                                    MessageBoxIcon.Information);
-                return;
-            }
-
-            if (kind == SimKind.RandomOneOf)
-            {
-                // An empty string from validate_choices means the list is acceptable.
-                string err = SimRuleEngine.validate_choices(_txtFixed.Text);
-                if (err.Length > 0)
-                {
-                    MessageBox.Show(this, err + "\n多个数之间用英文逗号「,」分隔；复制仿真预设时可用【从清单读入】。",
-                             "填充取值", MessageBoxButtons.OK, MessageBoxIcon.None);
-                    return;
-                }
-            }
-
             double step = ParseDouble(_txtStep.Text, 1);
-            // 逐步±：步长必须 ≥ 1 的整数，不允许小数
-            if ((kind == SimKind.StepUp || kind == SimKind.StepDown)
-                && (step < 1 || step != Math.Floor(step)))
-            {
-                MessageBox.Show(this, "逐步±的步长必须是 ≥ 1 的整数（整数/字节/字类型），不能填小数。",
-                         "数值", MessageBoxButtons.OK, MessageBoxIcon.None);
-                return;
-            }
 
             double lower = ParseDouble(_txtMin.Text, 0);
             double upper = ParseDouble(_txtMax.Text, 0);
-            if (kind == SimKind.RandomInRange)
+            if (kind == SimRuleKind.Random)
             {
-                // Only RandomInRange is reordered, e.g. min 10, max 2 is stored as 2..10. The
+                // Only Random is reordered, e.g. min 10, max 2 is stored as 2..10. The
                 // other kinds keep min and max as typed.
                 double lo = (upper < lower) ? upper : lower;
                 double hi = (upper < lower) ? lower : upper;
@@ -484,35 +413,34 @@ namespace zenrelin.S7Simulator
             // changes with no copy step. A new rule is created only when there is no source.
             // Cancel never reaches this line, so the source stays untouched.
             var rule = _source ?? new SimRule();
-            rule.address = _txtAddress.Text.Trim();
-            rule.name = _txtName.Text.Trim();
-            rule.min = lower;
-            rule.max = upper;
-            rule.value = ParseDouble(_txtFixed.Text, 0);
-            rule.step = step;
-            rule.s7_type = type;
-            rule.kind = kind;
-            rule.bcd_encode = encItem != null ? (int)encItem.value : 0;
-            // Seconds become milliseconds, e.g. "0.25" gives 250 and "2" gives 2000. Text that
-            // does not parse counts as 5 s, and zero or negative input is raised to 1 ms.
-            rule.period_ms = Math.Max(1, (int)(ParseDouble(_txtPeriod.Text, 5) * 1000));
-            rule.interval_ms = (int)_numInterval.Value;
-            rule.note = _txtRemark.Text.Trim();
-            // 指定值显示上限：从规则的位宽取。
-            try
-            {
-                // If this throws, fixed_max keeps its previous value, or the default for a new
-                // rule.
-                rule.fixed_max = S7Util.format_range(S7Util.bit_width(addr)).maxAllowed;
-            }
-            catch (Exception)
-            {
-            }
+            rule.Address = _txtAddress.Text.Trim();
+            rule.VariableName = _txtName.Text.Trim();
+            rule.Min = lower;
+            rule.Max = upper;
+            rule.FixedValue = ParseDouble(_txtFixed.Text, 0);
+            rule.Step = step;
+            rule.DataType = type;
+            rule.Kind = kind;
+            rule.StringEncodingName = encItem != null ? (string)encItem.value : "utf-8";
+            // Text that does not parse counts as 5 s, and zero or negative input is raised to
+            // 1 ms.
+            rule.PeriodSeconds = Math.Max(0.001, ParseDouble(_txtPeriod.Text, 5));
+            rule.IntervalMs = (int)_numInterval.Value;
+            rule.Remark = _txtRemark.Text.Trim();
 
             // Rule is set only on this path, so after Cancel it stays null.
             Rule = rule;
             DialogResult = DialogResult.OK;
             Close();
+        }
+
+        /// <summary>下拉项：显示文本 + 值</summary>
+        private sealed class NamedItem
+        {
+            public readonly string text;
+            public readonly object value;
+            public NamedItem(string text, object value) { this.text = text; this.value = value; }
+            public override string ToString() { return text; }
         }
 
         // ============ 资源清理 ============
@@ -732,10 +660,12 @@ namespace zenrelin.S7Simulator
             this._lblPair.Name = "_lblPair";
             this._lblPair.Size = new System.Drawing.Size(64, 12);
             this._lblPair.TabIndex = 11;
-            this._lblPair.Text = "范围(最小~最大):";
+            this._lblPair.Text = "间隔(&I):";
             // 
             // _pnlPair
             // 
+            this._pnlPair.Controls.Add(this._numInterval);
+            this._pnlPair.Controls.Add(this._lblIntervalUnit);
             this._pnlPair.Location = new System.Drawing.Point(80, 183);
             this._pnlPair.Name = "_pnlPair";
             this._pnlPair.Size = new System.Drawing.Size(400, 28);
@@ -782,7 +712,7 @@ namespace zenrelin.S7Simulator
             this._lblTiming.Name = "_lblTiming";
             this._lblTiming.Size = new System.Drawing.Size(64, 12);
             this._lblTiming.TabIndex = 17;
-            this._lblTiming.Text = "复杂定时脉冲:";
+            this._lblTiming.Text = "周期(&P):";
             // 
             // _pnlTiming
             // 
@@ -790,7 +720,7 @@ namespace zenrelin.S7Simulator
             this._pnlTiming.Controls.Add(this._lblPeriodUnit);
             this._pnlTiming.Location = new System.Drawing.Point(80, 280);
             this._pnlTiming.Name = "_pnlTiming";
-            this._pnlTiming.Size = new System.Drawing.Size(400, 149);
+            this._pnlTiming.Size = new System.Drawing.Size(400, 28);
             this._pnlTiming.TabIndex = 18;
             // 
             // _txtPeriod
@@ -812,7 +742,7 @@ namespace zenrelin.S7Simulator
             // 
             // _numInterval
             // 
-            this._numInterval.Location = new System.Drawing.Point(82, 445);
+            this._numInterval.Location = new System.Drawing.Point(0, 0);
             this._numInterval.Maximum = new decimal(new int[] {
             600000,
             0,
@@ -835,7 +765,7 @@ namespace zenrelin.S7Simulator
             // _lblIntervalUnit
             // 
             this._lblIntervalUnit.AutoSize = true;
-            this._lblIntervalUnit.Location = new System.Drawing.Point(195, 449);
+            this._lblIntervalUnit.Location = new System.Drawing.Point(113, 4);
             this._lblIntervalUnit.Name = "_lblIntervalUnit";
             this._lblIntervalUnit.Size = new System.Drawing.Size(35, 12);
             this._lblIntervalUnit.TabIndex = 20;
@@ -844,7 +774,7 @@ namespace zenrelin.S7Simulator
             // _lblEnc
             // 
             this._lblEnc.AutoSize = true;
-            this._lblEnc.Location = new System.Drawing.Point(10, 482);
+            this._lblEnc.Location = new System.Drawing.Point(10, 318);
             this._lblEnc.Name = "_lblEnc";
             this._lblEnc.Size = new System.Drawing.Size(64, 12);
             this._lblEnc.TabIndex = 21;
@@ -853,7 +783,7 @@ namespace zenrelin.S7Simulator
             // _cboEnc
             // 
             this._cboEnc.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
-            this._cboEnc.Location = new System.Drawing.Point(80, 479);
+            this._cboEnc.Location = new System.Drawing.Point(80, 315);
             this._cboEnc.Name = "_cboEnc";
             this._cboEnc.Size = new System.Drawing.Size(190, 20);
             this._cboEnc.TabIndex = 22;
@@ -861,7 +791,7 @@ namespace zenrelin.S7Simulator
             // _lblRemark
             // 
             this._lblRemark.AutoSize = true;
-            this._lblRemark.Location = new System.Drawing.Point(10, 516);
+            this._lblRemark.Location = new System.Drawing.Point(10, 352);
             this._lblRemark.Name = "_lblRemark";
             this._lblRemark.Size = new System.Drawing.Size(64, 12);
             this._lblRemark.TabIndex = 23;
@@ -869,7 +799,7 @@ namespace zenrelin.S7Simulator
             // 
             // _txtRemark
             // 
-            this._txtRemark.Location = new System.Drawing.Point(80, 512);
+            this._txtRemark.Location = new System.Drawing.Point(80, 348);
             this._txtRemark.Multiline = true;
             this._txtRemark.Name = "_txtRemark";
             this._txtRemark.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
@@ -878,17 +808,16 @@ namespace zenrelin.S7Simulator
             // 
             // _lblCheck
             // 
-            this._lblCheck.AutoSize = true;
-            this._lblCheck.Location = new System.Drawing.Point(10, 582);
+            this._lblCheck.Location = new System.Drawing.Point(10, 416);
             this._lblCheck.Name = "_lblCheck";
-            this._lblCheck.Size = new System.Drawing.Size(0, 12);
+            this._lblCheck.Size = new System.Drawing.Size(470, 36);
             this._lblCheck.TabIndex = 25;
             // 
             // _pnlButtons
             // 
             this._pnlButtons.Controls.Add(this._btnOk);
             this._pnlButtons.Controls.Add(this._btnCancel);
-            this._pnlButtons.Location = new System.Drawing.Point(300, 566);
+            this._pnlButtons.Location = new System.Drawing.Point(300, 452);
             this._pnlButtons.Name = "_pnlButtons";
             this._pnlButtons.Size = new System.Drawing.Size(180, 40);
             this._pnlButtons.TabIndex = 26;
@@ -917,7 +846,7 @@ namespace zenrelin.S7Simulator
             this.AcceptButton = this._btnOk;
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.CancelButton = this._btnCancel;
-            this.ClientSize = new System.Drawing.Size(492, 618);
+            this.ClientSize = new System.Drawing.Size(492, 500);
             this.Controls.Add(this._lblAddress);
             this.Controls.Add(this._txtAddress);
             this.Controls.Add(this._btnPickVar);
@@ -937,8 +866,6 @@ namespace zenrelin.S7Simulator
             this.Controls.Add(this._txtStep);
             this.Controls.Add(this._lblTiming);
             this.Controls.Add(this._pnlTiming);
-            this.Controls.Add(this._numInterval);
-            this.Controls.Add(this._lblIntervalUnit);
             this.Controls.Add(this._lblEnc);
             this.Controls.Add(this._cboEnc);
             this.Controls.Add(this._lblRemark);

@@ -22,6 +22,26 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void MainWindowSimulatesTheRulesWhileTheEngineRuns()
+        {
+            using (var f = new FrmMain())
+            {
+                f.Show();
+                var panel = Find<RuleEditorControl>(f, "RuleEditorControl");
+                var grid = Find<DataGridView>(panel, "_grid");
+                Find<Button>(panel, "_btnEngine").PerformClick();
+                Assert.Equal("已启用", Find<Label>(panel, "_lblEngine").Text);
+                Assert.False(Find<Button>(panel, "_btnAdd").Enabled);
+                var watch = Stopwatch.StartNew();
+                while (!Regex.IsMatch((string)grid.Rows[0].Cells[11].Value, @"^启用  \d+$") && watch.ElapsedMilliseconds < 5000) Application.DoEvents();
+                Assert.Matches(@"^启用  \d+$", (string)grid.Rows[0].Cells[11].Value);
+                Find<Button>(panel, "_btnEngine").PerformClick();
+                Assert.Equal("已禁用", Find<Label>(panel, "_lblEngine").Text);
+                f.Close();
+            }
+        }
+
+        [Fact]
         public void EachRuleKindWritesItsValueInOneCycle()
         {
             var memory = new PlcMemory();
@@ -44,6 +64,59 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal("1.5", Read(memory, "DB1.DBD4", S7DataType.Real));
             engine.Tick();
             Assert.Equal("2", Read(memory, "DB1.DBD4", S7DataType.Real));
+        }
+
+        [Fact]
+        public void ARuleWithABadAddressShowsItsErrorInThePanel()
+        {
+            var memory = new PlcMemory();
+            var engine = new SimEngine(memory, () => true);
+            var rules = new List<SimRule> { new SimRule { Address = "DB1.DBC16" }, new SimRule { Address = "M0", FixedValue = 7 } };
+            engine.SetRules(rules);
+            engine.Start();
+            engine.Tick();
+            Assert.Equal(0, rules[0].WriteCount);
+            using (var panel = new RuleEditorControl())
+            {
+                panel.SetRules(rules);
+                panel.RefreshRuntime();
+                var grid = Find<DataGridView>(panel, "_grid");
+                Assert.Equal("启用  " + rules[0].Error, grid.Rows[0].Cells[11].Value);
+                Assert.Contains("无法识别", rules[0].Error);
+                Assert.Equal("启用  7", grid.Rows[1].Cells[11].Value);
+            }
+        }
+
+        [Fact]
+        public void DialogMakesARuleAndEditsItInPlace()
+        {
+            var existing = new List<SimRule> { new SimRule { Address = "M10.0", VariableName = "旧" } };
+            SimRule rule;
+            using (var dlg = SimRuleDialog.Create(null, null, existing))
+            {
+                dlg.Show();
+                Find<TextBox>(dlg, "_txtAddress").Text = "X1";
+                Assert.False(Find<Button>(dlg, "_btnOk").Enabled);
+                Find<TextBox>(dlg, "_txtAddress").Text = "M10";
+                Assert.Contains("旧", Find<Label>(dlg, "_lblCheck").Text);
+                Find<ComboBox>(dlg, "_cboKind").SelectedIndex = 3;
+                Find<TextBox>(dlg, "_txtMax").Text = "100";
+                Find<Button>(dlg, "_btnOk").PerformClick();
+                rule = dlg.Rule;
+            }
+            Assert.Equal("M10", rule.Address);
+            Assert.Equal(SimRuleKind.Ramp, rule.Kind);
+            Assert.Equal(100, rule.Max);
+
+            using (var dlg = SimRuleDialog.Create(rule, null, existing))
+            {
+                dlg.Show();
+                Assert.Equal("递增", Find<ComboBox>(dlg, "_cboKind").Text);
+                Find<TextBox>(dlg, "_txtStep").Text = "2.5";
+                Find<Button>(dlg, "_btnOk").PerformClick();
+                Assert.Same(rule, dlg.Rule);
+            }
+            Assert.Equal(2.5, rule.Step);
         }
 
         [Fact]

@@ -27,6 +27,10 @@ namespace zenrelin.S7Simulator
         private readonly ConcurrentQueue<string> _pendingLog = new ConcurrentQueue<string>();
         private readonly Timer _uiTimer = new Timer();
         private readonly WatchControl _watch = new WatchControl { Dock = DockStyle.Fill };
+        private readonly RuleEditorControl _rules = new RuleEditorControl { Dock = DockStyle.Left, Width = 720 };
+        private readonly SimEngine _engine;
+        private readonly ScanScheduler _scheduler;
+        private readonly PlcRuntime _runtime;
 
         public FrmMain()
         {
@@ -64,9 +68,22 @@ namespace zenrelin.S7Simulator
             _watch.Status += SetStatus;
             _watch.ItemsChanged += () => _config.WatchItems = _watch.GetItems();
             _work.Controls.Add(_watch);
+            // 仿真规则：面板编辑规则，ScanScheduler 周期驱动 SimEngine 写入 _memory
+            _engine = new SimEngine(_memory, () => _config.UseS7StringHeader);
+            _runtime = new PlcRuntime(_memory);
+            _scheduler = new ScanScheduler(_engine, _runtime);
+            _rules.WatchSource = () => _config.WatchItems;
+            _rules.SetRules(_config.Rules);
+            _engine.SetRules(_config.Rules);
+            _rules.RulesChanged += () => _engine.SetRules(_config.Rules = _rules.GetRules());
+            _rules.ToggleEngine += () => { _scheduler.SetEngineEnabled(!_engine.IsRunning); _rules.SetEngineState(_engine.IsRunning); };
+            _rules.Status += SetStatus;
+            _work.Controls.Add(new Splitter { Dock = DockStyle.Left });
+            _work.Controls.Add(_rules);
             _uiTimer.Interval = _config.RefreshIntervalMs;
-            _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); };
+            _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); _rules.RefreshRuntime(); };
             _uiTimer.Start();
+            FormClosed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
         }
 
         /// <summary>状态栏左侧的提示文本；面板的 Status 事件都接到这里。</summary>

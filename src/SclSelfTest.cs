@@ -48,13 +48,19 @@ namespace zenrelin.S7Simulator
             });
             Check(list, "TON", () =>
             {
-                var rt = Scan(new PlcMemory(), new AssignStmt { Target = Bit("Q0.1"), Value = new FuncExpr { Name = "TON", Args = { new StringExpr { Text = "T1" }, C(1), C(500) } } });
-                rt.SetInterval(100);
-                for (int i = 0; i < 5; i++) rt.Step();
-                double before = rt.ReadVar(Bit("Q0.1"));
-                rt.Step();
-                if (before != 0 || rt.ReadVar(Bit("Q0.1")) != 1) throw new InvalidOperationException(before + "");
-                return "PT 500 ms: Q after 6 cycles of 100 ms";
+                var mem = new PlcMemory();
+                var rt = Scan(mem, new AssignStmt { Target = Bit("Q0.1"), Value = new FuncExpr { Name = "TON", Args = { new StringExpr { Text = "T1" }, C(1), C(500) } } });
+                using (var engine = new SimEngine(mem, () => true))
+                using (var cycle = new ScanScheduler(engine, rt))
+                {
+                    cycle.SetInterval(100);
+                    cycle.SetLogicEnabled(true);
+                    cycle.RunCycles(4);
+                    double before = rt.ReadVar(Bit("Q0.1"));
+                    cycle.RunCycles(2);
+                    if (before != 0 || rt.ReadVar(Bit("Q0.1")) != 1) throw new InvalidOperationException(before + "");
+                }
+                return "PT 500 ms: Q off after 4 cycles of 100 ms, on after 6";
             });
             return list.ToArray();
         }

@@ -27,6 +27,7 @@ namespace zenrelin.S7Simulator
         public int RefreshIntervalMs { get; set; } = 500;
         public int MaxLogLines { get; set; } = 3000;
         public bool PacketLogEnabled { get; set; } = true;   // 是否写入逐包通信日志文件
+        public string LastProjectPath { get; set; }          // 上次打开/保存的项目文件，启动时再打开
 
         /// <summary>
         /// JsonIgnore keeps this property and every one below out of the file, so after Load their
@@ -154,8 +155,8 @@ namespace zenrelin.S7Simulator
 
         public string ToDiskJson()
         {
-            // Writes only the properties that are not ignored, so the output holds the seven
-            // general settings and nothing from the watch list, the rules or the logic designer.
+            // Writes only the properties that are not ignored, so the output holds the general
+            // settings and nothing from the watch list, the rules or the logic designer.
             return JsonConvert.SerializeObject(this, Formatting.Indented);
         }
 

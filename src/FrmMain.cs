@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.IO;
+using System.Text;
 using System.Windows.Forms;
 
 namespace zenrelin.S7Simulator
@@ -31,6 +33,9 @@ namespace zenrelin.S7Simulator
         private readonly SimEngine _engine;
         private readonly ScanScheduler _scheduler;
         private readonly PlcRuntime _runtime;
+        /// <summary>当前项目与其文件（新建后尚未保存时为 null）。</summary>
+        private PlcProject _project = new PlcProject { Name = "新项目" };
+        private string _projectPath;
 
         public FrmMain()
         {
@@ -84,6 +89,92 @@ namespace zenrelin.S7Simulator
             _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); _rules.RefreshRuntime(); };
             _uiTimer.Start();
             FormClosed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
+            // 项目：新建 / 编辑 / 打开 / 保存；启动时再打开上次的项目
+            var mnuProject = new ToolStripMenuItem("项目(&P)");
+            mnuProject.DropDownItems.Add("新建(&N)...", null, (s, e) => NewProject());
+            mnuProject.DropDownItems.Add("编辑(&E)...", null, (s, e) => EditProject());
+            mnuProject.DropDownItems.Add("打开(&O)...", null, (s, e) => { string path = AskPath(new OpenFileDialog()); if (path != null) OpenProject(path); });
+            mnuProject.DropDownItems.Add("保存(&S)", null, (s, e) => { string path = _projectPath ?? AskPath(new SaveFileDialog { FileName = _project.Name + ".pro" }); if (path != null) SaveProject(path); });
+            _menu.Items.Insert(0, mnuProject);
+            Text = _project.Name + " - S7 Simulator";
+            if (File.Exists(_config.LastProjectPath)) OpenProject(_config.LastProjectPath);
+        }
+
+        /// <summary>把项目交给各面板（打开或新建项目时）。</summary>
+        private void ShowProject(PlcProject p, string path)
+        {
+            _watch.SetItems(_config.WatchItems = p.WatchItems);
+            _rules.SetRules(_config.Rules = p.Rules);
+            _engine.SetRules(_config.Rules);
+            _config.LogicSource = p.LogicSource; _config.LogicScanMs = p.LogicScanMs; _config.LogicEnabled = p.LogicEnabled;
+            _config.LadderJson = p.LadderJson; _config.LogicMode = p.LogicMode; _config.LogicMonitoring = p.LogicMonitoring;
+            _project = p;
+            _config.LastProjectPath = _projectPath = path;
+            Text = p.Name + " - S7 Simulator";
+        }
+
+        /// <summary>从各面板收集当前项目的内容（保存项目时）。</summary>
+        private PlcProject CollectProject()
+        {
+            _project.WatchItems = _watch.GetItems();
+            _project.Rules = _rules.GetRules();
+            _project.LogicSource = _config.LogicSource; _project.LogicScanMs = _config.LogicScanMs; _project.LogicEnabled = _config.LogicEnabled;
+            _project.LadderJson = _config.LadderJson; _project.LogicMode = _config.LogicMode; _project.LogicMonitoring = _config.LogicMonitoring;
+            return _project;
+        }
+
+        /// <summary>新建项目：默认的监控项与规则。</summary>
+        private void NewProject()
+        {
+            using (ProjectDialog dlg = ProjectDialog.CreateNew("新项目"))
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                AppConfig d = AppConfig.CreateDefault();
+                ShowProject(new PlcProject { Name = dlg.ProjectName, Description = dlg.Description, WatchItems = d.WatchItems, Rules = d.Rules }, null);
+            }
+        }
+
+        private void EditProject()
+        {
+            using (ProjectDialog dlg = ProjectDialog.CreateEdit(_project))
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                _project.Name = dlg.ProjectName;
+                _project.Description = dlg.Description;
+                Text = _project.Name + " - S7 Simulator";
+            }
+        }
+
+        /// <summary>读入项目文件并交给各面板；文件坏了只在状态栏报告，当前项目不变。</summary>
+        private void OpenProject(string path)
+        {
+            try
+            {
+                ShowProject(JsonConvert.DeserializeObject<PlcProject>(File.ReadAllText(path, Encoding.UTF8)), path);
+                SetStatus("已打开项目：" + path);
+            }
+            catch (Exception ex) { SetStatus("无法打开项目 " + path + "：" + ex.Message); }
+        }
+
+        private void SaveProject(string path)
+        {
+            try
+            {
+                File.WriteAllText(path, JsonConvert.SerializeObject(CollectProject(), Formatting.Indented), Encoding.UTF8);
+                _config.LastProjectPath = _projectPath = path;
+                SetStatus("已保存项目：" + path);
+            }
+            catch (Exception ex) { SetStatus("无法保存项目 " + path + "：" + ex.Message); }
+        }
+
+        /// <summary>项目文件的打开 / 保存对话框；取消时为 null。</summary>
+        private string AskPath(FileDialog dlg)
+        {
+            using (dlg)
+            {
+                dlg.Filter = "项目文件 (*.pro)|*.pro|所有文件 (*.*)|*.*";
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
+            }
         }
 
         /// <summary>状态栏左侧的提示文本；面板的 Status 事件都接到这里。</summary>

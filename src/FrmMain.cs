@@ -59,7 +59,7 @@ namespace zenrelin.S7Simulator
             _mnuRun.Click += (s, e) => ToggleServer();
             _uiTimer.Tick += (s, e) => RefreshServerView();
             Load += (s, e) => { if (_config.AutoStart) ToggleServer(); };
-            FormClosed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); };
+            Disposed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); };
 
             Controls.Add(_work);
             Controls.Add(_log);
@@ -88,7 +88,7 @@ namespace zenrelin.S7Simulator
             _uiTimer.Interval = _config.RefreshIntervalMs;
             _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); _rules.RefreshRuntime(); };
             _uiTimer.Start();
-            FormClosed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
+            Disposed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
             // 项目：新建 / 编辑 / 打开 / 保存；启动时再打开上次的项目
             var mnuProject = new ToolStripMenuItem("项目(&P)");
             mnuProject.DropDownItems.Add("新建(&N)...", null, (s, e) => NewProject());

@@ -80,7 +80,9 @@ namespace zenrelin.S7Simulator
         {
             // Before Init there is no server, and the grid keeps whatever rows it already has.
             if (_server == null) return;
-            // The grid is rebuilt on every refresh, so the current selection is lost.
+            // The grid is rebuilt on every refresh (the main window's timer); the selected client
+            // is selected again while it stays connected.
+            object selectedId = _grid.CurrentRow == null ? null : _grid.CurrentRow.Cells[0].Value;
             _grid.Rows.Clear();
 
             var list = _server.GetClients();
@@ -100,8 +102,8 @@ namespace zenrelin.S7Simulator
                         : "";
 
                 string heartbeatText2 =
-                    (c.LastHeartbeat > DateTime.MinValue)
-                        ? c.LastHeartbeat.ToString("yyyy-MM-dd HH:mm:ss")
+                    (c.LastActiveAt > DateTime.MinValue)
+                        ? c.LastActiveAt.ToString("yyyy-MM-dd HH:mm:ss")
                         : "";
 
                 // The ticks are relabelled as UTC whatever Kind the source value carries, then
@@ -114,13 +116,13 @@ namespace zenrelin.S7Simulator
                 string lastSeenText = lastSeenLocal.ToString("HH:mm:ss");
 
                 string statusText2 =
-                    (c.LastStatus == null || c.LastStatus.Length == 0)
-                        ? (c.IpText + " 已连接")
-                        : (c.IpText + " " + c.LastStatus);
+                    (c.State == null || c.State.Length == 0)
+                        ? (c.Remote + " 已连接")
+                        : (c.Remote + " " + c.State);
 
                 var item = new ClientListItem();
                 item.Id = c.Id;
-                item.IpText = c.IpText;
+                item.IpText = c.Remote;
                 item.OpText = opText2;
                 item.ConnectedAtText = connectedAtText2;
                 item.V1 = c.DbLen;
@@ -135,13 +137,14 @@ namespace zenrelin.S7Simulator
                     item.IpText,
                     item.OpText,
                     item.ConnectedAtText,
+                    item.StatusText,   // 4 (未用)，隐藏
                     item.V1,
                     item.V2,
                     item.HeartbeatText,
-                    item.LastSeenText,
-                    item.StatusText
+                    item.LastSeenText
                 );
                 var drow = _grid.Rows[i];  // 刚添加的那一行
+                if (item.Id.Equals(selectedId)) _grid.CurrentCell = drow.Cells[0];
                 if (c.IsWarn)
                 {
                     drow.DefaultCellStyle.BackColor = System.Drawing.Color.FromArgb(255, 250, 220); 
@@ -420,5 +423,19 @@ namespace zenrelin.S7Simulator
             this.RefreshClients();  // 同步列表
             return;
         }      
+    }
+
+    /// <summary>客户端列表的一行：按列顺序的显示文本与数值。</summary>
+    internal sealed class ClientListItem
+    {
+        public int Id { get; set; }
+        public string IpText { get; set; }
+        public string OpText { get; set; }
+        public string ConnectedAtText { get; set; }
+        public int V1 { get; set; }
+        public int V2 { get; set; }
+        public string HeartbeatText { get; set; }
+        public string LastSeenText { get; set; }
+        public string StatusText { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace zenrelin.S7Simulator
@@ -27,6 +28,10 @@ namespace zenrelin.S7Simulator
         private readonly ConcurrentQueue<string> _pendingLog = new ConcurrentQueue<string>();
         private readonly Timer _uiTimer = new Timer();
         private readonly WatchControl _watch = new WatchControl { Dock = DockStyle.Fill };
+        /// <summary>底部分页：服务器日志、客户端列表、报文日志。</summary>
+        private readonly TabControl _bottom = new TabControl { Dock = DockStyle.Bottom, Height = 230 };
+        private readonly ClientListControl _clients = new ClientListControl();
+        private readonly PacketLogControl _packets = new PacketLogControl();
 
         public FrmMain()
         {
@@ -51,9 +56,20 @@ namespace zenrelin.S7Simulator
             _uiTimer.Tick += (s, e) => RefreshServerView();
             Load += (s, e) => { if (_config.AutoStart) ToggleServer(); };
             FormClosed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); };
+            _log.Dock = DockStyle.Fill;
+            _bottom.TabPages.Add("服务器日志"); _bottom.TabPages[0].Controls.Add(_log);
+            _bottom.TabPages.Add("客户端"); _bottom.TabPages[1].Controls.Add(_clients);
+            _bottom.TabPages.Add("报文日志"); _bottom.TabPages[2].Controls.Add(_packets);
+            _clients.Status += SetStatus;
+            _clients.Init(_server);
+            _uiTimer.Tick += (s, e) => _clients.RefreshClients();
+            _packets.Status += SetStatus;
+            _packets.Init(_config.MaxLogLines, _config.PacketLogEnabled ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packets.log") : null);
+            _server.PacketRecorded += _packets.Append;
 
             Controls.Add(_work);
-            Controls.Add(_log);
+            Controls.Add(new Splitter { Dock = DockStyle.Bottom });
+            Controls.Add(_bottom);
             Controls.Add(_statusBar);
             Controls.Add(_menu);
             MainMenuStrip = _menu;

@@ -34,6 +34,7 @@ namespace zenrelin.S7Simulator
             byte[] frame;
             while ((frame = ReadFrame()) != null)
             {
+                _info.LastSeenUtc = DateTime.UtcNow;
                 // COTP: length indicator, PDU type (E0 connection request, F0 data), ...
                 if (frame[1] == 0xE0) { Connect(frame); continue; }
                 if (frame[1] != 0xF0) continue;
@@ -62,8 +63,8 @@ namespace zenrelin.S7Simulator
                 IdleTimedOut = true;
                 return null;
             }
-            // Stop closes the sockets under waiting sessions: that ends the session, not an error.
-            catch (IOException) when (!_server.IsRunning)
+            // Stop or WakeDispose closes the socket under a waiting session: that ends the session, not an error.
+            catch (IOException) when (!_server.IsRunning || _info.State != null)
             {
                 return null;
             }
@@ -182,6 +183,8 @@ namespace zenrelin.S7Simulator
             _info.LastOpArea = S7PduParser.AreaName(area, db);
             _info.LastOpAddress = (bit >> 3) + "." + (bit & 7);
             _info.LastOpLength = bytes;
+            if (area == 0x84) _info.DbLen += bytes;
+            else if (area == 0x83) _info.MbLen += bytes;
         }
 
         /// <summary>读变量：每项 12 字节（12 0A 10、传输尺寸、个数、DB、区域、位地址），逐项应答返回码与数据。</summary>

@@ -106,6 +106,23 @@ namespace zenrelin.S7Simulator
             }
         }
 
+        /// <summary>断开编号为 id 的客户端：关闭其套接字，唤醒阻塞在读取上的会话线程，由它注销。找不到时返回 false。</summary>
+        public bool WakeDispose(int id)
+        {
+            TcpClient client = null;
+            S7ClientInfo info = null;
+            lock (_clientsLock)
+            {
+                foreach (var pair in _infos) if (pair.Value.Id == id) { client = pair.Key; info = pair.Value; }
+            }
+            if (client == null) return false;
+            // The state tells the session that the closed socket is no error, and is its end reason.
+            info.State = "已由本机断开";
+            try { client.Client.Shutdown(SocketShutdown.Both); } catch { }
+            try { client.Close(); } catch { }
+            return true;
+        }
+
         /// <summary>清零运行统计（保持监听状态不变）</summary>
         public void ResetStats()
         {
@@ -220,9 +237,10 @@ namespace zenrelin.S7Simulator
                 var worker = new Thread(delegate ()
                 {
                     string reason;
-                    // A normal return from Run is reported as the peer closing the connection, or as
-                    // the idle timeout when the session ended waiting for a request.
-                    try { session.Run(); reason = session.IdleTimedOut ? "KeepAlive 空闲超时" : "对端关闭连接"; }
+                    // A normal return from Run is reported as the peer closing the connection, as the
+                    // idle timeout when the session ended waiting for a request, or as the state
+                    // WakeDispose set.
+                    try { session.Run(); reason = session.IdleTimedOut ? "KeepAlive 空闲超时" : info.State ?? "对端关闭连接"; }
                     catch (ThreadAbortException) { throw; }
                     catch (Exception ex)
                     {
@@ -367,7 +385,9 @@ namespace zenrelin.S7Simulator
                 Time = DateTime.Now,
                 ClientAddress = remote,
                 RawBytes = response,
+                PduType = (S7PduType)response[1],
                 Direction = ack ? "响应" : "错误响应",
+                IsError = !ack,
             };
             rec.S7Hex = BitConverter.ToString(response).Replace("-", " ");
             RaisePacket(rec);

@@ -93,12 +93,20 @@ namespace zenrelin.S7Simulator
         public string LastOpArea { get; set; }
         public string LastOpAddress { get; set; }
         public int LastOpLength { get; set; }
+        /// <summary>本客户端读写 DB 与 M 区的累计字节数，由会话累加。</summary>
+        public int DbLen { get; set; }
+        public int MbLen { get; set; }
+        /// <summary>最后一次收到该客户端报文的时间（UTC），每个 TPKT 帧更新。</summary>
+        public DateTime LastSeenUtc { get; set; }
+        /// <summary>超过 10 秒未收到报文：列表中以黄色标出。</summary>
+        public bool IsWarn { get { return DateTime.UtcNow - LastSeenUtc > TimeSpan.FromSeconds(10); } }
 
         public S7ClientInfo(int id, string remote)
         {
             Id = id;
             Remote = remote;
             ConnectedAt = LastActiveAt = DateTime.Now;
+            LastSeenUtc = DateTime.UtcNow;
         }
 
         /// <summary>

@@ -195,28 +195,36 @@ namespace zenrelin.S7Simulator.Tests
 
     public class MainWindowServerTests
     {
-        private static T Get<T>(FrmMain f, string name)
+        internal static T Get<T>(object owner, string name)
         {
-            return (T)typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
-        [Fact]
-        public void MainWindowServesItsMemoryOnThePortAndShowsLogAndStats()
+        /// <summary>Shows the main window and starts its server through the menu on a free port.</summary>
+        internal static S7DeviceServer ShowOnFreePort(FrmMain f)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            f.Show();
+            var server = Get<S7DeviceServer>(f, "_server");
+            var run = Get<ToolStripMenuItem>(f, "_mnuRun");
+            // AutoStart may have bound the default port 102: stop, then start on the free port.
+            if (server.IsRunning) run.PerformClick();
+            Get<ToolStripTextBox>(f, "_txtPort").Text = port.ToString();
+            run.PerformClick();
+            Assert.Equal(port, server.Port);
+            return server;
+        }
+
+        [Fact]
+        public void MainWindowServesItsMemoryOnThePortAndShowsLogAndStats()
+        {
             using (var f = new FrmMain())
             {
-                f.Show();
-                var server = Get<S7DeviceServer>(f, "_server");
-                var run = Get<ToolStripMenuItem>(f, "_mnuRun");
-                // AutoStart may have bound the default port 102: stop, then start on the free port.
-                if (server.IsRunning) run.PerformClick();
-                Get<ToolStripTextBox>(f, "_txtPort").Text = port.ToString();
-                run.PerformClick();
-                Assert.Equal(port, server.Port);
+                var server = ShowOnFreePort(f);
+                int port = server.Port;
                 using (var c = new RawS7Client(port))
                 {
                     c.Connect();

@@ -34,7 +34,7 @@ namespace zenrelin.S7Simulator {
         /// <summary>
         /// The designer controls must exist before events are bound and the numbered list is built.
         /// </summary>
-        public AboutDialog() { InitializeComponent(); BindEvents(); BuildDocument(); }
+        public AboutDialog() { InitializeComponent(); _lblVersion.Text = Updater.CurrentVersion; BindEvents(); BuildDocument(); }
 
         void BuildDocument() {
             List<Label> steps = Steps();

@@ -24,6 +24,7 @@ namespace zenrelin.S7Simulator
 
             _mnuHelp.DropDownItems.Add("快速入门(&Q)", null, (s, e) => ShowChild(new QuickStartDialog()));
             _mnuHelp.DropDownItems.Add("联系方式(&C)", null, (s, e) => ShowChild(new ContactDialog()));
+            _mnuHelp.DropDownItems.Add("关于(&A)", null, (s, e) => { var d = new AboutDialog(); d.Location = new Point(Left + (Width - d.Width) / 2, Top + (Height - d.Height) / 2); ShowChild(d); });
             _menu.Items.Add(_mnuHelp);
             _statusBar.Items.Add(_lblStatus);
 

@@ -104,5 +104,11 @@ namespace zenrelin.S7Simulator
             // Reached with no arguments or with an unrecognized first argument.
             Application.Run(new FrmMain());
         }
+
+        /// <summary>异常信息压成一行(换行换成空格),用于状态栏和提示框。</summary>
+        internal static string Oneline(string text)
+        {
+            return string.Join(" ", text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)).Trim();
+        }
     }
 }

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace zenrelin.S7Simulator
@@ -341,6 +342,22 @@ namespace zenrelin.S7Simulator
             p.BackColor = Color.White;
             p.BorderStyle = BorderStyle.FixedSingle;
             return p;
+        }
+
+        /// <summary>
+        /// A rectangle with its four corners rounded by radius, for drawing or filling; a radius
+        /// larger than half the shorter side is cut down to it.
+        /// </summary>
+        public static GraphicsPath RoundRect(Rectangle r, int radius)
+        {
+            int d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
+            var path = new GraphicsPath();
+            path.AddArc(r.X, r.Y, d, d, 180, 90);
+            path.AddArc(r.Right - d, r.Y, d, d, 270, 90);
+            path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
+            path.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
+            path.CloseFigure();
+            return path;
         }
 
         public static string FormatBytes(long bytes)

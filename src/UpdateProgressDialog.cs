@@ -48,7 +48,7 @@ namespace zenrelin.S7Simulator
         // ---------- 后台下载线程 ----------
         void DownloadThread()
         {
-            bool ok=false;string saved=null;string error=null;
+            bool ok=false;string saved=null;string error=null;string path=null;
             try
             {
                 if(!Directory.Exists(_folder))Directory.CreateDirectory(_folder);
@@ -58,7 +58,7 @@ namespace zenrelin.S7Simulator
                 req.ReadWriteTimeout=30000;
                 using(var resp=(HttpWebResponse)req.GetResponse())
                 using(var src=resp.GetResponseStream())
-                using(var dst=File.Create(_folder+_version))
+                using(var dst=File.Create(path=Path.Combine(_folder,_version)))
                 {
                     long total=resp.ContentLength;
                     long got=0;
@@ -75,9 +75,9 @@ namespace zenrelin.S7Simulator
                     }
                     if(got<=0)throw new IOException("下载内容为空。");
                 }
-                ok=true;saved=_folder+_version;
+                ok=true;saved=path;
             }
-            catch(Exception ex){error=Program.Oneline(ex.Message);}
+            catch(Exception ex){error=Program.Oneline(ex.Message);try{if(path!=null)File.Delete(path);}catch(Exception){/* 删不掉的残缺文件留给下次覆盖 */}}
             try{Finish(ok,saved,error);}catch(Exception){/* 窗体可能已被关闭,忽略 */}
         }
 
@@ -210,8 +210,8 @@ namespace zenrelin.S7Simulator
             this.components=new System.ComponentModel.Container();
             this._lblTitle=new Label();this._lblSub=new Label();this._barTrack=new Panel();this._lblStat=new Label();this._lblSpeed=new Label();this._btnCancel=new Button();
 
-            this.AutoScaleDimensions=new SizeF(96f,96f);this.AutoScaleMode=AutoScaleMode.Dpi;this.ClientSize=new Size(620,154);this.FormBorderStyle=FormBorderStyle.FixedDialog;this.MaximizeBox=false;this.MinimizeBox=false;this.StartPosition=FormStartPosition.CenterParent;this.Text="dordatia S7 模拟器 更新下载";this.Font=Program.UI;
-            _lblTitle.Location=new Point(25,20);_lblTitle.Size=new Size(550,29);_lblTitle.Font=Program.Bold;_lblTitle.Text="更新下载中...";
+            this.AutoScaleDimensions=new SizeF(96f,96f);this.AutoScaleMode=AutoScaleMode.Dpi;this.ClientSize=new Size(620,154);this.FormBorderStyle=FormBorderStyle.FixedDialog;this.MaximizeBox=false;this.MinimizeBox=false;this.StartPosition=FormStartPosition.CenterParent;this.Text="dordatia S7 模拟器 更新下载";this.Font=Ui.Normal;
+            _lblTitle.Location=new Point(25,20);_lblTitle.Size=new Size(550,29);_lblTitle.Font=Ui.Bold;_lblTitle.Text="更新下载中...";
             _lblStat.Location=new Point(25,51);_lblStat.Size=new Size(520,20);_lblStat.Text="等待连接...";
             _barTrack.Location=new Point(25,72);_barTrack.Size=new Size(570,22);_barTrack.Tag="mq";
             _lblSub.Location=new Point(25,100);_lblSub.Size=new Size(570,18);_lblSub.ForeColor=Color.DarkSlateGray;_lblSub.Text="正在准备下载任务......";

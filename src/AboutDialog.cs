@@ -38,8 +38,8 @@ namespace zenrelin.S7Simulator {
 
         void BuildDocument() {
             List<Label> steps = Steps();
-            // Step labels start at x 64, with rows 22px apart. Number labels sit at x 18 with
-            // width 38, leaving 8px before the text.
+            // Step labels start at x 64; LayoutPass stacks the rows by their measured height. Number
+            // labels sit at x 18 with width 38, leaving 8px before the text.
             for (int i = 0; i < steps.Count; i++) steps[i].Location = new Point(64, 60 + i * 22);
             for (int i = 1; i <= 10; i++) {
                 Label num = new Label();
@@ -48,7 +48,7 @@ namespace zenrelin.S7Simulator {
                 // Tag holds the 1-based number that ClearNumLabels sorts by.
                 num.Tag = i;
                 num.ForeColor = Color.FromArgb(71, 85, 105);
-                num.TextAlign = ContentAlignment.TopRight;
+                num.TextAlign = ContentAlignment.MiddleRight;
                 _cardBody.Controls.Add(num);
                 _numLabels.Add(num);
             }
@@ -68,6 +68,10 @@ namespace zenrelin.S7Simulator {
                 numFont = new Font(SmallNum.FontFamily, Math.Max(minFont, numFont.Size - 0.5f),
                                    FontStyle.Bold);
             }
+            // The cards may have been resized: the body card, the close button and the dialog follow.
+            _cardBody.Top = _cardTop.Bottom - 2;
+            _btnClose.Top = _cardBody.Bottom + 19;
+            ClientSize = new Size(ClientSize.Width, _btnClose.Bottom + 28);
         }
 
         // One measurement/layout pass with the current fonts; returns how far the
@@ -91,13 +95,15 @@ namespace zenrelin.S7Simulator {
             int verH = Math.Max(TextHeight(_lblVersionCaption.Text, body, stackW),
                                 TextHeight(_lblVersion.Text, body, stackW));
             _lblVersionCaption.Size = new Size(stackW, verH);
-            _lblVersion.Location = new Point(0, verH + 4);
+            _lblVersion.Location = new Point(_lblVersionCaption.Left, _lblVersionCaption.Bottom + 4);
 
             _lblAboutName.Size = new Size(stackW, TextHeight(_lblAboutName.Text, body, stackW));
-            _btnWebsite.Size = new Size(stackW, TextHeight(_btnWebsite.Text, body, stackW));
-            int authorX = stackW + panelGap;
-            _lblAboutName.Location = new Point(authorX, verH + 4);
+            // The button's text keeps clear of its Padding and of about 4px of border on each side.
+            _btnWebsite.Size = new Size(stackW, TextHeight(_btnWebsite.Text, body, stackW - _btnWebsite.Padding.Horizontal - 8) + 8);
+            int authorX = _sep.Right + panelGap;
+            _lblAboutName.Location = new Point(authorX, _lblVersionCaption.Top);
             _btnWebsite.Location = new Point(authorX, _lblAboutName.Bottom + 4);
+            _btnCheckUpdate.Location = new Point(_lblVersion.Left, _lblVersion.Bottom + 4);
 
             // Numbered items: one uniform row height = the tallest label in the
             // column, so small numbers can't drift relative to taller text.
@@ -113,31 +119,32 @@ namespace zenrelin.S7Simulator {
 
             // Vertically center the number badge with its own paragraph text.
             int badge = _numLabels[0].Height;
-            int yHint = _aboutStep1.Height + 4;
+            int yHint = _lblBodyTitle.Bottom + 4;
             for (int i = 0; i < steps.Count; i++) {
                 int paraTop = yHint + i * (maxH + 4);
                 int textH = TextHeight(steps[i].Text, body, innerW - 46);
                 // Integer division centres the badge on the text. When the badge is taller, the
                 // offset is negative: text 15 and badge 21 gives -3.
                 _numLabels[i].Top = paraTop + (textH - badge) / 2;
+                steps[i].Top = paraTop;
             }
 
-            int versionsBottom = Math.Max(_lblVersion.Bottom, _btnWebsite.Bottom);
+            int versionsBottom = Math.Max(_btnCheckUpdate.Bottom, _btnWebsite.Bottom);
             // Header height beyond 45px pushes the list down, and it is added twice into
             // stepsBottom.
             int extraHeadH = Math.Max(0, Math.Max(verH, _btnWebsite.Height) - 45);
             int extraYHint = extraHeadH;
-            // Ten rows of maxH plus 4px gaps, minus the trailing gap, measured from 5px below step
-            // 9. At maxH 20 the rows span 236px.
-            int stepsBottom = (_aboutStep9.Bottom + 5) + extraYHint
+            // Ten rows of maxH plus 4px gaps, minus the trailing gap, measured from the top of the
+            // list. At maxH 20 the rows span 236px.
+            int stepsBottom = yHint + extraYHint
                             + (maxH + 4) * steps.Count - 4 + extraYHint;
-            int overflow = Math.Max(0, versionsBottom - _cardTop.Bottom + 5)
-                         + Math.Max(0, stepsBottom - _cardBody.Bottom);
+            int overflow = Math.Max(0, versionsBottom - _cardTop.Height + 5)
+                         + Math.Max(0, stepsBottom - _cardBody.Height);
             // Cards are resized only on overflow. The positive value tells the caller to shrink
             // the fonts and measure again.
             if (overflow == 0) return 0;
             _cardTop.ClientSize = new Size(_cardBody.Width,
-                                           _cardBody.Top + versionsBottom + 7 - _cardTop.Top + 5);
+                                           versionsBottom + 7 + 5);
             _cardBody.ClientSize = new Size(_cardBody.Width, stepsBottom + 5);
             return overflow;
         }
@@ -262,7 +269,7 @@ namespace zenrelin.S7Simulator {
             this._lblVersionCaption.Cursor = System.Windows.Forms.Cursors.Default;
             this._lblVersionCaption.Font = new System.Drawing.Font("微软雅黑", 11F);
             this._lblVersionCaption.ForeColor = System.Drawing.Color.FromArgb(71, 85, 105);
-            this._lblVersionCaption.Location = new System.Drawing.Point(15, 97);
+            this._lblVersionCaption.Location = new System.Drawing.Point(15, 15);
             this._lblVersionCaption.Name = "_lblVersionCaption";
             this._lblVersionCaption.Size = new System.Drawing.Size(150, 30);
             this._lblVersionCaption.TabIndex = 0;
@@ -284,6 +291,7 @@ namespace zenrelin.S7Simulator {
             // 
             this._btnCheckUpdate.AutoSize = false;
             this._btnCheckUpdate.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            this._btnCheckUpdate.BackColor = Ui.Primary;
             this._btnCheckUpdate.Cursor = System.Windows.Forms.Cursors.Default;
             this._btnCheckUpdate.FlatAppearance.BorderSize = 0;
             this._btnCheckUpdate.FlatStyle = System.Windows.Forms.FlatStyle.Popup;
@@ -295,7 +303,7 @@ namespace zenrelin.S7Simulator {
             this._btnCheckUpdate.Size = new System.Drawing.Size(150, 30);
             this._btnCheckUpdate.TabIndex = 0;
             this._btnCheckUpdate.Text = "检查更新";
-            this._btnCheckUpdate.UseVisualStyleBackColor = true;
+            this._btnCheckUpdate.UseVisualStyleBackColor = false;
             // 
             // _sep
             // 
@@ -321,6 +329,7 @@ namespace zenrelin.S7Simulator {
             // 
             this._btnWebsite.AutoSize = false;
             this._btnWebsite.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            this._btnWebsite.BackColor = Ui.Primary;
             this._btnWebsite.Cursor = System.Windows.Forms.Cursors.Default;
             this._btnWebsite.FlatAppearance.BorderSize = 0;
             this._btnWebsite.FlatStyle = System.Windows.Forms.FlatStyle.Popup;
@@ -332,7 +341,7 @@ namespace zenrelin.S7Simulator {
             this._btnWebsite.Size = new System.Drawing.Size(150, 30);
             this._btnWebsite.TabIndex = 0;
             this._btnWebsite.Text = "https://www.plcsim.example/";
-            this._btnWebsite.UseVisualStyleBackColor = true;
+            this._btnWebsite.UseVisualStyleBackColor = false;
             // 
             // _cardBody
             // 

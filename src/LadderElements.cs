@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Linq; using Newtonsoft.Json;
+using System; using System.Collections.Generic; using System.Linq;
 namespace zenrelin.S7Simulator {
 internal sealed class LsItem { // 触点/边沿/比较
  [JsonProperty("t")]          public string T;   // no | nc | not | wire | p | n | cmp | un
@@ -186,16 +186,16 @@ internal sealed class LsRung {
    if (Chain == null) Chain = new List<LsOutput>();
    // Index 0 or below makes add the new main output: the old Out moves to Chain[0] as "free" and
    // add becomes "relay". From 1 to Chain.Count, add goes into Chain at idx-1. Past that it goes
-   // into Parallel, except idx == Chain.Count+1 with an empty Parallel, which also promotes add to
-   // Out. E.g. Chain 2 and Parallel 0: idx 3 replaces Out. With Parallel 1, idx 3 inserts at
+   // into Parallel, except idx == Chain.Count+1 with an empty Parallel, which appends add to
+   // Chain. E.g. Chain 2 and Parallel 0: idx 3 appends to Chain. With Parallel 1, idx 3 inserts at
    // Parallel[0].
-   if (idx <= 0) { Out.R = "free"; Chain.Insert(0, Out); Out = add; Out.R = "relay"; } else if (idx <= Chain.Count) { Chain.Insert(idx - 1, add); } else { if (Parallel == null) Parallel = new List<LsOutput>(); if (idx > Chain.Count + 1 || idx <= Chain.Count + Parallel.Count) { Parallel.Insert(idx - 1 - Chain.Count, add); } else { Out.R = "free"; Chain.Insert(0, Out); Out = add; Out.R = "relay"; } } }
+   if (idx <= 0) { Out.R = "free"; Chain.Insert(0, Out); Out = add; Out.R = "relay"; } else if (idx <= Chain.Count) { Chain.Insert(idx - 1, add); } else { if (Parallel == null) Parallel = new List<LsOutput>(); if (idx > Chain.Count + 1 || idx <= Chain.Count + Parallel.Count) { Parallel.Insert(idx - 1 - Chain.Count, add); } else { Chain.Add(add); } } }
  /// <summary>
  /// Removing the main output promotes Chain[0] to Out as "relay". When Chain is empty the main
- /// output stays and false comes back. Parallel nodes are removed by ParIndex. Chain must be
- /// non-null.
+ /// output stays and false comes back. Parallel nodes are removed by ParIndex. A contact of a
+ /// stage with several items removes only that item. Chain must be non-null.
  /// </summary>
- public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; Stages.RemoveAt(ii); if (Spans!=null){if(ii<Spans.Count)Spans=new List<LsSpan>(Spans.Take(j.ParIndex));for(;ii+1<Spans.Count;ii++)Spans[ii].From--;}if(Stages.Count==ii)Spans=null;return true;} return false; }
+ public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; if (j.IsStage && Stages[ii].Items.Count > 1) { Stages[ii].Items.RemoveAt(j.ParIndex); return true; } Stages.RemoveAt(ii); if (Spans!=null){if(ii<Spans.Count)Spans=new List<LsSpan>(Spans.Take(j.ParIndex));for(;ii+1<Spans.Count;ii++)Spans[ii].From--;}if(Stages.Count==ii)Spans=null;return true;} return false; }
  public void AddStage(LsStage st) { Stages.Add(st); }
  /// <summary>
  /// An out-of-range idx does nothing.

@@ -31,7 +31,7 @@ namespace zenrelin.S7Simulator
         /// <summary>
         /// Rungs default to a normal coil unless another kind is set.
         /// </summary>
-        public LadderCoilKind CoilKind = LadderCoilKind.Normal;
+        public LadderCoilKind CoilKind = LadderCoilKind.Coil;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public LadderRung()

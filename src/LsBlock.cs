@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 
 namespace zenrelin.S7Simulator
 {
@@ -27,13 +26,13 @@ namespace zenrelin.S7Simulator
         /// The getter passes create=false, so reading never adds a section. The setter passes true,
         /// so assigning appends a "text" section if none exists.
         /// </summary>
-        [JsonIgnore] public string SclSource { get { var s = FirstScl(false); return s == null ? null : s.Source; } set { var s = FirstScl(true); if (s != null) s.Source = value; } }
+        [JsonIgnore] public string SclSource { get { var s = FirstScl(false); return s == null ? null : s.SclSource; } set { var s = FirstScl(true); if (s != null) s.SclSource = value; } }
 
         /// <summary>是否含任何"归 TIA 界面呈现"的内容：标记 kind="scl"，或含附属代码区段。</summary>
         public bool IsScl { get { return Kind == "scl" || SclSource != null || HasSclSection; } }
 
         /// <summary>当且仅当至少一个区段属于"附属代码类白名单"时为真。</summary>
-        public bool HasSclSection { get { return (Sections != null && Sections.Find(s => { return s.Sem != null && LsHost.IsSemHostable(s.Sem); }) != null) || !string.IsNullOrEmpty(Impl); } }
+        public bool HasSclSection { get { return (Sections != null && Sections.Find(s => { return s.IsScl; }) != null) || !string.IsNullOrEmpty(Impl); } }
 
         /// <summary>
         /// Newtonsoft calls ShouldSerializeNumber by naming convention. A Number of 0 or less is
@@ -42,15 +41,15 @@ namespace zenrelin.S7Simulator
         public bool ShouldSerializeNumber() { return Number > 0; }
 
         /// <summary>首个设备强制（LAD/SCL）区段——Sections 按序自然挑选。</summary>
-        public LsSection FirstLad() { return Sections == null ? null : Sections.Find(s => { return s.Sem != "text" && s.Sem != "block"; }); }
+        public LsSection FirstLad() { return Sections == null ? null : Sections.Find(s => { return !s.IsScl; }); }
         /// <summary>首个附属代码（text/block）区段；create 时没有就新建一个挂到末尾。</summary>
         public LsSection FirstScl(bool create) {
-            var s = Sections == null ? null : Sections.Find(x => { return x.Sem == "text" || x.Sem == "block"; });
-            if (s == null && create) { if (Sections == null) Sections = new List<LsSection>(); s = new LsSection { Name = "程序区", Sem = "text" }; Sections.Add(s); }
+            var s = Sections == null ? null : Sections.Find(x => { return x.IsScl; });
+            if (s == null && create) { if (Sections == null) Sections = new List<LsSection>(); s = new LsSection { Name = "程序区", SclSource = "" }; Sections.Add(s); }
             return s;
         }
         /// <summary>本块全部梯形图区段里的行。</summary>
-        public IEnumerable<LsRung> AllRungs() { if (Sections != null) foreach (var s in Sections) if (s.Sem != "text" && s.Sem != "block" && s.Rungs != null) foreach (var r in s.Rungs) yield return r; }
+        public IEnumerable<LsRung> AllRungs() { if (Sections != null) foreach (var s in Sections) if (!s.IsScl && s.Rungs != null) foreach (var r in s.Rungs) yield return r; }
 
         /// <summary>把旧版工程文件的平铺内容（rungs / scl）迁入 Sections。</summary>
         internal void NormalizeSections()
@@ -61,9 +60,9 @@ namespace zenrelin.S7Simulator
             // Legacy rungs are kept only when no ladder section exists yet. Otherwise they are
             // dropped by the clearing below.
             if (_jsonRungs != null && FirstLad() == null)
-                Sections.Insert(0, new LsSection { Name = "程序区", Sem = NormalizeType(Type), Kind = "rungs", Rungs = _jsonRungs });
+                Sections.Insert(0, new LsSection { Lang = "lad", Name = "程序区", Rungs = _jsonRungs });
             if (_jsonScl != null && FirstScl(false) == null)
-                Sections.Add(new LsSection { Name = "程序区", Sem = "text", Source = _jsonScl });
+                Sections.Add(new LsSection { Name = "程序区", SclSource = _jsonScl });
             // Clearing makes repeat calls no-ops and keeps legacy fields from being written again.
             _jsonRungs = null; _jsonScl = null;
         }
@@ -87,17 +86,15 @@ namespace zenrelin.S7Simulator
             if (Type == "OB") return "OB" + Number + "_R" + (index + 1);
             return Type + Number + "_S" + (index + 1);
         }
-        /// <summary>规范化接口局部变量表：补缺省字段（Dir 默认 IN、AccessRo 按方向补缺省）。</summary>
+        /// <summary>规范化接口局部变量表：补缺省字段（Kind 默认 VAR_INPUT）。</summary>
         public void NormalizeVars()
         {
             if (LocalVars == null) LocalVars = new List<LsLocalVar>();
             for (int i = 0; i < LocalVars.Count; i++)
             {
                 var v = LocalVars[i];
-                // The match is case-sensitive, so "out", null or any unknown value becomes "IN".
-                v.Dir = (v.Dir == "OUT" || v.Dir == "INOUT" || v.Dir == "TEMP" || v.Dir == "CONST" || v.Dir == "RETURN") ? v.Dir : "IN";
-                // Only an empty AccessRo is filled; existing values are kept.
-                if (string.IsNullOrEmpty(v.AccessRo)) v.AccessRo = (v.Dir == "TEMP" || v.Dir == "CONST") ? "ready" : "yes";
+                // Case is ignored; null or any unknown value becomes "VAR_INPUT".
+                v.Kind = LsLocalVar.NormalizeKind(v.Kind);
             }
         }
         /// <summary>按名查接口变量（大小写不敏感）。</summary>
@@ -113,8 +110,8 @@ namespace zenrelin.S7Simulator
             // This mutates the source block as well, moving its legacy fields into Sections before
             // copying.
             NormalizeSections();
-            var s = JsonConvert.SerializeObject(this, LsJson.Settings);
-            var b = JsonConvert.DeserializeObject<LsBlock>(s, LsJson.Settings);
+            var s = JsonConvert.SerializeObject(this);
+            var b = JsonConvert.DeserializeObject<LsBlock>(s);
             b.NormalizeSections();
             return b;
         }
@@ -127,7 +124,7 @@ namespace zenrelin.S7Simulator
                 Name   = string.IsNullOrEmpty(name) ? "OB1" : name.Trim(),
                 Type   = NormalizeType(type),
                 Kind   = "rungs",
-                Sections = new List<LsSection> { new LsSection { Name = "程序区", Sem = NormalizeType(type), Kind = "rungs", Rungs = new List<LsRung> { new LsRung() } } },
+                Sections = new List<LsSection> { new LsSection { Lang = "lad", Name = "程序区", Rungs = new List<LsRung> { LsRung.Make(LsOutput.Make("coil", "", 0)) } } },
                 Number = 0,
             };
         }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace zenrelin.S7Simulator
 {
@@ -35,16 +33,16 @@ namespace zenrelin.S7Simulator
         public List<LsRung> Rungs
         {
             // Null when no LAD section exists, and the setter then does nothing.
-            get { var b = FirstLad(); return b == null ? null : b.Sections; }
-            set { var b = FirstLad(); if (b != null) b.Sections = value; }
+            get { var b = FirstLad(); return b == null ? null : b.Rungs; }
+            set { var b = FirstLad(); if (b != null) b.Rungs = value; }
         }
 
         /// <summary>首个梯形图块，无则 null。</summary>
         public LsSection FirstLad()
         {
-            // Sections must be non-null here; Kind is matched ignoring case.
+            // Sections must be non-null here; Lang is matched ignoring case.
             for (var i = 0; i < Sections.Count; i++)
-                if (string.Equals(Sections[i].Kind, LsSection.KindLad, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Sections[i].Lang, "lad", StringComparison.OrdinalIgnoreCase))
                     return Sections[i];
             return null;
         }
@@ -71,17 +69,14 @@ namespace zenrelin.S7Simulator
             MainObNumber = 0;
         }
 
-        /// <summary>空白工程（默认文档），含 100,000 元素网络。</summary>
+        /// <summary>空白工程（默认文档），主块 OB1 含一个空网络。</summary>
         public static LsProject CreateBlank()
         {
             var p = new LsProject();
             p.Name = "工程1";
             p.Sections = new List<LsSection>();
-            var b = new LsSection();
-            b.Name = "OB1"; b.Kind = LsSection.KindLad; b.Number = 1; p.Sections.Add(b);
-            var spans = new List<LsSpan>();
-            spans.Add(new LsSpan(100000));
-            var r = new LsRung(); r.Spans = spans; b.Sections.Add(r);
+            var b = LsSection.Lad(LsRung.Make(LsOutput.Make("coil", "", 0)));
+            b.Name = "OB1"; p.Sections.Add(b);
             // MainObName and MainObNumber both set, so MainLabel() returns "OB1".
             p.MainObName = "OB1"; p.MainObNumber = 1;
             return p;

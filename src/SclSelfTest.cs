@@ -56,6 +56,19 @@ namespace zenrelin.S7Simulator
                 if (before != 0 || rt.ReadVar(Bit("Q0.1")) != 1) throw new InvalidOperationException(before + "");
                 return "PT 500 ms: Q after 6 cycles of 100 ms";
             });
+            Check(list, "LsCompiler", () =>
+            {
+                var p = LsProject.CreateBlank();
+                p.Sections[0].Rungs.Add(LsRung.Make(LsOutput.Make("coil", "Q0.0", 0), LsStage.Single(LsItem.No("I0.0"))));
+                p.Sections.Add(new LsSection { Name = "SCL", SclSource = "IF I0.1 THEN\n  Q0.1 := TRUE;\nEND_IF;" });
+                var ok = LsCompiler.Compile(p, null);
+                if (!ok.Success) throw new InvalidOperationException(string.Join("; ", ok.Errors));
+                p.Sections[1].SclSource = "IF I0.1 THEN\n  Q0.1 := Nothing;\nEND_IF;";
+                var bad = LsCompiler.Compile(p, null);
+                // 梯形图两个梯级占第 1、2 行，SCL 的第 2 行是块内第 4 行
+                if (bad.Success || bad.Errors[0].Line != 4) throw new InvalidOperationException(bad.Errors.Count == 0 ? "no error" : bad.Errors[0].ToString());
+                return "compiled " + ok.Program.Blocks.Count + " block, error: " + bad.Errors[0];
+            });
             return list.ToArray();
         }
 

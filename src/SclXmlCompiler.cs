@@ -120,8 +120,8 @@ internal sealed class SclXmlCompiler
         c.Lex();
         var body = c.Run();
 
-        // Locals are indexed in creation order from 0, so a variable's index is its position in
-        // this list.
+        // Locals hold the declared and undeclared names in creation order, with the address
+        // variables the text uses among them as they are met.
         locals = c._locals;
         errors = c._errors;
         return body;
@@ -230,11 +230,12 @@ internal sealed class SclXmlCompiler
                 continue;
             }
 
-            // 标识符 / 关键字
-            if (char.IsLetter(c) || c == '_')
+            // 标识符 / 关键字（#局部变量、%地址；名字里的点连同后面的字母数字一起读，如 M0.0、Data.Speed）
+            if (char.IsLetter(c) || c == '_' || ((c == '#' || c == '%') && i + 1 < src.Length && char.IsLetter(src[i + 1])))
             {
                 int j = i + 1;
-                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '_'))
+                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '_'
+                                          || (src[j] == '.' && j + 1 < src.Length && char.IsLetterOrDigit(src[j + 1]))))
                     j++;
                 string word = src.Substring(i, j - i);
 
@@ -324,9 +325,9 @@ internal sealed class SclXmlCompiler
     /// <summary>
     /// Returns false only when no form matched. Text that begins with a TypePrefixes word returns
     /// true with value 0 even when the rest is not a number. A leading '-' is removed first and
-    /// reapplied at the end, so "-T#1h30m" gives -5400000.
+    /// reapplied at the end, so "-T#1h30m" gives -5400000. "S5T#2s" gives 2000 and "W#16#FF" 255.
     /// </summary>
-    private static bool TryParseNumber(string s, out double v)
+    internal static bool TryParseNumber(string s, out double v)
     {
         s = s.Trim();
         bool neg = s.StartsWith("-");
@@ -337,6 +338,10 @@ internal sealed class SclXmlCompiler
         {
             if (s.Length > prefix.Length && s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
+                // S5T# goes on to its duration branch below; W#, DW# and B# go on with the number
+                // after them (16#FF, 2#0101 or decimal).
+                if (prefix == "S5T#") break;
+                if (prefix == "W#" || prefix == "DW#" || prefix == "B#") { s = s.Substring(prefix.Length); break; }
                 string r = s.Substring(prefix.Length).TrimStart();
                 // T-prefixed '#' forms (T#, TIME#, TOD#, TIME_OF_DAY#) are durations in
                 // milliseconds. An unparsable body gives 0 but still returns true.
@@ -388,7 +393,7 @@ internal sealed class SclXmlCompiler
             s.StartsWith("S5T#", StringComparison.OrdinalIgnoreCase))
         {
             double dv;
-            if (TryParseTime(s.Length > 4 && s.StartsWith("S5T#", StringComparison.OrdinalIgnoreCase) ? s.Substring(5).TrimStart() : s.Substring(2).TrimStart(), out dv))
+            if (TryParseTime(s.Length > 4 && s.StartsWith("S5T#", StringComparison.OrdinalIgnoreCase) ? s.Substring(4).TrimStart() : s.Substring(2).TrimStart(), out dv))
             {
                 v = (neg ? -1 : 1) * dv;
                 return true;
@@ -693,8 +698,8 @@ internal sealed class SclXmlCompiler
             }
 
             // Only the REGION or ENDREGION word itself is consumed; the tokens after it are parsed
-            // as statements.
-            if (Is("REGION") || Is("ENDREGION"))
+            // as statements. A stray ';' (as after END_IF) is skipped, as ReadUntil does.
+            if (Is("REGION") || Is("ENDREGION") || Is(";"))
             {
                 Next();
                 continue;
@@ -707,11 +712,7 @@ internal sealed class SclXmlCompiler
                 body.Add(st);
         }
 
-        LogicVar returnVar;
-        // The return variable is the one named like the block, if the body used or declared it or
-        // an external carries that name; otherwise it is null.
-        _byName.TryGetValue(_blockName, out returnVar);
-        return new BlockStmt(body, returnVar, _blockName);
+        return new BlockStmt { Items = body };
     }
 
     // ---------- 声明块 ----------
@@ -898,7 +899,7 @@ internal sealed class SclXmlCompiler
             }
             var v = ExtractVar(lhs);
             if (v != null && rhs != null)
-                return new AssignStmt(v, rhs);
+                return new AssignStmt { Target = v, Value = rhs, Line = t.Line };
             return null;
         }
     }
@@ -918,7 +919,8 @@ internal sealed class SclXmlCompiler
             var thenBody = new List<LogicStmt>();
             ReadUntil(new[] { "ELSIF", "ELSE", "END_IF" }, thenBody);
 
-            var iff = new IfStmt(cond, thenBody, new List<IfStmt.Branch>(), new List<LogicStmt>());
+            var iff = new IfStmt { Condition = cond, ThenBody = thenBody, Line = Cur.Line };
+            var tail = iff;
             while (Is("ELSIF"))
             {
                 Next();
@@ -927,13 +929,15 @@ internal sealed class SclXmlCompiler
                     Error(Cur.Line, "ELSIF 语句缺少 THEN");
                 var branchBody = new List<LogicStmt>();
                 ReadUntil(new[] { "ELSIF", "ELSE", "END_IF" }, branchBody);
-                iff.ElseIfs.Add(new IfStmt.Branch(branchCond, branchBody));
+                var nested = new IfStmt { Condition = branchCond, ThenBody = branchBody };
+                AppendElse(tail, nested);
+                tail = nested;
             }
             if (Eat("ELSE"))
             {
                 var elseBody = new List<LogicStmt>();
                 ReadUntil(new[] { "END_IF" }, elseBody);
-                iff.Else = elseBody;
+                AppendElse(tail, elseBody);
             }
             if (Is("END_IF")) Next();
             else Error(Cur.Line, "IF 语句缺少 END_IF");
@@ -949,17 +953,17 @@ internal sealed class SclXmlCompiler
     private static void AppendElse(IfStmt target, LogicStmt nested)
     {
         if (nested is IfStmt)
-            target.Else = new List<LogicStmt> { nested };
+            target.ElseBody = new List<LogicStmt> { nested };
         else
-            target.Else = new List<LogicStmt> { nested };
+            target.ElseBody = new List<LogicStmt> { nested };
     }
 
     private static void AppendElse(IfStmt target, List<LogicStmt> body)
     {
         if (body.Count == 1 && body[0] is IfStmt)
-            target.Else = body;
+            target.ElseBody = body;
         else
-            target.Else = body;
+            target.ElseBody = body;
     }
 
     private LogicStmt ParseCase()
@@ -970,7 +974,7 @@ internal sealed class SclXmlCompiler
         // else body.
         Eat("OF");
 
-        var branches = new List<CaseStmt.Branch>();
+        var branches = new List<IfStmt>();
         List<LogicStmt> elseBody = null;
 
         while (!Is("END_CASE") && !AtEnd)
@@ -1008,12 +1012,19 @@ internal sealed class SclXmlCompiler
             // label that is not a numeric literal is not seen as a new branch.
             ReadUntil(new[] { "END_CASE", "ELSE" }, body, stopOnColon: true);
 
-            branches.Add(new CaseStmt.Branch(values, body));
+            // 本版本没有 CASE 语句：每个分支是一条 IF（选择量等于任一标签），依次接在前一条的 ELSE 里。
+            LogicExpr cond = null;
+            foreach (var value in values)
+                cond = cond == null ? Bin("=", selector, value) : Bin("OR", cond, Bin("=", selector, value));
+            branches.Add(new IfStmt { Condition = cond, ThenBody = body });
         }
 
         Eat("END_CASE");
 
-        return new CaseStmt(selector, branches, elseBody);
+        if (branches.Count == 0) return new BlockStmt { Items = elseBody ?? new List<LogicStmt>() };
+        if (elseBody != null) AppendElse(branches[branches.Count - 1], elseBody);
+        for (int i = branches.Count - 1; i > 0; i--) AppendElse(branches[i - 1], branches[i]);
+        return branches[0];
     }
 
     // 循环读语句直到遇到停止标记（用于 IF/CASE 体）
@@ -1055,6 +1066,11 @@ internal sealed class SclXmlCompiler
 
     private LogicExpr ParseExpr() => ParseOr();
 
+    // 本版本语句树的节点写法
+    private static ConstExpr Const(double v) => new ConstExpr { Value = v };
+    private static BinaryExpr Bin(string op, LogicExpr l, LogicExpr r) => new BinaryExpr { Op = op, Left = l, Right = r };
+    private static UnaryExpr Un(string op, LogicExpr e) => new UnaryExpr { Op = op, Operand = e };
+
     /// <summary>
     /// Precedence, from loosest: OR, XOR, AND, comparison, + and -, then * / MOD DIV, then power,
     /// then unary. Each binary level is left-associative, and a missing right operand becomes
@@ -1067,7 +1083,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseXor();
-            left = new BinaryExpr("OR", left, right == null ? (LogicExpr)new ConstExpr(0) : right);
+            left = Bin("OR", left, right == null ? (LogicExpr)Const(0) : right);
         }
         return left;
     }
@@ -1079,7 +1095,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseAnd();
-            left = new BinaryExpr("XOR", left, right == null ? (LogicExpr)new ConstExpr(0) : right);
+            left = Bin("XOR", left, right == null ? (LogicExpr)Const(0) : right);
         }
         return left;
     }
@@ -1091,7 +1107,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseCompare();
-            left = new BinaryExpr("AND", left, right == null ? (LogicExpr)new ConstExpr(0) : right);
+            left = Bin("AND", left, right == null ? (LogicExpr)Const(0) : right);
         }
         return left;
     }
@@ -1106,11 +1122,11 @@ internal sealed class SclXmlCompiler
             // chain.
             string op = Next().Upper;
             if (op == "!" && !Is("="))
-                return new UnaryExpr("NOT", left); // 单独 NOT
+                return Un("NOT", left); // 单独 NOT
             if (Is("=")) op += "=";
             var right = ParseAdd();
-            if (right == null) right = new ConstExpr(0);
-            left = new BinaryExpr(op, left, right);
+            if (right == null) right = Const(0);
+            left = Bin(op == "!=" ? "<>" : op == "=<" ? "<=" : op == "=>" ? ">=" : op, left, right);
         }
         return left;
     }
@@ -1122,8 +1138,8 @@ internal sealed class SclXmlCompiler
         {
             string op = Next().Text;
             var right = ParseMul();
-            if (right == null) right = new ConstExpr(0);
-            left = new BinaryExpr(op, left, right);
+            if (right == null) right = Const(0);
+            left = Bin(op, left, right);
         }
         return left;
     }
@@ -1136,8 +1152,8 @@ internal sealed class SclXmlCompiler
             // Upper text is used so 'mod' and 'div' reach the runtime as MOD and DIV.
             string op = Next().Upper;
             var right = ParsePow();
-            if (right == null) right = (LogicExpr)new ConstExpr(0);
-            left = new BinaryExpr(op, left, right);
+            if (right == null) right = (LogicExpr)Const(0);
+            left = Bin(op, left, right);
         }
         return left;
     }
@@ -1150,33 +1166,33 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseUnary();
-            left = new BinaryExpr("POW", left, right == null ? (LogicExpr)new ConstExpr(0) : right);
+            left = Bin("**", left, right == null ? (LogicExpr)Const(0) : right);
         }
         return left;
     }
 
     private LogicExpr ParseUnary()
     {
-        if (AtEnd) return new ConstExpr(0);
+        if (AtEnd) return Const(0);
 
         var t = Cur;
         if (t.Kind == K.Op && t.Text == "-")
         {
             Next();
             var r = ParseUnary();
-            return r == null ? (LogicExpr)new ConstExpr(0) : new UnaryExpr("-", r);
+            return r == null ? (LogicExpr)Const(0) : Un("NEG", r);
         }
         if (t.Kind == K.Op && t.Text == "+")
         {
             Next();
-            return ParseUnary() ?? new ConstExpr(0);
+            return ParseUnary() ?? Const(0);
         }
         // '!' is accepted as NOT.
         if (Is("NOT") || Is("!"))
         {
             Next();
             var r = ParseUnary();
-            return r == null ? (LogicExpr)new ConstExpr(0) : new UnaryExpr("NOT", r);
+            return r == null ? (LogicExpr)Const(0) : Un("NOT", r);
         }
 
         return ParsePrimary();
@@ -1184,7 +1200,7 @@ internal sealed class SclXmlCompiler
 
     private LogicExpr ParsePrimary()
     {
-        if (AtEnd) return new ConstExpr(0);
+        if (AtEnd) return Const(0);
 
         var t = Cur;
 
@@ -1195,7 +1211,7 @@ internal sealed class SclXmlCompiler
             // Unparsable numeric text becomes 0.
             TryParseNumber(t.Text, out v);
             Next();
-            return new ConstExpr(v);
+            return Const(v);
         }
 
         // 字符串字面量
@@ -1203,7 +1219,7 @@ internal sealed class SclXmlCompiler
         {
             // String literals evaluate to 0, and their text is not kept.
             Next();
-            return new ConstExpr(0);
+            return Const(0);
         }
 
         // 括号
@@ -1213,14 +1229,14 @@ internal sealed class SclXmlCompiler
             var e = ParseExpr();
             // A missing ')' is tolerated.
             Eat(")");
-            return e != null ? e : new ConstExpr(0);
+            return e != null ? e : Const(0);
         }
 
         // TRUE / FALSE
         if (t.Kind == K.Kw)
         {
-            if (t.Upper == "TRUE") { Next(); return new ConstExpr(1); }
-            if (t.Upper == "FALSE") { Next(); return new ConstExpr(0); }
+            if (t.Upper == "TRUE") { Next(); return Const(1); }
+            if (t.Upper == "FALSE") { Next(); return Const(0); }
 
             // 类型转换：INT#x / REAL#x / BOOL#1 / DINT#12345
             foreach (var prefix in new[] { "BOOL#", "INT#", "DINT#", "REAL#", "DWORD#", "WORD#", "BYTE#", "LREAL#" })
@@ -1230,17 +1246,17 @@ internal sealed class SclXmlCompiler
                     Next();
                     double dv;
                     string rest = t.Text.Substring(prefix.Length).Trim();
-                    if (prefix == "BOOL#") return new ConstExpr(rest.Trim() == "1" ? 1 : 0);
+                    if (prefix == "BOOL#") return Const(rest.Trim() == "1" ? 1 : 0);
                     if (double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out dv))
-                        return new ConstExpr(dv);
-                    return new ConstExpr(0);
+                        return Const(dv);
+                    return Const(0);
                 }
             }
 
             // 其它关键字 → 当 0 处理
             Next();
             // Any other keyword, such as a stray THEN, is consumed and read as 0.
-            return new ConstExpr(0);
+            return Const(0);
         }
 
         // 标识符 / 成员访问 / 变量
@@ -1249,9 +1265,8 @@ internal sealed class SclXmlCompiler
             string text = t.Text;
 
             // 支持 "db1.ar[i].var" "q0.0" "#i" "#local_var" "varname"
-            LogicVar v = ResolveVar(t, null);
-            // ResolveVar runs before the '(' check, so a called function's name is still
-            // registered as a variable.
+            // A called function's name is not resolved as a variable.
+            LogicVar v = _pos + 1 < _toks.Count && _toks[_pos + 1].Text == "(" ? null : ResolveVar(t, null);
             Next();
 
             // 函数调用
@@ -1267,15 +1282,15 @@ internal sealed class SclXmlCompiler
                     else if (Is(")")) { depth--; if (depth == 0) { Next(); break; } }
                     if (!Is(")") || depth > 0) Next();
                 }
-                return new ConstExpr(0);
+                return Const(0);
             }
 
-            return v;
+            return new VarExpr { Var = v };
         }
 
         // 未知 token → 跳过
         Next();
-        return new ConstExpr(0);
+        return Const(0);
     }
 
     // ---------- 变量解析 ----------
@@ -1283,7 +1298,7 @@ internal sealed class SclXmlCompiler
     /// <summary>从 LogicExpr 提取 LogicVar，用于赋值左值。</summary>
     private static LogicVar ExtractVar(LogicExpr e)
     {
-        if (e is LogicVar lv) return lv;
+        if (e is VarExpr lv) return lv.Var;
         if (e is ConstExpr) return null;
         if (e is UnaryExpr u) return ExtractVar(u.Operand);
         return null;
@@ -1303,6 +1318,16 @@ internal sealed class SclXmlCompiler
         // 1) 去掉地址前缀 #
         bool isAddr = text.StartsWith("#");
         if (isAddr) text = text.Substring(1);
+
+        // 本版本：已绑定的名字、外部变量（监视表、块接口、DB 成员）或绝对地址（M0.0、%I0.0、DB1.INT.0）。
+        // 新遇到的地址在本段共用一个变量；用到的地址变量随 locals 交给调用方。
+        var hit = _byName.TryGetValue(text, out var known) ? known : ExternalVars.ResolveStrict(_external, text.TrimStart('%'));
+        if (hit != null)
+        {
+            if (hit.Address != null && !_external.Contains(hit)) _external.Add(hit);
+            if (hit.Address != null && !_locals.Contains(hit)) _locals.Add(hit);
+            return hit;
+        }
 
         // 2) 去掉 db1. / gdb0. 前缀（GLOBAL DB 地址）
         if (text.StartsWith("db", StringComparison.OrdinalIgnoreCase)
@@ -1394,9 +1419,8 @@ internal sealed class SclXmlCompiler
 
         LogicVar vRoot;
 
-        // Both paths bind the base name the same way. They differ only in how a '#' prefix sets
-        // REF: here as the type of a newly created variable, below by overwriting DeclType on
-        // whatever variable was found.
+        // Both paths bind the base name the same way. A '#' prefix makes the type of a newly
+        // created address variable REF.
         if (isAddrBase)
         {
             // 地址变量：直接查找或创建（不带 chain）
@@ -1408,15 +1432,13 @@ internal sealed class SclXmlCompiler
         {
             // 普通标识符（SCL 变量/FB 实例/GLOBAL DB 成员/结构体）
             vRoot = FindOrCreate(baseName, type, "TEMP");
-            if (isAddr)
-                vRoot.DeclType = "REF";
         }
 
         // 8) 附加 chain（index 先，member 后，与存储层约定一致）
         foreach (var idx in indexChain)
         {
-            var idxExpr = ParseSimpleExpr(idx);
-            vRoot.Chain.Add(idxExpr);
+            // 本版本的变量没有下标：下标只解析（其中的变量照样检查）。
+            ParseSimpleExpr(idx);
         }
         foreach (var mn in memberNames)
         {
@@ -1456,26 +1478,25 @@ internal sealed class SclXmlCompiler
                 double v1, v2;
                 bool ok1 = double.TryParse(e1, NumberStyles.Float, CultureInfo.InvariantCulture, out v1);
                 bool ok2 = double.TryParse(e2, NumberStyles.Float, CultureInfo.InvariantCulture, out v2);
-                if (ok1 && ok2) return new ConstExpr(v1 >= v2 ? v1 : v2);
+                if (ok1 && ok2) return Const(v1 >= v2 ? v1 : v2);
             }
         }
 
         // 常量（整数）
         double v;
         if (double.TryParse(token, out v))
-            return new ConstExpr(v);
+            return Const(v);
 
         // 变量/地址引用
-        return ResolveVar(new Tok { Kind = K.Ident, Text = token, Upper = token.ToUpperInvariant() }, null);
+        return new VarExpr { Var = ResolveVar(new Tok { Kind = K.Ident, Text = token, Upper = token.ToUpperInvariant() }, null) };
     }
 
     /// <summary>解析成员访问 .var_name</summary>
     private LogicVar ResolveMember(LogicVar owner, string member)
     {
-        // The member variable is named after the owner's UDTTypeName, falling back to DeclType and
-        // then "UDT", so owners of the same type share it. Two owners of type Motor both resolve
-        // .speed to __V__Motor.speed. It is always created as DINT.
-        return FindOrCreate("__V__" + (owner.UDTTypeName ?? owner.DeclType ?? "UDT")
+        // This version's variables carry no type name, so every owner shares __V__UDT.member. It
+        // is always created as DINT.
+        return FindOrCreate("__V__UDT"
                              + "." + member,
                             "DINT", "TEMP");
     }
@@ -1485,8 +1506,8 @@ internal sealed class SclXmlCompiler
     private LogicVar FindOrCreate(string name, string type, string kind)
     {
         // Resolution order: an existing binding, then an external with that name (for undeclared
-        // names only), then a new local. New variables take the next index in _locals, so indexes
-        // run consecutively from 0; externals take no slot.
+        // names only), then a new local. New variables are appended to _locals; externals found
+        // here are not.
         if (_byName.TryGetValue(name, out var v)) return v;
 
         // 外部变量（FB 实例、GLOBAL DB）：如果未声明过，使用外部提供的变量
@@ -1506,12 +1527,14 @@ internal sealed class SclXmlCompiler
         // Declared names become LOCAL, and names first seen in the body become TEMP.
         if (_declared.Contains(name))
         {
-            res = new LogicVar(_locals.Count, name, type, "LOCAL");
+            res = new LogicVar { Name = name, Type = LsCompiler.ParseLocalType(type), Kind = "LOCAL" };
             _locals.Add(res);
         }
         else
         {
-            res = new LogicVar(_locals.Count, name, type, "TEMP");
+            // 没有声明、也不是外部变量或地址：未知变量。
+            Error(Cur.Line, "未知变量: " + Cur.Text);
+            res = new LogicVar { Name = name, Type = LsCompiler.ParseLocalType(type), Kind = "TEMP" };
             _locals.Add(res);
         }
         _byName[name] = res;

@@ -25,10 +25,10 @@ namespace zenrelin.S7Simulator
             {
                 // Matching is a case-insensitive ordinal substring test. A null address or comment
                 // counts as no match, and the comment is checked only when the address misses.
-                bool hit = it.AddressText != null &&
-                           it.AddressText.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0;
-                if (!hit && it.Comment != null &&
-                    it.Comment.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
+                bool hit = it.Address != null &&
+                           it.Address.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0;
+                if (!hit && it.Remark != null &&
+                    it.Remark.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
                     hit = true;
                 if (hit)
                     o.Add(it);

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace zenrelin.S7Simulator.Tests
+{
+    public class LadderEditorTests : IDisposable
+    {
+        private readonly Form _form = new Form { Width = 1000, Height = 600 };
+        private readonly LadderEditorControl _ed = new LadderEditorControl { Dock = DockStyle.Fill };
+        private int _changed;
+
+        public LadderEditorTests()
+        {
+            _ed.Changed += () => _changed++;
+            _form.Controls.Add(_ed);
+            _form.Show();
+        }
+
+        public void Dispose() { _form.Dispose(); }
+
+        private static T Get<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private void Click(string button) { Get<Button>(_ed, button).PerformClick(); }
+
+        /// <summary>A click on the canvas; the first rung's main row is at y 70, its stage i at x 110 + 96 i.</summary>
+        private void ClickCanvas(int x, int y)
+        {
+            _ed.GetType().GetMethod("Canvas_MouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(_ed, new object[] { Get<Panel>(_ed, "_canvas"), new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
+        private LsRung Rung { get { return _ed.Project.Sections[0].Rungs[0]; } }
+
+        private static string Json(object o) { return JsonConvert.SerializeObject(o); }
+
+        private void Load(params LsStage[] stages)
+        {
+            var p = LsProject.CreateBlank();
+            p.Sections[0].Rungs[0].Stages.AddRange(stages);
+            _ed.LoadLadderJson(Json(p));
+        }
+
+        [Fact]
+        public void ToolbarCommandsEditTheRungAndUndoRedoRestoreIt()
+        {
+            ClickCanvas(20, 70);                 // the rung number selects the whole rung
+            Click("_btnNO");
+            Click("_btnAddBranch");
+            Click("_btnNC");
+            Click("_btnTON");
+            string built = _ed.SaveJson();
+            Assert.Equal(Json(new List<LsStage> { LsStage.Parallel(LsItem.No(""), LsItem.No("")), LsStage.Single(LsItem.Nc("")) }), Json(Rung.Stages));
+            Assert.Equal("TON", Rung.Out.A);
+            Assert.Equal(new[] { "PT", "Q", "ET" }, Rung.Out.Args.Select(a => a.Name));
+
+            ClickCanvas(110, 130);               // the lower contact of the parallel stage
+            Click("_btnDelete");
+            Assert.Equal(Json(new List<LsStage> { LsStage.Parallel(LsItem.No("")), LsStage.Single(LsItem.Nc("")) }), Json(Rung.Stages));
+            string deleted = _ed.SaveJson();
+            Assert.Equal(5, _changed);
+
+            SendKeys(Keys.Control | Keys.Z);
+            Assert.Equal(built, _ed.SaveJson());
+            SendKeys(Keys.Control | Keys.Y);
+            Assert.Equal(deleted, _ed.SaveJson());
+            Assert.Equal(7, _changed);
+        }
+
+        private void SendKeys(Keys keys)
+        {
+            var m = new Message();
+            _ed.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_ed, new object[] { m, keys });
+        }
+
+        [Fact]
+        public void AStageInsertedInsideASpanWidensItAndOneAfterItDoesNot()
+        {
+            Load(LsStage.Single(LsItem.No("I0.0")), LsStage.Single(LsItem.No("I0.1")), LsStage.Single(LsItem.No("I0.2")));
+            Rung.Spans = new List<LsSpan> { LsSpan.Make(0, 1, LsItem.No("M0.0")) };
+            _ed.LoadLadderJson(_ed.SaveJson());
+            ClickCanvas(110 + 96, 70);           // stage 1, the span's last stage
+            Click("_btnNC");
+            Assert.Equal(new[] { 0, 1 }, new[] { Rung.Spans[0].From, Rung.Spans[0].To });
+            ClickCanvas(110, 70);                // stage 0, inside the span
+            Click("_btnNC");
+            Assert.Equal(new[] { 0, 2 }, new[] { Rung.Spans[0].From, Rung.Spans[0].To });
+            Assert.Equal(new[] { "I0.0", "", "I0.1", "", "I0.2" }, Rung.Stages.Select(s => s.Items[0].A));
+        }
+
+        [Fact]
+        public void BranchesAreAddedAndDeletedAtTheSelection()
+        {
+            Load(LsStage.Single(LsItem.No("I0.0")));
+            ClickCanvas(110, 70);
+            Click("_btnAddBranch");              // a contact gets a parallel contact
+            Assert.True(Rung.Stages[0].IsParallel);
+            Click("_btnDelBranch");
+            Assert.Equal("single", Rung.Stages[0].Kind);
+            Assert.Single(Rung.Stages[0].Items);
+            ClickCanvas(20, 70);
+            Click("_btnAddBranch");              // a whole rung gets a parallel output
+            Assert.Equal(2, Rung.OutputCount);
+            Click("_btnDelBranch");              // the new output stays selected
+            Assert.Equal(1, Rung.OutputCount);
+        }
+
+        [Fact]
+        public void AnOperandChosenInTheDialogSetsTheContactAndANewAddressBecomesAVariable()
+        {
+            _ed.SetExternalVars(new List<WatchItem> { new WatchItem { Name = "Start", Address = "I0.0", DataType = S7DataType.Bool } });
+            var created = new List<WatchItem>();
+            _ed.VariableCreated += created.Add;
+            Load(LsStage.Single(LsItem.No("")), LsStage.Single(LsItem.No("")));
+            ClickCanvas(110, 70);
+            WithDialog(f => { Get<TextBox>(f, "_txtAddr").Text = "I0.0"; Get<Button>(f, "_btnOk").PerformClick(); }, () => SendKeys(Keys.Enter));
+            ClickCanvas(110 + 96, 70);
+            WithDialog(f => { Get<TextBox>(f, "_txtAddr").Text = "M2.3"; Get<Button>(f, "_btnOk").PerformClick(); }, () => SendKeys(Keys.Enter));
+            Assert.Equal(new[] { "Start", "M2_3" }, Rung.Stages.Select(s => s.Items[0].A));
+            var w = Assert.Single(created);
+            Assert.Equal("M2.3", w.Address);
+            Assert.Equal(S7DataType.Bool, w.DataType);
+        }
+
+        [Fact]
+        public void TheAddressDialogRefusesABadAddressAndANameUsedElsewhere()
+        {
+            using (var d = new LadderAddressDialog())
+            {
+                d.Init(new List<WatchItem> { new WatchItem { Name = "Start", Address = "I0.0" } }, "");
+                var ok = Get<Button>(d, "_btnOk");
+                Get<TextBox>(d, "_txtAddr").Text = "X9";
+                Assert.False(ok.Enabled);
+                Get<TextBox>(d, "_txtAddr").Text = "M0.0";
+                Get<TextBox>(d, "_txtName").Text = "Start";
+                Assert.False(ok.Enabled);
+                Get<TextBox>(d, "_txtName").Text = "Lamp";
+                Assert.True(ok.Enabled);
+            }
+        }
+
+        [Fact]
+        public void DataBlockMembersGetStandardOffsets()
+        {
+            var db = new LsDataBlock { Name = "Data", Number = 3, Members = new List<LsDbMember>() };
+            foreach (var t in new[] { "BOOL", "BOOL", "INT", "BYTE", "REAL", "ARRAY[1..10] OF BOOL", "INT" })
+                db.Members.Add(new LsDbMember { Name = "m" + db.Members.Count, Type = t });
+            typeof(LadderEditorControl).GetMethod("DbAssign", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { db });
+            Assert.Equal(new[] { "0.0", "0.1", "2.0", "4.0", "6.0", "10.0", "12.0" }, db.Members.Select(m => m.Offset + "." + m.Bit));
+            Assert.Equal("DB3.0.1", db.Members[1].Address);
+        }
+
+        /// <summary>Runs fill on the next modal dialog that opens, while act shows it.</summary>
+        private static void WithDialog(Action<Form> fill, Action act)
+        {
+            var t = new Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                if (f == null) return;
+                t.Dispose();
+                fill(f);
+            };
+            t.Start();
+            act();
+        }
+    }
+}

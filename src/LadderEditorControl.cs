@@ -370,6 +370,7 @@ namespace zenrelin.S7Simulator
             FillBlockBar();
             SizeCanvas();
             ShowMsg(text, false);
+            RaiseBlockListChanged();
             RaiseChanged();
         }
 
@@ -1062,6 +1063,9 @@ namespace zenrelin.S7Simulator
                 {
                     sl.CodeY = y + 4;
                     sl.CodeH = Math.Max(3, sec == _sclInlineSec ? _sclInlineLines : LineCount(sec.SclSource)) * SclLineH + 8;
+                    // The code area has no scroll bars of its own: the canvas is as wide as the longest line.
+                    foreach (var line in (sec.SclSource ?? "").Split('\n'))
+                        right = Math.Max(right, NumW + 80 + (int)AnnoG().MeasureString(line, SclEditFont).Width);
                     y = sl.CodeY + sl.CodeH + 4;
                 }
                 else if (rungs == 0) { sl.CodeY = y; sl.CodeH = 34; y += 34; }
@@ -1263,7 +1267,7 @@ namespace zenrelin.S7Simulator
             if (sl.Folded) return;
             if (sec.IsScl) { PaintScl(g, L, sl); return; }
             if (sl.Rungs.Count == 0)
-                using (var b = new SolidBrush(CSub)) g.DrawString("（空程序段：用“添加梯级”加入梯级）", FUi, b, new Rectangle(NumW, sl.CodeY, L.W - NumW, sl.CodeH), PinLeft);
+                using (var b = new SolidBrush(CSub)) g.DrawString("（空程序段：用“添加梯级”加入梯级）", FSub, b, new Rectangle(NumW, sl.CodeY, L.W - NumW, sl.CodeH), PinLeft);
             foreach (var rl in sl.Rungs) PaintRung(g, L, rl);
         }
 
@@ -1284,7 +1288,7 @@ namespace zenrelin.S7Simulator
                     g.DrawString(lines[i], SclEditFont, txt, r.X + 40, y);
                 }
             if (src.Length == 0)
-                using (var b = new SolidBrush(CSub)) g.DrawString("（点击输入 SCL 程序）", FUi, b, r.X + 60, r.Y + 4);
+                using (var b = new SolidBrush(CSub)) g.DrawString("（点击输入 SCL 程序）", FSub, b, r.X + 60, r.Y + 4);
         }
 
         private bool Flow(string key)
@@ -1650,12 +1654,14 @@ namespace zenrelin.S7Simulator
             using (var line = new Pen(CLine))
             using (var text = new SolidBrush(CLabel))
             using (var sub = new SolidBrush(CSub))
+            using (var active = new SolidBrush(CHeadBgActive))
+            using (var section = new SolidBrush(CHeadBg))
                 for (int i = 0; i < rows.Count; i++)
                 {
                     var r = rows[i];
                     int ry = y + (i + 1) * DbRowH;
                     var rr = new Rectangle(x0, ry, DbTableW(), DbRowH);
-                    g.FillRectangle(i == _dbSelRow ? new SolidBrush(CHeadBgActive) : r.IsSection ? new SolidBrush(CHeadBg) : Brushes.White, rr);
+                    g.FillRectangle(i == _dbSelRow ? active : r.IsSection ? section : Brushes.White, rr);
                     g.DrawLine(line, rr.X, rr.Bottom - 1, rr.Right, rr.Bottom - 1);
                     x = x0;
                     var cells = new[] { r.LineNo > 0 ? r.LineNo.ToString() : "", r.Name, r.Type ?? "",
@@ -1969,7 +1975,7 @@ namespace zenrelin.S7Simulator
             b.Cursor = Cursors.Hand;
             _tips.SetToolTip(b, tip);
             parent.Controls.Add(b);
-            pos += vertical ? 30 : 30;
+            pos += 30;
         }
 
         private void TextBtn(Button b, ref int pos, string text, int width, string tip)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -40,6 +41,7 @@ namespace zenrelin.S7Simulator
         private readonly TabControl _bottom = new TabControl { Dock = DockStyle.Bottom, Height = 230 };
         private readonly ClientListControl _clients = new ClientListControl();
         private readonly PacketLogControl _packets = new PacketLogControl();
+        private readonly LogicEditorControl _logic = new LogicEditorControl();
 
         public FrmMain()
         {
@@ -91,7 +93,8 @@ namespace zenrelin.S7Simulator
             _work.Controls.Add(_watch);
             // 仿真规则：面板编辑规则，ScanScheduler 周期驱动 SimEngine 写入 _memory
             _engine = new SimEngine(_memory, () => _config.UseS7StringHeader);
-            _runtime = new PlcRuntime(_memory);
+            _logic.Init(_memory);
+            _runtime = _logic.GetRuntime();
             _scheduler = new ScanScheduler(_engine, _runtime);
             _rules.WatchSource = () => _config.WatchItems;
             _rules.SetRules(_config.Rules);
@@ -105,6 +108,25 @@ namespace zenrelin.S7Simulator
             _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); _rules.RefreshRuntime(); };
             _uiTimer.Start();
             Disposed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
+            // PLC 逻辑：工作区分页，监控表与规则一页，逻辑编辑器一页；运行/停止与扫描周期交给 ScanScheduler
+            var tabs = new TabControl { Dock = DockStyle.Fill };
+            tabs.TabPages.Add("监控与规则"); tabs.TabPages.Add("PLC 逻辑");
+            while (_work.Controls.Count > 0) tabs.TabPages[0].Controls.Add(_work.Controls[0]);
+            tabs.TabPages[1].Controls.Add(_logic);
+            _work.Controls.Add(tabs);
+            _logic.Status += SetStatus;
+            _logic.RequestRun = on => _scheduler.SetLogicEnabled(on);
+            _logic.RequestScanInterval = ms => _scheduler.SetInterval(ms);
+            _logic.VariableAdded += w => _watch.AddVariable(w, out string _);
+            _logic.SourceChanged += () => CollectProject();
+            _watch.ItemsChanged += () => _logic.SetExternalVars(_config.WatchItems);
+            _rules.RulesChanged += () => _logic.SetOccupiedKeys(RuleKeys());
+            _logic.SetIntelliSense(_config.LogicIntelliSense);
+            _logic.SetExternalVars(_config.WatchItems);
+            _logic.SetOccupiedKeys(RuleKeys());
+            _logic.LoadProgram(_config.LogicSource, _config.LogicScanMs, _config.LogicEnabled, _config.LadderJson, _config.LogicMode, _config.LogicMonitoring);
+            FormClosing += (s, e) => { if (_projectPath != null) SaveProject(_projectPath); };
+            Disposed += (s, e) => _logic.Shutdown();
             // 项目：新建 / 编辑 / 打开 / 保存；启动时再打开上次的项目
             var mnuProject = new ToolStripMenuItem("项目(&P)");
             mnuProject.DropDownItems.Add("新建(&N)...", null, (s, e) => NewProject());
@@ -122,8 +144,8 @@ namespace zenrelin.S7Simulator
             _watch.SetItems(_config.WatchItems = p.WatchItems);
             _rules.SetRules(_config.Rules = p.Rules);
             _engine.SetRules(_config.Rules);
-            _config.LogicSource = p.LogicSource; _config.LogicScanMs = p.LogicScanMs; _config.LogicEnabled = p.LogicEnabled;
-            _config.LadderJson = p.LadderJson; _config.LogicMode = p.LogicMode; _config.LogicMonitoring = p.LogicMonitoring;
+            _logic.SetExternalVars(p.WatchItems); _logic.SetOccupiedKeys(RuleKeys()); _logic.Stop();
+            _logic.LoadProgram(p.LogicSource, p.LogicScanMs, p.LogicEnabled, p.LadderJson, p.LogicMode, p.LogicMonitoring);
             _project = p;
             _config.LastProjectPath = _projectPath = path;
             Text = p.Name + " - S7 Simulator";
@@ -134,9 +156,17 @@ namespace zenrelin.S7Simulator
         {
             _project.WatchItems = _watch.GetItems();
             _project.Rules = _rules.GetRules();
-            _project.LogicSource = _config.LogicSource; _project.LogicScanMs = _config.LogicScanMs; _project.LogicEnabled = _config.LogicEnabled;
-            _project.LadderJson = _config.LadderJson; _project.LogicMode = _config.LogicMode; _project.LogicMonitoring = _config.LogicMonitoring;
+            _project.LogicSource = _logic.GetSource(); _project.LogicScanMs = _logic.GetScanIntervalMs(); _project.LogicEnabled = _logic.IsLogicRunning();
+            _project.LadderJson = _logic.GetLadderJson(); _project.LogicMode = _logic.GetMode(); _project.LogicMonitoring = _logic.IsMonitoring();
             return _project;
+        }
+
+        /// <summary>仿真规则写的地址键：逻辑程序也用到时标为冲突。</summary>
+        private List<string> RuleKeys()
+        {
+            var keys = new List<string>();
+            foreach (SimRule r in _rules.GetRules()) keys.Add(S7Address.TryParse(r.Address, out S7Address a, out string _) ? LogicTypes.Key(a) : r.Address);
+            return keys;
         }
 
         /// <summary>新建项目：默认的监控项与规则。</summary>

@@ -323,6 +323,15 @@ namespace zenrelin.S7Simulator
             _canvas.Invalidate();
         }
 
+        /// <summary>切换到名为 name 的块（主块或 OB/FB/FC）；没有这个块时返回 false。</summary>
+        public bool ShowBlock(string name)
+        {
+            int i = _project.Blocks == null ? -1 : _project.Blocks.FindIndex(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (i < 0 && !string.Equals(name, _project.MainLabel(), StringComparison.OrdinalIgnoreCase)) return false;
+            _cboBlock.SelectedIndex = i + 1;
+            return true;
+        }
+
         /// <summary>视图尺寸变化后重排画布与行内 SCL 编辑框。</summary>
         public void RestoreViewState()
         {

@@ -32,7 +32,6 @@ namespace zenrelin.S7Simulator
         private Image _monIconOff;
         private PlcRuntime _runtime;
         private System.Windows.Forms.Timer _highlightTimer;
-        private string[] _lastValues;
         private volatile bool _shuttingDown;
         private readonly List<int> _errorLines = new List<int>();
         private readonly List<string> _errorBlocks = new List<string>();
@@ -60,7 +59,6 @@ namespace zenrelin.S7Simulator
         private bool _inserting;          // 程序化插入补全中(抑制变更事件触发再弹出)
         public Action<bool> RequestRun;
         public Action<int> RequestScanInterval;
-        private bool _blockBarLoading;
 
         private Panel _bar;
         private ComboBox _cboMode;
@@ -71,10 +69,6 @@ namespace zenrelin.S7Simulator
         private Label _lblScan;
         private NumericUpDown _numScan;
         private Label _lblState;
-        private ComboBox _cboBlock;
-        private Button _btnAddBlock;
-        private Button _btnDelBlock;
-        private Button _btnCALL;
         private Panel _sclPanel;
         private RichTextBox _txtSource;
         private Panel _side;
@@ -103,8 +97,6 @@ namespace zenrelin.S7Simulator
         {
             InitializeComponent();
             BindEvents();
-            // ===== 块编辑按钮条化 =====
-            BindBlockBar();
         }
 
         // ---------------- 资源释放(各 SclDesigner tab 都源自本控件) ----------------
@@ -120,7 +112,8 @@ namespace zenrelin.S7Simulator
 
         public void Init(PlcMemory memory)
         {
-            _runtime = new PlcRuntime { Memory = memory };
+            _runtime = new PlcRuntime(memory);
+            _ladder.SetRuntime(_runtime);
         }
 
         public PlcRuntime GetRuntime() { return _runtime; }
@@ -134,7 +127,7 @@ namespace zenrelin.S7Simulator
         public int GetScanIntervalMs() => (int)_numScan.Value;
         public int GetMode() => _cboMode.SelectedIndex; // 保留 API；块模式下无意义
         public bool IsMonitoring() => _monitoring;
-        public bool IsLogicRunning() => _runtime != null && _runtime.Running;
+        public bool IsLogicRunning() => _runtime != null && _runtime.IsRunning;
 
         public void LoadProgram(string source, int scanMs, bool autoRun, string ladderJson, int mode, bool monitoring)
         {
@@ -154,15 +147,9 @@ namespace zenrelin.S7Simulator
             // Cleared so that SetExternalVars and SetOccupiedKeys do not recompile until Compile
             // below has run and set it from its result.
             _compiled = false;
-            // 恢复块编辑保存的"当前块/光标位置"(须在 SetSource 之前，以免被默认值覆盖)
-            if (_ladder != null) _ladder.RestoreViewState(ladderJson);
-            _ladder.SetSource(MitsubishiLadderProject.Default());
-            if (_ladder != null && MitsubishiLadderProject.IsMitsubishi(ladderJson))
-            {
-                _ladder.LoadLadderJson(ladderJson); // 日系 JSON(GX Works3 MDB 派生)覆盖默认
-                _sclPanel.Visible = false;
-                _ladderPanel.Visible = true;
-            }
+            _txtSource.Text = source ?? "";
+            _cboMode.SelectedIndex = mode == 1 ? 1 : 0;
+            _ladder.LoadLadderJson(ladderJson);
             Compile(false);
             if (autoRun && _runtime != null) StartRun();
             SetMonitoring(monitoring);
@@ -182,6 +169,8 @@ namespace zenrelin.S7Simulator
                 var v = LogicVar.From(w);
                 if (v != null) _external.Add(v);
             }
+            _ladder.SetExternalVars(_watchItems);
+            _tipPoolDirty = true;
             RebuildVarGrid();
             // 自动编译：地址表/外部变量变化后立即重编译
             if (_compiled) Compile(false);
@@ -245,7 +234,7 @@ namespace zenrelin.S7Simulator
         public void SetSideFolded(bool folded)
         {
             _sideFolded = folded;
-            _btnFold.Text = folded ? "收起" : "展开";
+            _btnFold.Text = folded ? "展开" : "收起";
             ApplySideFold();
         }
         #endregion
@@ -261,13 +250,16 @@ namespace zenrelin.S7Simulator
             _cboMode.SelectedIndexChanged += (_, __) => ApplyMode();
             // Highlight is skipped while it is already running. An open completion list is
             // refreshed without forcing, so typing never opens a new one.
-            _txtSource.TextChanged += (_, __) => { if (!_highlighting) { Highlight(); } if (_tip != null && _tip.Visible) ShowCompletion(false); RaiseSourceChanged(); };
-            _ladder.SourceChanged += RaiseSourceChanged;
+            _txtSource.TextChanged += (_, __) => { _tipPoolDirty = true; if (!_highlighting) { Highlight(); } if (_tip != null && _tip.Visible) ShowCompletion(false); RaiseSourceChanged(); };
+            _ladder.Changed += RaiseSourceChanged;
+            _ladder.VariableCreated += w => { var h = VariableAdded; if (h != null) h(w); };
             _txtSource.KeyDown += TxtSource_KeyDown;
             _txtSource.Leave += TxtSource_Leave;
             _numScan.ValueChanged += (_, __) => { var h = RequestScanInterval; if (h != null) h((int)_numScan.Value); };
             _lstErrors.DoubleClick += (_, __) => JumpToSelectedError();
             _btnFold.Click += (_, __) => ToggleSideFold();
+            // 运行中刷新变量值与能流
+            _highlightTimer.Tick += (_, __) => { RebuildVarGrid(); _ladder.RefreshActiveStates(); };
         }
 
         private void TxtSource_KeyDown(object sender, KeyEventArgs e)
@@ -315,18 +307,17 @@ namespace zenrelin.S7Simulator
         {
             if (!IsIntelliSenseEnabled()) return;
             if (_highlighting || _inserting) return;
-            // The pool is built lazily and stays fixed for whichever view is visible at that
-            // moment, because withPou is read then.
-            if (_tipPool == null)
+            // The pool is built lazily and rebuilt after the text or the external variables change
+            // (the text's declared names are part of it).
+            string text = _txtSource.Text ?? "";
+            if (_tipPool == null || _tipPoolDirty)
             {
-                bool withPou = _sclPanel.Visible; // 仅 SCL 视图注入样板 POU(梯形图块编辑无 POU 样板)
-                    _tipPool = SclIntellisense.BuildPool(withPou);
+                _tipPool = SclCompletion.Build(_external, text);
                 _tipPoolDirty = false;
             }
-            string text = _txtSource.Text ?? "";
-            int pos = _txtSource.SelectionStart;
-            var items = SclIntellisense.BuildCompletionList(text, pos, _tipPool);
-            if (_tipPoolDirty) { _tipPool = null; _tipPoolDirty = false; }
+            int pos = _txtSource.SelectionStart, start;
+            var items = SclCompletion.IsInCommentOrString(text, pos) ? null
+                : SclCompletion.Query(_tipPool, SclCompletion.CurrentWord(text, pos, out start), 12);
 
             // 无候选：仅在显式请求(Ctrl+Space / 手动触发)时才隐藏；
             // 自动触发时保留已有列表，避免打字过程中闪烁消失
@@ -342,38 +333,12 @@ namespace zenrelin.S7Simulator
 
             if (_tip == null)
             {
-                _tip = new SclCompletionPopup { Width = 340, Height = 220 };
+                _tip = new SclCompletionPopup();
                 _tip.Accepted += Tip_Accepted;
-                _tip.FormClosed += Tip_FormClosed; // 关闭则取消引用，下轮必重建(否则 Dispose 后 Controls.Add 抛异常)
+                _sclPanel.Controls.Add(_tip);
             }
-            _tip.SetItems(items);
-            // 锚定在编辑区内，避免叠在状态栏上（上抛 -> 下压）
-            int line = _txtSource.GetLineFromCharIndex(_txtSource.SelectionStart);
-            // Position is taken from the start of the caret's line, not the caret itself, so the
-            // popup does not slide sideways while typing.
-            Point lp = _txtSource.GetPositionFromCharIndex(
-                _txtSource.GetFirstCharIndexFromLine(line));
-            Point anchor = _txtSource.PointToScreen(
-                new Point(lp.X + 320, lp.Y + (int)_txtSource.Font.Size / 2));
-            // 候选框定位：下压打字区，不遮挡当前输入行
-            Rectangle ca = _txtSource.RectangleToScreen(_txtSource.ClientRectangle);
-            // The popup shrinks to the room below the anchor less a 24 px margin, but never below
-            // 120 px. With the client bottom at 800 and the anchor at 700, maxH is 76, so the
-            // height becomes 120. Top is then 706, and 706 + 120 is past 776, so the next check
-            // lifts Top to 656.
-            int maxH = ca.Bottom - anchor.Y - 24;
-            if (_tip.Height > maxH) _tip.Height = Math.Max(maxH, 120);
-            // Anchor X was pushed 320 px right of the line start, so subtracting 320 lands back on
-            // the line start. The right edge is kept 2 px inside the edit area, and the left edge
-            // is never left of it.
-            _tip.Left = Math.Min(anchor.X - 320, ca.Right - _tip.Width - 2);
-            _tip.Left = Math.Max(_tip.Left, ca.Left);
-            _tip.Top = anchor.Y + 6;
-            if (_tip.Top + _tip.Height > ca.Bottom - 24)
-                _tip.Top = ca.Bottom - _tip.Height - 24;
-            if (_tip.Top < ca.Top + 2) _tip.Top = ca.Top + 2;
-            if (!_tip.Visible) _tip.Show(this);
-            _tip.Invalidate();
+            // 锚定在编辑区内：光标行下方，放不下时翻到行上方
+            _tip.ShowItems(items, _txtSource.GetPositionFromCharIndex(pos), _sclPanel.ClientSize, _txtSource.Font.Height);
         }
         #endregion
 
@@ -383,15 +348,13 @@ namespace zenrelin.S7Simulator
             // refresh.
             HideTip();
             string orig = _txtSource.Text ?? "";
-            int caret = _txtSource.SelectionStart;
-            string text = SclIntellisense.Apply(item, orig);
-            // Replacing Text raises TextChanged, which re-runs Highlight and SourceChanged. A
-            // saved caret past the new end is clamped to the text length.
+            int caret = _txtSource.SelectionStart, start;
+            SclCompletion.CurrentWord(orig, caret, out start);
+            string text = orig.Substring(0, start) + item.Insert + orig.Substring(caret);
+            // Replacing Text raises TextChanged, which re-runs Highlight and SourceChanged. The
+            // caret goes after the inserted word, moved by its CaretOffset.
             _txtSource.Text = text;
-            // label 须保留光标位置；insertText 整体置于末尾（可继续接参数体）
-            _txtSource.SelectionStart = item.Label != null
-                ? Math.Min(caret, text.Length)
-                : text.Length;
+            _txtSource.SelectionStart = start + item.Insert.Length + item.CaretOffset;
             _txtSource.Focus();
         }
 
@@ -400,20 +363,14 @@ namespace zenrelin.S7Simulator
             AcceptCompletion(item);
         }
 
-        // 候选框关闭后释放引用，下次重建
-        private void Tip_FormClosed(object sender, EventArgs e)
-        {
-            _tip = null;
-        }
         #endregion
 
         #region 私有
 
         private void HideTip()
         {
-            // The popup is only hidden and later reused; the reference is dropped only when it
-            // closes.
-            if (_tip != null && _tip.Visible) _tip.Hide();
+            // The popup is only hidden and later reused.
+            if (_tip != null && _tip.Visible) _tip.CloseTip();
         }
 
         #region 变更通知（供宿主 自动保存/自动编译）
@@ -460,64 +417,25 @@ namespace zenrelin.S7Simulator
             Compile(notify, compact);
         }
 
-        // 统一收集 工程→梯形块/SCL 计数(避免在多个调用点重复同一双循环)
-        private static void CountSections(List<LsSection> list, ref int lad, ref int scl)
-        {
-            // Every section not of kind Ladder counts as SCL.
-            if (list == null) return;
-            foreach (var x in list)
-                if (x.Kind == LsKind.Ladder) lad++; else scl++;
-        }
-        private static void CountSections(LsProject p, ref int lad, ref int scl)
-        {
-            if (p == null) return;
-            CountSections(p.Programs, ref lad, ref scl);
-            if (p.Functions != null) foreach (var f in p.Functions) CountSections(f.Programs, ref lad, ref scl);
-            if (p.FunctionBlocks != null) foreach (var f in p.FunctionBlocks) CountSections(f.Programs, ref lad, ref scl);
-        }
-
         /// <summary>
-        /// The V3 compiler runs only when the ladder project holds at least one Ladder section.
-        /// Otherwise, or when V3 returns null, the block editor's Compile runs. The result's Lines,
-        /// SclBlocks and Errors go to AddRange and foreach, so they must not be null. Returns r.Ok,
-        /// which also becomes _compiled.
+        /// The ladder editor compiles its project through LsCompiler with the external variables.
+        /// A program without errors goes to the runtime. Returns r.Success, which also becomes
+        /// _compiled.
         /// </summary>
         private bool Compile(bool notify, bool compact = false)
         {
-            // V3 工程是否真有梯形块——FB 色块不经块编辑器的 Compile,需从工程重算。
-            bool hasVisualV3 = false;
-            {
-                int lCnt = 0, sCnt = 0;
-                CountSections(_ladder.Project, ref lCnt, ref sCnt);
-                hasVisualV3 = lCnt > 0;
-            }
-            LogicCompileResult r;
-            if (hasVisualV3)
-            {
-                // 有梯形块时走 V3 编译；无结果时回退块编辑器编译
-                var v3 = _ladder.CompileV3();
-                r = v3 != null ? v3 : _ladder.Compile();
-            }
-            else
-            {
-                r = _ladder.Compile();
-            }
-
-            // Cloned so later changes to the result's array do not alter the values shown. It must
-            // be set before RebuildVarGrid, which reads it.
-            _lastValues = r.Values == null ? new string[0] : (string[])r.Values.Clone();
+            LogicCompileResult r = _ladder.Compile();
+            if (r.Success && _runtime != null) _runtime.SetLadderProgram(r.Program);
             // _errorLines and _errorBlocks share indices with the error list items, and
             // JumpToSelectedError relies on that.
-            _errorLines.Clear(); _errorLines.AddRange(r.Lines);
-            _errorBlocks.Clear(); _errorBlocks.AddRange(r.SclBlocks);
-            _compiled = r.Ok;
+            _errorLines.Clear(); _errorLines.AddRange(r.Errors.Select(e => e.Line));
+            _errorBlocks.Clear(); _errorBlocks.AddRange(r.Errors.Select(e => e.BlockName));
+            _compiled = r.Success;
             ShowDiagnostics(r);
-            UpdateStateLabel(IsLogicRunning(), r.Error);
+            UpdateStateLabel(IsLogicRunning(), null);
             RebuildVarGrid();
-            // Without a runtime or its memory, the ladder gets null registers.
-            _ladder.ApplyInstanceHint(_runtime == null || _runtime.Memory == null ? null : _runtime.Memory.HRegs, _runtime != null && _runtime.Running);
-            if (r.Ok && notify) RaiseStatus("编译成功");
-            return r.Ok;
+            if (r.Success && notify) RaiseStatus("编译成功");
+            return r.Success;
         }
         private void ShowDiagnostics(LogicCompileResult r)
         {
@@ -534,13 +452,10 @@ namespace zenrelin.S7Simulator
         {
             // 启动/重启必重编译:保证块内容/端口/地址表为当前,启动即最新
             if (!Compile(false)) { RaiseStatus("编译出错，无法启动运行"); return; }
-            // Compile runs first, and a failure aborts before the runtime is touched. After that,
-            // both errors and the cycle count are reset.
+            // Compile runs first, and a failure aborts before the runtime is touched. Start resets
+            // both the error and the scan count.
             if (_runtime == null) return;
-            _runtime.Error = null;
-            _runtime.ExecError = null;
-            _runtime.CycleCount = 0;
-            _runtime.Running = true;
+            _runtime.Start();
             // RequestRun is invoked without a null check, so the host must assign it before
             // StartRun or StopRun can run.
             RequestRun(true);
@@ -552,13 +467,13 @@ namespace zenrelin.S7Simulator
         private void StopRun()
         {
             // Without a runtime, stopping does nothing at all, including the status text. The
-            // runtime's Error is left in place.
+            // runtime's error is left in place.
             if (_runtime == null) return;
-            _runtime.Running = false;
+            _runtime.Stop();
             RequestRun(false);
             if (_highlightTimer != null) _highlightTimer.Stop();
             SyncToggleButtons();
-            UpdateStateLabel(false, _runtime.Error);
+            UpdateStateLabel(false, null);
             RaiseStatus("已停止");
         }
         #endregion
@@ -577,7 +492,7 @@ namespace zenrelin.S7Simulator
             // 监控图标/按钮状态由 SetMonitoring(ApplyMonitorButton) 维护,
             // 这里不再回调 SetMonitoring, 避免反馈。
             _lblState.Visible = running; // 仅运行时显示
-            UpdateStateLabel(running, _runtime == null ? null : _runtime.Error);
+            UpdateStateLabel(running, null);
         }
 
         private void ApplyMonitorButton(bool running)
@@ -663,14 +578,14 @@ namespace zenrelin.S7Simulator
         #region 监控变量（地址表/外部变量）
         private int CountConflicts()
         {
-            return _ladder != null ? _ladder.CountInstanceConflicts() : 0;
+            // Addresses the program uses that other users of memory (SetOccupiedKeys) also use.
+            return _runtime != null ? _runtime.GetAddressKeys().Count(k => _occupiedKeys.Contains(k)) : 0;
         }
 
         /// <summary>
-        /// Result order is program variables in project order, then external variables with new
-        /// keys, then alias rows. On a shared key, an external variable overwrites address, symbol
-        /// and type, while an alias row only fills an empty symbol. Keys compare
-        /// case-insensitively.
+        /// Result order is program variables in program order, then external variables with new
+        /// keys. On a shared key, an external variable overwrites address, symbol and type. Keys
+        /// compare case-insensitively.
         /// </summary>
         private List<LogicVar> GetMonitorVars()
         {
@@ -678,9 +593,8 @@ namespace zenrelin.S7Simulator
             var byKey = new Dictionary<string, LogicVar>(StringComparer.OrdinalIgnoreCase);
             var internalVars = new List<LogicVar>();
 
-            // 内部变量 = 工程各程序 Vars 的 VarBlocks 并集
-            if (_ladder.Project != null && _ladder.Project.Programs != null)
-                foreach (var s in _ladder.Project.Programs) CollectProgramVars(s.Program, byKey, internalVars);
+            // 内部变量 = 运行时程序的 Vars
+            if (_runtime != null) CollectProgramVars(_runtime.GetLadderProgram(), byKey, internalVars);
 
             // 外部变量(地址表)覆盖同 key 地址；新增的外部变量补入内部列表末尾
             if (_external != null)
@@ -700,64 +614,31 @@ namespace zenrelin.S7Simulator
                 }
             }
 
-            // 地址表行中但无块引用的纯别名(如预定义 TRUE/FALSE)补入表，确保始终可监控
-            if (_watchItems != null)
-            {
-                foreach (var w in _watchItems)
-                {
-                    // Rows in these areas are not added here; only rows outside them can enter as
-                    // aliases.
-                    if (w.Area == PlcArea.DB || w.Area == PlcArea.M || w.Area == PlcArea.I || w.Area == PlcArea.Q
-                        || w.Area == PlcArea.W || w.Area == PlcArea.S || w.Area == PlcArea.C || w.Area == PlcArea.T
-                        || w.Area == PlcArea.HR || w.Area == PlcArea.IR)
-                        continue;
-                    if (byKey.ContainsKey(LogicVar.KeyForWatchAddress(w)))
-                        continue;
-                    var v = LogicVar.From(w);
-                    if (v == null || v.Origin != VarOrigin.PlcAddress) continue;
-                    LogicVar ex;
-                    if (byKey.TryGetValue(v.Key, out ex))
-                    {
-                        if (string.IsNullOrEmpty(ex.Symbol)) ex.Symbol = v.Symbol;
-                    }
-                    else
-                    {
-                        byKey[v.Key] = v;
-                        internalVars.Add(v);
-                    }
-                }
-            }
-
             return internalVars;
         }
 
-        // 收集 Program.Vars(VarBlocks) 并集
+        // 收集 Program.Vars
         private static void CollectProgramVars(
             LogicProgram p, Dictionary<string, LogicVar> byKey, List<LogicVar> internalVars)
         {
             // The first occurrence of a key fixes its position. A later duplicate only replaces
-            // the symbol when its own is non-empty. Null blocks, null variables and those
-            // LogicVar.From rejects are skipped.
+            // the symbol when its own is non-empty. Null variables are skipped; each is copied, so
+            // external variables overwrite the copy, not the program.
             if (p == null || p.Vars == null) return;
-            foreach (var blk in p.Vars)
+            foreach (var v in p.Vars)
             {
-                if (blk == null || blk.Vars == null) continue;
-                foreach (var v in blk.Vars)
+                if (v == null) continue;
+                var lv = new LogicVar { Name = v.Name, Address = v.Address, Type = v.Type, Key = v.Key ?? v.Name, Symbol = v.Symbol, Comment = v.Comment };
+                LogicVar exist;
+                if (byKey.TryGetValue(lv.Key, out exist))
                 {
-                    if (v == null) continue;
-                    var lv = LogicVar.From(v);
-                    if (lv == null) continue;
-                    LogicVar exist;
-                    if (byKey.TryGetValue(lv.Key, out exist))
-                    {
-                        exist.Symbol = string.IsNullOrEmpty(lv.Symbol) ? exist.Symbol : lv.Symbol;
-                        lv = exist;
-                    }
-                    else
-                    {
-                        byKey[lv.Key] = lv;
-                        internalVars.Add(lv);
-                    }
+                    exist.Symbol = string.IsNullOrEmpty(lv.Symbol) ? exist.Symbol : lv.Symbol;
+                    lv = exist;
+                }
+                else
+                {
+                    byKey[lv.Key] = lv;
+                    internalVars.Add(lv);
                 }
             }
         }
@@ -780,28 +661,23 @@ namespace zenrelin.S7Simulator
             try
             {
                 _gridVars.Rows.Clear();
-                bool running = _runtime != null && _runtime.Running;
-                // Values are used only while running and only when the array covers every
-                // monitored variable; values[i] belongs to monitor[i].
-                string[] values = running && _lastValues != null && _lastValues.Length >= monitor.Count
-                    ? _lastValues : null;
+                bool running = IsLogicRunning();
+                // Values are shown only while running, from the runtime's variables by key.
+                var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                if (running) foreach (var sv in _runtime.GetVariables()) values[sv.Key] = sv.Value;
 
                 for (int i = 0; i < monitor.Count; i++)
                 {
                     LogicVar v = monitor[i];
-                    object cell = values != null ? (object)values[i] : null;
-                    if (running && _runtime != null)
+                    string cell;
+                    values.TryGetValue(v.Key, out cell);
+                    _gridVars.Rows.Add(string.IsNullOrEmpty(v.Symbol) ? v.Name : v.Symbol, v.AddressText, v.TypeName, cell);
+                    // 同地址另有使用者(仿真规则)：标为冲突
+                    if (_occupiedKeys.Contains(v.Key))
                     {
-                        string hex = _runtime.ReadCellHex(v);
-                        if (hex != null)
-                        {
-                            _gridVars.Rows.Add(v.Symbol, v.Address, v.Type, cell, hex);
-                            _gridVars.Rows[_gridVars.Rows.Count - 1].DefaultCellStyle.BackColor =
-                                Color.FromArgb(0xf7, 0xf8, 0xfa);
-                            continue;
-                        }
+                        _gridVars.Rows[_gridVars.Rows.Count - 1].DefaultCellStyle.BackColor = Color.FromArgb(255, 241, 242);
+                        _gridVars.Rows[_gridVars.Rows.Count - 1].DefaultCellStyle.ForeColor = Ui.Danger;
                     }
-                    _gridVars.Rows.Add(v.Symbol, v.Address, v.Type, cell, "");
                 }
 
                 // The previous row index is reselected only if that row still exists after the
@@ -823,31 +699,11 @@ namespace zenrelin.S7Simulator
             int idx = _lstErrors.SelectedIndex;
             // Indices past _errorLines, including the placeholder item, do nothing.
             if (idx < 0 || idx >= _errorLines.Count) return;
-            // 梯形图视图:跳转到解析符号对应块
+            // 梯形图视图:跳转到诊断所在的块
             if (_ladder != null && idx < _errorBlocks.Count)
             {
-                var cur = _ladder.View.Current;
-                LadderBlock blk;
-                if (cur != null && !string.IsNullOrEmpty(_errorBlocks[idx])
-                    && _ladder.View.ParsedByName.TryGetValue(_errorBlocks[idx], out blk))
-                {
-                    foreach (var rr in cur.Rungs)
-                        foreach (var b in rr.Blocks)
-                            if (ReferenceEquals(b, blk))
-                            {
-                                var owner = rr;
-                                var p = _ladder.View.SymbolRegistry.BlockPos(blk);
-                                _ladder.View.RungLayout.LocateBlock(blk, out owner, out p);
-                                _ladder.View.Selected = blk;
-                                _ladder.View.Anchor = p;
-                                _ladder.View.ScrollView.JumpToRung(owner);
-                                break;
-                            }
-                    _ladder.FocusGridCellAt(
-                        _ladder.View.SymbolRegistry.BlockPos(blk).Row,
-                        _ladder.View.SymbolRegistry.BlockPos(blk).Col);
+                if (!string.IsNullOrEmpty(_errorBlocks[idx]) && _ladder.ShowBlock(_errorBlocks[idx]))
                     RaiseStatus("已定位: " + _errorBlocks[idx]);
-                }
             }
         }
         #endregion
@@ -918,10 +774,13 @@ namespace zenrelin.S7Simulator
             Font = new Font("微软雅黑", 9f, FontStyle.Regular);
 
             // 模式切换框
-            _bar = new Panel
+            // 按钮条从左到右排列(块条在梯形图编辑器里)
+            _bar = new FlowLayoutPanel
             {
                 Dock = DockStyle.Top,
-                Height = 38
+                Height = 38,
+                WrapContents = false,
+                Padding = new Padding(6, 4, 0, 0)
             };
             _cboMode = new ComboBox
             {
@@ -933,6 +792,7 @@ namespace zenrelin.S7Simulator
                 BackColor = Color.White,
                 Visible = false
             };
+            _cboMode.Items.AddRange(new object[] { "指令表", "梯形图" });
             _bar.Controls.Add(_cboMode);
             _btnCompile = new Button
             {
@@ -1017,7 +877,7 @@ namespace zenrelin.S7Simulator
             _numScan = new NumericUpDown
             {
                 Location = new Point(58, 10),
-                Size = new Size(3, 24),
+                Size = new Size(64, 24),
                 Minimum = 1,
                 Maximum = 10000,
                 Value = 100
@@ -1032,66 +892,6 @@ namespace zenrelin.S7Simulator
             };
             _bar.Controls.Add(_lblState);
 
-            _btnAddBlock = new Button
-            {
-                Text = "新建块",
-                Location = new Point(4, 8),
-                Size = new Size(3, 24),
-                AccessibleName = "新建块（梯形图块）",
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(242, 247, 254),
-                ForeColor = Color.FromArgb(40, 100, 150),
-                AutoSize = true,
-                MinimumSize = new Size(64, 24),
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                TabStop = false,
-                UseVisualStyleBackColor = false
-            };
-            _btnAddBlock.FlatAppearance.BorderColor = Color.FromArgb(200, 218, 236);
-            _bar.Controls.Add(_btnAddBlock);
-            _cboBlock = new ComboBox
-            {
-                Location = new Point(80, 9),
-                Size = new Size(150, 22),
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                FlatStyle = FlatStyle.Popup,
-                ForeColor = Color.FromArgb(50, 62, 80),
-                BackColor = Color.White
-            };
-            _bar.Controls.Add(_cboBlock);
-            _btnDelBlock = new Button
-            {
-                Text = "删除块",
-                Location = new Point(232, 8),
-                Size = new Size(70, 24),
-                AccessibleName = "删除当前块",
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(243, 246, 249),
-                ForeColor = Color.FromArgb(70, 80, 95),
-                AutoSize = true,
-                MinimumSize = new Size(64, 24),
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                TabStop = false,
-                UseVisualStyleBackColor = false
-            };
-            _btnDelBlock.FlatAppearance.BorderColor = Color.FromArgb(188, 198, 212);
-            _bar.Controls.Add(_btnDelBlock);
-            _btnCALL = new Button
-            {
-                Text = "CALL插入",
-                Location = new Point(265, 8),
-                Size = new Size(70, 24),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(243, 246, 249),
-                ForeColor = Color.FromArgb(70, 80, 95),
-                AutoSize = true,
-                MinimumSize = new Size(70, 24),
-                AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                TabStop = false,
-                UseVisualStyleBackColor = false
-            };
-            _btnCALL.FlatAppearance.BorderColor = Color.FromArgb(188, 198, 212);
-            _bar.Controls.Add(_btnCALL);
 
             _sclPanel = new Panel
             {
@@ -1192,7 +992,7 @@ namespace zenrelin.S7Simulator
             // 折叠/展开 + 说明
             _btnFold = new Button
             {
-                Text = "展开",
+                Text = "收起",
                 Location = new Point(2, 7),
                 Size = new Size(64, 24),
                 FlatStyle = FlatStyle.Flat,
@@ -1218,6 +1018,7 @@ namespace zenrelin.S7Simulator
             _lblRuntime = new Label { Height = 1, Visible = false };
 
             _lstErrors.MeasureItem += ErrList_MeasureItem;
+            _highlightTimer = new System.Windows.Forms.Timer { Interval = 500 };
 
             Controls.Add(_ladderPanel);
             Controls.Add(_sclPanel);

@@ -37,8 +37,8 @@ namespace zenrelin.S7Simulator
         public static List<SclCompletionItem> Build(List<LogicVar> externalVars, string source)
         {
             // The pool is built as keywords, then types, then built-in functions, then external
-            // variables. Because the sort below runs afterwards, this order only decides which
-            // entry wins a name clash.
+            // variables, then the names the source declares. Because the sort below runs
+            // afterwards, this order only decides which entry wins a name clash.
             var pool = new List<SclCompletionItem>();
             // Names are compared ignoring case, so "if" and "IF" count as the same name.
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -82,6 +82,15 @@ namespace zenrelin.S7Simulator
                     AddItem(pool, seen, item);
                 }
             }
+
+            // 5. 源码里声明的名称（name : TYPE）
+            if (source != null)
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(source, @"(\w+)\s*:\s*(\w+)"))
+                    if (IsAsciiIdent(m.Groups[1].Value) && IsTypeName(m.Groups[2].Value))
+                        AddItem(pool, seen, new SclCompletionItem
+                        {
+                            Display = m.Groups[1].Value, Insert = m.Groups[1].Value, Kind = SclCompletionKind.Local, Detail = m.Groups[2].Value.ToUpperInvariant()
+                        });
 
             // 排序：按类型，同类型按字母
             pool.Sort(Compare);

@@ -160,7 +160,7 @@ namespace zenrelin.S7Simulator
             }
             using (var font = new Font("Microsoft YaHei UI", 9.0f))
             using (var b = new SolidBrush(sel ? Ui.Primary : Ui.TextMain))
-                e.Graphics.DrawString(item.Name, font, b, e.Bounds.X + 36, e.Bounds.Y + 6);
+                e.Graphics.DrawString(item.Display, font, b, e.Bounds.X + 36, e.Bounds.Y + 6);
             using (var font = new Font("Microsoft YaHei UI", 9.0f))
             using (var b = new SolidBrush(Ui.TextMuted))
             {

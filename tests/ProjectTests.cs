@@ -52,15 +52,15 @@ namespace zenrelin.S7Simulator.Tests
             {
                 f.Show();
                 var watch = Get<WatchControl>(f, "_watch");
-                var config = Get<AppConfig>(f, "_config");
                 List<WatchItem> items = watch.GetItems();
                 items.Add(new WatchItem { Name = "新点", Address = "M5.1", DataType = S7DataType.Bool });
                 watch.SetItems(items);
                 Get<RuleEditorControl>(f, "_rules").SetRules(new List<SimRule> { new SimRule { Address = "M10", Kind = SimRuleKind.Sine, Max = 50 } });
-                config.LogicSource = "Q0.0 := I0.0;";
-                config.LogicScanMs = 20;
-                config.LadderJson = "{\"x\":1}";
-                config.LogicMode = 1;
+                var logic = Get<LogicEditorControl>(f, "_logic");
+                var lad = LsProject.CreateBlank();
+                lad.Sections[0].Rungs[0].Out.A = "Q0.0";
+                string ladder = JsonConvert.SerializeObject(lad);
+                logic.LoadProgram("Q0.0 := I0.0;", 20, false, ladder, 1, false);
                 Menu(f, 1, Name("甲"));
                 Menu(f, 3, ChooseFile);
                 Assert.True(File.Exists(_file));
@@ -68,7 +68,7 @@ namespace zenrelin.S7Simulator.Tests
                 Menu(f, 0, Name("乙"));
                 Assert.Equal("乙 - S7 Simulator", f.Text);
                 Assert.Equal(9, watch.GetItems().Count);
-                Assert.Null(config.LogicSource);
+                Assert.Equal("", logic.GetSource());
 
                 Menu(f, 2, ChooseFile);
                 Assert.Equal("甲 - S7 Simulator", f.Text);
@@ -77,16 +77,17 @@ namespace zenrelin.S7Simulator.Tests
                 SimRule rule = Get<RuleEditorControl>(f, "_rules").GetRules().Single();
                 Assert.Equal(SimRuleKind.Sine, rule.Kind);
                 Assert.Equal(50, rule.Max);
-                Assert.Equal("Q0.0 := I0.0;", config.LogicSource);
-                Assert.Equal(20, config.LogicScanMs);
-                Assert.Equal("{\"x\":1}", config.LadderJson);
-                Assert.Equal(1, config.LogicMode);
+                Assert.Equal("Q0.0 := I0.0;", logic.GetSource());
+                Assert.Equal(20, logic.GetScanIntervalMs());
+                Assert.Equal(ladder, logic.GetLadderJson());
+                Assert.Equal(1, logic.GetMode());
                 f.Close();
             }
             using (var f = new FrmMain())
             {
                 Assert.Equal("甲 - S7 Simulator", f.Text);
                 Assert.Equal(10, Get<WatchControl>(f, "_watch").GetItems().Count);
+                Assert.Equal("Q0.0 := I0.0;", Get<LogicEditorControl>(f, "_logic").GetSource());
                 f.Close();
             }
         }

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace zenrelin.S7Simulator.Tests
+{
+    public class LogicEditorTests
+    {
+        private static T Get<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private static void Raise(object control, string method)
+        {
+            control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        private static LogicVar Var(string address) { return new LogicVar { Name = address, Address = S7Address.Parse(address) }; }
+
+        [Fact]
+        public void RunInTheMainWindowScansTheCompiledProgramAndShowsItsValues()
+        {
+            using (var f = new FrmMain())
+            {
+                f.Show();
+                var logic = Get<LogicEditorControl>(f, "_logic");
+                var scheduler = Get<ScanScheduler>(f, "_scheduler");
+                PlcRuntime rt = logic.GetRuntime();
+                var p = LsProject.CreateBlank();
+                p.Sections[0].Rungs[0] = LsRung.Make(LsOutput.Make("coil", "Q0.0", 0), LsStage.Single(LsItem.No("I0.0")));
+                p.Sections.Add(new LsSection { Name = "SCL", SclSource = "M1.0 := Q0.0;" });
+                ((TabControl)Get<Panel>(f, "_work").Controls[0]).SelectedIndex = 1;
+                logic.Stop();
+                Assert.False(scheduler.LogicEnabled);
+                logic.LoadProgram(null, 20, false, JsonConvert.SerializeObject(p), 1, true);
+
+                Get<Button>(logic, "_btnRun").PerformClick();
+                Assert.True(scheduler.LogicEnabled);
+                Assert.Same(rt, Get<PlcRuntime>(f, "_runtime"));
+                rt.WriteVar(Var("I0.0"), 1);
+                var sw = Stopwatch.StartNew();
+                while (rt.ReadVar(Var("M1.0")) == 0 && sw.ElapsedMilliseconds < 3000) Thread.Sleep(20);
+                Assert.Equal(1, rt.ReadVar(Var("Q0.0")));
+                Assert.Equal(1, rt.ReadVar(Var("M1.0")));
+
+                Raise(Get<System.Windows.Forms.Timer>(logic, "_highlightTimer"), "OnTick");
+                var grid = Get<DataGridView>(logic, "_gridVars");
+                Assert.Equal("TRUE", grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "Q0.0").Cells[3].Value);
+
+                Get<NumericUpDown>(logic, "_numScan").Value = 50;
+                Assert.Equal(50, scheduler.IntervalMs);
+                Get<Button>(logic, "_btnStop").PerformClick();
+                Assert.False(scheduler.LogicEnabled);
+                Assert.False(rt.IsRunning);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void ABrokenProjectListsItsErrorsJumpsToTheBlockAndDoesNotRun()
+        {
+            using (var form = new Form())
+            {
+                var logic = new LogicEditorControl();
+                form.Controls.Add(logic);
+                form.Show();
+                logic.Init(new PlcMemory());
+                var requests = new List<bool>();
+                logic.RequestRun = on => requests.Add(on);
+                string status = null;
+                logic.Status += s => status = s;
+                var fb = LsBlock.Make("Motor", "FB");
+                fb.SclSource = "Q0.0 := TRUE;\nQ0.1 := Missing;";
+                var p = LsProject.CreateBlank();
+                p.Blocks = new List<LsBlock> { fb };
+                logic.LoadProgram(null, 100, false, JsonConvert.SerializeObject(p), 1, false);
+
+                Get<Button>(logic, "_btnRun").PerformClick();
+                Assert.Empty(requests);
+                Assert.Null(logic.GetRuntime().GetLadderProgram());
+                Assert.Equal("编译出错，无法启动运行", status);
+                var errors = Get<ListBox>(logic, "_lstErrors");
+                var d = (LogicDiagnostic)errors.Items[0];
+                Assert.Equal("Motor 3", d.BlockName + " " + d.Line);
+                Assert.Contains("Missing", d.Message);
+
+                errors.SelectedIndex = 0;
+                Raise(errors, "OnDoubleClick");
+                Assert.Equal(1, Get<ComboBox>(Get<LadderEditorControl>(logic, "_ladder"), "_cboBlock").SelectedIndex);
+                Assert.Equal("已定位: Motor", status);
+            }
+        }
+    }
+}

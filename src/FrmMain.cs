@@ -95,6 +95,7 @@ namespace zenrelin.S7Simulator
             mnuProject.DropDownItems.Add("编辑(&E)...", null, (s, e) => EditProject());
             mnuProject.DropDownItems.Add("打开(&O)...", null, (s, e) => { string path = AskPath(new OpenFileDialog()); if (path != null) OpenProject(path); });
             mnuProject.DropDownItems.Add("保存(&S)", null, (s, e) => { string path = _projectPath ?? AskPath(new SaveFileDialog { FileName = _project.Name + ".pro" }); if (path != null) SaveProject(path); });
+            mnuProject.DropDownItems.Add("从 TIA Portal 导入(&T)...", null, (s, e) => ImportTia());
             _menu.Items.Insert(0, mnuProject);
             Text = _project.Name + " - S7 Simulator";
             if (File.Exists(_config.LastProjectPath)) OpenProject(_config.LastProjectPath);
@@ -165,6 +166,19 @@ namespace zenrelin.S7Simulator
                 SetStatus("已保存项目：" + path);
             }
             catch (Exception ex) { SetStatus("无法保存项目 " + path + "：" + ex.Message); }
+        }
+
+        /// <summary>从 TIA Portal 导入：进度对话框里运行导入，显示汇总，导入的项目作为新项目打开。</summary>
+        private void ImportTia()
+        {
+            var summary = new TiaImportSummary();
+            PlcProject p = null;
+            TiaExportProgressForm dlg = null;
+            using (dlg = new TiaExportProgressForm("从 TIA Portal 导入", log => TiaImporter.Run(dlg.PickPlc, log, summary, out p)))
+                dlg.ShowDialog(this);
+            MessageBox.Show(this, summary.Short + Environment.NewLine + string.Join(Environment.NewLine, summary.Messages), "从 TIA Portal 导入",
+                MessageBoxButtons.OK, summary.Ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            if (p != null) ShowProject(p, null);
         }
 
         /// <summary>项目文件的打开 / 保存对话框；取消时为 null。</summary>

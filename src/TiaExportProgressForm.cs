@@ -12,7 +12,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using TiaOpenness;
 
 namespace zenrelin.S7Simulator
 {

@@ -1,5 +1,5 @@
 /*
- * Mutable record that callers fill field by field; it computes nothing from its counters or lists.
+ * Mutable record that the import fills field by field; Ok and Short are computed from its counters.
  */
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -12,11 +12,14 @@ namespace zenrelin.S7Simulator
     internal sealed class TiaImportSummary
     {
         /// <summary>
-        /// Always true, even when WarnCount or Messages are non-empty.
+        /// True when something was imported and no part was unsupported and nothing gave a warning.
         /// </summary>
-        public bool Ok => true;
+        public bool Ok => TagCount + DbCount + BlockCount + SclBlockCount > 0 && UnsupCount == 0 && WarnCount == 0;
 
-        public string Short => null;
+        public string Short => TagCount + DbCount + BlockCount + SclBlockCount == 0 ? "未导入任何内容。"
+            : "变量 " + TagCount + "，数据块 " + DbCount + "（成员 " + DbMemberCount + "），梯形图块 " + BlockCount + "（梯级 " + RungCount
+            + "，元件 " + PartCount + "，调用 " + CallCount + "），SCL 块 " + SclBlockCount + "；不支持的元件 " + UnsupCount
+            + "，跳过的网络 " + IgnoredNetCount + "，警告 " + WarnCount + "。";
         public string SourcePath;
         public string ProjectName;
         public int TagCount, DbCount, DbMemberCount, BlockCount, RungCount, PartCount, CallCount, UnsupCount, IgnoredNetCount, SclBlockCount, WarnCount;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace zenrelin.S7Simulator
@@ -19,7 +20,25 @@ namespace zenrelin.S7Simulator
             OpennessGroupState state = OpennessGroup.GetState();
             bool groupKnown = state == OpennessGroupState.InGroup || state == OpennessGroupState.NotInGroup;
             list.Add(new SelfTestItem { Name = OpennessGroup.GroupName, Passed = state == OpennessGroupState.InGroup, Skipped = !groupKnown, Detail = state.ToString() });
+            list.Add(!found || !TiaOpenness.HasBaseAssembly(apis[0].Value)
+                ? new SelfTestItem { Name = "TIA Portal PLC", Skipped = true, Detail = "未找到 TIA Portal Openness" }
+                : PlcList(apis[0].Value));
             return list.ToArray();
+        }
+
+        /// <summary>载入 API，连到正在运行的 TIA Portal 并列出其 PLC；TIA Portal 没在运行时跳过。</summary>
+        private static SelfTestItem PlcList(string folder)
+        {
+            try
+            {
+                using (IDisposable portal = TiaOpenness.Attach(folder))
+                {
+                    if (portal == null) return new SelfTestItem { Name = "TIA Portal PLC", Skipped = true, Detail = "TIA Portal 没有在运行" };
+                    List<PlcUnit> plcs = TiaOpenness.ListPlcs(portal);
+                    return new SelfTestItem { Name = "TIA Portal PLC", Passed = plcs.Count != 0, Detail = string.Join(", ", plcs) };
+                }
+            }
+            catch (Exception ex) { return new SelfTestItem { Name = "TIA Portal PLC", Detail = (ex.InnerException ?? ex).Message }; }
         }
     }
 }

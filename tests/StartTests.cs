@@ -66,7 +66,7 @@ namespace zenrelin.S7Simulator.Tests
                 int rc = MainRunner.Run(out string text, "53568");
                 Assert.Contains("53478Openness API1472" + dir, text);
                 Assert.Contains("14721536729929821537263720" + dir, text);
-                Assert.Equal(0, rc);
+                Assert.Equal(1, rc); // the empty base assembly does not load, so the PLC list check fails
             }
             finally
             {

@@ -15,8 +15,8 @@ namespace zenrelin.S7Simulator
     {
         /// <summary>LAD 网络里作条件的元件。</summary>
         private static readonly string[] Conditions = { "Contact", "PContact", "NContact", "Not", "O", "Eq", "Ne", "Gt", "Ge", "Lt", "Le" };
-        /// <summary>能转换的输出元件（线圈、传送、块调用）；其余元件不支持。</summary>
-        private static readonly string[] Outputs = { "Coil", "PCoil", "NCoil", "SCoil", "RCoil", "Move", "Call" };
+        /// <summary>能转换的输出元件：线圈、传送、块调用，与 LsCompiler 的 IEC 指令框（实例与引脚作实参，Q 接后面的输出）；其余元件不支持。</summary>
+        private static readonly string[] Outputs = { "Coil", "PCoil", "NCoil", "SCoil", "RCoil", "Move", "Call", "TON", "TOF", "CTU", "CTD", "R_TRIG", "F_TRIG" };
         /// <summary>DB 成员的字节数；BOOL 按位排，STRING[n] 占 n+2 字节。</summary>
         private static readonly Dictionary<string, int> Sizes = new Dictionary<string, int>
         {
@@ -177,7 +177,7 @@ namespace zenrelin.S7Simulator
 
         /// <summary>
         /// LAD 网络（FlgNet）：元件与连线。每个输出元件连同流到它的条件（串联的级）成一条梯级；
-        /// 条件相同的输出共用一条梯级（Chain）。
+        /// 条件相同的输出并联在同一梯级（Parallel），接在另一输出之后的串在那条梯级上（Chain）。
         /// </summary>
         private sealed class LadNet
         {
@@ -187,6 +187,10 @@ namespace zenrelin.S7Simulator
             private readonly Dictionary<string, XElement> _from = new Dictionary<string, XElement>(), _to = new Dictionary<string, XElement>();
             /// <summary>连线起点 → 流到那里的条件；同一起点共用同一个列表。</summary>
             private readonly Dictionary<string, List<LsStage>> _flow = new Dictionary<string, List<LsStage>>();
+            /// <summary>梯级；条件 → 梯级；输出元件的 UId → 它所在的梯级。</summary>
+            private readonly List<LsRung> _rungs = new List<LsRung>();
+            private readonly Dictionary<List<LsStage>, LsRung> _byFlow = new Dictionary<List<LsStage>, LsRung>();
+            private readonly Dictionary<string, LsRung> _byPart = new Dictionary<string, LsRung>();
             private readonly TiaImportSummary _s;
             private readonly string _where;
 
@@ -208,16 +212,23 @@ namespace zenrelin.S7Simulator
 
             public List<LsRung> Rungs()
             {
-                var rungs = new Dictionary<List<LsStage>, LsRung>();
-                foreach (XElement p in _parts.Values.Where(p => p.Name.LocalName != "Access" && !Conditions.Contains(PartName(p))))
-                {
-                    List<LsStage> cond = Flow(PowerIn(p));
-                    LsOutput o = Output(p);
-                    if (rungs.TryGetValue(cond, out LsRung r)) r.Chain.Add(o);
-                    else rungs[cond] = LsRung.Make(o, cond.Select(st => st.Clone()).ToArray());
-                }
-                if (rungs.Count == 0) throw new NotSupportedException("网络里没有输出");
-                return rungs.Values.ToList();
+                foreach (XElement p in _parts.Values.Where(IsOutput)) Place(p);
+                if (_rungs.Count == 0) throw new NotSupportedException("网络里没有输出");
+                return _rungs;
+            }
+
+            /// <summary>把输出 p 放进梯级（它前面的输出先放）。</summary>
+            private void Place(XElement p)
+            {
+                if (_byPart.ContainsKey(Uid(p))) return;
+                XElement src = PowerIn(p);
+                XElement before = src != null && src.Name.LocalName == "NameCon" ? _parts[Uid(src)] : null;
+                LsRung r;
+                List<LsStage> flow;
+                if (before != null && IsOutput(before)) { Place(before); (r = _byPart[Uid(before)]).Chain.Add(Output(p)); }
+                else if (_byFlow.TryGetValue(flow = Flow(src), out r)) (r.Parallel ?? (r.Parallel = new List<LsOutput>())).Add(Output(p));
+                else _rungs.Add(_byFlow[flow] = r = LsRung.Make(Output(p), flow.Select(st => st.Clone()).ToArray()));
+                _byPart[Uid(p)] = r;
             }
 
             /// <summary>流到连线起点 src 的条件；src 为 null 或左母线时为空。</summary>
@@ -252,7 +263,7 @@ namespace zenrelin.S7Simulator
                 return _from.Where(kv => kv.Key.StartsWith(Uid(p) + ".") && kv.Value.Name.LocalName != "IdentCon").Select(kv => kv.Value).FirstOrDefault();
             }
 
-            /// <summary>条件元件 → LS 元件；能转换的输出让能流通过（null）；不支持的元件记作 un。</summary>
+            /// <summary>条件元件 → LS 元件；线圈、传送与调用让能流通过（null）；不支持的元件记作 un。</summary>
             private LsItem Item(XElement p)
             {
                 string uid = Uid(p), name = PartName(p);
@@ -266,6 +277,7 @@ namespace zenrelin.S7Simulator
                     case "Eq": case "Ne": case "Gt": case "Ge": case "Lt": case "Le":
                         it = LsItem.Cmp(name.ToUpperInvariant(), Opd(uid, "in1"), Opd(uid, "in2"), Named(p, "TemplateValue").Select(t => t.Value).FirstOrDefault());
                         break;
+                    case "TON": case "TOF": case "CTU": case "CTD": case "R_TRIG": case "F_TRIG": throw new NotSupportedException(name + " 的输出后接触点");
                     default: return Supported(p) ? null : new LsItem("un", name);
                 }
                 _s.PartCount++;
@@ -290,6 +302,12 @@ namespace zenrelin.S7Simulator
                         o.Args = Named(ci, "Parameter").Select(a => LsCallArg.Make((string)a.Attribute("Name"), Opd(uid, (string)a.Attribute("Name")))).Where(a => a.Value != null).ToList();
                         if (!LogicParser.IsPou(o.A)) { o.Unsup = true; return Unsupported(o, "调用的块 " + o.A + " 不在导出里"); }
                         _s.CallCount++;
+                        break;
+                    case "TON": case "TOF": case "CTU": case "CTD": case "R_TRIG": case "F_TRIG":
+                        XElement inst = Named(p, "Instance").FirstOrDefault();
+                        o = new LsOutput { T = "call", A = name, Args = new List<LsCallArg> { LsCallArg.Make("Instance", inst == null ? null : SymbolText(inst, inst)) } };
+                        o.Args.AddRange(_from.Keys.Concat(_to.Keys).Where(k => k.StartsWith(uid + ".")).Select(k => k.Substring(uid.Length + 1)).Distinct()
+                            .Select(pin => LsCallArg.Make(pin, Opd(uid, pin))).Where(a => a.Value != null));
                         break;
                     default: return Unsupported(new LsOutput { T = "un", A = name }, "不支持的元件 " + name);
                 }
@@ -316,9 +334,16 @@ namespace zenrelin.S7Simulator
                 if (!_from.TryGetValue(uid + "." + pin, out XElement c) && !_to.TryGetValue(uid + "." + pin, out c) || c.Name.LocalName != "IdentCon") return null;
                 XElement a = _parts[Uid(c)];
                 XElement sym = Named(a, "Symbol").FirstOrDefault();
-                if (sym == null) return Named(a, "ConstantValue").Select(v => v.Value).FirstOrDefault();
-                return ((string)a.Attribute("Scope") == "LocalVariable" ? "#" : "") + string.Join(".", Named(sym, "Component").Select(x => (string)x.Attribute("Name")));
+                return sym == null ? Named(a, "ConstantValue").Select(v => v.Value).FirstOrDefault() : SymbolText(a, sym);
             }
+
+            /// <summary>符号的各段 Component 用点连起来；局部变量加 #。</summary>
+            private static string SymbolText(XElement scoped, XElement symbol)
+            {
+                return ((string)scoped.Attribute("Scope") == "LocalVariable" ? "#" : "") + string.Join(".", Named(symbol, "Component").Select(x => (string)x.Attribute("Name")));
+            }
+
+            private static bool IsOutput(XElement p) { return p.Name.LocalName != "Access" && !Conditions.Contains(PartName(p)); }
 
             private static string PartName(XElement p) { return p.Name.LocalName == "Call" ? "Call" : (string)p.Attribute("Name"); }
             private static string Uid(XElement e) { return (string)e.Attribute("UId"); }

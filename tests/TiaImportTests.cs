@@ -92,32 +92,42 @@ namespace zenrelin.S7Simulator.Tests
             PlcProject p = TiaImporter.Convert(Path.Combine(Demo, "PLC_1"), s, l => { });
 
             // tags, DB, members, LAD blocks, rungs, parts, calls, unsupported, ignored networks, SCL blocks, warnings
-            Assert.Equal(new[] { 6, 1, 4, 1, 5, 11, 1, 1, 1, 1, 0 }, new[] { s.TagCount, s.DbCount, s.DbMemberCount, s.BlockCount,
+            Assert.Equal(new[] { 6, 1, 4, 1, 5, 12, 1, 1, 1, 1, 0 }, new[] { s.TagCount, s.DbCount, s.DbMemberCount, s.BlockCount,
                 s.RungCount, s.PartCount, s.CallCount, s.UnsupCount, s.IgnoredNetCount, s.SclBlockCount, s.WarnCount });
             Assert.False(s.Ok);
-            Assert.Contains("Main 网络 4：不支持的元件 TON，已跳过。", s.Messages);
+            Assert.Equal(new[] { "Main 网络 5：不支持的元件 SCALE_X，已跳过。", "Main 网络 6：空网络，已跳过。" }, s.Messages);
             Assert.Contains(new KeyValuePair<string, string>("Speed", "Int"), s.TagTypes);
 
             LsProject ls = JsonConvert.DeserializeObject<LsProject>(p.LadderJson);
-            Assert.Equal(new[] { "电机启停", "指示", "Main 网络 3", "延时" }, ls.Sections.Select(x => x.Name));
+            Assert.Equal(new[] { "电机启停", "指示", "Main 网络 3", "延时", "量程" }, ls.Sections.Select(x => x.Name));
             LsRung motor = ls.Sections[0].Rungs.Single();   // (Start || Motor) && !Stop -> Motor
             Assert.Equal(new[] { "Start", "Motor" }, motor.Stages[0].Items.Select(i => i.A));
             Assert.True(motor.Stages[0].IsParallel);
             Assert.Equal("nc Stop", motor.Stages[1].Items[0].T + " " + motor.Stages[1].Items[0].A);
             Assert.Equal("coil Motor", motor.Out.T + " " + motor.Out.A);
-            LsRung lamp = ls.Sections[1].Rungs.Single();    // one condition, two outputs
+            LsRung lamp = ls.Sections[1].Rungs.Single();    // two outputs in parallel
             Assert.Equal("cmp GT Data.Setpoint 100", string.Join(" ", lamp.Stages[1].Items[0].T, lamp.Stages[1].Items[0].Op, lamp.Stages[1].Items[0].A, lamp.Stages[1].Items[0].B));
-            Assert.Equal("set Data.Busy", lamp.Chain.Single().T + " " + lamp.Chain.Single().A);
+            Assert.Equal("set Data.Busy", lamp.Parallel.Single().T + " " + lamp.Parallel.Single().A);
             LsOutput call = ls.Sections[2].Rungs.Single().Out;
             Assert.Equal("Calc In=Speed Out=Result", call.A + " " + string.Join(" ", call.Args.Select(a => a.Name + "=" + a.Value)));
-            List<LsRung> delay = ls.Sections[3].Rungs;     // the TON stays as an unsupported node, its Q as an unsupported contact
-            Assert.Equal("un TON", delay[0].Out.T + " " + delay[0].Out.A);
-            Assert.Equal("un", delay[1].Stages.Last().Items[0].T);
+            LsRung delay = ls.Sections[3].Rungs.Single();   // the coil on the timer's Q is chained after it
+            Assert.Equal("TON Instance=Delay_DB PT=T#5S", delay.Out.A + " " + string.Join(" ", delay.Out.Args.Select(a => a.Name + "=" + a.Value)));
+            Assert.Equal("coil Data.Ready", delay.Chain.Single().T + " " + delay.Chain.Single().A);
+            Assert.Equal("un SCALE_X", ls.Sections[4].Rungs.Single().Out.T + " " + ls.Sections[4].Rungs.Single().Out.A);
 
             LsBlock calc = ls.Blocks.Single();
             Assert.Equal("#Out := #In * 2;\nIF #Out > 1000 THEN\n#Out := 1000;\nEND_IF;", calc.SclSource);
             Assert.Equal(new[] { "In VAR_INPUT", "Out VAR_OUTPUT" }, calc.LocalVars.Select(v => v.Name + " " + v.Kind));
             Assert.Equal(new[] { "Ready 0.0", "Busy 0.1", "Setpoint 2.0", "Total 4.0" }, ls.DataBlocks.Single().Members.Select(m => m.Name + " " + m.Offset + "." + m.Bit));
+            LogicCompileResult compiled = LsCompiler.Compile(ls, ExternalVars.FromWatchItems(p.WatchItems));
+            Assert.True(compiled.Success, string.Join("\n", compiled.Errors));
+            var rt = new PlcRuntime(new PlcMemory());         // and runs: Start latches Motor
+            rt.SetLadderProgram(compiled.Program);
+            rt.WriteVar(new LogicVar { Name = "I0.0", Address = S7Address.Parse("I0.0") }, 1);
+            rt.Step();
+            rt.GetStatus(out _, out _, out _, out string error);
+            Assert.Null(error);
+            Assert.Equal(1, rt.ReadVar(new LogicVar { Name = "Q0.0", Address = S7Address.Parse("Q0.0") }));
         }
 
         [Fact]

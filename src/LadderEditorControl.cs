@@ -754,7 +754,7 @@ namespace zenrelin.S7Simulator
             int idx = r.IndexOfOutput(o);
             if (string.IsNullOrEmpty(o.A) && o.Args == null)
             {
-                add.Cond = o.Cond; add.R = o.R;
+                add.Cond = o.Cond;
                 if (idx == 0) r.Out = add;
                 else if (idx <= r.Chain.Count) r.Chain[idx - 1] = add;
                 else r.Parallel[idx - 1 - r.Chain.Count] = add;
@@ -765,21 +765,36 @@ namespace zenrelin.S7Simulator
             Commit();
         }
 
-        /// <summary>IEC 库定时器/计数器：调用库块，IN/CU/CD 接能流，其余形参待填。</summary>
-        private static LsOutput LibBox(string name, params string[] pins)
+        /// <summary>
+        /// IEC 定时器/计数器：调用库指令，IN/CU/CD 接能流；第一个实参是实例名（T1、C1…，取工程里未用的下一个），
+        /// 其余形参待填。指令的 Q 传给其后串联的输出（relay）。
+        /// </summary>
+        private LsOutput LibBox(string name, string inst, params string[] pins)
         {
-            var o = LsOutput.Make("call", name, 0);
-            o.Args = new List<LsCallArg>();
-            foreach (var p in pins) o.Args.Add(LsCallArg.Make(p, ""));
-            return o;
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var blocks = new List<List<LsSection>> { _project.Sections };
+            if (_project.Blocks != null) foreach (var b in _project.Blocks) blocks.Add(b.Sections);
+            foreach (var secs in blocks)
+                foreach (var sec in secs ?? new List<LsSection>())
+                    if (sec.Rungs != null && !sec.IsScl)
+                        foreach (var r in sec.Rungs)
+                            foreach (var o in r.Outputs())
+                                if (o.T == "call" && o.Args != null && o.Args.Count > 0) used.Add(o.Args[0].Value ?? "");
+            int n = 1;
+            while (used.Contains(inst + n)) n++;
+            var box = LsOutput.Make("call", name, 0);
+            box.R = "relay";
+            box.Args = new List<LsCallArg> { LsCallArg.Make(inst, inst + n) };
+            foreach (var p in pins) box.Args.Add(LsCallArg.Make(p, ""));
+            return box;
         }
 
-        /// <summary>转换框：源/目标类型取 _convSrc/_convDst，A 为输入、D 为输出。</summary>
+        /// <summary>转换框：指令名为 源类型_TO_目标类型（取 _convSrc/_convDst），Src 为输入、Dst 为输出。</summary>
         private void InsertConv(string src, string dst)
         {
             _convSrc = src; _convDst = dst;
             var o = LsOutput.Make("cmd", "", 0);
-            o.Cmd = _convSrc + "_TO_" + _convDst; o.Src = _convSrc; o.Dst = _convDst;
+            o.Cmd = _convSrc + "_TO_" + _convDst;
             InsertOutput(o);
         }
 
@@ -947,9 +962,9 @@ namespace zenrelin.S7Simulator
             }
             else if (o != null && o.T == "cmd")
             {
-                string a = PickAddress(o.A);
+                string a = PickAddress(o.Src);
                 if (a == null) return;
-                string d = PickAddress(o.D);
+                string d = PickAddress(o.Dst);
                 if (d == null) return;
                 SetOperand(c, a, d);
             }
@@ -979,13 +994,14 @@ namespace zenrelin.S7Simulator
             }
         }
 
-        /// <summary>元件的 A（比较另有 B）；转换框的 A/D；线圈等输出的 A。</summary>
+        /// <summary>元件的 A（比较另有 B）；指令框的 Src/Dst；线圈等输出的 A。</summary>
         private void SetOperand(CellRef c, string a, string second)
         {
             var it = ItemOf(c);
             var o = OutputOf(c);
             if (it != null) { it.A = a; if (it.T == "cmp") it.B = second; }
-            else if (o != null) { o.A = a; if (o.T == "cmd") o.D = second; }
+            else if (o != null && o.T == "cmd") { o.Src = a; o.Dst = second; }
+            else if (o != null) o.A = a;
             else return;
             Commit();
         }
@@ -1032,7 +1048,7 @@ namespace zenrelin.S7Simulator
             return _annoG;
         }
 
-        private static bool IsBox(LsOutput o) { return o.T != "coil" && o.T != "set" && o.T != "rset"; }
+        private static bool IsBox(LsOutput o) { return o.T != "coil" && o.T != "ro_bool" && o.T != "set" && o.T != "rset"; }
 
         private static int CondRows(LsOutput o)
         {
@@ -1088,7 +1104,7 @@ namespace zenrelin.S7Simulator
             // Outputs sit against the right rail, so their x is known only now.
             foreach (var rl in L.Rungs)
                 foreach (var nb in rl.Boxes)
-                    if (!nb.IsStage) { nb.OutCxFix = L.RailR - 16 - nb.OutW / 2; nb.X = nb.OutCxFix - nb.OutW / 2; nb.W = nb.OutW; }
+                    if (!nb.IsStage) { if (nb.OutCxFix == 0) nb.OutCxFix = L.RailR - 16 - nb.OutW / 2; nb.X = nb.OutCxFix - nb.OutW / 2; nb.W = nb.OutW; }
             return L;
         }
 
@@ -1122,7 +1138,7 @@ namespace zenrelin.S7Simulator
                 }
             int x = RailL + 12;
             for (int i = 0; i < ns; i++) { sx[i] = x; x += w[i]; }
-            int bus = x + 12, orow = 0;
+            int bus = x + 12, orow = 0, chainRows = 1, cur = bus + 12, chainEnd = rung.Chain == null ? 0 : rung.Chain.Count;
             for (int ni = 0; ni < nodes.Count; ni++)
             {
                 var n = nodes[ni];
@@ -1134,9 +1150,19 @@ namespace zenrelin.S7Simulator
                 else if (n.Output != null)
                 {
                     var o = n.Output;
-                    var nb = new NodeBox { Index = ni, IsParallel = n.IsParallel, Row = orow, CondStartX = bus + 12, CondW = (o.Cond == null ? 0 : o.Cond.Count) * CellW, OutW = IsBox(o) ? BoxW : CellW };
+                    var nb = new NodeBox { Index = ni, IsParallel = n.IsParallel, CondW = (o.Cond == null ? 0 : o.Cond.Count) * CellW, OutW = IsBox(o) ? BoxW : CellW };
+                    if (!n.IsParallel)
+                    {
+                        // Out and Chain in series on the first row; all but the last have a fixed place,
+                        // the last goes against the right rail.
+                        nb.CondStartX = cur;
+                        cur += nb.CondW + 8;
+                        if (n.OutputIndex < chainEnd) { nb.OutCxFix = cur + nb.OutW / 2; cur += nb.OutW + 4; }
+                        chainRows = Math.Max(chainRows, OutRows(o));
+                        orow = chainRows;
+                    }
+                    else { nb.Row = orow; nb.CondStartX = bus + 12; orow += OutRows(o); }
                     rl.Boxes.Add(nb);
-                    orow += OutRows(o);
                 }
             }
             rl.MainH = Math.Max(rows, orow) * RowH;
@@ -1297,10 +1323,18 @@ namespace zenrelin.S7Simulator
             return _probes != null && key != null && _probes.TryGetValue(key, out v) && v != 0;
         }
 
-        private string OutProbe(RungLayout rl, int outIdx) { return LsCompiler.OutKey(rl.Index, outIdx, ProbePrefix()); }
+        /// <summary>The compiler's probe key: block name / section index / rung in section . output.</summary>
+        private string OutProbe(RungLayout rl, int outIdx)
+        {
+            return LsCompiler.OutKey(rl.Local, outIdx, (_editBlock == null ? _project.MainLabel() : _editBlock.Name) + "/" + rl.Section + "/");
+        }
 
-        private string ProbePrefix() { return _editBlock == null ? "" : _editBlock.Name; }
-
+        /// <summary>
+        /// Power flow comes from the output probes alone: the flow after the stages is the probe of
+        /// an output fed by it directly (the main output or a parallel one, without conditions);
+        /// when it is on, every single stage outside a span conducts, and every output shows its own
+        /// probe. Contacts of a parallel stage or a span are not known one by one and stay uncoloured.
+        /// </summary>
         private void PaintRung(Graphics g, LayoutInfo L, RungLayout rl)
         {
             var r = rl.Rung;
@@ -1313,64 +1347,72 @@ namespace zenrelin.S7Simulator
                 g.DrawLine(p, L.RailR, rl.Y + 6, L.RailR, bottom);
             }
             var nodes = r.Nodes();
-            int bus = RailL + 24 + StagesWidth(rl);
-            bool flow = rail;
-            int x = RailL;
-            // The flow into the outputs is the flow of the main output, so the stages take it too.
-            bool outFlow = rail && Flow(OutProbe(rl, 0));
+            bool main = false;
+            foreach (var nb in rl.Boxes)
+            {
+                var n = nodes[nb.Index];
+                if (n.Output != null && (n.OutputIndex == 0 || n.IsParallel) && n.Output.Cond == null && string.IsNullOrEmpty(n.Output.B)) { main = rail && Flow(OutProbe(rl, n.OutputIndex)); break; }
+            }
+            int bus = RailL + 24 + StagesWidth(rl), x = RailL;
             for (int s = 0; s < r.Stages.Count; s++)
             {
                 var st = r.Stages[s];
                 NodeBox first = rl.Boxes.Find(nb => nb.IsStage && nodes[nb.Index].StageIndex == s + 1);
-                Wire(g, x, first.X, rl.Cy, flow);
-                bool after = s == r.Stages.Count - 1 ? outFlow : flow && outFlow;
+                bool input = s == 0 ? rail : main, spanned = r.Spans != null && r.Spans.Exists(sp => sp.From <= s && s <= sp.To);
+                bool output = main && st.Items.Count == 1 && !spanned;
+                Wire(g, x, first.X, rl.Cy, input);
                 for (int p = 0; p < st.Items.Count; p++)
-                    DrawItem(g, st.Items[p], first.X, first.W, rl.Cy + p * RowH, flow, after);
+                    DrawItem(g, st.Items[p], first.X, first.W, rl.Cy + p * RowH, input, output);
                 if (st.Items.Count > 1)
                 {
-                    Wire(g, first.X, first.X, rl.Cy, flow, rl.Cy + (st.Items.Count - 1) * RowH);
-                    Wire(g, first.X + first.W, first.X + first.W, rl.Cy, after, rl.Cy + (st.Items.Count - 1) * RowH);
+                    Wire(g, first.X, first.X, rl.Cy, input, rl.Cy + (st.Items.Count - 1) * RowH);
+                    Wire(g, first.X + first.W, first.X + first.W, rl.Cy, main && !spanned, rl.Cy + (st.Items.Count - 1) * RowH);
                 }
                 x = first.X + first.W;
-                flow = after;
             }
-            Wire(g, x, bus, rl.Cy, r.Stages.Count == 0 ? rail : flow);
-            int lastRow = 0;
+            Wire(g, x, bus, rl.Cy, r.Stages.Count == 0 ? rail : main);
+            int lastBusRow = 0, prevRight = 0, chainEnd = r.Chain == null ? 0 : r.Chain.Count;
+            bool prevLive = false;
             foreach (var nb in rl.Boxes)
             {
                 if (nb.IsStage) continue;
                 var n = nodes[nb.Index];
                 var o = n.Output;
                 int cy = rl.Cy + nb.Row * RowH;
-                lastRow = Math.Max(lastRow, nb.Row);
                 bool live = rail && Flow(OutProbe(rl, n.OutputIndex));
-                bool before = o.Cond == null ? live : (r.Stages.Count == 0 ? rail : flow);
-                Wire(g, bus, nb.CondStartX, cy, before);
+                bool chained = n.OutputIndex > 0 && !n.IsParallel;
+                bool src = chained ? (o.Cond == null ? live : prevLive) : (r.Stages.Count == 0 ? rail : main);
+                if (chained) Wire(g, prevRight, nb.CondStartX, cy, src);
+                else { Wire(g, bus, nb.CondStartX, cy, src); lastBusRow = Math.Max(lastBusRow, nb.Row); }
                 int cx = nb.CondStartX;
                 if (o.Cond != null)
                     foreach (var st in o.Cond)
                     {
-                        for (int p = 0; p < st.Items.Count; p++) DrawItem(g, st.Items[p], cx, CellW, cy + p * RowH, before, live);
+                        for (int p = 0; p < st.Items.Count; p++) DrawItem(g, st.Items[p], cx, CellW, cy + p * RowH, src, live && st.Items.Count == 1);
                         if (st.Items.Count > 1)
                         {
-                            Wire(g, cx, cx, cy, before, cy + (st.Items.Count - 1) * RowH);
+                            Wire(g, cx, cx, cy, src, cy + (st.Items.Count - 1) * RowH);
                             Wire(g, cx + CellW, cx + CellW, cy, live, cy + (st.Items.Count - 1) * RowH);
                         }
                         cx += CellW;
                     }
                 Wire(g, cx, nb.X, cy, live);
                 DrawOutput(g, o, nb, cy, live);
-                Wire(g, nb.X + nb.W, L.RailR, cy, live);
+                // Out and Chain are in series on the first row: only the last of them reaches the rail.
+                if (n.IsParallel || n.OutputIndex == chainEnd) Wire(g, nb.X + nb.W, L.RailR, cy, live);
+                prevRight = nb.X + nb.W;
+                prevLive = live;
             }
-            Wire(g, bus, bus, rl.Cy, r.Stages.Count == 0 ? rail : flow, rl.Cy + lastRow * RowH);
+            Wire(g, bus, bus, rl.Cy, r.Stages.Count == 0 ? rail : main, rl.Cy + lastBusRow * RowH);
             foreach (var sb in rl.Spans)
             {
                 var sp = r.Spans[sb.Index];
-                Wire(g, sb.ForkX, sb.ForkX, rl.Cy, rail, sb.Cy);
-                Wire(g, sb.JoinX, sb.JoinX, rl.Cy, rail && outFlow, sb.Cy);
+                bool input = sp.From == 0 ? rail : main;
+                Wire(g, sb.ForkX, sb.ForkX, rl.Cy, input, sb.Cy);
+                Wire(g, sb.JoinX, sb.JoinX, rl.Cy, false, sb.Cy);
                 int sx = sb.ForkX;
-                foreach (var it in sp.Items) { DrawItem(g, it, sx, CellW, sb.Cy, rail, rail && outFlow); sx += CellW; }
-                Wire(g, sx, sb.JoinX, sb.Cy, rail && outFlow);
+                foreach (var it in sp.Items) { DrawItem(g, it, sx, CellW, sb.Cy, sx == sb.ForkX && input, false); sx += CellW; }
+                Wire(g, sx, sb.JoinX, sb.Cy, false);
             }
         }
 
@@ -1443,7 +1485,7 @@ namespace zenrelin.S7Simulator
         }
 
         /// <summary>
-        /// Coils are drawn as ( ), (S), (R). Anything else is a box: a call (library blocks such
+        /// Coils are drawn as ( ), (S), (R), (/). Anything else is a box: a call (library blocks such
         /// as TON in the library colours), a command box (red when LsTypes has no implementation
         /// for it) or an output kind this editor does not know.
         /// </summary>
@@ -1459,23 +1501,25 @@ namespace zenrelin.S7Simulator
                     g.DrawArc(p, cx - 11, cy - 11, 22, 22, 110, 140);
                     g.DrawArc(p, cx - 11, cy - 11, 22, 22, -70, 140);
                 }
-                string mark = o.T == "set" ? "S" : o.T == "rset" ? "R" : null;
+                string mark = o.T == "set" ? "S" : o.T == "rset" ? "R" : o.T == "ro_bool" ? "/" : null;
                 if (mark != null) using (var b = new SolidBrush(live ? CLive : CSym)) g.DrawString(mark, FNot, b, new Rectangle(cx - 10, cy - 6, 20, 12), Center);
                 DrawOperand(g, o.A, nb.X, nb.W, cy - 40);
                 return;
             }
             bool unsup = o.Unsup || o.T == "un" || (o.T == "cmd" && !LsTypes.BoxImplemented(o.Cmd ?? ""));
             bool lib = !unsup && o.T == "call" && LsTypes.IsLibraryCmd(o.A ?? "");
-            string title = o.T == "call" ? o.A : o.T == "cmd" ? (o.Src != null && o.Dst != null ? LsTypes.ConvLabel(o.Src, o.Dst) : o.Cmd) : o.T;
+            int conv = (o.Cmd ?? "").IndexOf("_TO_", StringComparison.Ordinal);
+            string title = o.T == "call" ? o.A : o.T == "cmd" ? (conv > 0 ? LsTypes.ConvLabel(o.Cmd.Substring(0, conv), o.Cmd.Substring(conv + 4)) : o.Cmd) : o.T;
             var box = new Rectangle(nb.X + 8, cy - 14, nb.W - 16, BoxH(o));
             using (var b = new SolidBrush(unsup ? CUnsupBg : lib ? CLibBg : Color.White)) g.FillRectangle(b, box);
             using (var p = new Pen(unsup ? CUnsup : live ? CLive : CSym, 1.6f)) g.DrawRectangle(p, box);
             using (var b = new SolidBrush(unsup ? CUnsup : lib ? CLibText : CHeadText))
                 g.DrawString(title ?? "", FTitle, b, new Rectangle(box.X, box.Y + 2, box.Width, 16), AddrFmt);
             Wire(g, nb.X, box.X, cy, live);
-            Wire(g, box.Right, nb.X + nb.W, cy, live);
+            // A relay box hands its result (a timer's Q), not its input, to what follows.
+            Wire(g, box.Right, nb.X + nb.W, cy, live && o.R != "relay");
             var pins = new List<string>();
-            if (o.T == "cmd") { pins.Add("IN  " + (o.A ?? "")); pins.Add("OUT  " + (o.D ?? "")); }
+            if (o.T == "cmd") { pins.Add("IN  " + (o.Src ?? "")); pins.Add("OUT  " + (o.Dst ?? "")); }
             else if (o.Args != null) foreach (var a in o.Args) pins.Add(a.Name + "  " + (string.IsNullOrEmpty(a.Value) ? "…" : a.Value));
             using (var b = new SolidBrush(CLabel))
                 for (int i = 0; i < pins.Count; i++)
@@ -1907,10 +1951,10 @@ namespace zenrelin.S7Simulator
             _btnCOIL.Click += (s, e) => InsertOutput(LsOutput.Make("coil", "", 0));
             _btnSET.Click += (s, e) => InsertOutput(LsOutput.Make("set", "", 0));
             _btnRST.Click += (s, e) => InsertOutput(LsOutput.Make("rset", "", 0));
-            _btnTON.Click += (s, e) => InsertOutput(LibBox("TON", "PT", "Q", "ET"));
-            _btnTOF.Click += (s, e) => InsertOutput(LibBox("TOF", "PT", "Q", "ET"));
-            _btnCTU.Click += (s, e) => InsertOutput(LibBox("CTU", "R", "PV", "Q", "CV"));
-            _btnCTD.Click += (s, e) => InsertOutput(LibBox("CTD", "LD", "PV", "Q", "CV"));
+            _btnTON.Click += (s, e) => InsertOutput(LibBox("TON", "T", "PT", "Q"));
+            _btnTOF.Click += (s, e) => InsertOutput(LibBox("TOF", "T", "PT", "Q"));
+            _btnCTU.Click += (s, e) => InsertOutput(LibBox("CTU", "C", "R", "PV", "Q"));
+            _btnCTD.Click += (s, e) => InsertOutput(LibBox("CTD", "C", "LD", "PV", "Q"));
             _btnCmpMore.Click += (s, e) => _cmpMenu.Show(_btnCmpMore, new Point(0, _btnCmpMore.Height));
             _btnAddStage.Click += (s, e) => AddRung();
             _btnAddBranch.Click += (s, e) => AddBranch();

@@ -59,7 +59,7 @@ namespace zenrelin.S7Simulator.Tests
             string built = _ed.SaveJson();
             Assert.Equal(Json(new List<LsStage> { LsStage.Parallel(LsItem.No(""), LsItem.No("")), LsStage.Single(LsItem.Nc("")) }), Json(Rung.Stages));
             Assert.Equal("TON", Rung.Out.A);
-            Assert.Equal(new[] { "PT", "Q", "ET" }, Rung.Out.Args.Select(a => a.Name));
+            Assert.Equal(new[] { "T=T1", "PT=", "Q=" }, Rung.Out.Args.Select(a => a.Name + "=" + a.Value));
 
             ClickCanvas(110, 130);               // the lower contact of the parallel stage
             Click("_btnDelete");
@@ -155,6 +155,45 @@ namespace zenrelin.S7Simulator.Tests
             typeof(LadderEditorControl).GetMethod("DbAssign", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { db });
             Assert.Equal(new[] { "0.0", "0.1", "2.0", "4.0", "6.0", "10.0", "12.0" }, db.Members.Select(m => m.Offset + "." + m.Bit));
             Assert.Equal("DB3.0.1", db.Members[1].Address);
+        }
+
+        [Fact]
+        public void MonitoringPaintsTheOutputsFlowFromTheRuntimesProbes()
+        {
+            _ed.SetExternalVars(new List<WatchItem> { new WatchItem { Name = "Start", Address = "I0.0", DataType = S7DataType.Bool } });
+            Load(LsStage.Single(LsItem.No("Start")));
+            Rung.Out.A = "Q0.0";
+            var result = _ed.Compile();
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+            var memory = new PlcMemory();
+            var rt = new PlcRuntime(memory);
+            rt.SetLadderProgram(result.Program);
+            rt.Start();
+            _ed.SetRuntime(rt);
+            _ed.SetMonitoringMode(true);
+            Assert.Equal(CWire, WireBeforeRail());
+            memory.WriteBit(PlcMemory.AreaI, 0, 0, true);
+            rt.ScanOnce();
+            _ed.RefreshActiveStates();
+            Assert.Equal(CLive, WireBeforeRail());
+            Assert.Contains("扫描 1 次", Get<Label>(_ed, "_lblStatus").Text);
+        }
+
+        private static readonly Color CLive = Color.FromArgb(22, 163, 74), CWire = Color.FromArgb(151, 161, 176);
+
+        /// <summary>Paints the canvas and reads the wire between the first rung's coil and the right rail.</summary>
+        private Color WireBeforeRail()
+        {
+            var canvas = Get<Panel>(_ed, "_canvas");
+            var layout = _ed.GetType().GetMethod("LayoutView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_ed, null);
+            int rail = (int)layout.GetType().GetField("RailR").GetValue(layout);
+            using (var bmp = new Bitmap(canvas.Width, canvas.Height))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                _ed.GetType().GetMethod("Canvas_Paint", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(_ed, new object[] { canvas, new PaintEventArgs(g, canvas.ClientRectangle) });
+                return Color.FromArgb(bmp.GetPixel(rail - 8, 70).ToArgb());
+            }
         }
 
         /// <summary>Runs fill on the next modal dialog that opens, while act shows it.</summary>

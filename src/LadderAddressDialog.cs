@@ -62,7 +62,7 @@ namespace zenrelin.S7Simulator {
             _colType = new ColumnHeader { Text = "类型", Width = 80 };
             _colRemark = new ColumnHeader { Text = "备注", Width = 170 };
             _list.Columns.AddRange(new[] { _colName, _colAddr, _colType, _colRemark });
-            _lblCount = Ui.Lbl("", 340); _lblCount.Location = new Point(14, 378); _lblCount.ForeColor = HintNormal;
+            _lblCount = Ui.Lbl("", 350); _lblCount.Location = new Point(14, 378); _lblCount.ForeColor = HintNormal; _lblCount.AutoEllipsis = true;
             _btnOk = Ui.PrimaryBtn("确定", 80, (s, e) => Accept()); _btnOk.Location = new Point(376, 374);
             _btnCancel = Ui.Btn("取消", 80, null); _btnCancel.Location = new Point(466, 374); _btnCancel.DialogResult = DialogResult.Cancel;
             AcceptButton = _btnOk;

@@ -158,6 +158,24 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void TextTypedInTheInlineSclEditorIsCompiledAndRuns()
+        {
+            Click("_btnAddSclSec");
+            ClickCanvas(200, 150);               // the new section's code area, under the first rung
+            Get<RichTextBox>(_ed, "_sclInline").Text = "Q0.0 := I0.0;";
+            Assert.Equal("Q0.0 := I0.0;", _ed.Project.Sections[1].SclSource);
+            Assert.True(_changed >= 2);
+            var result = _ed.Compile();
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+            var memory = new PlcMemory();
+            var rt = new PlcRuntime(memory);
+            rt.SetLadderProgram(result.Program);
+            memory.WriteBit(PlcMemory.AreaI, 0, 0, true);
+            rt.ScanOnce();
+            Assert.True(memory.ReadBit(PlcMemory.AreaQ, 0, 0));
+        }
+
+        [Fact]
         public void MonitoringPaintsTheOutputsFlowFromTheRuntimesProbes()
         {
             _ed.SetExternalVars(new List<WatchItem> { new WatchItem { Name = "Start", Address = "I0.0", DataType = S7DataType.Bool } });

@@ -412,7 +412,10 @@ namespace zenrelin.S7Simulator
                                 break;
                             case "sqrt": box.Cmd = "SQRT"; box.In1 = BuildBoxIn(o.Src, ctx, line, "源"); break;
                             case "fill": box.Cmd = "FILL"; box.In1 = BuildBoxIn(o.Src, ctx, line, "源"); box.In2 = BuildBoxIn(o.C, ctx, line, "个数"); break;
-                            default: ctx.Errors.Add(new LogicDiagnostic(line, "不支持的指令: " + o.Cmd)); return;
+                            default:
+                                // X_TO_Y: the editor's conversion boxes; PlcRuntime.ExecBox converts from X to Y.
+                                if (cmd.IndexOf("_to_", StringComparison.Ordinal) > 0) { box.Cmd = o.Cmd.ToUpperInvariant(); box.In1 = BuildBoxIn(o.Src, ctx, line, "源"); break; }
+                                ctx.Errors.Add(new LogicDiagnostic(line, "不支持的指令: " + o.Cmd)); return;
                         }
                     if (box.Target != null) ctx.Body.Items.Add(new IfStmt { Condition = f, ThenBody = { box }, Line = line });
                     return;

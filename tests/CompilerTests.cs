@@ -77,6 +77,15 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal(-42, ReadInt(rt, "M12", "M10", -21));
         }
 
+        [Fact]
+        public void ConversionBoxOfTheEditorCompilesAndConverts()
+        {
+            var conv = LsOutput.Make("cmd", "", 0);
+            conv.Cmd = "DINT_TO_INT"; conv.Src = "Speed"; conv.Dst = "Result";
+            var rt = Run(Project(LsRung.Make(conv, LsStage.Single(LsItem.No("AlwaysTRUE")))), new PlcMemory());
+            Assert.Equal(-21, ReadInt(rt, "M12", "M10", -21));
+        }
+
         static double ReadInt(PlcRuntime rt, string read, string set, double value)
         {
             rt.WriteVar(new LogicVar { Address = S7Address.Parse(set), Type = LogicVarType.Int }, value);

@@ -4,12 +4,12 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
     public class ClientsTests
     {
-        private static T Get<T>(object owner, string name) { return MainWindowServerTests.Get<T>(owner, name); }
 
         /// <summary>Runs the message loop (and so the UI timers) until done or 5 s.</summary>
         private static void Pump(Func<bool> done)

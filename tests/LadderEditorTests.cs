@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -23,10 +24,6 @@ namespace zenrelin.S7Simulator.Tests
 
         public void Dispose() { _form.Dispose(); }
 
-        private static T Get<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
 
         private void Click(string button) { Get<Button>(_ed, button).PerformClick(); }
 

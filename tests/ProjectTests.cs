@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -14,10 +15,6 @@ namespace zenrelin.S7Simulator.Tests
 
         public void Dispose() { File.Delete(_file); }
 
-        private static T Get<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
 
         /// <summary>Clicks the project menu's item while fill handles the modal dialog it opens.</summary>
         private static void Menu(FrmMain f, int item, Action<Form> fill)

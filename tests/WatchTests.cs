@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -29,10 +30,6 @@ namespace zenrelin.S7Simulator.Tests
 
         public void Dispose() { _form.Dispose(); }
 
-        private static T Get<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
 
         private static WatchItem Item(string address, S7DataType type)
         {

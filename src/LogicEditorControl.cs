@@ -493,6 +493,7 @@ namespace zenrelin.S7Simulator
             // 这里不再回调 SetMonitoring, 避免反馈。
             _lblState.Visible = running; // 仅运行时显示
             UpdateStateLabel(running, null);
+            _ladder.RefreshActiveStates();
         }
 
         private void ApplyMonitorButton(bool running)

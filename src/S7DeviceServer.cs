@@ -362,10 +362,16 @@ namespace zenrelin.S7Simulator
 
         internal void CountOnly(byte[] s7)
         {
-            // Only an AckData PDU of at least 10 bytes counts as an ack. Null, short or other PDUs
-            // count as errors.
-            if (s7 != null && s7.Length >= 10 && (S7PduType)s7[1] == S7PduType.AckData) _stats.IncAck();
+            // An AckData PDU of at least 10 bytes, or a UserData answer (read SZL) whose parameters
+            // carry no error code, counts as an ack. Null, short or other PDUs count as errors.
+            if (IsAck(s7)) _stats.IncAck();
             else _stats.IncError();
+        }
+
+        static bool IsAck(byte[] s7)
+        {
+            return s7 != null && s7.Length >= 10 && ((S7PduType)s7[1] == S7PduType.AckData
+                || (S7PduType)s7[1] == S7PduType.UserData && s7.Length >= 22 && s7[20] == 0 && s7[21] == 0);
         }
 
         /// <summary>记录已发送的响应生成记录并统计</summary>
@@ -374,9 +380,9 @@ namespace zenrelin.S7Simulator
             if (response == null) return;
             Interlocked.Add(ref _stats.BytesOut, response.Length);
 
-            // The same rule labels the record: anything that is not AckData is recorded as an
+            // The same rule labels the record: anything that is not an ack is recorded as an
             // error response.
-            bool ack = response.Length >= 10 && (S7PduType)response[1] == S7PduType.AckData;
+            bool ack = IsAck(response);
             if (ack) _stats.IncAck(); else _stats.IncError();
 
             var rec = new S7PacketRecord

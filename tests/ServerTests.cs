@@ -158,6 +158,9 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal(new byte[] { 0xD4, 1, 0x0A }, bad.Skip(20).Take(3));
             }
             Assert.Equal(2, _server.Stats.SzlCount);
+            // Setup and the two lists are acks; only the unknown list is a failed request.
+            WaitFor(() => _server.Stats.AckCount + _server.Stats.FailedRequests == 4);
+            Assert.Equal(1, _server.Stats.FailedRequests);
         }
 
         [Fact]

@@ -74,6 +74,7 @@ namespace zenrelin.S7Simulator
             _clients.Status += SetStatus;
             _clients.Init(_server);
             _uiTimer.Tick += (s, e) => _clients.RefreshClients();
+            _server.ClientsChanged += () => { if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)_clients.RefreshClients); };
             _packets.Status += SetStatus;
             _packets.Init(_config.MaxLogLines, _config.PacketLogEnabled ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packets.log") : null);
             _server.PacketRecorded += _packets.Append;

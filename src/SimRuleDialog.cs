@@ -97,7 +97,7 @@ namespace zenrelin.S7Simulator
                 _txtPeriod.Text = _source.PeriodSeconds <= 0 ? "5" : _source.PeriodSeconds.ToString(CultureInfo.InvariantCulture);
                 // Assigning a NumericUpDown value outside its Minimum/Maximum throws, so the
                 // stored interval is clamped first.
-                _numInterval.Value = Math.Max(100, Math.Min(600000, _source.IntervalMs));
+                _numInterval.Value = Math.Max(50, Math.Min(600000, _source.IntervalMs));
                 _txtRemark.Text = _source.Remark;
                 SelectByValue(_cboEnc, _source.StringEncodingName);
             }

@@ -108,6 +108,7 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal(SimRuleKind.Ramp, rule.Kind);
             Assert.Equal(100, rule.Max);
 
+            rule.IntervalMs = 50;
             using (var dlg = SimRuleDialog.Create(rule, null, existing))
             {
                 dlg.Show();
@@ -117,6 +118,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Same(rule, dlg.Rule);
             }
             Assert.Equal(2.5, rule.Step);
+            Assert.Equal(50, rule.IntervalMs);
         }
 
         [Fact]

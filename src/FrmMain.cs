@@ -30,7 +30,7 @@ namespace zenrelin.S7Simulator
         private readonly ConcurrentQueue<string> _pendingLog = new ConcurrentQueue<string>();
         private readonly Timer _uiTimer = new Timer();
         private readonly WatchControl _watch = new WatchControl { Dock = DockStyle.Fill };
-        private readonly RuleEditorControl _rules = new RuleEditorControl { Dock = DockStyle.Left, Width = 720 };
+        private readonly RuleEditorControl _rules = new RuleEditorControl { Dock = DockStyle.Left, Width = 520 };
         private readonly SimEngine _engine;
         private readonly ScanScheduler _scheduler;
         private readonly PlcRuntime _runtime;

@@ -298,7 +298,7 @@ namespace zenrelin.S7Simulator
                     case "Move": o = new LsOutput { T = "cmd", Cmd = "copy", Src = Opd(uid, "in"), Dst = Opd(uid, "out1") }; break;
                     case "Call":
                         XElement ci = Named(p, "CallInfo").First();
-                        o = new LsOutput { T = "cmd", Cmd = "call", A = (string)ci.Attribute("Name") };
+                        o = new LsOutput { T = "call", A = (string)ci.Attribute("Name") };
                         o.Args = Named(ci, "Parameter").Select(a => LsCallArg.Make((string)a.Attribute("Name"), Opd(uid, (string)a.Attribute("Name")))).Where(a => a.Value != null).ToList();
                         if (!LogicParser.IsPou(o.A)) { o.Unsup = true; return Unsupported(o, "调用的块 " + o.A + " 不在导出里"); }
                         _s.CallCount++;

@@ -109,7 +109,7 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal("cmp GT Data.Setpoint 100", string.Join(" ", lamp.Stages[1].Items[0].T, lamp.Stages[1].Items[0].Op, lamp.Stages[1].Items[0].A, lamp.Stages[1].Items[0].B));
             Assert.Equal("set Data.Busy", lamp.Parallel.Single().T + " " + lamp.Parallel.Single().A);
             LsOutput call = ls.Sections[2].Rungs.Single().Out;
-            Assert.Equal("Calc In=Speed Out=Result", call.A + " " + string.Join(" ", call.Args.Select(a => a.Name + "=" + a.Value)));
+            Assert.Equal("call Calc In=Speed Out=Result", call.T + " " + call.A + " " + string.Join(" ", call.Args.Select(a => a.Name + "=" + a.Value)));
             LsRung delay = ls.Sections[3].Rungs.Single();   // the coil on the timer's Q is chained after it
             Assert.Equal("TON Instance=Delay_DB PT=T#5S", delay.Out.A + " " + string.Join(" ", delay.Out.Args.Select(a => a.Name + "=" + a.Value)));
             Assert.Equal("coil Data.Ready", delay.Chain.Single().T + " " + delay.Chain.Single().A);

@@ -474,6 +474,7 @@ namespace zenrelin.S7Simulator
 
         private void AddBlock(string type, string name, int num)
         {
+            CloseScl(true);
             if (name.Length == 0 || BlockNameUsed(name)) { ShowMsg("块名称为空或已存在：" + name, true); return; }
             if (type == "DB")
             {
@@ -1030,7 +1031,7 @@ namespace zenrelin.S7Simulator
                 var mi = new ToolStripMenuItem(LsTypes.BoxText(mn, "", "", "") + "   " + op);
                 foreach (var dt in LsTypes.CmpDts)
                 {
-                    string t = dt;
+                    string t = dt.Substring(3);   // DT_DINT → DINT, the name CmpFullText/CmpDtName read
                     mi.DropDownItems.Add(LsTypes.CmpFullText(mn, t), null, (s, e) => InsertItem(LsItem.Cmp(mn, "", "", t)));
                 }
                 _cmpMenu.Items.Add(mi);
@@ -2017,7 +2018,7 @@ namespace zenrelin.S7Simulator
 
         private void ToolBtn(Button b, Control parent, ref int pos, bool vertical, string key, Func<Bitmap> icon, string tip)
         {
-            b.Size = new Size(30, 28);
+            b.Size = new Size(26, 26);
             b.Location = vertical ? new Point(2, pos) : new Point(pos, 4);
             b.FlatStyle = FlatStyle.Flat;
             b.FlatAppearance.BorderSize = 0;
@@ -2028,7 +2029,7 @@ namespace zenrelin.S7Simulator
             b.Cursor = Cursors.Hand;
             _tips.SetToolTip(b, tip);
             parent.Controls.Add(b);
-            pos += 30;
+            pos += 26;
         }
 
         private void TextBtn(Button b, ref int pos, string text, int width, string tip)
@@ -2096,7 +2097,7 @@ namespace zenrelin.S7Simulator
             _btnWIRE = new Button(); _btnCOIL = new Button(); _btnSET = new Button(); _btnRST = new Button();
             _btnTON = new Button(); _btnTOF = new Button(); _btnCTU = new Button(); _btnCTD = new Button(); _btnCmpMore = new Button();
             _btnAddStage = new Button(); _btnAddBranch = new Button(); _btnDelBranch = new Button(); _btnDelete = new Button();
-            _cboBlock = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = FUi, Width = 150, Location = new Point(8, 7) };
+            _cboBlock = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = FUi, Width = 130, Location = new Point(8, 7) };
             _btnAddBlock = new Button(); _btnDelBlock = new Button(); _btnCALL = new Button();
             _btnAddSec = new Button(); _btnAddSclSec = new Button(); _btnDelSec = new Button();
             _btnSecUp = new Button(); _btnSecDown = new Button(); _btnSecLang = new Button();

@@ -194,6 +194,39 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Contains("扫描 1 次", Get<Label>(_ed, "_lblStatus").Text);
         }
 
+        [Fact]
+        public void TheCompareMenuOffersEachOperandType()
+        {
+            ClickCanvas(20, 70);
+            var gt = Get<ContextMenuStrip>(_ed, "_cmpMenu").Items.OfType<ToolStripMenuItem>().First(i => i.Text.EndsWith("CMP_GT"));
+            Assert.Equal(new[] { "GT_INT", "GT_DINT", "GT_REAL", "GT_LREAL" }, gt.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+            gt.DropDownItems[1].PerformClick();
+            Assert.Equal("DINT", LsTypes.CmpDtName(Rung.Stages[0].Items[0].Cdt));
+        }
+
+        [Fact]
+        public void ANewBlockClosesTheInlineSclEditor()
+        {
+            Click("_btnAddSclSec");
+            ClickCanvas(200, 150);
+            Assert.True(Get<Panel>(_ed, "_sclHost").Visible);
+            _ed.GetType().GetMethod("AddBlock", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string), typeof(int) }, null)
+                .Invoke(_ed, new object[] { "DB", "Data", 2 });
+            Assert.False(Get<Panel>(_ed, "_sclHost").Visible);
+        }
+
+        [Fact]
+        public void TheWholeToolbarFitsTheLogicTabOfTheMainWindow()
+        {
+            using (var f = new FrmMain())
+            {
+                f.Show();
+                var ladder = Get<LadderEditorControl>(Get<LogicEditorControl>(f, "_logic"), "_ladder");
+                Assert.True(Get<Button>(ladder, "_btnDelete").Right <= Get<Panel>(ladder, "_top").ClientSize.Width);
+                f.Close();
+            }
+        }
+
         private static readonly Color CLive = Color.FromArgb(22, 163, 74), CWire = Color.FromArgb(151, 161, 176);
 
         /// <summary>Paints the canvas and reads the wire between the first rung's coil and the right rail.</summary>

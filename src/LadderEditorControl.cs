@@ -1541,6 +1541,7 @@ namespace zenrelin.S7Simulator
             if (_sclInline.Focused) CloseScl(true);
             ActiveControl = null;
             Focus();
+            _canvas.Focus();   // Mono keeps the focus in the hidden SCL text box and lets only the canvas take it
             if (_editDb != null) { DbMouseDown(e); return; }
             var hit = HitTest(e.Location);
             if (hit == null) { ClearSelection(); _canvas.Invalidate(); return; }

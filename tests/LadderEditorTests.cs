@@ -216,6 +216,17 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void AfterTheInlineSclEditorAClickOnTheRungsGivesTheKeysBackToTheCanvas()
+        {
+            Click("_btnAddSclSec");
+            ClickCanvas(200, 150);
+            Get<RichTextBox>(_ed, "_sclInline").Text = "Q0.0 := I0.0;";
+            ClickCanvas(20, 70);
+            SendKeys(Keys.Control | Keys.Z);
+            Assert.Equal("", _ed.Project.Sections[1].SclSource);
+        }
+
+        [Fact]
         public void TheWholeToolbarFitsTheLogicTabOfTheMainWindow()
         {
             using (var f = new FrmMain())

@@ -252,7 +252,8 @@ namespace zenrelin.S7Simulator
             // refreshed without forcing, so typing never opens a new one.
             _txtSource.TextChanged += (_, __) => { _tipPoolDirty = true; if (!_highlighting) { Highlight(); } if (_tip != null && _tip.Visible) ShowCompletion(false); RaiseSourceChanged(); };
             _ladder.Changed += RaiseSourceChanged;
-            _ladder.VariableCreated += w => { var h = VariableAdded; if (h != null) h(w); };
+            // 新变量先于其操作数写入元件：宿主随之 SetExternalVars 时不自动重编译
+            _ladder.VariableCreated += w => { var h = VariableAdded; bool c = _compiled; _compiled = false; if (h != null) h(w); _compiled = c; };
             _txtSource.KeyDown += TxtSource_KeyDown;
             _txtSource.Leave += TxtSource_Leave;
             _numScan.ValueChanged += (_, __) => { var h = RequestScanInterval; if (h != null) h((int)_numScan.Value); };

@@ -59,6 +59,27 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void AVariableMadeInTheOperandDialogDoesNotRecompileTheRungBeforeItsOperandIsSet()
+        {
+            using (var form = new Form())
+            {
+                var logic = new LogicEditorControl();
+                form.Controls.Add(logic);
+                form.Show();
+                logic.Init(new PlcMemory());
+                logic.VariableAdded += w => logic.SetExternalVars(new List<WatchItem> { w });
+                var p = LsProject.CreateBlank();
+                p.Sections[0].Rungs[0] = LsRung.Make(LsOutput.Make("coil", "Q0.0", 0), LsStage.Single(LsItem.No("I0.0")));
+                logic.LoadProgram(null, 100, false, JsonConvert.SerializeObject(p), 1, false);
+                var ladder = Get<LadderEditorControl>(logic, "_ladder");
+                ladder.Project.Sections[0].Rungs[0].Stages.Add(LsStage.Single(LsItem.No("")));   // the contact whose operand the dialog is choosing
+                var created = (Action<WatchItem>)typeof(LadderEditorControl).GetField("VariableCreated", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ladder);
+                created(new WatchItem { Name = "Lamp", Address = "Q0.1", DataType = S7DataType.Bool });
+                Assert.Equal("编译通过(无错误)", Get<ListBox>(logic, "_lstErrors").Items[0]);
+            }
+        }
+
+        [Fact]
         public void ABrokenProjectListsItsErrorsJumpsToTheBlockAndDoesNotRun()
         {
             using (var form = new Form())

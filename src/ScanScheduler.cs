@@ -99,7 +99,7 @@ namespace zenrelin.S7Simulator
             while (_running)
             {
                 Cycle(false);
-                Thread.Sleep(_intervalMs);
+                lock (_sync) if (_running) Monitor.Wait(_sync, _intervalMs);   // Stop 唤醒，不等满一个周期
             }
         }
 
@@ -138,6 +138,7 @@ namespace zenrelin.S7Simulator
         public void Stop()
         {
             _running = false;
+            lock (_sync) Monitor.PulseAll(_sync);
             Thread t = _thread;
             _thread = null;
             if (t != null && t != Thread.CurrentThread) t.Join();

@@ -115,5 +115,21 @@ namespace zenrelin.S7Simulator.Tests
             rt.GetStatus(out _, out _, out _, out string error);
             Assert.Contains("Nope", error);
         }
+
+        [Fact]
+        public void StoppingTheScanCycleDoesNotWaitOutALongInterval()
+        {
+            var memory = new PlcMemory();
+            using (var engine = new SimEngine(memory, () => true))
+            using (var cycle = new ScanScheduler(engine, new PlcRuntime(memory)))
+            {
+                cycle.SetInterval(10000);
+                cycle.SetLogicEnabled(true);
+                System.Threading.Thread.Sleep(200);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                cycle.SetLogicEnabled(false);
+                Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms");
+            }
+        }
     }
 }

@@ -255,19 +255,5 @@ namespace zenrelin.S7Simulator.Tests
             }
         }
 
-        /// <summary>Runs fill on the next modal dialog that opens, while act shows it.</summary>
-        private static void WithDialog(Action<Form> fill, Action act)
-        {
-            var t = new Timer { Interval = 100 };
-            t.Tick += (s, e) =>
-            {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
-                if (f == null) return;
-                t.Dispose();
-                fill(f);
-            };
-            t.Start();
-            act();
-        }
     }
 }

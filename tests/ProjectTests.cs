@@ -19,16 +19,7 @@ namespace zenrelin.S7Simulator.Tests
         /// <summary>Clicks the project menu's item while fill handles the modal dialog it opens.</summary>
         private static void Menu(FrmMain f, int item, Action<Form> fill)
         {
-            var t = new Timer { Interval = 100 };
-            t.Tick += (s, e) =>
-            {
-                Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
-                if (d == null) return;
-                t.Dispose();
-                fill(d);
-            };
-            t.Start();
-            ((ToolStripMenuItem)f.MainMenuStrip.Items[0]).DropDownItems[item].PerformClick();
+            WithDialog(fill, () => ((ToolStripMenuItem)f.MainMenuStrip.Items[0]).DropDownItems[item].PerformClick());
         }
 
         private void ChooseFile(Form d)

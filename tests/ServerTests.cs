@@ -203,6 +203,21 @@ namespace zenrelin.S7Simulator.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
+        /// <summary>Runs fill on the next modal dialog that opens, while show opens it.</summary>
+        internal static void WithDialog(Action<Form> fill, Action show)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                if (f == null) return;
+                t.Dispose();
+                fill(f);
+            };
+            t.Start();
+            show();
+        }
+
         /// <summary>Shows the main window and starts its server through the menu on a free port.</summary>
         internal static S7DeviceServer ShowOnFreePort(FrmMain f)
         {

@@ -43,20 +43,6 @@ namespace zenrelin.S7Simulator.Tests
             Grid.CurrentCell = Grid.Rows[row].Cells[0];
         }
 
-        /// <summary>Runs fill on the next modal dialog that opens, while click shows it.</summary>
-        private static void WithDialog(Action<Form> fill, Action click)
-        {
-            var t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += (s, e) =>
-            {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
-                if (f == null) return;
-                t.Dispose();
-                fill(f);
-            };
-            t.Start();
-            click();
-        }
 
         private static void FileDialog(string path, Button button)
         {

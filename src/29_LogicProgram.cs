@@ -92,7 +92,7 @@ namespace zenrelin.S7Simulator
                 {
                     // A Real or DInt at byte 10 yields M keys for bytes 10, 11, 12 and 13. Keys are
                     // not deduplicated, so overlapping variables add the same key twice.
-                    int width = S7DataTypes.ByteCount(LogicTypes.ToS7(v.Type), 0);
+                    int width = PlcRuntime.Width(v.Type);
                     for (int j = 0; j < width; j++)
                         keys.Add(LogicTypes.Key(new S7Address { Area = v.Address.Area, ByteOffset = v.Address.ByteOffset + j }));
                     continue;

@@ -233,7 +233,7 @@ namespace zenrelin.S7Simulator
                     if (lv.Kind == "Temp")
                     {
                         lv.LOffset = v.LOffset > 0 ? v.LOffset : next;
-                        next = lv.LOffset + Math.Max(1, S7DataTypes.ByteCount(LogicTypes.ToS7(lv.Type), 0));
+                        next = lv.LOffset + PlcRuntime.Width(lv.Type);
                     }
                     lb.LocalVars.Add(lv);
                     if (!map.ContainsKey(v.Name)) map[v.Name] = lv;

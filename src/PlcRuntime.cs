@@ -275,7 +275,7 @@ namespace zenrelin.S7Simulator
 
         /// <summary>类型所占字节数（BOOL 在 L 栈里占 1 字节）。</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static int Width(LogicVarType t) { return Math.Max(1, S7DataTypes.ByteCount(LogicTypes.ToS7(t), 0)); }
+        internal static int Width(LogicVarType t) { return Math.Max(1, S7DataTypes.ByteCount(LogicTypes.ToS7(t), 0)); }
 
         /// <summary>按类型编码为大端字节（S7 字节序），整数按位宽回绕。</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

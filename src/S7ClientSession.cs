@@ -183,8 +183,8 @@ namespace zenrelin.S7Simulator
             _info.LastOpArea = S7PduParser.AreaName(area, db);
             _info.LastOpAddress = (bit >> 3) + "." + (bit & 7);
             _info.LastOpLength = bytes;
-            if (area == 0x84) _info.DbLen += bytes;
-            else if (area == 0x83) _info.MbLen += bytes;
+            if (area == PlcMemory.AreaDB) _info.DbLen += bytes;
+            else if (area == PlcMemory.AreaM) _info.MbLen += bytes;
         }
 
         /// <summary>读变量：每项 12 字节（12 0A 10、传输尺寸、个数、DB、区域、位地址），逐项应答返回码与数据。</summary>

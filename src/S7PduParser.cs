@@ -35,13 +35,13 @@ namespace zenrelin.S7Simulator
         {
             switch (area)
             {
-                case 0x81: return "I";
-                case 0x82: return "Q";
-                case 0x83: return "M";
-                case 0x84: return "DB" + db;
-                case 0x85: return "DI" + db;
-                case 0x1C: return "C";
-                case 0x1D: return "T";
+                case PlcMemory.AreaI: return "I";
+                case PlcMemory.AreaQ: return "Q";
+                case PlcMemory.AreaM: return "M";
+                case PlcMemory.AreaDB: return "DB" + db;
+                case PlcMemory.AreaDI: return "DI" + db;
+                case PlcMemory.AreaC: return "C";
+                case PlcMemory.AreaT: return "T";
                 default: return "区域 0x" + area.ToString("X2");
             }
         }

@@ -622,6 +622,13 @@ namespace zenrelin.S7Simulator
             return tod;
         }
 
+        /// <summary>LREAL 提升：左操作数为浮点变量时给出它（本版本 REAL 非地址变量按 double 保存）。</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal bool TryGetLRealVar(LogicVar left, LogicVar right, out LogicVar lvar) {
+            lvar = left.Type == LogicVarType.Real && right.Type != LogicVarType.Real ? left : null;
+            return lvar != null;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void RequireArgs(string name, List<LogicExpr> args, int count, int line) {
             if (args == null || args.Count < count) throw new LogicRunException("第 " + line + " 行: " + name + " 需要 " + count + " 个参数");

@@ -146,6 +146,39 @@ namespace zenrelin.S7Simulator
             // * accept zero.
             if (b == 0 && Op == "/") throw new LogicRunException(CpuErrors.RtZeroDivide);
             double r2 = Op == "+" ? a + b : Op == "-" ? a - b : Op == "*" ? a * b : a / b;
+            // 自动类型提升：一侧为 DInt/DWord 常量且另一侧为 LReal 变量 → 按 LREAL 计算。
+            LogicVar lvar = null;
+            // Promotion needs an integral r2, two variable operands, exactly one of them a
+            // non-address DInt/DWord (the != acts as XOR), and a hit from TryGetLRealVar.
+            if (r2 == Math.Floor(r2)
+                && Left is VarExpr le && Right is VarExpr rve
+                && ((le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.DWord) && le.Var.Address == null)
+                    != ((rve.Var.Type == LogicVarType.DInt || rve.Var.Type == LogicVarType.DWord) && rve.Var.Address == null)
+                && rt.TryGetLRealVar(le.Var, rve.Var, out lvar))
+            {
+                // 用目标变量真实类型读出 LREAL 值参与运算。
+                // This reads the variable's current stored value with its declared type, so a NaN
+                // in storage raises a type mismatch.
+                double lRead = rt.ReadVar(lvar);
+                if (lRead != lRead) throw new LogicRunException(CpuErrors.RtMismatchTypes);
+                double cv = (le.Var.Type == LogicVarType.DInt || le.Var.Type == LogicVarType.DWord) ? a : b;
+                return Op == "+" ? lRead + cv : Op == "-" ? lRead - cv : Op == "*" ? lRead * cv : lRead / cv;
+            }
+            // Real 变量与 DInt 地址变量运算 → 浮点结果。
+            if (lvar != null || (r2 == Math.Floor(r2)
+                && Left is VarExpr pl && pl.Var.Type == LogicVarType.Real && pl.Var.Address == null
+                && Right is VarExpr pr && (pr.Var.Type == LogicVarType.DInt || pr.Var.Type == LogicVarType.DWord) && pr.Var.Address != null))
+            {
+                double ra = 0, rb = 0;
+                string rtExpr = null, rcExpr = null;   // 用户值日志尾缀
+                if (lvar != null)
+                {
+                    ra = rt.ReadVar(lvar); rb = b;
+                    rtExpr = lvar.Name; rcExpr = rb.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+                } else { ra = a; rb = b; }
+                double rr2 = Op == "+" ? ra + rb : Op == "-" ? ra - rb : Op == "*" ? ra * rb : ra / rb;
+                return rr2;
+            }
             return r2;
         }
     }

@@ -6,6 +6,10 @@ namespace zenrelin.S7Simulator
     /// <summary>PLC 地址解析与显示</summary>
     public sealed class S7Address
     {
+        /// <summary>M 区与 DB 块的区域代码，同 PlcMemory</summary>
+        public const byte AreaM = PlcMemory.AreaM;
+        public const byte AreaDb = PlcMemory.AreaDB;
+
         private byte areaCode;
         private int dbNo;
         private int byteIndex;

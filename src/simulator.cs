@@ -29,6 +29,12 @@ namespace zenrelin.S7Simulator
             return new LogicVar { Name = string.IsNullOrEmpty(w.Name) ? a.ToDisplay() : w.Name, Symbol = w.Name, Comment = w.Remark,
                 Address = a, Type = LogicTypes.Infer(w.DataType), Key = LogicTypes.Key(a) };
         }
+
+        /// <summary>监视表一行的地址键（同 From 的 Key）；地址解析不了时为地址原文。</summary>
+        public static string KeyForWatchAddress(WatchItem w)
+        {
+            return S7Address.TryParse(w.Address, out var a, out _) ? LogicTypes.Key(a) : w.Address;
+        }
     }
 
     /// <summary>解析阶段的确定诊断条目。</summary>

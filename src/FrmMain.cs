@@ -25,7 +25,7 @@ namespace zenrelin.S7Simulator
         private readonly ToolStripTextBox _txtPort = new ToolStripTextBox { Width = 60 };
         private readonly ToolStripMenuItem _mnuRun = new ToolStripMenuItem("启动服务");
         private readonly ToolStripStatusLabel _lblStats = new ToolStripStatusLabel();
-        private readonly ListBox _log = new ListBox { Dock = DockStyle.Bottom, Height = 150, Font = Ui.MonoSmall, IntegralHeight = false };
+        private readonly ListBox _log = new ListBox { Dock = DockStyle.Fill, Font = Ui.MonoSmall, IntegralHeight = false };
         /// <summary>服务器日志来自套接字线程，先入队，由界面定时器移入 _log。</summary>
         private readonly ConcurrentQueue<string> _pendingLog = new ConcurrentQueue<string>();
         private readonly Timer _uiTimer = new Timer();
@@ -45,7 +45,6 @@ namespace zenrelin.S7Simulator
 
         public FrmMain()
         {
-            Text = "S7 Simulator";
             Font = Ui.Normal;
             ClientSize = new Size(1200, 760);
             StartPosition = FormStartPosition.CenterScreen;
@@ -66,8 +65,6 @@ namespace zenrelin.S7Simulator
             _mnuRun.Click += (s, e) => ToggleServer();
             _uiTimer.Tick += (s, e) => RefreshServerView();
             Load += (s, e) => { if (_config.AutoStart) ToggleServer(); };
-            Disposed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); };
-            _log.Dock = DockStyle.Fill;
             _bottom.TabPages.Add("服务器日志"); _bottom.TabPages[0].Controls.Add(_log);
             _bottom.TabPages.Add("客户端"); _bottom.TabPages[1].Controls.Add(_clients);
             _bottom.TabPages.Add("报文日志"); _bottom.TabPages[2].Controls.Add(_packets);
@@ -108,7 +105,6 @@ namespace zenrelin.S7Simulator
             _uiTimer.Interval = _config.RefreshIntervalMs;
             _uiTimer.Tick += (s, e) => { if (_config.AutoRefresh) _watch.RefreshValues(); _rules.RefreshRuntime(); };
             _uiTimer.Start();
-            Disposed += (s, e) => { _uiTimer.Stop(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); };
             // PLC 逻辑：工作区分页，监控表与规则一页，逻辑编辑器一页；运行/停止与扫描周期交给 ScanScheduler
             var tabs = new TabControl { Dock = DockStyle.Fill };
             tabs.TabPages.Add("监控与规则"); tabs.TabPages.Add("PLC 逻辑");
@@ -127,7 +123,7 @@ namespace zenrelin.S7Simulator
             _logic.SetOccupiedKeys(RuleKeys());
             _logic.LoadProgram(_config.LogicSource, _config.LogicScanMs, _config.LogicEnabled, _config.LadderJson, _config.LogicMode, _config.LogicMonitoring);
             FormClosing += (s, e) => { if (_projectPath != null) SaveProject(_projectPath); };
-            Disposed += (s, e) => _logic.Shutdown();
+            Disposed += (s, e) => { _uiTimer.Dispose(); _server.Dispose(); _scheduler.Dispose(); _engine.Dispose(); _runtime.Dispose(); _logic.Shutdown(); };
             // 项目：新建 / 编辑 / 打开 / 保存；启动时再打开上次的项目
             var mnuProject = new ToolStripMenuItem("项目(&P)");
             mnuProject.DropDownItems.Add("新建(&N)...", null, (s, e) => NewProject());

@@ -168,14 +168,8 @@ namespace zenrelin.S7Simulator
         /// <summary>一条记录的 CSV 行，列同表格：导出、日志文件与搜索共用。</summary>
         private static string Line(S7PacketRecord r)
         {
-            return string.Join(",", new[] { r.Index.ToString(), r.Time.ToString("yyyy-MM-dd HH:mm:ss.fff"), Csv(r.Direction), Csv(r.ClientAddress),
-                r.PduType.ToString(), Csv(r.Service), (r.RawBytes == null ? 0 : r.RawBytes.Length).ToString(), Csv(Detail(r)), Csv(r.S7Hex) });
-        }
-
-        private static string Csv(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return "";
-            return s.Contains(",") || s.Contains("\"") ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+            return string.Join(",", new[] { r.Index.ToString(), r.Time.ToString("yyyy-MM-dd HH:mm:ss.fff"), WatchControl.Csv(r.Direction), WatchControl.Csv(r.ClientAddress),
+                r.PduType.ToString(), WatchControl.Csv(r.Service), (r.RawBytes == null ? 0 : r.RawBytes.Length).ToString(), WatchControl.Csv(Detail(r)), WatchControl.Csv(r.S7Hex) });
         }
 
         private void ClearAll()

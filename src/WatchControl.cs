@@ -486,7 +486,7 @@ namespace zenrelin.S7Simulator
 
         // ========== 小工具 ==========
 
-        private static string Csv(string s)
+        internal static string Csv(string s)
         {
             // Only commas and quotes trigger quoting, with inner quotes doubled: a"b,c becomes
             // "a""b,c".

@@ -770,7 +770,8 @@ namespace zenrelin.S7Simulator
                 else r.Parallel[idx - 1 - r.Chain.Count] = add;
             }
             else r.InsertAt(idx + 1, add);
-            c = new CellRef { Section = c.Section, R = c.R, Node = r.NodeIndexOfOutput(add), Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, B = -1 };
+            c = NewRef(c.Section, c.R);
+            c.Node = r.NodeIndexOfOutput(add);
             Select(c);
             Commit();
         }
@@ -818,7 +819,7 @@ namespace zenrelin.S7Simulator
             int at = c.R >= 0 && c.R < s.Rungs.Count ? c.R + 1 : s.Rungs.Count;
             s.Rungs.Insert(at, NewRung());
             ClearSelection();
-            Select(new CellRef { Section = CurSections().IndexOf(s), R = at, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, B = -1, WholeRung = true });
+            Select(NewRef(CurSections().IndexOf(s), at, true));
             Commit();
         }
 
@@ -884,7 +885,7 @@ namespace zenrelin.S7Simulator
             else if (n != null && n.IsStage && r.Stages[n.StageIndex - 1].Items.Count > 1) RemoveParallelItem(r.Stages[n.StageIndex - 1], n.ParIndex);
             else if (n != null && n.Output != null && n.IsParallel) r.Parallel.RemoveAt(n.ParIndex);
             else { ShowMsg("所选位置没有分支", true); return; }
-            Select(new CellRef { Section = c.Section, R = c.R, WholeRung = true, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, B = -1 });
+            Select(NewRef(c.Section, c.R, true));
             Commit();
         }
 
@@ -906,9 +907,9 @@ namespace zenrelin.S7Simulator
             bool any = false;
             foreach (var m in refs) any |= DeleteRef(m);
             if (!any) return;
-            var keep = new CellRef { Section = c.Section, R = c.R, WholeRung = true, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, B = -1 };
+            var keep = NewRef(c.Section, c.R, true);
             _multiSel.Clear();
-            Select(RungOf(keep) != null ? keep : new CellRef { Section = c.Section, R = -1, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, B = -1 });
+            Select(RungOf(keep) != null ? keep : NewRef(c.Section, -1));
             Commit();
         }
 
@@ -1205,9 +1206,9 @@ namespace zenrelin.S7Simulator
 
         #region 绘制与命中
 
-        private static CellRef NewRef(int section, int r)
+        private static CellRef NewRef(int section, int r, bool wholeRung = false)
         {
-            return new CellRef { Section = section, R = r, B = -1, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1 };
+            return new CellRef { Section = section, R = r, B = -1, Node = -1, Span = -1, SpanItem = -1, CondOf = -1, CondIdx = -1, CondItem = -1, WholeRung = wholeRung };
         }
 
         /// <summary>
@@ -1226,7 +1227,7 @@ namespace zenrelin.S7Simulator
                 else if (sl.Rungs.Count == 0) { var c = NewRef(sl.Index, -1); c.EmptySection = true; c.Rect = new Rectangle(NumW, sl.CodeY, L.W - NumW - 16, sl.CodeH); list.Add(c); }
                 foreach (var rl in sl.Rungs)
                 {
-                    var w = NewRef(sl.Index, rl.Local); w.WholeRung = true; w.Rect = new Rectangle(0, rl.Y, NumW, rl.H); list.Add(w);
+                    var w = NewRef(sl.Index, rl.Local, true); w.Rect = new Rectangle(0, rl.Y, NumW, rl.H); list.Add(w);
                     var nodes = rl.Rung.Nodes();
                     foreach (var nb in rl.Boxes)
                     {

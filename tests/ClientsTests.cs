@@ -10,13 +10,6 @@ namespace zenrelin.S7Simulator.Tests
 {
     public class ClientsTests
     {
-
-        /// <summary>Runs the message loop (and so the UI timers) until done or 5 s.</summary>
-        private static void Pump(Func<bool> done)
-        {
-            for (int i = 0; i < 250 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
-        }
-
         private static byte[] WriteM10(byte a, byte b)
         {
             return RawS7Client.Job(new byte[] { 5, 1 }.Concat(RawS7Client.Item(2, 2, 0, 0x83, 80)).ToArray(), new byte[] { 0, 4, 0, 16, a, b });

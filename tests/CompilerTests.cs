@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -30,11 +31,11 @@ namespace zenrelin.S7Simulator.Tests
 
         static double Scan(PlcRuntime rt, string addr, string set = null, double value = 1)
         {
-            if (set != null) rt.WriteVar(new LogicVar { Name = set, Address = S7Address.Parse(set) }, value);
+            if (set != null) rt.WriteVar(V(set), value);
             rt.Step();
             rt.GetStatus(out _, out _, out _, out string error);
             Assert.Null(error);
-            return rt.ReadVar(new LogicVar { Name = addr, Address = S7Address.Parse(addr) });
+            return rt.ReadVar(V(addr));
         }
 
         [Fact]

@@ -30,8 +30,7 @@ namespace zenrelin.S7Simulator.Tests
         /// <summary>A click on the canvas; the first rung's main row is at y 70, its stage i at x 110 + 96 i.</summary>
         private void ClickCanvas(int x, int y)
         {
-            _ed.GetType().GetMethod("Canvas_MouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(_ed, new object[] { Get<Panel>(_ed, "_canvas"), new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+            Call(_ed, "Canvas_MouseDown", Get<Panel>(_ed, "_canvas"), new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
         }
 
         private LsRung Rung { get { return _ed.Project.Sections[0].Rungs[0]; } }
@@ -73,8 +72,7 @@ namespace zenrelin.S7Simulator.Tests
 
         private void SendKeys(Keys keys)
         {
-            var m = new Message();
-            _ed.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_ed, new object[] { m, keys });
+            Call(_ed, "ProcessCmdKey", new Message(), keys);
         }
 
         [Fact]
@@ -244,13 +242,12 @@ namespace zenrelin.S7Simulator.Tests
         private Color WireBeforeRail()
         {
             var canvas = Get<Panel>(_ed, "_canvas");
-            var layout = _ed.GetType().GetMethod("LayoutView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_ed, null);
+            var layout = Call(_ed, "LayoutView");
             int rail = (int)layout.GetType().GetField("RailR").GetValue(layout);
             using (var bmp = new Bitmap(canvas.Width, canvas.Height))
             using (var g = Graphics.FromImage(bmp))
             {
-                _ed.GetType().GetMethod("Canvas_Paint", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(_ed, new object[] { canvas, new PaintEventArgs(g, canvas.ClientRectangle) });
+                Call(_ed, "Canvas_Paint", canvas, new PaintEventArgs(g, canvas.ClientRectangle));
                 return Color.FromArgb(bmp.GetPixel(rail - 8, 70).ToArgb());
             }
         }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
@@ -12,13 +9,6 @@ namespace zenrelin.S7Simulator.Tests
 {
     public class LogicEditorTests
     {
-        private static void Raise(object control, string method)
-        {
-            control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
-        }
-
-        private static LogicVar Var(string address) { return new LogicVar { Name = address, Address = S7Address.Parse(address) }; }
-
         [Fact]
         public void RunInTheMainWindowScansTheCompiledProgramAndShowsItsValues()
         {
@@ -39,13 +29,12 @@ namespace zenrelin.S7Simulator.Tests
                 Get<Button>(logic, "_btnRun").PerformClick();
                 Assert.True(scheduler.LogicEnabled);
                 Assert.Same(rt, Get<PlcRuntime>(f, "_runtime"));
-                rt.WriteVar(Var("I0.0"), 1);
-                var sw = Stopwatch.StartNew();
-                while (rt.ReadVar(Var("M1.0")) == 0 && sw.ElapsedMilliseconds < 3000) Thread.Sleep(20);
-                Assert.Equal(1, rt.ReadVar(Var("Q0.0")));
-                Assert.Equal(1, rt.ReadVar(Var("M1.0")));
+                rt.WriteVar(V("I0.0"), 1);
+                Pump(() => rt.ReadVar(V("M1.0")) != 0);
+                Assert.Equal(1, rt.ReadVar(V("Q0.0")));
+                Assert.Equal(1, rt.ReadVar(V("M1.0")));
 
-                Raise(Get<System.Windows.Forms.Timer>(logic, "_highlightTimer"), "OnTick");
+                Call(Get<System.Windows.Forms.Timer>(logic, "_highlightTimer"), "OnTick", EventArgs.Empty);
                 var grid = Get<DataGridView>(logic, "_gridVars");
                 Assert.Equal("TRUE", grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "Q0.0").Cells[3].Value);
 
@@ -73,8 +62,7 @@ namespace zenrelin.S7Simulator.Tests
                 logic.LoadProgram(null, 100, false, JsonConvert.SerializeObject(p), 1, false);
                 var ladder = Get<LadderEditorControl>(logic, "_ladder");
                 ladder.Project.Sections[0].Rungs[0].Stages.Add(LsStage.Single(LsItem.No("")));   // the contact whose operand the dialog is choosing
-                var created = (Action<WatchItem>)typeof(LadderEditorControl).GetField("VariableCreated", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ladder);
-                created(new WatchItem { Name = "Lamp", Address = "Q0.1", DataType = S7DataType.Bool });
+                Get<Action<WatchItem>>(ladder, "VariableCreated")(new WatchItem { Name = "Lamp", Address = "Q0.1", DataType = S7DataType.Bool });
                 Assert.Equal("编译通过(无错误)", Get<ListBox>(logic, "_lstErrors").Items[0]);
             }
         }
@@ -108,7 +96,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Contains("Missing", d.Message);
 
                 errors.SelectedIndex = 0;
-                Raise(errors, "OnDoubleClick");
+                Call(errors, "OnDoubleClick", EventArgs.Empty);
                 Assert.Equal(1, Get<ComboBox>(Get<LadderEditorControl>(logic, "_ladder"), "_cboBlock").SelectedIndex);
                 Assert.Equal("已定位: Motor", status);
             }

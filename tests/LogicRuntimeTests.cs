@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
     public class LogicRuntimeTests
     {
-        static LogicVar V(string addr, LogicVarType t = LogicVarType.Bool) => new LogicVar { Name = addr, Address = S7Address.Parse(addr), Type = t };
         static VarExpr E(LogicVar v) => new VarExpr { Var = v };
         static ConstExpr C(double v) => new ConstExpr { Value = v };
         static StringExpr S(string t) => new StringExpr { Text = t };

@@ -22,12 +22,6 @@ namespace zenrelin.S7Simulator.Tests
             WithDialog(fill, () => ((ToolStripMenuItem)f.MainMenuStrip.Items[0]).DropDownItems[item].PerformClick());
         }
 
-        private void ChooseFile(Form d)
-        {
-            d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = _file;
-            ((IButtonControl)d.AcceptButton).PerformClick();
-        }
-
         private static Action<Form> Name(string name)
         {
             return d => { Get<TextBox>(d, "_txtName").Text = name; Get<Button>(d, "_btnOk").PerformClick(); };
@@ -50,7 +44,7 @@ namespace zenrelin.S7Simulator.Tests
                 string ladder = JsonConvert.SerializeObject(lad);
                 logic.LoadProgram("Q0.0 := I0.0;", 20, false, ladder, 1, false);
                 Menu(f, 1, Name("甲"));
-                Menu(f, 3, ChooseFile);
+                Menu(f, 3, ChooseFile(_file));
                 Assert.True(File.Exists(_file));
 
                 Menu(f, 0, Name("乙"));
@@ -58,7 +52,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal(9, watch.GetItems().Count);
                 Assert.Equal("", logic.GetSource());
 
-                Menu(f, 2, ChooseFile);
+                Menu(f, 2, ChooseFile(_file));
                 Assert.Equal("甲 - S7 Simulator", f.Text);
                 Assert.Equal("M5.1", watch.GetItems()[9].Address);
                 Assert.Equal(S7DataType.Bool, watch.GetItems()[9].DataType);
@@ -87,7 +81,7 @@ namespace zenrelin.S7Simulator.Tests
             using (var f = new FrmMain())
             {
                 f.Show();
-                Menu(f, 2, ChooseFile);
+                Menu(f, 2, ChooseFile(_file));
                 Assert.StartsWith("无法打开项目", Get<ToolStripStatusLabel>(f, "_lblStatus").Text);
                 Assert.Equal("新项目 - S7 Simulator", f.Text);
                 Assert.Equal(9, Get<WatchControl>(f, "_watch").GetItems().Count);

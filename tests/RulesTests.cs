@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -32,8 +32,7 @@ namespace zenrelin.S7Simulator.Tests
                 Find<Button>(panel, "_btnEngine").PerformClick();
                 Assert.Equal("已启用", Find<Label>(panel, "_lblEngine").Text);
                 Assert.False(Find<Button>(panel, "_btnAdd").Enabled);
-                var watch = Stopwatch.StartNew();
-                while (!Regex.IsMatch((string)grid.Rows[0].Cells[11].Value, @"^启用  \d+$") && watch.ElapsedMilliseconds < 5000) Application.DoEvents();
+                Pump(() => Regex.IsMatch((string)grid.Rows[0].Cells[11].Value, @"^启用  \d+$"));
                 Assert.Matches(@"^启用  \d+$", (string)grid.Rows[0].Cells[11].Value);
                 Find<Button>(panel, "_btnEngine").PerformClick();
                 Assert.Equal("已禁用", Find<Label>(panel, "_lblEngine").Text);
@@ -139,8 +138,7 @@ namespace zenrelin.S7Simulator.Tests
                 scheduler.SetInterval(5);
                 scheduler.SetEngineEnabled(true);
                 Assert.True(engine.IsRunning);
-                var watch = Stopwatch.StartNew();
-                while (rule.WriteCount < 3 && watch.ElapsedMilliseconds < 5000) System.Threading.Thread.Sleep(5);
+                Pump(() => rule.WriteCount >= 3);
                 Assert.True(rule.WriteCount >= 3);
 
                 scheduler.SetEngineEnabled(false);

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -87,12 +88,6 @@ namespace zenrelin.S7Simulator.Tests
 
         private static byte[] Data(byte[] s7) { return s7.Skip(14).ToArray(); }
 
-        /// <summary>The server records a response and closes a session on its own threads, just after the client sees it.</summary>
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(20);
-        }
-
         [Fact]
         public void ClientNegotiatesThePduAndReadsAndWritesEveryAreaAndABit()
         {
@@ -117,7 +112,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal(new byte[] { 0xFF, 4, 0, 8, 0x11, 0, 0xFF, 4, 0, 8, 0x22, 0, 0xFF, 4, 0, 8, 0x33, 0,
                     0xFF, 3, 0, 1, 1, 0, 0xFF, 4, 0, 16, 0x12, 0x34 }, Data(r));
             }
-            WaitFor(() => _server.Stats.AckCount == 3);
+            Pump(() => _server.Stats.AckCount == 3);   // the server counts on its own thread, just after the client sees the answer
             Assert.Equal(3, _server.Stats.TotalRequests);
             Assert.Equal(3, _server.Stats.AckCount);
             Assert.True(_server.Stats.BytesIn > 0 && _server.Stats.BytesOut > 0);
@@ -159,7 +154,7 @@ namespace zenrelin.S7Simulator.Tests
             }
             Assert.Equal(2, _server.Stats.SzlCount);
             // Setup and the two lists are acks; only the unknown list is a failed request.
-            WaitFor(() => _server.Stats.AckCount + _server.Stats.FailedRequests == 4);
+            Pump(() => _server.Stats.AckCount + _server.Stats.FailedRequests == 4);
             Assert.Equal(1, _server.Stats.FailedRequests);
         }
 
@@ -179,7 +174,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal("读 DB1 2.0 4", info.LastOpKind + " " + info.LastOpArea + " " + info.LastOpAddress + " " + info.LastOpLength);
                 c.Pdu(RawS7Client.Job(new byte[] { 0x29, 0 }, new byte[0]));
             }
-            WaitFor(() => { lock (records) return records.Count == 6; });
+            Pump(() => { lock (records) return records.Count == 6; });
             lock (records)
             {
                 Assert.Equal(new[] { "请求", "响应", "请求", "响应", "请求", "错误响应" }, records.Select(r => r.Direction));
@@ -188,7 +183,7 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Contains("DB1 2.0 BYTE×4", records[2].DecodedS7Pdu);
                 Assert.Equal(S7PduType.Job, records[2].PduType);
             }
-            WaitFor(() => _server.Stats.ClosedConnections == 1);
+            Pump(() => _server.Stats.ClosedConnections == 1);
             Assert.Equal(0, _server.ClientCount);
             Assert.Equal(1, _server.Stats.ClosedConnections);
             Assert.Equal(1, _server.Stats.ReadRequests);
@@ -201,6 +196,34 @@ namespace zenrelin.S7Simulator.Tests
         internal static T Get<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>Runs the message loop (and so the UI timers) until done or 5 s.</summary>
+        internal static void Pump(Func<bool> done)
+        {
+            for (int i = 0; i < 250 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+        }
+
+        /// <summary>Calls a non-public instance method, such as a control's OnTick or an event handler.</summary>
+        internal static object Call(object owner, string name, params object[] args)
+        {
+            return owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+        }
+
+        /// <summary>An absolute address as a logic variable, BOOL unless typed.</summary>
+        internal static LogicVar V(string addr, LogicVarType t = LogicVarType.Bool)
+        {
+            return new LogicVar { Name = addr, Address = S7Address.Parse(addr), Type = t };
+        }
+
+        /// <summary>Fills a file dialog's name box with path and accepts it.</summary>
+        internal static Action<Form> ChooseFile(string path)
+        {
+            return d =>
+            {
+                d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                ((IButtonControl)d.AcceptButton).PerformClick();
+            };
         }
 
         /// <summary>Runs fill on the next modal dialog that opens, while show opens it.</summary>
@@ -250,7 +273,7 @@ namespace zenrelin.S7Simulator.Tests
                 }
                 Assert.Equal(0x7E, Get<PlcMemory>(f, "_memory").GetDb(1)[0]);
                 var stats = Get<ToolStripStatusLabel>(f, "_lblStats");
-                for (int i = 0; i < 40 && !stats.Text.Contains("写 1"); i++) { Application.DoEvents(); Thread.Sleep(25); }
+                Pump(() => stats.Text.Contains("写 1"));
                 Assert.Contains("写 1", stats.Text);
                 Assert.Contains(Get<ListBox>(f, "_log").Items.Cast<string>(), line => line.Contains("开始监听 TCP " + port));
                 f.Close();

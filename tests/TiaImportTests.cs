@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
 
 namespace zenrelin.S7Simulator.Tests
 {
@@ -60,11 +60,10 @@ namespace zenrelin.S7Simulator.Tests
 
                 Assert.Equal("从 TIA Portal 导入", summaryCaption);
                 Assert.Equal("DemoProject_PLC_1 - S7 Simulator", f.Text);
-                List<WatchItem> items = ((WatchControl)typeof(FrmMain).GetField("_watch", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f)).GetItems();
+                List<WatchItem> items = Get<WatchControl>(f, "_watch").GetItems();
                 Assert.Equal(new[] { "Start", "Stop", "Motor", "Lamp", "Speed", "Result" }, items.Select(w => w.Name));
                 Assert.Equal("M10", items[4].Address);
-                var logic = (LogicEditorControl)typeof(FrmMain).GetField("_logic", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-                LsProject ls = JsonConvert.DeserializeObject<LsProject>(logic.GetLadderJson());
+                LsProject ls = JsonConvert.DeserializeObject<LsProject>(Get<LogicEditorControl>(f, "_logic").GetLadderJson());
                 Assert.Equal("Main", ls.MainObName);
                 Assert.Equal("Calc", ls.Blocks.Single().Name);
                 f.Close();
@@ -123,11 +122,11 @@ namespace zenrelin.S7Simulator.Tests
             Assert.True(compiled.Success, string.Join("\n", compiled.Errors));
             var rt = new PlcRuntime(new PlcMemory());         // and runs: Start latches Motor
             rt.SetLadderProgram(compiled.Program);
-            rt.WriteVar(new LogicVar { Name = "I0.0", Address = S7Address.Parse("I0.0") }, 1);
+            rt.WriteVar(V("I0.0"), 1);
             rt.Step();
             rt.GetStatus(out _, out _, out _, out string error);
             Assert.Null(error);
-            Assert.Equal(1, rt.ReadVar(new LogicVar { Name = "Q0.0", Address = S7Address.Parse("Q0.0") }));
+            Assert.Equal(1, rt.ReadVar(V("Q0.0")));
         }
 
         [Fact]

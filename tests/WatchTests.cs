@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
@@ -43,16 +41,6 @@ namespace zenrelin.S7Simulator.Tests
             Grid.CurrentCell = Grid.Rows[row].Cells[0];
         }
 
-
-        private static void FileDialog(string path, Button button)
-        {
-            WithDialog(f =>
-            {
-                f.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                ((IButtonControl)f.AcceptButton).PerformClick();
-            }, button.PerformClick);
-        }
-
         [Fact]
         public void TheMainWindowShowsWhatAClientWrites()
         {
@@ -64,12 +52,7 @@ namespace zenrelin.S7Simulator.Tests
                 memory.WriteBytes(PlcMemory.AreaDB, 1, 16, new byte[] { 16, 2, (byte)'A', (byte)'B' });
                 memory.WriteBit(PlcMemory.AreaDB, 1, 200 * 8, true);
                 DataGridView grid = Get<DataGridView>(Get<WatchControl>(f, "_watch"), "_grid");
-                DateTime end = DateTime.Now.AddSeconds(3);
-                while (DateTime.Now < end && (string)grid.Rows[7].Cells[5].Value != "1")
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                Pump(() => (string)grid.Rows[7].Cells[5].Value == "1");
                 Assert.Equal("1234", grid.Rows[1].Cells[5].Value);
                 Assert.Equal("AB", grid.Rows[4].Cells[5].Value);
                 Assert.Equal("1", grid.Rows[7].Cells[5].Value);
@@ -111,12 +94,11 @@ namespace zenrelin.S7Simulator.Tests
         public void DoubleClickingAValueWritesWhatTheInputBoxHolds()
         {
             _watch.SetItems(new List<WatchItem> { Item("M10.1", S7DataType.Bool) });
-            MethodInfo dbl = typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic);
             WithDialog(f =>
             {
                 f.Controls.OfType<TextBox>().Single().Text = "1";
                 ((IButtonControl)f.AcceptButton).PerformClick();
-            }, () => dbl.Invoke(Grid, new object[] { new DataGridViewCellEventArgs(5, 0) }));
+            }, () => Call(Grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(5, 0)));
             Assert.True(_memory.ReadBit(PlcMemory.AreaM, 0, 81));
         }
 
@@ -130,11 +112,11 @@ namespace zenrelin.S7Simulator.Tests
                 text.Name = "件号,\"A\"";
                 text.StringLength = 20;
                 _watch.SetItems(new List<WatchItem> { Item("DB1.DBW0", S7DataType.Int), text });
-                FileDialog(path, Get<Button>(_watch, "_btnExportCsv"));
+                WithDialog(ChooseFile(path), Get<Button>(_watch, "_btnExportCsv").PerformClick);
                 File.AppendAllText(path, "3,坏,DB1.DBX0.9,BOOL,16,0\r\n");
 
                 _watch.SetItems(null);
-                FileDialog(path, Get<Button>(_watch, "_btnImportCsv"));
+                WithDialog(ChooseFile(path), Get<Button>(_watch, "_btnImportCsv").PerformClick);
                 List<WatchItem> items = _watch.GetItems();
                 Assert.Equal(2, items.Count);
                 Assert.Equal(S7DataType.Int, items[0].DataType);

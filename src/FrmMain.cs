@@ -115,6 +115,7 @@ namespace zenrelin.S7Simulator
             _logic.RequestRun = on => _scheduler.SetLogicEnabled(on);
             _logic.RequestScanInterval = ms => _scheduler.SetInterval(ms);
             _logic.VariableAdded += w => _watch.AddVariable(w, out string _);
+            _logic.SourceChanged += () => CollectProject();
             _watch.ItemsChanged += () => _logic.SetExternalVars(_config.WatchItems);
             _rules.RulesChanged += () => _logic.SetOccupiedKeys(RuleKeys());
             _logic.SetIntelliSense(_config.LogicIntelliSense);

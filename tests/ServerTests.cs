@@ -219,6 +219,9 @@ namespace zenrelin.S7Simulator.Tests
         /// <summary>Fills a file dialog's name box with path and accepts it.</summary>
         internal static Action<Form> ChooseFile(string path)
         {
+            // Mono's file dialog falls back to the desktop folder when the folder it remembers is
+            // gone, and stops with a message box when the desktop folder is missing too.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             return d =>
             {
                 d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;

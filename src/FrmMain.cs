@@ -22,7 +22,7 @@ namespace zenrelin.S7Simulator
         /// <summary>PLC 内存，所有面板与 S7 服务共用这一份。</summary>
         private readonly PlcMemory _memory = new PlcMemory();
         private readonly S7DeviceServer _server;
-        private readonly ToolStripTextBox _txtPort = new ToolStripTextBox { Width = 60 };
+        private readonly ToolStripTextBox _txtPort = new ToolStripTextBox { Width = 60, TextBox = { MinimumSize = new Size(60, 0) } };
         private readonly ToolStripMenuItem _mnuRun = new ToolStripMenuItem("启动服务");
         private readonly ToolStripStatusLabel _lblStats = new ToolStripStatusLabel();
         private readonly ListBox _log = new ListBox { Dock = DockStyle.Fill, Font = Ui.MonoSmall, IntegralHeight = false };

@@ -49,6 +49,7 @@ namespace zenrelin.S7Simulator
         {
             this.InitializeComponent();
             this.BuildDocument();
+            this.ClientSize = new Size(this.ClientSize.Width, this.LayoutPass(this.ClientSize.Width, TinyBody, SmallBold));
             // Only controls without a Font of their own inherit this. The labels and button set
             // theirs explicitly.
             this.Font = Ui.Normal;
@@ -100,51 +101,46 @@ namespace zenrelin.S7Simulator
                          + "\u3000\u3000\u3000\u3000\u3000" + "Run an S7-PDU card";
         }
 
-        // Lays the two step cards out either side of a body whose height was
-        // measured at the target width.
+        // Lays the two step cards out side by side, each as tall as the taller stack of steps
+        // measured at the card's width, with the Close button centred below them.
         private int LayoutPass(int width, Font body, Font bold)
         {
             var openSteps = StepsOf(_cardOpen, "_openStep");
             var runSteps = StepsOf(_cardRun, "_runStep");
 
-            // Measure with the same fonts the pass is about to commit.
-            int h = MeasureText(_lblTitle.Text, bold, width);
-            h += MeasureText(_lblSub.Text, TinyBody, width);
-            foreach (Label l in openSteps) h += MeasureText(l.Text, body, width - 52);
-            foreach (Label l in runSteps) h += MeasureText(l.Text, body, width - 52);
-
-            h += 16 + 10 + 37 + 8 + 11;
-            h += _btnClose.PreferredSize.Height + 24 + _btnClose.Location.Y;
             const int padding = 12;              // shared card inset
             const int halfGap = 10;              // breathing room between cards
-            // At width 548 this is (548 - 24 - 10) / 2 = 257 px for each card.
+            // At width 548 this is (548 - 24 - 10) / 2 = 257 px for each card; its steps keep the
+            // inset on both sides.
             int cardWidth = (width - (padding * 2) - halfGap) / 2;
-            // 44 is the cards' top edge. For example, h = 300 gives (300 - 44 - 12) / 2 = 122.
-            int cardHeight = (h - 44 - padding) / 2;
+            int stepWidth = cardWidth - padding * 2;
 
-            // Fonts and sizes are applied only after the total is measured, using the same fonts,
-            // so the committed heights match the sum.
+            // Each label is sized with the font it is given, so its height fits its wrapped text.
             _lblTitle.Font = bold;
             _lblTitle.Size = new Size(width, MeasureText(_lblTitle.Text, bold, width));
             _lblSub.Font = TinyBody;
             _lblSub.Size = new Size(width, MeasureText(_lblSub.Text, TinyBody, width));
-            foreach (Label l in openSteps) { l.Font = body; l.Size = new Size(width - 52, MeasureText(l.Text, body, width - 52)); }
-            foreach (Label l in runSteps) { l.Font = body; l.Size = new Size(width - 52, MeasureText(l.Text, body, width - 52)); }
+            foreach (Label l in openSteps) { l.Font = body; l.Size = new Size(stepWidth, MeasureText(l.Text, body, stepWidth)); }
+            foreach (Label l in runSteps) { l.Font = body; l.Size = new Size(stepWidth, MeasureText(l.Text, body, stepWidth)); }
+
+            // Steps start below the card title and stack with a 14px gap; both cards take the
+            // height of the taller stack.
+            int y = 44;
+            foreach (Label l in openSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
+            int cardHeight = y;
+            y = 44;
+            foreach (Label l in runSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
+            cardHeight = Math.Max(cardHeight, y);
 
             _cardOpen.Location = new Point(padding, 44);
             _cardOpen.Size = new Size(cardWidth, cardHeight);
-            _cardRun.Location = new Point(padding * 2 + halfGap + cardWidth, 44);
+            _cardRun.Location = new Point(padding + cardWidth + halfGap, 44);
             _cardRun.Size = new Size(cardWidth, cardHeight);
 
-            // Steps start below the card title and stack with a 14px gap.
-            int y = 44;
-            foreach (Label l in openSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
-            y = 44;
-            foreach (Label l in runSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
-
-            // Centred horizontally. A 100 px button at width 548 lands at x = 224.
-            _btnClose.Location = new Point((width - _btnClose.PreferredSize.Width) / 2, h - 4);
-            return h;
+            // Centred horizontally below the cards. A 100 px button at width 548 lands at x = 224.
+            int h = 44 + cardHeight + padding;
+            _btnClose.Location = new Point((width - _btnClose.Width) / 2, h);
+            return h + _btnClose.Height + padding;
         }
 
         // Step labels of a card, ordered by their number.
@@ -246,10 +242,10 @@ namespace zenrelin.S7Simulator
             };
             _cardOpen.Controls.Add(_lblOpenTitle);
 
-            _openStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _openStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _openStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _openStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep1 = new Label { Name = "_openStep1", Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep2 = new Label { Name = "_openStep2", Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep3 = new Label { Name = "_openStep3", Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _openStep4 = new Label { Name = "_openStep4", Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
             _cardOpen.Controls.Add(_openStep1);
             _cardOpen.Controls.Add(_openStep2);
             _cardOpen.Controls.Add(_openStep3);
@@ -273,12 +269,12 @@ namespace zenrelin.S7Simulator
             };
             _cardRun.Controls.Add(_lblRunTitle);
 
-            _runStep1 = new Label { Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _runStep2 = new Label { Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _runStep3 = new Label { Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _runStep4 = new Label { Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _runStep5 = new Label { Location = new Point(12, 140), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
-            _runStep6 = new Label { Location = new Point(12, 164), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep1 = new Label { Name = "_runStep1", Location = new Point(12, 44), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep2 = new Label { Name = "_runStep2", Location = new Point(12, 68), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep3 = new Label { Name = "_runStep3", Location = new Point(12, 92), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep4 = new Label { Name = "_runStep4", Location = new Point(12, 116), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep5 = new Label { Name = "_runStep5", Location = new Point(12, 140), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
+            _runStep6 = new Label { Name = "_runStep6", Location = new Point(12, 164), Size = new Size(228, 12), ForeColor = Color.FromArgb(232, 224, 210), Font = Ui.Small };
             _cardRun.Controls.Add(_runStep1);
             _cardRun.Controls.Add(_runStep2);
             _cardRun.Controls.Add(_runStep3);

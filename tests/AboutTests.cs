@@ -29,5 +29,24 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.DoesNotContain(d.Controls.Cast<Control>(), c => c != close && c.Bounds.IntersectsWith(close.Bounds));
             }
         }
+
+        [Fact]
+        public void QuickStartShowsItsStepsInsideTheirCardsAndCloseBelowThem()
+        {
+            using (var d = new QuickStartDialog())
+            {
+                d.Show();
+                Application.DoEvents();
+                Control close = (Control)d.CancelButton;
+                Assert.True(d.ClientRectangle.Contains(close.Bounds));
+                var steps = d.Controls.OfType<Panel>().SelectMany(card => card.Controls.OfType<Label>().Where(l => l.Name != "").Select(l => new { card, l })).ToList();
+                Assert.Equal(10, steps.Count);
+                foreach (var s in steps)
+                {
+                    Assert.True(s.card.ClientRectangle.Contains(s.l.Bounds) && s.l.Height >= s.l.Font.Height, s.l.Name);
+                    Assert.True(d.ClientRectangle.Contains(s.card.Bounds) && close.Top >= s.card.Bottom, s.l.Name);
+                }
+            }
+        }
     }
 }

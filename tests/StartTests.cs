@@ -40,6 +40,8 @@ namespace zenrelin.S7Simulator.Tests
                 f.Show();
                 Application.DoEvents();
                 Assert.True(f.Visible);
+                TextBox port = MainWindowServerTests.Get<ToolStripTextBox>(f, "_txtPort").TextBox;
+                Assert.True(port.ClientSize.Width >= TextRenderer.MeasureText("65535", port.Font).Width, "the port box shows a five-digit port");
                 f.Close();
             }
         }

@@ -462,7 +462,8 @@ namespace zenrelin.S7Simulator
         private void AddBlock(string type)
         {
             int num = 1;
-            while (BlockNameUsed(type + num)) num++;
+            while (BlockNameUsed(type + num) || (type == "DB" ? _project.DataBlocks != null && _project.DataBlocks.Exists(d => d.Number == num)
+                : _project.Blocks != null && _project.Blocks.Exists(b => b.Type == type && b.Number == num))) num++;
             string name = type + num;
             using (var f = new InputBox("新建块", "块名称：", name))
             {

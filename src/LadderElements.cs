@@ -193,9 +193,10 @@ internal sealed class LsRung {
  /// <summary>
  /// Removing the main output promotes Chain[0] to Out as "relay". When Chain is empty the main
  /// output stays and false comes back. Parallel nodes are removed by ParIndex. A contact of a
- /// stage with several items removes only that item. Chain must be non-null.
+ /// stage with several items removes only that item; removing a whole stage shrinks the spans
+ /// over it (one left with no stage goes) and moves the later ones left. Chain must be non-null.
  /// </summary>
- public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; if (j.IsStage && Stages[ii].Items.Count > 1) { Stages[ii].Items.RemoveAt(j.ParIndex); return true; } Stages.RemoveAt(ii); if (Spans!=null){if(ii<Spans.Count)Spans=new List<LsSpan>(Spans.Take(j.ParIndex));for(;ii+1<Spans.Count;ii++)Spans[ii].From--;}if(Stages.Count==ii)Spans=null;return true;} return false; }
+ public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; if (j.IsStage && Stages[ii].Items.Count > 1) { Stages[ii].Items.RemoveAt(j.ParIndex); return true; } Stages.RemoveAt(ii); if (Spans != null) { foreach (var sp in Spans) { if (sp.From > ii) sp.From--; if (sp.To >= ii) sp.To--; } Spans.RemoveAll(sp => sp.To < sp.From); if (Spans.Count == 0) Spans = null; } return true; } return false; }
  public void AddStage(LsStage st) { Stages.Add(st); }
  /// <summary>
  /// An out-of-range idx does nothing.

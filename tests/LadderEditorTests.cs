@@ -91,6 +91,43 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void DeletingAContactKeepsTheSpansOfTheOtherStages()
+        {
+            Load(LsStage.Single(LsItem.No("I0.0")), LsStage.Single(LsItem.No("I0.1")), LsStage.Single(LsItem.No("I0.2")));
+            Rung.Out.A = "Q0.0";
+            Rung.Spans = new List<LsSpan> { LsSpan.Make(0, 1, LsItem.No("I0.3")), LsSpan.Make(2, 2, LsItem.No("I0.4")) };
+            _ed.LoadLadderJson(_ed.SaveJson());
+            ClickCanvas(110 + 96 * 2, 70);       // stage 2: the span over it goes, the one before stays
+            Click("_btnDelete");
+            Assert.Equal("0-1 I0.3", string.Join(",", Rung.Spans.Select(sp => sp.From + "-" + sp.To + " " + sp.Items[0].A)));
+            var result = _ed.Compile();          // Q0.0 = (I0.0 AND I0.1) OR I0.3
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+            var memory = new PlcMemory();
+            var rt = new PlcRuntime(memory);
+            rt.SetLadderProgram(result.Program);
+            memory.WriteBit(PlcMemory.AreaI, 0, 3, true);
+            rt.ScanOnce();
+            Assert.True(memory.ReadBit(PlcMemory.AreaQ, 0, 0));
+            ClickCanvas(110 + 96, 70);           // stage 1, the span's last stage: the span shrinks
+            Click("_btnDelete");
+            Assert.Equal(new[] { 0, 0 }, new[] { Rung.Spans[0].From, Rung.Spans[0].To });
+        }
+
+        [Fact]
+        public void ANewBlockGetsTheFirstNumberFreeAmongItsType()
+        {
+            MethodInfo add = _ed.GetType().GetMethod("AddBlock", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string) }, null);
+            foreach (var b in new[] { "DB Recipe", "DB ", "FB Motor", "FB " })
+                WithDialog(f =>
+                {
+                    if (b.Length > 3) f.Controls.OfType<TextBox>().Single().Text = b.Substring(3);
+                    ((IButtonControl)f.AcceptButton).PerformClick();
+                }, () => add.Invoke(_ed, new object[] { b.Substring(0, 2) }));
+            Assert.Equal(new[] { "Recipe 1", "DB2 2" }, _ed.Project.DataBlocks.Select(d => d.Name + " " + d.Number));
+            Assert.Equal(new[] { "Motor 1", "FB2 2" }, _ed.Project.Blocks.Select(d => d.Name + " " + d.Number));
+        }
+
+        [Fact]
         public void BranchesAreAddedAndDeletedAtTheSelection()
         {
             Load(LsStage.Single(LsItem.No("I0.0")));

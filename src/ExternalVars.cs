@@ -224,7 +224,7 @@ namespace zenrelin.S7Simulator
             return new LogicVar { Name = a.Raw, Address = a, Type = t, Key = LogicTypes.Key(a) };
         }
 
-        /// <summary>DB 地址的类型词（BOOL、BYTE、WORD、DWORD、INT、DINT、REAL，不分大小写）。</summary>
+        /// <summary>DB 地址的类型词（BOOL、BYTE、WORD、DWORD、INT、DINT、REAL、LREAL，不分大小写）。</summary>
         static bool TryType(string text, out LogicVarType t)
         {
             return Enum.TryParse(text, true, out t) && char.IsLetter(text[0]);

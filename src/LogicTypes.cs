@@ -27,6 +27,7 @@ namespace zenrelin.S7Simulator
                 case LogicVarType.Int: return S7DataType.Int;
                 case LogicVarType.DInt: return S7DataType.DInt;
                 case LogicVarType.Real: return S7DataType.Real;
+                case LogicVarType.LReal: return S7DataType.LReal;
                 default: return S7DataType.Word;
             }
         }

@@ -13,6 +13,7 @@ namespace zenrelin.S7Simulator
         Int,
         DInt,
         Real,
-        DWord
+        DWord,
+        LReal
     }
 }

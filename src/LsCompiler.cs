@@ -252,7 +252,8 @@ namespace zenrelin.S7Simulator
                 case "WORD": case "UINT": return LogicVarType.Word;
                 case "INT": case "SINT": return LogicVarType.Int;
                 case "DWORD": case "UDINT": return LogicVarType.DWord;
-                case "REAL": case "LREAL": return LogicVarType.Real;
+                case "REAL": return LogicVarType.Real;
+                case "LREAL": return LogicVarType.LReal;
                 default: return LogicVarType.DInt;
             }
         }
@@ -455,7 +456,7 @@ namespace zenrelin.S7Simulator
         {
             string name = (o.A ?? "").Trim();
             var callee = ctx.Program.FindBlock(name);
-            var call = new CallStmt { Target = name, Enable = outFlow, Line = line };
+            var call = new CallStmt { Target = name, Enable = outFlow, Line = line, Instance = ctx.BlockName + "." + line + "." + ctx.ScratchSeq++ };
             if (o.Args != null)
                 foreach (var a in o.Args)
                 {

@@ -286,6 +286,7 @@ namespace zenrelin.S7Simulator
                 case LogicVarType.Byte: return new[] { (byte)ToInt64(v) };
                 case LogicVarType.Word:
                 case LogicVarType.Int: short w = ToWord(v); return new[] { (byte)(w >> 8), (byte)w };
+                case LogicVarType.LReal: long q = BitConverter.DoubleToInt64Bits(v); var r = new byte[8]; for (int i = 0; i < 8; i++) r[i] = (byte)(q >> (56 - 8 * i)); return r;
                 default:
                     int d = t == LogicVarType.Real ? BitConverter.ToInt32(BitConverter.GetBytes(ToReal(v)), 0) : ToDWord(v);
                     return new[] { (byte)(d >> 24), (byte)(d >> 16), (byte)(d >> 8), (byte)d };
@@ -300,6 +301,7 @@ namespace zenrelin.S7Simulator
                 case LogicVarType.Byte: return b[at];
                 case LogicVarType.Word: return (ushort)(b[at] << 8 | b[at + 1]);
                 case LogicVarType.Int: return (short)(b[at] << 8 | b[at + 1]);
+                case LogicVarType.LReal: long q = 0; for (int i = 0; i < 8; i++) q = q << 8 | b[at + i]; return BitConverter.Int64BitsToDouble(q);
                 default:
                     int d = b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
                     if (t == LogicVarType.Real) return BitConverter.ToSingle(BitConverter.GetBytes(d), 0);
@@ -307,9 +309,9 @@ namespace zenrelin.S7Simulator
             }
         }
 
-        /// <summary>值按变量类型取整回绕（与写进存储区再读出相同）；REAL 保留 double 精度。</summary>
+        /// <summary>值按变量类型取整回绕（与写进存储区再读出相同）；REAL、LREAL 保留 double 精度。</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static double Fit(LogicVarType t, double v) { return t == LogicVarType.Real ? v : Decode(t, Encode(t, v), 0); }
+        static double Fit(LogicVarType t, double v) { return t == LogicVarType.Real || t == LogicVarType.LReal ? v : Decode(t, Encode(t, v), 0); }
 
         // ---- L 临时变量(Block 栈帧)----
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -349,13 +351,13 @@ namespace zenrelin.S7Simulator
 
         /// <summary>
         /// 调用 FB/FC：实参（Value）在调用方求值后传入块帧，块体执行后把形参值写回输出实参（Target）。
-        /// FB 的帧按实例保留（静态变量跨扫描保持），FC 的帧每次调用清空；Temp 在块的 L 栈里，进入时清零。
+        /// FB 的帧按实例（各调用处一个）保留（静态变量跨扫描保持），FC 的帧每次调用清空；Temp 在块的 L 栈里，进入时清零。
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CallBlock(string target, int line, List<CallArgBind> binds) {
+        public void CallBlock(string target, int line, List<CallArgBind> binds, string instance = null) {
             LogicBlock block = FindBlock(target);
             if (block == null) throw new LogicRunException("第 " + line + " 行: 调用的块不存在: " + target);
-            string key = InstKey(block.Key);
+            string key = InstKey(block.Type == "FB" && instance != null ? block.Key + "@" + instance : block.Key);
             CallFrame frame;
             if (!_frames.TryGetValue(key, out frame)) _frames[key] = frame = new CallFrame { BlockName = block.Name };
             if (block.Type == "FC") frame.Locals.Clear();
@@ -443,7 +445,7 @@ namespace zenrelin.S7Simulator
             if (cmd.EndsWith("_LREAL") || cmd.EndsWith("_REAL") || cmd.EndsWith("_DINT") || cmd.EndsWith("_INT"))
                 cmd = cmd.Substring(0, cmd.LastIndexOf('_'));
             double x = b.In1 != null ? b.In1.Eval(this) : 0, y = b.In2 != null ? b.In2.Eval(this) : 0;
-            bool integral = b.Target.Type != LogicVarType.Real;
+            bool integral = b.Target.Type != LogicVarType.Real && b.Target.Type != LogicVarType.LReal;
             switch (cmd)
             {
                 case "MOVE": WriteVar(b.Target, x); return;

@@ -47,7 +47,7 @@ namespace zenrelin.S7Simulator
 
         public int IntervalMs { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get { return _intervalMs; } }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInterval(int ms) { _intervalMs = ms; _logic.SetInterval(ms); SyncThread(); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInterval(int ms) { _intervalMs = ms; _logic.SetInterval(ms); lock (_sync) Monitor.PulseAll(_sync); SyncThread(); }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SetEngineEnabled(bool on)
@@ -99,7 +99,7 @@ namespace zenrelin.S7Simulator
             while (_running)
             {
                 Cycle(false);
-                lock (_sync) if (_running) Monitor.Wait(_sync, _intervalMs);   // Stop 唤醒，不等满一个周期
+                lock (_sync) if (_running) Monitor.Wait(_sync, _intervalMs);   // Stop 与 SetInterval 唤醒，不等满一个周期
             }
         }
 

@@ -307,11 +307,12 @@ namespace zenrelin.S7Simulator
     internal sealed class CallStmt : LogicStmt
     {
         public string Target;                 // FC/FB 名
+        public string Instance;               // FB 的实例：调用处各有一个
         public LogicExpr Enable;
         public List<CallArgBind> Binds = new List<CallArgBind>();
         public override void Exec(PlcRuntime rt)
         {
-            if (Enable == null || Enable.Eval(rt) != 0) rt.CallBlock(Target, Line, Binds);
+            if (Enable == null || Enable.Eval(rt) != 0) rt.CallBlock(Target, Line, Binds, Instance);
         }
     }
 

@@ -79,6 +79,38 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void EachCallOfAnFbTimesWithItsOwnFrame()
+        {
+            var fb = LsBlock.Make("Delay", "FB");
+            fb.LocalVars = new List<LsLocalVar> { new LsLocalVar("in", "BOOL", "VAR_INPUT"), new LsLocalVar("q", "BOOL", "VAR_OUTPUT") };
+            var ton = new LsOutput { T = "call", A = "TON", R = "relay", Args = new List<LsCallArg> { LsCallArg.Make("T", "T1"), LsCallArg.Make("PT", "T#300ms") } };
+            fb.Rungs.Add(LsRung.Make(ton, LsStage.Single(LsItem.No("#in"))));
+            fb.Rungs[1].Chain.Add(LsOutput.Make("coil", "#q", 0));
+            LsRung Call(string i, string q) => LsRung.Make(new LsOutput { T = "call", A = "Delay", Args = new List<LsCallArg> { LsCallArg.Make("in", i), LsCallArg.Make("q", q) } }, LsStage.Single(LsItem.No("AlwaysTRUE")));
+            var p = Project(Call("I0.0", "Q0.0"), Call("I0.1", "Q0.1"));
+            p.Blocks = new List<LsBlock> { fb };
+            var rt = Run(p, new PlcMemory());
+            Assert.Equal(0, Scan(rt, "Q0.0", "I0.0"));
+            Assert.Equal(0, Scan(rt, "Q0.0"));
+            Assert.Equal(0, Scan(rt, "Q0.0"));
+            Assert.Equal(1, Scan(rt, "Q0.0"));
+            Assert.Equal(0, Scan(rt, "Q0.1"));
+        }
+
+        [Fact]
+        public void LrealDataBlockMembersHoldTheirEightByteValue()
+        {
+            var p = Project();
+            p.DataBlocks.Add(new LsDataBlock { Name = "Recipe", Number = 1, Members = new List<LsDbMember> { new LsDbMember { Name = "Val", Type = "LREAL", Offset = 0 }, new LsDbMember { Name = "Out", Type = "LREAL", Offset = 8 } } });
+            p.Sections.Add(new LsSection { Name = "SCL", SclSource = "IF Recipe.Val = 1.0 THEN Recipe.Out := Recipe.Val * 2.5; END_IF;" });
+            var mem = new PlcMemory();
+            var rt = Run(p, mem);
+            S7ValueCodec.Write(mem, S7Address.Parse("DB1.DBB0"), S7DataType.LReal, 0, false, "1.0");
+            rt.Step();
+            Assert.Equal("2.5", S7ValueCodec.Read(mem, S7Address.Parse("DB1.DBB8"), S7DataType.LReal, 0, false));
+        }
+
+        [Fact]
         public void ConversionBoxOfTheEditorCompilesAndConverts()
         {
             var conv = LsOutput.Make("cmd", "", 0);

@@ -103,8 +103,8 @@ namespace zenrelin.S7Simulator.Tests
             rt.WriteVar(dint, 100000);
             Assert.Equal(100000, rt.ReadVar(new LogicVar { Address = S7Address.Parse("DB1.4"), Type = LogicVarType.DInt }));
             Assert.Null(ExternalVars.Resolve("Q0", ext, byKey, prog));
-            Assert.False(ExternalVars.TryParseAbsolute("DB1.LREAL.0", out _, out string error));
-            Assert.Equal("不支持的数据类型: LREAL", error);
+            Assert.False(ExternalVars.TryParseAbsolute("DB1.STRING.0", out _, out string error));
+            Assert.Equal("不支持的数据类型: STRING", error);
         }
 
         [Fact]
@@ -129,6 +129,23 @@ namespace zenrelin.S7Simulator.Tests
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 cycle.SetLogicEnabled(false);
                 Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms");
+            }
+        }
+
+        [Fact]
+        public void AShorterScanIntervalTakesEffectAtOnce()
+        {
+            var memory = new PlcMemory();
+            using (var engine = new SimEngine(memory, () => true))
+            using (var cycle = new ScanScheduler(engine, new PlcRuntime(memory)))
+            {
+                cycle.SetInterval(10000);
+                cycle.SetLogicEnabled(true);
+                System.Threading.Thread.Sleep(200);
+                cycle.SetInterval(100);
+                System.Threading.Thread.Sleep(1000);
+                cycle.GetStatus(out _, out long scans, out _, out _);
+                Assert.True(scans >= 5, scans + " scans");
             }
         }
     }

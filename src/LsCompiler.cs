@@ -28,8 +28,10 @@ namespace zenrelin.S7Simulator
             string main = source.MainLabel();
             var todo = new List<(LogicBlock Block, List<LsSection> Sections, Dictionary<string, LogicVar> Locals)>();
             if (source.Sections != null && source.Sections.Count > 0)
-                todo.Add((new LogicBlock { Name = main, Type = main.StartsWith("FC") ? "FC" : "OB", LocalVars = new List<LogicVar>() }, source.Sections,
-                          new Dictionary<string, LogicVar>(StringComparer.OrdinalIgnoreCase)));
+            {
+                var mb = new LogicBlock { Name = main, Type = main.StartsWith("FC") ? "FC" : "OB" };
+                todo.Add((mb, source.Sections, BuildLocals(new LsBlock { LocalVars = source.LocalVars }, mb)));
+            }
             if (source.Blocks != null)
                 foreach (var b in source.Blocks)
                 {

@@ -20,6 +20,9 @@ namespace zenrelin.S7Simulator
         public List<LsBlock> Blocks;
         [JsonProperty("dbs", NullValueHandling = NullValueHandling.Ignore)]
         public List<LsDataBlock> DataBlocks;
+        /// <summary>主块的接口局部变量（如导入的 OB1 的 Temp）。</summary>
+        [JsonProperty("vars", NullValueHandling = NullValueHandling.Ignore)]
+        public List<LsLocalVar> LocalVars;
         [JsonProperty("obname", NullValueHandling = NullValueHandling.Ignore)]
         public string MainObName;
         [JsonProperty("obnum")]

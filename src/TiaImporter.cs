@@ -23,10 +23,10 @@ namespace zenrelin.S7Simulator
             { "BYTE", 1 }, { "CHAR", 1 }, { "SINT", 1 }, { "USINT", 1 }, { "INT", 2 }, { "UINT", 2 }, { "WORD", 2 },
             { "DINT", 4 }, { "UDINT", 4 }, { "DWORD", 4 }, { "REAL", 4 }, { "TIME", 4 }, { "LREAL", 8 },
         };
-        /// <summary>块接口的区 → LS 局部变量种类（Static、Return 不导入）。</summary>
+        /// <summary>块接口的区 → LS 局部变量种类（Static 与 Constant 都是块帧里保持的变量；Return 不导入）。</summary>
         private static readonly Dictionary<string, string> VarKinds = new Dictionary<string, string>
         {
-            { "Input", "VAR_INPUT" }, { "Output", "VAR_OUTPUT" }, { "InOut", "VAR_IN_OUT" }, { "Temp", "VAR_TEMP" }, { "Constant", "CONSTANT" },
+            { "Input", "VAR_INPUT" }, { "Output", "VAR_OUTPUT" }, { "InOut", "VAR_IN_OUT" }, { "Temp", "VAR_TEMP" }, { "Constant", "CONSTANT" }, { "Static", "CONSTANT" },
         };
 
         /// <summary>导入任务（在 TiaExportProgressForm 里运行）：成功时 project 为导入的新项目。</summary>
@@ -75,7 +75,7 @@ namespace zenrelin.S7Simulator
                 else if ((kind == "SW.Blocks.OB" || kind == "SW.Blocks.FB" || kind == "SW.Blocks.FC") && (lang == "LAD" || lang == "SCL"))
                 {
                     LsBlock b = ToBlock(d, s, log);
-                    if (b.Type == "OB" && b.Number == 1) { ls.Sections = b.Sections; ls.MainObName = b.Name; ls.MainObNumber = 1; }
+                    if (b.Type == "OB" && b.Number == 1) { ls.Sections = b.Sections; ls.LocalVars = b.LocalVars; ls.MainObName = b.Name; ls.MainObNumber = 1; }
                     else ls.Blocks.Add(b);
                 }
                 else Warn(s, Attr(d, "Name") + "（" + kind + " " + lang + "）未导入：只导入变量表、全局 DB 与 LAD/SCL 块。", log);
@@ -295,7 +295,7 @@ namespace zenrelin.S7Simulator
                     case "NCoil": o = LsOutput.Make("coil", opd, 2); break;
                     case "SCoil": o = LsOutput.Make("set", opd, 0); break;
                     case "RCoil": o = LsOutput.Make("rset", opd, 0); break;
-                    case "Move": o = new LsOutput { T = "cmd", Cmd = "copy", Src = Opd(uid, "in"), Dst = Opd(uid, "out1") }; break;
+                    case "Move": o = new LsOutput { T = "mog", C = Opd(uid, "in"), D = Opd(uid, "out1") }; break;
                     case "Call":
                         XElement ci = Named(p, "CallInfo").First();
                         o = new LsOutput { T = "call", A = (string)ci.Attribute("Name") };
@@ -305,7 +305,7 @@ namespace zenrelin.S7Simulator
                         break;
                     case "TON": case "TOF": case "CTU": case "CTD": case "R_TRIG": case "F_TRIG":
                         XElement inst = Named(p, "Instance").FirstOrDefault();
-                        o = new LsOutput { T = "call", A = name, Args = new List<LsCallArg> { LsCallArg.Make("Instance", inst == null ? null : SymbolText(inst, inst)) } };
+                        o = new LsOutput { T = "call", A = name, R = "relay", Args = new List<LsCallArg> { LsCallArg.Make("Instance", inst == null ? null : SymbolText(inst, inst)) } };
                         o.Args.AddRange(_from.Keys.Concat(_to.Keys).Where(k => k.StartsWith(uid + ".")).Select(k => k.Substring(uid.Length + 1)).Distinct()
                             .Select(pin => LsCallArg.Make(pin, Opd(uid, pin))).Where(a => a.Value != null));
                         break;

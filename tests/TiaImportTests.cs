@@ -61,11 +61,11 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.Equal("从 TIA Portal 导入", summaryCaption);
                 Assert.Equal("DemoProject_PLC_1 - S7 Simulator", f.Text);
                 List<WatchItem> items = Get<WatchControl>(f, "_watch").GetItems();
-                Assert.Equal(new[] { "Start", "Stop", "Motor", "Lamp", "Speed", "Result" }, items.Select(w => w.Name));
+                Assert.Equal(new[] { "Start", "Stop", "Motor", "Lamp", "Speed", "Result", "Scans" }, items.Select(w => w.Name));
                 Assert.Equal("M10", items[4].Address);
                 LsProject ls = JsonConvert.DeserializeObject<LsProject>(Get<LogicEditorControl>(f, "_logic").GetLadderJson());
                 Assert.Equal("Main", ls.MainObName);
-                Assert.Equal("Calc", ls.Blocks.Single().Name);
+                Assert.Equal(new[] { "Calc", "Count" }, ls.Blocks.Select(b => b.Name));
                 f.Close();
             }
         }
@@ -91,14 +91,14 @@ namespace zenrelin.S7Simulator.Tests
             PlcProject p = TiaImporter.Convert(Path.Combine(Demo, "PLC_1"), s, l => { });
 
             // tags, DB, members, LAD blocks, rungs, parts, calls, unsupported, ignored networks, SCL blocks, warnings
-            Assert.Equal(new[] { 6, 1, 4, 1, 5, 12, 1, 1, 1, 1, 0 }, new[] { s.TagCount, s.DbCount, s.DbMemberCount, s.BlockCount,
+            Assert.Equal(new[] { 7, 1, 4, 1, 6, 14, 2, 1, 1, 2, 0 }, new[] { s.TagCount, s.DbCount, s.DbMemberCount, s.BlockCount,
                 s.RungCount, s.PartCount, s.CallCount, s.UnsupCount, s.IgnoredNetCount, s.SclBlockCount, s.WarnCount });
             Assert.False(s.Ok);
             Assert.Equal(new[] { "Main 网络 5：不支持的元件 SCALE_X，已跳过。", "Main 网络 6：空网络，已跳过。" }, s.Messages);
             Assert.Contains(new KeyValuePair<string, string>("Speed", "Int"), s.TagTypes);
 
             LsProject ls = JsonConvert.DeserializeObject<LsProject>(p.LadderJson);
-            Assert.Equal(new[] { "电机启停", "指示", "Main 网络 3", "延时", "量程" }, ls.Sections.Select(x => x.Name));
+            Assert.Equal(new[] { "电机启停", "指示", "Main 网络 3", "延时", "量程", "计数" }, ls.Sections.Select(x => x.Name));
             LsRung motor = ls.Sections[0].Rungs.Single();   // (Start || Motor) && !Stop -> Motor
             Assert.Equal(new[] { "Start", "Motor" }, motor.Stages[0].Items.Select(i => i.A));
             Assert.True(motor.Stages[0].IsParallel);
@@ -111,22 +111,31 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal("call Calc In=Speed Out=Result", call.T + " " + call.A + " " + string.Join(" ", call.Args.Select(a => a.Name + "=" + a.Value)));
             LsRung delay = ls.Sections[3].Rungs.Single();   // the coil on the timer's Q is chained after it
             Assert.Equal("TON Instance=Delay_DB PT=T#5S", delay.Out.A + " " + string.Join(" ", delay.Out.Args.Select(a => a.Name + "=" + a.Value)));
-            Assert.Equal("coil Data.Ready", delay.Chain.Single().T + " " + delay.Chain.Single().A);
+            Assert.Equal("relay coil Data.Ready", delay.Out.R + " " + delay.Chain.Single().T + " " + delay.Chain.Single().A);
             Assert.Equal("un SCALE_X", ls.Sections[4].Rungs.Single().Out.T + " " + ls.Sections[4].Rungs.Single().Out.A);
+            LsOutput move = ls.Sections[5].Rungs.Single().Chain.Single();   // MOVE #tmp -> Scans, after the FB call
+            Assert.Equal("mog #tmp Scans", move.T + " " + move.C + " " + move.D);
 
-            LsBlock calc = ls.Blocks.Single();
+            LsBlock calc = ls.Blocks[0];
             Assert.Equal("#Out := #In * 2;\nIF #Out > 1000 THEN\n#Out := 1000;\nEND_IF;", calc.SclSource);
             Assert.Equal(new[] { "In VAR_INPUT", "Out VAR_OUTPUT" }, calc.LocalVars.Select(v => v.Name + " " + v.Kind));
+            Assert.Equal(new[] { "Count VAR_OUTPUT", "n CONSTANT" }, ls.Blocks[1].LocalVars.Select(v => v.Name + " " + v.Kind));   // a Static is kept in the FB's frame
+            Assert.Equal("tmp VAR_TEMP", ls.LocalVars.Last().Name + " " + ls.LocalVars.Last().Kind);
             Assert.Equal(new[] { "Ready 0.0", "Busy 0.1", "Setpoint 2.0", "Total 4.0" }, ls.DataBlocks.Single().Members.Select(m => m.Name + " " + m.Offset + "." + m.Bit));
             LogicCompileResult compiled = LsCompiler.Compile(ls, ExternalVars.FromWatchItems(p.WatchItems));
             Assert.True(compiled.Success, string.Join("\n", compiled.Errors));
-            var rt = new PlcRuntime(new PlcMemory());         // and runs: Start latches Motor
+            var rt = new PlcRuntime(new PlcMemory());         // and runs: Start latches Motor, Data.Ready follows the TON's Q after 5 s
             rt.SetLadderProgram(compiled.Program);
             rt.WriteVar(V("I0.0"), 1);
             rt.Step();
             rt.GetStatus(out _, out _, out _, out string error);
             Assert.Null(error);
             Assert.Equal(1, rt.ReadVar(V("Q0.0")));
+            for (int i = 1; i < 50; i++) rt.Step();
+            Assert.Equal(0, rt.ReadVar(V("DB1.DBX0.0")));
+            rt.Step();
+            Assert.Equal(1, rt.ReadVar(V("DB1.DBX0.0")));
+            Assert.Equal(51, rt.ReadVar(V("M14", LogicVarType.Int)));   // the FB's static counts the scans
         }
 
         [Fact]

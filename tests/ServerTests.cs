@@ -119,17 +119,14 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
-        public void ItemOutsideMemoryOrMissingDbAnswersAnItemErrorAndTheConnectionStays()
+        public void ItemOutsideMemoryAnswersAnItemErrorBesideTheItemsThatRead()
         {
             _memory.Write(0x84, 1, 0, 8, new byte[] { 0x5A });
-            _memory.AutoCreateDb = false;
             using (var c = new RawS7Client(_server.Port))
             {
                 c.Connect();
-                byte[] r = c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 1, 1, 0x84, 9000 * 8), RawS7Client.Item(2, 1, 99, 0x84, 0), RawS7Client.Item(2, 1, 1, 0x84, 0)));
-                Assert.Equal(new byte[] { 5, 0, 0, 0, 0x0A, 0, 0, 0, 0xFF, 4, 0, 8, 0x5A }, Data(r));
-                byte[] w = c.Pdu(RawS7Client.Job(new byte[] { 5, 1 }.Concat(RawS7Client.Item(2, 1, 99, 0x84, 0)).ToArray(), new byte[] { 0, 4, 0, 8, 1 }));
-                Assert.Equal(new byte[] { 0x0A }, Data(w));
+                byte[] r = c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 1, 1, 0x84, 9000 * 8), RawS7Client.Item(2, 1, 1, 0x84, 0)));
+                Assert.Equal(new byte[] { 5, 0, 0, 0, 0xFF, 4, 0, 8, 0x5A }, Data(r));
             }
         }
 

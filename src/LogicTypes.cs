@@ -75,6 +75,7 @@ namespace zenrelin.S7Simulator
             if (size == S7DataType.Int) return LogicVarType.Int;
             if (size == S7DataType.DInt) return LogicVarType.DInt;
             if (size == S7DataType.Real) return LogicVarType.Real;
+            if (size == S7DataType.LReal) return LogicVarType.LReal;
             if (size == S7DataType.DWord) return LogicVarType.DWord;
             return LogicVarType.Word;
         }

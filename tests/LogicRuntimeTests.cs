@@ -117,23 +117,7 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
-        public void StoppingTheScanCycleDoesNotWaitOutALongInterval()
-        {
-            var memory = new PlcMemory();
-            using (var engine = new SimEngine(memory, () => true))
-            using (var cycle = new ScanScheduler(engine, new PlcRuntime(memory)))
-            {
-                cycle.SetInterval(10000);
-                cycle.SetLogicEnabled(true);
-                System.Threading.Thread.Sleep(200);
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                cycle.SetLogicEnabled(false);
-                Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms");
-            }
-        }
-
-        [Fact]
-        public void AShorterScanIntervalTakesEffectAtOnce()
+        public void TheScanCycleDoesNotWaitOutALongIntervalForANewIntervalOrForStopping()
         {
             var memory = new PlcMemory();
             using (var engine = new SimEngine(memory, () => true))
@@ -146,6 +130,11 @@ namespace zenrelin.S7Simulator.Tests
                 System.Threading.Thread.Sleep(1000);
                 cycle.GetStatus(out _, out long scans, out _, out _);
                 Assert.True(scans >= 5, scans + " scans");
+                cycle.SetInterval(10000);
+                System.Threading.Thread.Sleep(200);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                cycle.SetLogicEnabled(false);
+                Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms");
             }
         }
     }

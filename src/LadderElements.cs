@@ -193,15 +193,16 @@ internal sealed class LsRung {
  /// <summary>
  /// Removing the main output promotes Chain[0] to Out as "relay". When Chain is empty the main
  /// output stays and false comes back. Parallel nodes are removed by ParIndex. A contact of a
- /// stage with several items removes only that item; removing a whole stage shrinks the spans
- /// over it (one left with no stage goes) and moves the later ones left. Chain must be non-null.
+ /// stage with several items removes only that item; a whole stage goes through RemoveStage.
+ /// Chain must be non-null.
  /// </summary>
- public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; if (j.IsStage && Stages[ii].Items.Count > 1) { Stages[ii].Items.RemoveAt(j.ParIndex); return true; } Stages.RemoveAt(ii); if (Spans != null) { foreach (var sp in Spans) { if (sp.From > ii) sp.From--; if (sp.To >= ii) sp.To--; } Spans.RemoveAll(sp => sp.To < sp.From); if (Spans.Count == 0) Spans = null; } return true; } return false; }
+ public bool RemoveNode(int nodeIdx) { var l = Nodes(); if (nodeIdx < 0 || nodeIdx >= l.Count) return false; var j = l[nodeIdx]; if (j.Output != null) { if (object.ReferenceEquals(j.Output, Out) && Chain.Count > 0) { Chain[0].R = "relay"; Out = Chain[0]; Chain.RemoveAt(0); return true; } if (ShouldSerializeParallel()) { if (j.IsParallel) { Parallel.RemoveAt(j.ParIndex); return true; } if (Parallel.Count == Chain.Count && Chain.Remove(j.Output)) return true; } if (Chain.Remove(j.Output)) return true; } else { int ii=j.StageIndex-1; if (j.IsStage && Stages[ii].Items.Count > 1) { Stages[ii].Items.RemoveAt(j.ParIndex); return true; } RemoveStage(ii); return true; } return false; }
  public void AddStage(LsStage st) { Stages.Add(st); }
  /// <summary>
- /// An out-of-range idx does nothing.
+ /// An out-of-range idx does nothing. A span over the stage shrinks (one left with no stage
+ /// goes) and the spans after it move left.
  /// </summary>
- public void RemoveStage(int idx) { if (idx >= 0 && idx < Stages.Count) { Stages.RemoveAt(idx); if (Spans != null) { if (idx < Spans.Count) Spans = new List<LsSpan>(Spans.Take(idx)); for (; idx + 1 < Spans.Count; idx++) Spans[idx].From--; } if (Stages.Count == idx) Spans = null; } }
+ public void RemoveStage(int idx) { if (idx >= 0 && idx < Stages.Count) { Stages.RemoveAt(idx); if (Spans != null) { foreach (var sp in Spans) { if (sp.From > idx) sp.From--; if (sp.To >= idx) sp.To--; } Spans.RemoveAll(sp => sp.To < sp.From); if (Spans.Count == 0) Spans = null; } } }
  /// <summary>
  /// Always at least 2: the main output plus one, then one more per Chain and Parallel entry.
  /// </summary>

@@ -944,7 +944,7 @@ namespace zenrelin.S7Simulator
             return r.RemoveNode(c.Node);
         }
 
-        /// <summary>双击/回车：地址对话框选操作数；比较的右操作数、调用与定时器的实参用输入框。</summary>
+        /// <summary>双击/回车：地址对话框选操作数；比较的右操作数、MOVE 的 IN、调用与定时器的实参用输入框。</summary>
         private void EditSelected()
         {
             var c = Sel();
@@ -980,6 +980,18 @@ namespace zenrelin.S7Simulator
                 if (d == null) return;
                 SetOperand(c, a, d);
             }
+            else if (o != null && o.T == "mog")
+            {
+                string a;
+                using (var f = new InputBox("MOVE", "IN（变量、地址或常数）：", o.C ?? ""))
+                {
+                    if (f.ShowDialog(this) != DialogResult.OK) return;
+                    a = f.Value.Trim();
+                }
+                string d = PickAddress(o.D);
+                if (d == null) return;
+                SetOperand(c, a, d);
+            }
             else if (o != null)
             {
                 string a = PickAddress(o.A);
@@ -1006,13 +1018,14 @@ namespace zenrelin.S7Simulator
             }
         }
 
-        /// <summary>元件的 A（比较另有 B）；指令框的 Src/Dst；线圈等输出的 A。</summary>
+        /// <summary>元件的 A（比较另有 B）；指令框的 Src/Dst；mog 的 C/D；线圈等输出的 A。</summary>
         private void SetOperand(CellRef c, string a, string second)
         {
             var it = ItemOf(c);
             var o = OutputOf(c);
             if (it != null) { it.A = a; if (it.T == "cmp") it.B = second; }
             else if (o != null && o.T == "cmd") { o.Src = a; o.Dst = second; }
+            else if (o != null && o.T == "mog") { o.C = a; o.D = second; }
             else if (o != null) o.A = a;
             else return;
             Commit();
@@ -1070,7 +1083,7 @@ namespace zenrelin.S7Simulator
         }
 
         /// <summary>A box has a title line and one line per pin (command boxes: IN and OUT).</summary>
-        private static int BoxH(LsOutput o) { return 26 + Math.Max(1, o.T == "cmd" ? 2 : o.Args == null ? 0 : o.Args.Count) * 14; }
+        private static int BoxH(LsOutput o) { return 26 + Math.Max(1, o.T == "cmd" || o.T == "mog" ? 2 : o.Args == null ? 0 : o.Args.Count) * 14; }
 
         private static int OutRows(LsOutput o) { return Math.Max(IsBox(o) ? (BoxH(o) + 20) / RowH + 1 : 1, CondRows(o)); }
 
@@ -1521,7 +1534,7 @@ namespace zenrelin.S7Simulator
             bool unsup = o.Unsup || o.T == "un" || (o.T == "cmd" && !LsTypes.BoxImplemented(o.Cmd ?? ""));
             bool lib = !unsup && o.T == "call" && LsTypes.IsLibraryCmd(o.A ?? "");
             int conv = (o.Cmd ?? "").IndexOf("_TO_", StringComparison.Ordinal);
-            string title = o.T == "call" ? o.A : o.T == "cmd" ? (conv > 0 ? LsTypes.ConvLabel(o.Cmd.Substring(0, conv), o.Cmd.Substring(conv + 4)) : o.Cmd) : o.T;
+            string title = o.T == "call" ? o.A : o.T == "mog" ? "MOVE" : o.T == "cmd" ? (conv > 0 ? LsTypes.ConvLabel(o.Cmd.Substring(0, conv), o.Cmd.Substring(conv + 4)) : o.Cmd) : o.T;
             var box = new Rectangle(nb.X + 8, cy - 14, nb.W - 16, BoxH(o));
             using (var b = new SolidBrush(unsup ? CUnsupBg : lib ? CLibBg : Color.White)) g.FillRectangle(b, box);
             using (var p = new Pen(unsup ? CUnsup : live ? CLive : CSym, 1.6f)) g.DrawRectangle(p, box);
@@ -1532,6 +1545,7 @@ namespace zenrelin.S7Simulator
             Wire(g, box.Right, nb.X + nb.W, cy, live && o.R != "relay");
             var pins = new List<string>();
             if (o.T == "cmd") { pins.Add("IN  " + (o.Src ?? "")); pins.Add("OUT  " + (o.Dst ?? "")); }
+            else if (o.T == "mog") { pins.Add("IN  " + (o.C ?? "")); pins.Add("OUT  " + (o.D ?? "")); }
             else if (o.Args != null) foreach (var a in o.Args) pins.Add(a.Name + "  " + (string.IsNullOrEmpty(a.Value) ? "…" : a.Value));
             using (var b = new SolidBrush(CLabel))
                 for (int i = 0; i < pins.Count; i++)

@@ -162,6 +162,40 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void AMoveBoxIsTwoPinsTallAndADoubleClickEditsItsInAndOut()
+        {
+            _ed.SetExternalVars(new[] { "Count M0", "Scans M2", "Other M4" }.Select(v => new WatchItem { Name = v.Split(' ')[0], Address = v.Split(' ')[1], DataType = S7DataType.Int }).ToList());
+            Load(LsStage.Single(LsItem.No("I0.0")));
+            Rung.Out = new LsOutput { T = "mog", C = "Count", D = "Scans" };
+            _ed.LoadLadderJson(_ed.SaveJson());
+            var layout = Call(_ed, "LayoutView");
+            ClickCanvas((int)layout.GetType().GetField("RailR").GetValue(layout) - 62, 105);   // the OUT pin's row
+            var shown = new List<string>();
+            var t = new Timer { Interval = 100 };
+            t.Tick += (s, e) =>                  // IN keeps its address, OUT is changed to M4
+            {
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(d => d.Modal && d.DialogResult == DialogResult.None);
+                if (f == null) return;
+                var box = Get<TextBox>(f, f is InputBox ? "_txt" : "_txtAddr");
+                shown.Add(box.Text);
+                if (shown.Count == 2) { box.Text = "M4"; t.Dispose(); }
+                ((IButtonControl)f.AcceptButton).PerformClick();
+            };
+            t.Start();
+            SendKeys(Keys.Enter);
+            Assert.Equal(new[] { "Count", "M2" }, shown);
+            var result = _ed.Compile();
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+            var memory = new PlcMemory();
+            var rt = new PlcRuntime(memory);
+            rt.SetLadderProgram(result.Program);
+            memory.WriteBytes(PlcMemory.AreaM, 0, 0, new byte[] { 0, 7 });
+            memory.WriteBit(PlcMemory.AreaI, 0, 0, true);
+            rt.ScanOnce();
+            Assert.Equal(new byte[] { 0, 7 }, memory.ReadBytes(PlcMemory.AreaM, 0, 4, 2));
+        }
+
+        [Fact]
         public void TheAddressDialogRefusesABadAddressAndANameUsedElsewhere()
         {
             using (var d = new LadderAddressDialog())

@@ -1082,7 +1082,7 @@ namespace zenrelin.S7Simulator
             return n;
         }
 
-        /// <summary>A box has a title line and one line per pin (command boxes: IN and OUT).</summary>
+        /// <summary>A box has a title line and one line per pin (command and MOVE boxes: IN and OUT).</summary>
         private static int BoxH(LsOutput o) { return 26 + Math.Max(1, o.T == "cmd" || o.T == "mog" ? 2 : o.Args == null ? 0 : o.Args.Count) * 14; }
 
         private static int OutRows(LsOutput o) { return Math.Max(IsBox(o) ? (BoxH(o) + 20) / RowH + 1 : 1, CondRows(o)); }

@@ -33,6 +33,19 @@ namespace zenrelin.S7Simulator.Tests
             Call(_ed, "Canvas_MouseDown", Get<Panel>(_ed, "_canvas"), new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
         }
 
+        /// <summary>Compiles the editor's project, sets the inputs and runs one scan.</summary>
+        private PlcMemory CompileAndScan(Action<PlcMemory> set)
+        {
+            var result = _ed.Compile();
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+            var memory = new PlcMemory();
+            var rt = new PlcRuntime(memory);
+            rt.SetLadderProgram(result.Program);
+            set(memory);
+            rt.ScanOnce();
+            return memory;
+        }
+
         private LsRung Rung { get { return _ed.Project.Sections[0].Rungs[0]; } }
 
         private static string Json(object o) { return JsonConvert.SerializeObject(o); }
@@ -100,13 +113,7 @@ namespace zenrelin.S7Simulator.Tests
             ClickCanvas(110 + 96 * 2, 70);       // stage 2: the span over it goes, the one before stays
             Click("_btnDelete");
             Assert.Equal("0-1 I0.3", string.Join(",", Rung.Spans.Select(sp => sp.From + "-" + sp.To + " " + sp.Items[0].A)));
-            var result = _ed.Compile();          // Q0.0 = (I0.0 AND I0.1) OR I0.3
-            Assert.True(result.Success, string.Join("\n", result.Errors));
-            var memory = new PlcMemory();
-            var rt = new PlcRuntime(memory);
-            rt.SetLadderProgram(result.Program);
-            memory.WriteBit(PlcMemory.AreaI, 0, 3, true);
-            rt.ScanOnce();
+            var memory = CompileAndScan(m => m.WriteBit(PlcMemory.AreaI, 0, 3, true));   // Q0.0 = (I0.0 AND I0.1) OR I0.3
             Assert.True(memory.ReadBit(PlcMemory.AreaQ, 0, 0));
             ClickCanvas(110 + 96, 70);           // stage 1, the span's last stage: the span shrinks
             Click("_btnDelete");
@@ -184,14 +191,7 @@ namespace zenrelin.S7Simulator.Tests
             t.Start();
             SendKeys(Keys.Enter);
             Assert.Equal(new[] { "Count", "M2" }, shown);
-            var result = _ed.Compile();
-            Assert.True(result.Success, string.Join("\n", result.Errors));
-            var memory = new PlcMemory();
-            var rt = new PlcRuntime(memory);
-            rt.SetLadderProgram(result.Program);
-            memory.WriteBytes(PlcMemory.AreaM, 0, 0, new byte[] { 0, 7 });
-            memory.WriteBit(PlcMemory.AreaI, 0, 0, true);
-            rt.ScanOnce();
+            var memory = CompileAndScan(m => { m.WriteBytes(PlcMemory.AreaM, 0, 0, new byte[] { 0, 7 }); m.WriteBit(PlcMemory.AreaI, 0, 0, true); });
             Assert.Equal(new byte[] { 0, 7 }, memory.ReadBytes(PlcMemory.AreaM, 0, 4, 2));
         }
 
@@ -231,13 +231,7 @@ namespace zenrelin.S7Simulator.Tests
             Get<RichTextBox>(_ed, "_sclInline").Text = "Q0.0 := I0.0;";
             Assert.Equal("Q0.0 := I0.0;", _ed.Project.Sections[1].SclSource);
             Assert.True(_changed >= 2);
-            var result = _ed.Compile();
-            Assert.True(result.Success, string.Join("\n", result.Errors));
-            var memory = new PlcMemory();
-            var rt = new PlcRuntime(memory);
-            rt.SetLadderProgram(result.Program);
-            memory.WriteBit(PlcMemory.AreaI, 0, 0, true);
-            rt.ScanOnce();
+            var memory = CompileAndScan(m => m.WriteBit(PlcMemory.AreaI, 0, 0, true));
             Assert.True(memory.ReadBit(PlcMemory.AreaQ, 0, 0));
         }
 

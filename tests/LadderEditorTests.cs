@@ -268,6 +268,16 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void BoxTablesGiveEachBoxItsGroupAndTextAndBinaryConstantsTheirValue()
+        {
+            Assert.Equal("比较(3路输入)", LsTypes.BoxGroupOf("C6_ABCDEFGH"));
+            Assert.Contains("NEG", LsTypes.BoxCmdsOf("逻辑运算"));
+            Assert.Equal("-x", LsTypes.BoxText("NEG", "x", "", ""));
+            Assert.True(LsTypes.TryNumber("B##100000000", out double v));
+            Assert.Equal(256, v);
+        }
+
+        [Fact]
         public void ANewBlockClosesTheInlineSclEditor()
         {
             Click("_btnAddSclSec");

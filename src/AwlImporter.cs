@@ -355,7 +355,7 @@ namespace zenrelin.S7Simulator
                     else cond.Add(sub);
                     continue;
                 }
-                if (op == "A" || op == "O" || op == "/A" || op == "/O" || op == "ON")
+                if (op == "A" || op == "AN" || op == "O" || op == "/A" || op == "/O" || op == "ON")
                 {
                     // A contact after an output starts a new row with an empty condition list. The
                     // finished row keeps the copy of cond it took at its first output.
@@ -381,8 +381,8 @@ namespace zenrelin.S7Simulator
         }
         private static void ApplyContact(string op, LsItem it, List<Expr> cols, List<List<Expr>> blocks)
         {
-            LsItem n = op.StartsWith("/") ? Negate(it) : it;
-            if (op == "A" || op == "/A")
+            LsItem n = op.StartsWith("/") || op == "AN" ? Negate(it) : it;
+            if (op == "A" || op == "/A" || op == "AN")
             {
                 if (n.Kind == ItemKind.RisingEdge || n.Kind == ItemKind.FallingEdge) AddEdgeItem(n.Address, cols);
                 else cols.Add(Leaf(n));
@@ -525,9 +525,9 @@ namespace zenrelin.S7Simulator
             if (e.IsOr)
             {
                 var st = new LsStage { Label = "OR" };
-                // Each OR leg is flattened to a plain series of its leaf items, with Block
-                // placeholders removed.
-                foreach (var k in e.Kids) st.Children.Add(new LsStage { Items = LegItems(k) });
+                // A leg that is itself an OR stays an OR stage of its own. Every other leg is
+                // flattened to a plain series of its leaf items, with Block placeholders removed.
+                foreach (var k in e.Kids) if (k.IsOr) AddExprStages(k, st.Children); else st.Children.Add(new LsStage { Items = LegItems(k) });
                 outp.Add(st);
                 return;
             }

@@ -24,11 +24,13 @@ namespace zenrelin.S7Simulator
         private static Bitmap New()
         {
             Bitmap b = new Bitmap(16, 16);
-            Graphics g = Graphics.FromImage(b);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            // The background stays transparent so the toolbar colour shows around the strokes.
-            g.Clear(Color.Transparent);
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+                // The background stays transparent so the toolbar colour shows around the strokes.
+                g.Clear(Color.Transparent);
+            }
             return b;
         }
 
@@ -351,12 +353,12 @@ namespace zenrelin.S7Simulator
         {
             // The arrow glyph is drawn afterwards by Glyph, which opens its own Graphics on the
             // same bitmap.
-            Bitmap b = New(); ContactBars(Graphics.FromImage(b), Pen(Line, 1.5f));
+            Bitmap b = New(); using (Graphics g = Graphics.FromImage(b)) using (Pen p = Pen(Line, 1.5f)) ContactBars(g, p);
             Glyph(b, FLetter, "↑", Green); return b;
         }
         public static Bitmap ContactFTrig()
         {
-            Bitmap b = New(); ContactBars(Graphics.FromImage(b), Pen(Line, 1.5f));
+            Bitmap b = New(); using (Graphics g = Graphics.FromImage(b)) using (Pen p = Pen(Line, 1.5f)) ContactBars(g, p);
             Glyph(b, FLetter, "↓", Red); return b;
         }
 
@@ -484,7 +486,7 @@ namespace zenrelin.S7Simulator
                     g.DrawLine(p, 0, 8, 3, 8);
                     g.DrawLine(p, 13, 8, 16, 8);
                 }
-                BoxFrame(g, Pen(Line, 1.1f));
+                using (Pen p = Pen(Line, 1.1f)) BoxFrame(g, p);
                 // The operator is centred in a 16x12 band from y = 2, which puts its centre at y =
                 // 8. It uses the larger monospaced FOp font rather than the box-label font.
                 g.DrawString("+", FOp, Brushes.Black, new RectangleF(0, 2, 16, 12), FCenter);

@@ -400,12 +400,12 @@ namespace zenrelin.S7Simulator
 
         public void SetMonitoring(bool on)
         {
-            // _monitoring is set first because ApplyMonitorButton picks the icon from the field,
-            // not from the argument.
+            // _monitoring is set first, and the icons are built, because ApplyMonitorButton picks
+            // the icon from the field, not from the argument.
             _monitoring = on;
+            if (on) EnsureMonitorIcons();
             ApplyMonitorButton(on);
             _ladder.SetMonitoringMode(on);
-            if (on) EnsureMonitorIcons();
             RebuildVarGrid();
         }
         #endregion
@@ -733,6 +733,7 @@ namespace zenrelin.S7Simulator
             _txtSource.SelectionStart = 0;
             _txtSource.SelectionLength = orig.Length;
             _txtSource.SelectionColor = ColorTranslator.FromHtml("#24292f");
+            _txtSource.SelectionFont = _txtSource.Font;
             _txtSource.SelectionLength = 0;
 
             _lastHighlightText = orig;

@@ -140,12 +140,13 @@ namespace zenrelin.S7Simulator
                 e.Graphics.FillRectangle(iconBrush, iconRect);
 
             var textRect = new Rectangle(e.Bounds.X + 24, e.Bounds.Y + 2, e.Bounds.Width - 50, e.Bounds.Height - 4);
-            TextRenderer.DrawText(e.Graphics, item.Label, Font, textRect, Color.FromArgb(212, 212, 212), TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(e.Graphics, item.Label, _list.Font, textRect, Color.FromArgb(212, 212, 212), TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
             if (!string.IsNullOrEmpty(item.Detail))
             {
                 var detailRect = new Rectangle(e.Bounds.X, e.Bounds.Y + 2, e.Bounds.Width - 28, e.Bounds.Height - 4);
-                TextRenderer.DrawText(e.Graphics, item.Detail, new Font("Consolas", 9f), detailRect, Color.FromArgb(140, 140, 140), TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+                using (var detailFont = new Font("Consolas", 9f))
+                    TextRenderer.DrawText(e.Graphics, item.Detail, detailFont, detailRect, Color.FromArgb(140, 140, 140), TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
             }
         }
 

@@ -108,8 +108,8 @@ namespace zenrelin.S7Simulator
             var containsList = new List<SclCompletionItem>();
             int maxContains = max * 2;
 
-            // The scan stops as soon as either list is full. With max = 10, that is 10 prefix hits
-            // or 20 substring hits, whichever comes first.
+            // The scan stops as soon as max prefix hits are found. Substring hits are kept up to
+            // twice max on the way, so with max = 10 at most 20 of them.
             foreach (var it in pool)
             {
                 if (Matches(it, word, true))
@@ -118,11 +118,9 @@ namespace zenrelin.S7Simulator
                     if (prefixList.Count >= max)
                         break;
                 }
-                else if (word.Length > 0 && Matches(it, word, false))
+                else if (word.Length > 0 && containsList.Count < maxContains && Matches(it, word, false))
                 {
                     containsList.Add(it);
-                    if (containsList.Count >= maxContains)
-                        break;
                 }
             }
 

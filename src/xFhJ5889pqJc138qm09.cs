@@ -539,9 +539,10 @@ namespace zenrelin.S7Simulator
                 BoxFrame(g, p);
             // A null label draws nothing in the frame, and up to 4 characters are kept as they
             // are. Longer names are cut: "R_TRIG" becomes "R_TR" and "LIMIT" becomes "LIMI".
-            g.DrawString(
-                (label == null || label.Length <= 4) ? (label == null ? string.Empty : label) : label.Substring(0, 4),
-                FOp, new SolidBrush(Color.FromArgb(60, 60, 60)), new RectangleF(2f, 4f, 20f, 14f), FCenter);
+            using (Brush br = new SolidBrush(Color.FromArgb(60, 60, 60)))
+                g.DrawString(
+                    (label == null || label.Length <= 4) ? (label == null ? string.Empty : label) : label.Substring(0, 4),
+                    FOp, br, new RectangleF(2f, 4f, 20f, 14f), FCenter);
             g.Dispose();
             return b;
         }
@@ -571,9 +572,8 @@ namespace zenrelin.S7Simulator
     {
         public static List<WatchItem> Filter(List<WatchItem> src, string keyword)
         {
-            // Candidates come from DataPointBox.BuildDataSource() on each call, and the result is
-            // a new list.
-            List<WatchItem> all = DataPointBox.BuildDataSource();
+            // Candidates come from src, and the result is a new list.
+            List<WatchItem> all = src;
             // Q/O 区(离散输出 DQ / 模拟输出 AQ 与 PLC 内部线圈 / PLC 马达 / 自定义马达), 排除 DB 块。
             List<WatchItem> outs = all.FindAll(delegate(WatchItem it)
             {
@@ -619,7 +619,7 @@ namespace zenrelin.S7Simulator
                                (it.DBFile != null && it.DBFile.ToUpper().Contains(word)) ||
                                (it.DataType != null && it.DataType.ToUpper().Contains(word)) ||
                                (it.Value != null && it.Value.ToUpper().Contains(word)) ||
-                               num.Contains(keyword);
+                               num.Contains(word);
                     });
                 }
             }

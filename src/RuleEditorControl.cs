@@ -53,7 +53,8 @@ namespace zenrelin.S7Simulator
             // The panel doesn't switch itself; only SetEngineState changes the button and lock
             // state.
             _btnEngine.Click += (s, e) => ToggleEngine?.Invoke();
-            _grid.CellDoubleClick += (s, e) => EditRule();
+            // Read-only while running, as Grid_KeyDown: a double-click then edits nothing.
+            _grid.CellDoubleClick += (s, e) => { if (!_grid.ReadOnly) EditRule(); };
             _grid.SelectionChanged += (s, e) => UpdateMoveButtons();
             _grid.KeyDown += Grid_KeyDown;     // 列表内 Delete/Enter 删除/编辑
         }

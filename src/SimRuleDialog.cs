@@ -88,8 +88,8 @@ namespace zenrelin.S7Simulator
                 _txtName.Text = _source.VariableName;
                 SelectByValue(_cboType, _source.DataType);
                 SelectByValue(_cboKind, _source.Kind);
-                _txtMin.Text = _source.Min.ToString();
-                _txtMax.Text = _source.Max.ToString();
+                _txtMin.Text = _source.Min.ToString(CultureInfo.InvariantCulture);
+                _txtMax.Text = _source.Max.ToString(CultureInfo.InvariantCulture);
                 _txtFixed.Text = S7ValueCodec.FormatNumber(_source.DataType, _source.FixedValue);
                 // The step is always shown positive. A stored step of zero or less shows as 1.
                 _txtStep.Text = Math.Abs(_source.Step <= 0 ? 1 : _source.Step).ToString(CultureInfo.InvariantCulture);
@@ -206,8 +206,8 @@ namespace zenrelin.S7Simulator
             grid.Columns.Add(c3);
             grid.Columns.Add(c4);
 
-            // One row per variable, in list order. Picking a row writes its address into the
-            // address box.
+            // One row per variable, in list order; its Tag is the variable. Picking a row writes
+            // its address into the address box.
             for (int i = 0; i < _variables.Count; i++)
             {
                 var v = _variables[i];
@@ -216,6 +216,7 @@ namespace zenrelin.S7Simulator
                 row.Cells[1].Value = S7DataTypes.Name(v.DataType);
                 row.Cells[2].Value = v.Name ?? "";
                 row.Cells[3].Value = v.Remark ?? "";
+                row.Tag = v;
             }
 
             var btnOk = new Button();
@@ -244,9 +245,8 @@ namespace zenrelin.S7Simulator
             if (frm.ShowDialog(this) == DialogResult.OK && grid.CurrentRow != null)
             {
                 var row = grid.CurrentRow;
-                // Rows were added in the same order as _variables, and row.Index is used as the
-                // list index.
-                var v = _variables[row.Index];
+                // The Tag, not row.Index: a click on a column header sorts the rows.
+                var v = (WatchItem)row.Tag;
                 _txtAddress.Text = v.Address;
                 // A variable without a name keeps the name already typed.
                 _txtName.Text = v.Name ?? _txtName.Text;
@@ -254,6 +254,7 @@ namespace zenrelin.S7Simulator
                 _txtRemark.Text = v.Remark ?? "";
                 _txtStep.Text = "1";
             }
+            frm.Dispose();
         }
 
         private void UpdateKindState()

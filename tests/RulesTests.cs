@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static zenrelin.S7Simulator.Tests.MainWindowServerTests;
@@ -34,6 +38,14 @@ namespace zenrelin.S7Simulator.Tests
                 Assert.False(Find<Button>(panel, "_btnAdd").Enabled);
                 Pump(() => Regex.IsMatch((string)grid.Rows[0].Cells[11].Value, @"^启用  \d+$"));
                 Assert.Matches(@"^启用  \d+$", (string)grid.Rows[0].Cells[11].Value);
+                // The list is read-only while running: a double-click opens no edit dialog.
+                bool opened = false;
+                var closer = new System.Windows.Forms.Timer { Interval = 100 };
+                closer.Tick += delegate { foreach (Form m in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) { opened = true; m.Close(); } };
+                closer.Start();
+                Call(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
+                closer.Dispose();
+                Assert.False(opened);
                 Find<Button>(panel, "_btnEngine").PerformClick();
                 Assert.Equal("已禁用", Find<Label>(panel, "_lblEngine").Text);
                 f.Close();
@@ -90,10 +102,20 @@ namespace zenrelin.S7Simulator.Tests
         public void DialogMakesARuleAndEditsItInPlace()
         {
             var existing = new List<SimRule> { new SimRule { Address = "M10.0", VariableName = "旧" } };
+            var vars = new List<WatchItem> { new WatchItem { Address = "DB1.DBW2", Name = "b" }, new WatchItem { Address = "DB1.DBW0", Name = "a" } };
             SimRule rule;
-            using (var dlg = SimRuleDialog.Create(null, null, existing))
+            using (var dlg = SimRuleDialog.Create(null, vars, existing))
             {
                 dlg.Show();
+                // The picker's rows sorted by name: the first row is "a".
+                WithDialog(f =>
+                {
+                    var g = f.Controls.OfType<DataGridView>().Single();
+                    g.Sort(g.Columns[2], ListSortDirection.Ascending);
+                    g.CurrentCell = g.Rows[0].Cells[0];
+                    f.DialogResult = DialogResult.OK;
+                }, Find<Button>(dlg, "_btnPickVar").PerformClick);
+                Assert.Equal("DB1.DBW0", Find<TextBox>(dlg, "_txtAddress").Text);
                 Find<TextBox>(dlg, "_txtAddress").Text = "X1";
                 Assert.False(Find<Button>(dlg, "_btnOk").Enabled);
                 Find<TextBox>(dlg, "_txtAddress").Text = "M10";
@@ -108,14 +130,22 @@ namespace zenrelin.S7Simulator.Tests
             Assert.Equal(100, rule.Max);
 
             rule.IntervalMs = 50;
-            using (var dlg = SimRuleDialog.Create(rule, null, existing))
+            rule.Min = 0.5;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                dlg.Show();
-                Assert.Equal("递增", Find<ComboBox>(dlg, "_cboKind").Text);
-                Find<TextBox>(dlg, "_txtStep").Text = "2.5";
-                Find<Button>(dlg, "_btnOk").PerformClick();
-                Assert.Same(rule, dlg.Rule);
+                using (var dlg = SimRuleDialog.Create(rule, null, existing))
+                {
+                    dlg.Show();
+                    Assert.Equal("递增", Find<ComboBox>(dlg, "_cboKind").Text);
+                    Find<TextBox>(dlg, "_txtStep").Text = "2.5";
+                    Find<Button>(dlg, "_btnOk").PerformClick();
+                    Assert.Same(rule, dlg.Rule);
+                }
             }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(0.5, rule.Min);
             Assert.Equal(2.5, rule.Step);
             Assert.Equal(50, rule.IntervalMs);
         }

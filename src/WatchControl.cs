@@ -152,13 +152,13 @@ namespace zenrelin.S7Simulator
             if (_memory == null) return;
 
             bool s7header = _useS7StringHeader();
-            // Only the rows present in both the grid and the list are read, and row i must show
-            // _items[i].
+            // Only the rows present in both the grid and the list are read; each row shows the
+            // item in its Tag, as a click on a column header may have sorted the rows.
             int n = Math.Min(_grid.Rows.Count, _items.Count);
             for (int i = 0; i < n; i++)
             {
                 DataGridViewRow row = _grid.Rows[i];
-                WatchItem w = _items[i];
+                WatchItem w = (WatchItem)row.Tag;
                 try
                 {
                     string before = w.Value;
@@ -265,9 +265,8 @@ namespace zenrelin.S7Simulator
                 try
                 {
                     WatchItem nw = f.Item;
-                    // The grid row index is used as the list index, which holds only while rows
-                    // stay in the order RebuildGrid added them.
-                    int idx = _grid.CurrentRow.Index;
+                    // The item's own place in the list: a sorted grid's row index is not it.
+                    int idx = _items.IndexOf(old);
                     _items[idx] = nw;
                     RebuildGrid();
                     RaiseStatus("已修改监控项");
@@ -313,9 +312,9 @@ namespace zenrelin.S7Simulator
         {
             WatchItem w = SelectedItem();
             if (w == null) return;
-            // Clipboard access can throw while another process holds it, and the error is ignored.
+            // Clipboard access can throw while another process holds it; then nothing is copied.
             try { Clipboard.SetText(w.Address ?? ""); }
-            catch { }
+            catch (Exception ex) { RaiseStatus("复制失败：" + ex.Message); return; }
             RaiseStatus("已复制地址到剪贴板：" + (w.Address ?? ""));
         }
 

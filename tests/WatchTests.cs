@@ -76,6 +76,23 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void SortedRowsShowAndEditTheirOwnItems()
+        {
+            _watch.SetItems(new List<WatchItem> { Item("DB1.DBW2", S7DataType.Int), Item("DB1.DBW0", S7DataType.Int) });
+            _memory.WriteBytes(PlcMemory.AreaDB, 1, 0, new byte[] { 0, 1, 0, 2 });
+            Grid.Sort(Grid.Columns[1], System.ComponentModel.ListSortDirection.Ascending);
+            _watch.RefreshValues();
+            Assert.Equal(new[] { "DB1.DBW0", "1" }, new[] { Grid.Rows[0].Cells[2].Value, Grid.Rows[0].Cells[5].Value });
+            Select(0);
+            WithDialog(f =>
+            {
+                Get<TextBox>(f, "_txtAddress").Text = "DB1.DBW4";
+                ((IButtonControl)f.AcceptButton).PerformClick();
+            }, Get<Button>(_watch, "_btnEdit").PerformClick);
+            Assert.Equal(new[] { "DB1.DBW2", "DB1.DBW4" }, _watch.GetItems().Select(w => w.Address));
+        }
+
+        [Fact]
         public void TheWriteBoxWritesTheSelectedItem()
         {
             _watch.SetItems(new List<WatchItem> { Item("DB1.DBW0", S7DataType.Int), Item("DB1.DBD4", S7DataType.Real) });

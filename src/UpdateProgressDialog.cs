@@ -74,6 +74,8 @@ namespace zenrelin.S7Simulator
                         PostProgress(got,total);
                     }
                     if(got<=0)throw new IOException("下载内容为空。");
+                    // 连接提前断开时 Read 也返回 0:已知总大小却没收满,算失败。
+                    if(total>0&&got<total)throw new IOException("下载内容不完整。");
                 }
                 ok=true;saved=path;
             }

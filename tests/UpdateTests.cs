@@ -18,7 +18,7 @@ namespace zenrelin.S7Simulator.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "s7sim-update-" + Guid.NewGuid().ToString("N"));
         private readonly byte[] _package = new byte[300000];
         private string _version;
-        private bool _chunked, _stall;
+        private bool _chunked, _stall, _short;
 
         public UpdateTests()
         {
@@ -52,7 +52,8 @@ namespace zenrelin.S7Simulator.Tests
                     try
                     {
                         if (_chunked) r.SendChunked = true; else r.ContentLength64 = body.Length;
-                        r.OutputStream.Write(body, 0, body.Length);
+                        r.OutputStream.Write(body, 0, _short ? body.Length / 2 : body.Length);
+                        if (_short) { r.Abort(); continue; }
                         while (_stall) { Thread.Sleep(50); r.OutputStream.Write(body, 0, 1000); }
                         r.Close();
                     }
@@ -122,6 +123,19 @@ namespace zenrelin.S7Simulator.Tests
                 dlg.ShowDialog();
                 Assert.Null(dlg.ErrorMessage);
                 Assert.Equal(_package, File.ReadAllBytes(Path.Combine(_folder, "2.0")));
+            }
+        }
+
+        [Fact]
+        public void ADownloadCutShortIsAnErrorAndLeavesNoFile()
+        {
+            _short = true;
+            using (var dlg = new UpdateProgressDialog(_url + "pkg", _folder, "2.0"))
+            {
+                dlg.ShowDialog();
+                Assert.NotNull(dlg.ErrorMessage);
+                Assert.Null(dlg.SavedPath);
+                Assert.False(File.Exists(Path.Combine(_folder, "2.0")));
             }
         }
 

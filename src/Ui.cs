@@ -146,7 +146,7 @@ namespace zenrelin.S7Simulator
         public static TextBox Txt(int width, string text)
         {
             var t = new TextBox();
-            t.Width = width;
+            if (width > 0) t.Width = width;
             // A null text becomes an empty box.
             t.Text = text ?? "";
             t.BorderStyle = BorderStyle.FixedSingle;
@@ -159,7 +159,7 @@ namespace zenrelin.S7Simulator
         public static ComboBox Combo(int width, string[] items, int selectedIndex)
         {
             var c = new ComboBox();
-            c.Width = width;
+            if (width > 0) c.Width = width;
             // DropDownList lets the user pick only from the listed items, with no free text.
             c.DropDownStyle = ComboBoxStyle.DropDownList;
             c.FlatStyle = FlatStyle.Flat;
@@ -188,7 +188,7 @@ namespace zenrelin.S7Simulator
         public static NumericUpDown Num(int width, int min, int max, int value)
         {
             var n = new NumericUpDown();
-            n.Width = width;
+            if (width > 0) n.Width = width;
             // The bounds are set before Value because NumericUpDown throws
             // ArgumentOutOfRangeException when Value lies outside Minimum..Maximum, so value must
             // be within min..max.

@@ -47,6 +47,14 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void UiFactoriesKeepTheDefaultWidthForZero()
+        {
+            Assert.Equal(new TextBox().Width, Ui.Txt(0, "").Width);
+            Assert.Equal(new ComboBox().Width, Ui.Combo(0, null, 0).Width);
+            Assert.Equal(new NumericUpDown().Width, Ui.Num(0, 0, 9, 0).Width);
+        }
+
+        [Fact]
         public void SclSelfTestBranchPassesTheLexer()
         {
             int rc = MainRunner.Run(out string text, "53438");

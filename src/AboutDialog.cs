@@ -130,14 +130,10 @@ namespace zenrelin.S7Simulator {
             }
 
             int versionsBottom = Math.Max(_btnCheckUpdate.Bottom, _btnWebsite.Bottom);
-            // Header height beyond 45px pushes the list down, and it is added twice into
-            // stepsBottom.
-            int extraHeadH = Math.Max(0, Math.Max(verH, _btnWebsite.Height) - 45);
-            int extraYHint = extraHeadH;
             // Ten rows of maxH plus 4px gaps, minus the trailing gap, measured from the top of the
-            // list. At maxH 20 the rows span 236px.
-            int stepsBottom = yHint + extraYHint
-                            + (maxH + 4) * steps.Count - 4 + extraYHint;
+            // list. At maxH 20 the rows span 236px. The header is in the top card, which moves the
+            // body card rather than the list inside it.
+            int stepsBottom = yHint + (maxH + 4) * steps.Count - 4;
             int overflow = Math.Max(0, versionsBottom - _cardTop.Height + 5)
                          + Math.Max(0, stepsBottom - _cardBody.Height);
             // Cards are resized only on overflow. The positive value tells the caller to shrink

@@ -63,7 +63,8 @@ namespace zenrelin.S7Simulator
         {
             var card = (Panel)sender;
             // The fill reaches one pixel past every edge so no unpainted border is left showing.
-            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(38, 32, 34)), -1, -1, card.Width + 2, card.Height + 2);
+            using (var fill = new SolidBrush(Color.FromArgb(38, 32, 34)))
+                e.Graphics.FillRectangle(fill, -1, -1, card.Width + 2, card.Height + 2);
             using (var brass = new Pen(Color.FromArgb(196, 156, 72), 2f))
             {
                 // A 2px pen centred on y = 1 keeps the whole rule inside the panel instead of half
@@ -188,6 +189,8 @@ namespace zenrelin.S7Simulator
         protected override void Dispose(bool disposing)
         {
             if (disposing && components != null) components.Dispose();
+            // The two card titles have fonts of their own, which a label does not dispose.
+            if (disposing) { _lblOpenTitle.Font.Dispose(); _lblRunTitle.Font.Dispose(); }
             base.Dispose(disposing);
         }
 

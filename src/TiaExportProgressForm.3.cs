@@ -113,11 +113,21 @@ namespace zenrelin.S7Simulator
             _tick.Tick += _tick_Tick;
             _tick.Start();
             Action<string> tb = delegate(string line) { Append(line); };
-            _finished = _work(tb);
-            _tick.Stop();
-            // Setting DialogResult closes the modal dialog. There is no close box, so this is the
-            // only way it ends: true gives OK and false gives Cancel.
-            DialogResult = _finished ? DialogResult.OK : DialogResult.Cancel;
+            // The job runs on a pool thread, so the timer ticks and the log repaints; a job that
+            // throws counts as failed.
+            System.Threading.Tasks.Task.Factory.StartNew(delegate ()
+            {
+                bool ok;
+                try { ok = _work(tb); } catch (Exception) { ok = false; }
+                BeginInvoke(new Action(delegate
+                {
+                    _finished = ok;
+                    _tick.Stop();
+                    // Setting DialogResult closes the modal dialog. There is no close box, so this
+                    // is the only way it ends: true gives OK and false gives Cancel.
+                    DialogResult = _finished ? DialogResult.OK : DialogResult.Cancel;
+                }));
+            });
         }
     }
 }

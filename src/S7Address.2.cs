@@ -77,9 +77,14 @@ namespace zenrelin.S7Simulator
             Match mDb = DbPattern.Match(text);
             if (mDb.Success)
             {
-                int dbNo = int.Parse(mDb.Groups[1].Value);
-                int byteIdx = int.Parse(mDb.Groups[2].Value);
-                int bitIdx = mDb.Groups[3].Success ? int.Parse(mDb.Groups[3].Value) : 0;
+                int dbNo, byteIdx, bitIdx = 0;
+                // A digit run beyond the int range is reported, not thrown.
+                if (!int.TryParse(mDb.Groups[1].Value, out dbNo) || !int.TryParse(mDb.Groups[2].Value, out byteIdx)
+                    || mDb.Groups[3].Success && !int.TryParse(mDb.Groups[3].Value, out bitIdx))
+                {
+                    error = "地址数值超出范围";
+                    return false;
+                }
                 // The digit-only groups cannot be negative, so only values above 7 fail here.
                 if (bitIdx < 0 || bitIdx > 7)
                 {
@@ -99,8 +104,13 @@ namespace zenrelin.S7Simulator
             if (mArea.Success)
             {
                 string region = mArea.Groups[1].Value.ToUpperInvariant();
-                int byteIdx = int.Parse(mArea.Groups[2].Value);
-                int bitIdx = mArea.Groups[3].Success ? int.Parse(mArea.Groups[3].Value) : 0;
+                int byteIdx, bitIdx = 0;
+                if (!int.TryParse(mArea.Groups[2].Value, out byteIdx)
+                    || mArea.Groups[3].Success && !int.TryParse(mArea.Groups[3].Value, out bitIdx))
+                {
+                    error = "地址数值超出范围";
+                    return false;
+                }
                 if (bitIdx < 0 || bitIdx > 7)
                 {
                     error = "位地址须在 0..7";
@@ -125,8 +135,12 @@ namespace zenrelin.S7Simulator
             if (mTc.Success)
             {
                 string region = mTc.Groups[1].Value.ToUpperInvariant();
-                int byteIdx = int.Parse(mTc.Groups[2].Value);
-                int bitIdx = int.Parse(mTc.Groups[3].Value);
+                int byteIdx, bitIdx;
+                if (!int.TryParse(mTc.Groups[2].Value, out byteIdx) || !int.TryParse(mTc.Groups[3].Value, out bitIdx))
+                {
+                    error = "地址数值超出范围";
+                    return false;
+                }
                 if (bitIdx < 0 || bitIdx > 7)
                 {
                     error = "位地址须在 0..7";

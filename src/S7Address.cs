@@ -89,9 +89,14 @@ namespace zenrelin.S7Simulator
             {
                 char tag = mTc.Groups[1].Value.ToUpperInvariant()[0];
                 a.Area = tag == 'I' ? S7Area.I : (tag == 'Q' ? S7Area.Q : S7Area.M);
-                // int.Parse throws OverflowException on digit runs beyond int range, so such input
-                // leaves TryParse as an exception instead of returning false.
-                a.ByteOffset = int.Parse(mTc.Groups[3].Value);
+                // A digit run beyond the int range is reported, not thrown.
+                int offset;
+                if (!int.TryParse(mTc.Groups[3].Value, out offset))
+                {
+                    error = "地址数值超出范围: " + text;
+                    return false;
+                }
+                a.ByteOffset = offset;
                 bool hasDot = mTc.Groups[4].Value.Length > 0;
                 // With no bit part the bit is 0, so %M200 addresses bit 0 of byte 200.
                 a.BitIndex = hasDot ? int.Parse(mTc.Groups[4].Value) : 0;
@@ -110,8 +115,14 @@ namespace zenrelin.S7Simulator
             if (m.Success)
             {
                 a.Area = S7Area.DB;
-                a.DbNumber = int.Parse(m.Groups[1].Value);
-                a.ByteOffset = int.Parse(m.Groups[3].Value);
+                int dbNo, offset;
+                if (!int.TryParse(m.Groups[1].Value, out dbNo) || !int.TryParse(m.Groups[3].Value, out offset))
+                {
+                    error = "地址数值超出范围: " + text;
+                    return false;
+                }
+                a.DbNumber = dbNo;
+                a.ByteOffset = offset;
                 bool hasDot = m.Groups[4].Value.Length > 0;
                 a.BitIndex = hasDot ? int.Parse(m.Groups[4].Value) : 0;
                 if (a.BitIndex > 7)
@@ -136,7 +147,13 @@ namespace zenrelin.S7Simulator
                         error = "未知区域字母: " + area;
                         return false;
                 }
-                a.ByteOffset = int.Parse(m.Groups[3].Value);
+                int offset;
+                if (!int.TryParse(m.Groups[3].Value, out offset))
+                {
+                    error = "地址数值超出范围: " + text;
+                    return false;
+                }
+                a.ByteOffset = offset;
                 bool hasDot = m.Groups[4].Value.Length > 0;
                 a.BitIndex = hasDot ? int.Parse(m.Groups[4].Value) : 0;
                 if (a.BitIndex > 7)

@@ -24,6 +24,8 @@ namespace zenrelin.S7Simulator.Tests
         [InlineData("M2.9")]
         [InlineData("%M10")]
         [InlineData("T5")]
+        [InlineData("DB99999999999.DBW0")]
+        [InlineData("%M99999999999.0")]
         [InlineData(" ")]
         public void BadAddressesAreRejected(string text)
         {

@@ -172,6 +172,8 @@ namespace zenrelin.S7Simulator.Tests
                 Button ok = Get<Button>(d, "_btnOk");
                 Get<TextBox>(d, "_txtAddress").Text = "DB1.DBX0.9";
                 Assert.False(ok.Enabled);
+                Get<TextBox>(d, "_txtAddress").Text = "M99999999999";
+                Assert.False(ok.Enabled);
                 Get<TextBox>(d, "_txtAddress").Text = "m10.1";
                 Assert.True(ok.Enabled);
                 Assert.Equal("S7-1500 绝对地址: M10.1", Get<Label>(d, "_lblCheck").Text);

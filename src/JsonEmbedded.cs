@@ -363,9 +363,9 @@ namespace zenrelin.S7Simulator
             if (word.Contains(".") || word.Contains("e") || word.Contains("E") || word.StartsWith("-"))
                 return double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)
                     ? d : 0;
-            // Non-negative integers become int. Values outside the int range give 0.
+            // Non-negative integers become int, or long beyond the int range. Other text gives 0.
             return int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out int x2)
-                ? x2 : 0;
+                ? x2 : long.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out long x3) ? (object)x3 : 0;
         }
 
         /// <summary>
@@ -459,6 +459,7 @@ namespace zenrelin.S7Simulator
         }
         private static void WriteFloat(StringBuilder sb, float f)
         {
+            if (float.IsInfinity(f) || float.IsNaN(f)) { sb.Append("null"); return; }
             // The same rule as for doubles, with a 1e7 limit: 4.0f becomes "4" and 2.5f becomes
             // "2.5".
             if (f == Math.Floor(f) && Math.Abs(f) < 1e7)
@@ -468,8 +469,9 @@ namespace zenrelin.S7Simulator
         }
 
         /// <summary>
-        /// Converts only the listed pairs. For example, an int becomes a double, and a double
-        /// becomes an int rounded to even (2.5 gives 2). Anything else is returned as it is.
+        /// Converts the listed pairs and any number to another numeric type. For example, an int
+        /// becomes a double or a byte, and a double becomes an int rounded to even (2.5 gives 2).
+        /// Anything else is returned as it is.
         /// </summary>
         private static object ConvertToType(object v, Type t)
         {
@@ -481,6 +483,7 @@ namespace zenrelin.S7Simulator
             if (t == typeof(int) && v is double d2) return (int)Math.Round(d2);
             if (t == typeof(string) && v is double d3) return ((double)d3).ToString(CultureInfo.InvariantCulture);
             if (t == typeof(int) && v is bool b) return b ? 1 : 0;
+            if (t.IsPrimitive && (v is int || v is long || v is double)) return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
             return v;
         }
 

@@ -149,5 +149,16 @@ namespace zenrelin.S7Simulator.Tests
                 File.Delete(path);
             }
         }
+
+        public class Numbers { public byte B; public uint U; public long L; public byte[] Bytes; }
+
+        [Fact]
+        public void JsonReadsBackWholeNumbersOfEachType()
+        {
+            Assert.Equal(3000000000, JsonConvert.DeserializeObject<SimRule>(JsonConvert.SerializeObject(new SimRule { Max = 3000000000 })).Max);
+            var n = JsonConvert.DeserializeObject<Numbers>(JsonConvert.SerializeObject(new Numbers { B = 200, U = 4000000000, L = 5000000000, Bytes = new byte[] { 1, 2 } }));
+            Assert.Equal(new object[] { (byte)200, 4000000000u, 5000000000L }, new object[] { n.B, n.U, n.L });
+            Assert.Equal(new byte[] { 1, 2 }, n.Bytes);
+        }
     }
 }

@@ -217,7 +217,7 @@ namespace zenrelin.S7Simulator
                     // The capacity counts UTF-16 code units, so a character outside the basic
                     // plane uses two.
                     int max = s7StringHeader ? Math.Min(254, stringLength) : stringLength;
-                    var bytes = Encoding.Unicode.GetBytes(text ?? "");
+                    var bytes = Encoding.BigEndianUnicode.GetBytes(text ?? "");
                     int chars = bytes.Length / 2;
                     if (chars > max)
                     {
@@ -230,8 +230,9 @@ namespace zenrelin.S7Simulator
                     // as a big-endian 16-bit value at offset 2.
                     buf[1] = s7StringHeader ? (byte)254 : (byte)stringLength;
                     WriteU16(buf, 2, chars);
-                    // Characters are copied low byte first. Example: 'Hi' with stringLength 4 and
-                    // the header flag gives [0, 254, 0, 2, 'H', 0, 'i', 0, 0, 0, 0, 0].
+                    // Characters are copied high byte first, as the controller stores them.
+                    // Example: 'Hi' with stringLength 4 and the header flag gives
+                    // [0, 254, 0, 2, 0, 'H', 0, 'i', 0, 0, 0, 0].
                     Array.Copy(bytes, 0, buf, 4, bytes.Length);
                     // zero fill remaining characters (2 bytes each)
                     for (int i = 4 + bytes.Length; i < activation; i++)
@@ -338,17 +339,17 @@ namespace zenrelin.S7Simulator
                 }
                 else
                 {
-                    // relative WSTRING header: [00] [maxUnicodeChars(1)]
-                    int max = buf[1];
-                    // Without the header flag, the maximum byte is used as the length, limited to
+                    // relative WSTRING header: [00] [maxUnicodeChars(1)] [current(2)]
+                    int current = ReadU16(buf, 2);
+                    // Without the header flag, the current length Write stored is used, limited to
                     // the characters the buffer can hold.
                     int bytesAvailable = (buf.Length - 4) / 2;
-                    chars = Math.Min(max, bytesAvailable);
+                    chars = Math.Min(current, bytesAvailable);
                 }
                 // Clamping to the bytes after the 4-byte header keeps an oversized length from
                 // reading past the buffer.
                 int byteLen = Math.Min(chars * 2, buf.Length - 4);
-                return Encoding.Unicode.GetString(buf, 4, byteLen);
+                return Encoding.BigEndianUnicode.GetString(buf, 4, byteLen);
             }
             else
             {
@@ -359,11 +360,11 @@ namespace zenrelin.S7Simulator
                 }
                 else
                 {
-                    // relative STRING header: [max(1)] — current = max
-                    chars = buf[0];
+                    // relative STRING header: [max(1)] [current(1)] — Write stores current either way
+                    chars = buf[1];
                 }
                 // Example: header flag set, buffer [253, 3, 'A', 'B', 'C', ...] gives chars 3.
-                // Without the flag, buf[0] is used and clamped to the data bytes present.
+                // The length is clamped to the data bytes present.
                 int byteLen = Math.Min(chars, buf.Length - 2);
                 return enc.GetString(buf, 2, byteLen);
             }

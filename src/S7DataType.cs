@@ -18,6 +18,7 @@ namespace zenrelin.S7Simulator
         LReal,
         Char,
         String,
-        Hex
+        Hex,
+        WString
     }
 }

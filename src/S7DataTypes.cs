@@ -11,8 +11,8 @@ namespace zenrelin.S7Simulator
     {
         public static readonly string[] Names =
         {
-            "BOOL", "BYTE", "WORD", "INT", "DWORD", "DINT",
-            "REAL", "LREAL", "CHAR", "STRING", "WSTRING"
+            "BOOL", "BYTE", "SBYTE", "WORD", "INT", "DWORD", "DINT",
+            "REAL", "LREAL", "CHAR", "STRING", "HEX", "WSTRING"
         };
 
         public static string Name(S7DataType type)

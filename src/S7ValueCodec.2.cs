@@ -283,11 +283,11 @@ namespace zenrelin.S7Simulator
             string t = s.Trim();
             long v;
             // Integer parsing comes first to keep full 64-bit precision; other text goes through
-            // double and is truncated, e.g. "12.9" gives 12 and "1e3" gives 1000. Text that is no
-            // number throws FormatException.
+            // double, is clamped before the cast and truncated, e.g. "12.9" gives 12, "1e3" gives
+            // 1000 and "1e30" the maximum. Text that is no number throws FormatException.
             if (!TryParseInteger(t, out v))
             {
-                v = (long)double.Parse(t, Inv);
+                v = (long)Math.Max(min, Math.Min(max, double.Parse(t, Inv)));
             }
             // Clamping follows parsing, so the result always lies within min..max.
             if (v < min) v = min;

@@ -219,10 +219,11 @@ internal sealed class SclXmlCompiler
             // 数字：可能带类型前缀或 T#/S5T#/D# 等
             if (char.IsDigit(c) || (c == '.' && i + 1 < src.Length && char.IsDigit(src[i + 1])))
             {
-                // Letters, '#', '.' and '_' are kept, so 16#FF, 2#0101 and 1.5E3 stay one token. A
-                // sign in an exponent such as 1.5E-3 ends the token at '-'.
+                // Letters, '#', '.' and '_' are kept, so 16#FF, 2#0101 and 1.5E3 stay one token; a
+                // '..' ends it, so the range 1..5 is 1, '..', 5. A sign in an exponent such as 1.5E-3
+                // ends the token at '-'.
                 int j = i;
-                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '.' || src[j] == '#' || src[j] == '_'))
+                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '.' && !(j + 1 < src.Length && src[j + 1] == '.') || src[j] == '#' || src[j] == '_'))
                     j++;
                 string num = src.Substring(i, j - i);
                 _toks.Add(new Tok { Kind = K.Num, Text = num, Line = line });
@@ -231,7 +232,7 @@ internal sealed class SclXmlCompiler
             }
 
             // 标识符 / 关键字（#局部变量、%地址；名字里的点连同后面的字母数字一起读，如 M0.0、Data.Speed）
-            if (char.IsLetter(c) || c == '_' || ((c == '#' || c == '%') && i + 1 < src.Length && char.IsLetter(src[i + 1])))
+            if (char.IsLetter(c) || c == '_' || ((c == '#' || c == '%') && i + 1 < src.Length && (char.IsLetter(src[i + 1]) || src[i + 1] == '_')))
             {
                 int j = i + 1;
                 while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '_'
@@ -239,8 +240,8 @@ internal sealed class SclXmlCompiler
                     j++;
                 string word = src.Substring(i, j - i);
 
-                // 类型前缀字面量（T#5s、TIME#1h2m、S5T#2s 等）整体作为数字 token
-                if (j < src.Length && src[j] == '#' && IsTypePrefix(word.ToUpperInvariant() + "#"))
+                // 类型前缀字面量（T#5s、TIME#1h2m、S5T#2s、INT#5 等）整体作为数字 token
+                if (j < src.Length && src[j] == '#' && (IsTypePrefix(word.ToUpperInvariant() + "#") || IsTypePrefix(word.ToUpperInvariant())))
                 {
                     j++;
                     while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '.' || src[j] == '#' || src[j] == '_'))
@@ -272,7 +273,7 @@ internal sealed class SclXmlCompiler
                 // Two-character operators are tried first so ':=' is not split into ':' and '='.
                 string two = src.Substring(i, 2);
                 if (two == ":=" || two == "<=" || two == ">=" || two == "<>" || two == "=<" ||
-                    two == "=>" || two == "**")
+                    two == "=>" || two == "**" || two == "..")
                 {
                     _toks.Add(new Tok { Kind = K.Op, Text = two, Upper = two, Line = line });
                     i += 2;
@@ -324,8 +325,10 @@ internal sealed class SclXmlCompiler
 
     /// <summary>
     /// Returns false only when no form matched. Text that begins with a TypePrefixes word returns
-    /// true with value 0 even when the rest is not a number. A leading '-' is removed first and
-    /// reapplied at the end, so "-T#1h30m" gives -5400000. "S5T#2s" gives 2000 and "W#16#FF" 255.
+    /// true with value 0 even when the rest is not a number (a type word with '#' is read as the
+    /// number after it). A leading '-' is removed first and
+    /// reapplied at the end, so "-T#1h30m" gives -5400000. "S5T#2s" and "S5TIME#2s" give 2000,
+    /// "W#16#FF" 255 and "INT#5" 5.
     /// </summary>
     internal static bool TryParseNumber(string s, out double v)
     {
@@ -338,14 +341,16 @@ internal sealed class SclXmlCompiler
         {
             if (s.Length > prefix.Length && s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
-                // S5T# goes on to its duration branch below; W#, DW# and B# go on with the number
-                // after them (16#FF, 2#0101 or decimal).
+                // S5T# goes on to its duration branch below; W#, DW# and B# and a type word with '#'
+                // (INT#5, REAL#1.5, WORD#16#FF) go on with the number after them (16#FF, 2#0101 or
+                // decimal).
                 if (prefix == "S5T#") break;
                 if (prefix == "W#" || prefix == "DW#" || prefix == "B#") { s = s.Substring(prefix.Length); break; }
+                if (s[prefix.Length] == '#') { s = s.Substring(prefix.Length + 1); break; }
                 string r = s.Substring(prefix.Length).TrimStart();
-                // T-prefixed '#' forms (T#, TIME#, TOD#, TIME_OF_DAY#) are durations in
+                // T-prefixed '#' forms (T#, TIME#, TOD#, TIME_OF_DAY#) and S5TIME# are durations in
                 // milliseconds. An unparsable body gives 0 but still returns true.
-                if (prefix.StartsWith("T") && prefix.EndsWith("#"))
+                if ((prefix.StartsWith("T") || prefix.StartsWith("S5T")) && prefix.EndsWith("#"))
                 {
                     double dv;
                     if (TryParseTime(r, out dv))
@@ -410,18 +415,22 @@ internal sealed class SclXmlCompiler
 
         // 十六进制 16#XX / 2#01110
         int hexHash = s.IndexOf('#');
-        // Radix literals: 16#FF gives 255, 2#0101 gives 5 and 8#17 gives 15. Other radix values
-        // fall through to the plain parse.
+        // Radix literals: 16#FF gives 255, 2#0101 gives 5, 2#1111_0000 240 and 8#17 gives 15.
+        // Other radix values, and digits the radix lacks, fall through to the plain parse.
         if (hexHash >= 0 && hexHash < s.Length - 1)
         {
             string prefix = s.Substring(0, hexHash);
-            string r = s.Substring(hexHash + 1);
+            string r = s.Substring(hexHash + 1).Replace("_", "");
             int radix;
             if (int.TryParse(prefix, NumberStyles.Integer, CultureInfo.InvariantCulture, out radix))
             {
-                if (radix == 2) { v = Convert.ToInt32(r, 2) * (neg ? -1 : 1); return true; }
-                if (radix == 16) { v = Convert.ToInt32(r, 16) * (neg ? -1 : 1); return true; }
-                if (radix == 8) { v = Convert.ToInt32(r, 8) * (neg ? -1 : 1); return true; }
+                try
+                {
+                    if (radix == 2) { v = Convert.ToInt32(r, 2) * (neg ? -1 : 1); return true; }
+                    if (radix == 16) { v = Convert.ToInt32(r, 16) * (neg ? -1 : 1); return true; }
+                    if (radix == 8) { v = Convert.ToInt32(r, 8) * (neg ? -1 : 1); return true; }
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
             }
         }
 
@@ -674,8 +683,9 @@ internal sealed class SclXmlCompiler
 
             if (Is("CONST"))
             {
-                // Entries take the form name := value. A value set here replaces any constant
-                // passed to Compile under the same name.
+                // Entries take the form name [: type] := value (or = value). A value set here
+                // replaces any constant passed to Compile under the same name. Whatever an entry
+                // leaves that is not a name (';', a value it cannot read) is stepped over.
                 Next();
                 while (!Is("END_CONST") && !AtEnd)
                 {
@@ -683,7 +693,8 @@ internal sealed class SclXmlCompiler
                     {
                         string name = Cur.Text;
                         Next();
-                        if (Is(":="))
+                        if (Eat(":")) ParseTypeText();
+                        if (Is(":=") || Is("="))
                         {
                             Next();
                             double val;
@@ -691,7 +702,7 @@ internal sealed class SclXmlCompiler
                                 _constants[name] = val;
                         }
                     }
-                    if (Is(";")) Next();
+                    if (!Is("END_CONST") && Cur.Kind != K.Ident) Next();
                 }
                 if (Is("END_CONST")) Next();
                 continue;
@@ -990,32 +1001,27 @@ internal sealed class SclXmlCompiler
 
             // case 值列表（可能带范围如 1..5 或逗号列表）
             var values = new List<LogicExpr>();
-            // Labels form a flat list: comma-separated values and both bounds of a range are added
-            // alike.
+            // Each label becomes its test: selector = value, or for a range lo..hi
+            // selector >= lo AND selector <= hi.
             for (;;)
             {
-                values.Add(ParseExpr());
+                var lo = ParseExpr();
+                values.Add(Eat("..") ? Bin("AND", Bin(">=", selector, lo), Bin("<=", selector, ParseExpr())) : Bin("=", selector, lo));
                 if (Eat(",")) continue;
-                if (Eat(".."))
-                {
-                    values.Add(ParseExpr());
-                    if (Eat(",")) continue;
-                    break;
-                }
                 break;
             }
             Eat(":");
 
             // 块体只读到下一个支进或 END_CASE
             var body = new List<LogicStmt>();
-            // A branch body ends at END_CASE, at ELSE, or at a number followed by ':' or ','. A
-            // label that is not a numeric literal is not seen as a new branch.
+            // A branch body ends at END_CASE, at ELSE, or at a number followed by ':', ',' or '..'.
+            // A label that is not a numeric literal is not seen as a new branch.
             ReadUntil(new[] { "END_CASE", "ELSE" }, body, stopOnColon: true);
 
-            // 本版本没有 CASE 语句：每个分支是一条 IF（选择量等于任一标签），依次接在前一条的 ELSE 里。
+            // 本版本没有 CASE 语句：每个分支是一条 IF（选择量等于任一标签或落在其范围内），依次接在前一条的 ELSE 里。
             LogicExpr cond = null;
             foreach (var value in values)
-                cond = cond == null ? Bin("=", selector, value) : Bin("OR", cond, Bin("=", selector, value));
+                cond = cond == null ? value : Bin("OR", cond, value);
             branches.Add(new IfStmt { Condition = cond, ThenBody = body });
         }
 
@@ -1049,9 +1055,9 @@ internal sealed class SclXmlCompiler
                 }
             }
 
-            // CASE 分支体遇到下一个分支标签（如 "2:" 或 "2,"）时停止
+            // CASE 分支体遇到下一个分支标签（如 "2:"、"2," 或 "2..5"）时停止
             if (stopOnColon && Cur.Kind == K.Num && _pos + 1 < _toks.Count
-                && (_toks[_pos + 1].Text == ":" || _toks[_pos + 1].Text == ","))
+                && (_toks[_pos + 1].Text == ":" || _toks[_pos + 1].Text == "," || _toks[_pos + 1].Text == ".."))
                 return;
 
             var stmt = ParseAssignOrCall();
@@ -1123,7 +1129,7 @@ internal sealed class SclXmlCompiler
             string op = Next().Upper;
             if (op == "!" && !Is("="))
                 return Un("NOT", left); // 单独 NOT
-            if (Is("=")) op += "=";
+            if (Eat("=")) op += "=";
             var right = ParseAdd();
             if (right == null) right = Const(0);
             left = Bin(op == "!=" ? "<>" : op == "=<" ? "<=" : op == "=>" ? ">=" : op, left, right);
@@ -1265,9 +1271,19 @@ internal sealed class SclXmlCompiler
             string text = t.Text;
 
             // 支持 "db1.ar[i].var" "q0.0" "#i" "#local_var" "varname"
+            // A name of the CONST block reads as its value.
+            if (_constants.TryGetValue(text.TrimStart('#'), out var cv)) { Next(); return Const(cv); }
             // A called function's name is not resolved as a variable.
             LogicVar v = _pos + 1 < _toks.Count && _toks[_pos + 1].Text == "(" ? null : ResolveVar(t, null);
             Next();
+            // 下标只解析（本版本的变量没有下标，同 ResolveVar），其后的 .member 照 ResolveMember 接上。
+            while (v != null && (Is("[") || Is(".") && _pos + 1 < _toks.Count && _toks[_pos + 1].Kind == K.Ident))
+            {
+                if (Eat(".")) { v = ResolveMember(v, Cur.Text); Next(); continue; }
+                Next();
+                do ParseExpr(); while (Eat(","));
+                Expect("]");
+            }
 
             // 函数调用
             if (Is("("))

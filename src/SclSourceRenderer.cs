@@ -133,16 +133,18 @@ namespace zenrelin.S7Simulator
                         // Statements 在 OutVariables 之前；若另有直接子节点也并入（按序渲染）
                         List<XElement> pre = el.Element(el.Name.Namespace + "Statements") != null ? el.Element(el.Name.Namespace + "Statements").Elements().Where(e => Local(e.Name.ToString()) != "commonObjects").ToList() : new List<XElement>();
                         // Entries are ordered as Statements children, then OutVariables children,
-                        // then the remaining direct children, each in document order.
-                        List<XElement> blk = el.Elements().Where(e => Local(e.Name.ToString()) != "commonObjects" && Local(e.Name.ToString()) != "Type" && e != discr).ToList();
+                        // then the remaining direct children (not those two containers), each in
+                        // document order.
+                        List<XElement> blk = el.Elements().Where(e => Local(e.Name.ToString()) != "commonObjects" && Local(e.Name.ToString()) != "Type" && Local(e.Name.ToString()) != "Statements" && Local(e.Name.ToString()) != "OutVariables" && e != discr).ToList();
                         List<XElement> all = new List<XElement>(pre); all.AddRange(outs); all.AddRange(blk);
                         for (int i = 0; i < all.Count; i++) {
-                            sb.Append(i == 0 ? "    " : "    ELSIF ");
+                            sb.Append("    ");
                             // Only entries that carry a localId and have both Target and Value
-                            // take the inline form. All others recurse through Append.
+                            // take the inline form, a branch labelled with the target: "t: t := v;".
+                            // All others recurse through Append.
                             XElement t = all[i].Attribute("localId") != null ? all[i].Element(el.Name.Namespace + "Target") : null;
                             XElement v = all[i].Attribute("localId") != null ? all[i].Element(el.Name.Namespace + "Value") : null;
-                            if (t != null && v != null) { LogicParser.OperandToSt(discr != null ? discr : all[i], sb); sb.Append(" = "); LogicParser.OperandToSt(t, sb); sb.Append(" THEN "); LogicParser.OperandToStOpd(t, sb); sb.Append(" := "); LogicParser.OperandToSt(v, sb); sb.Append(";\n"); }
+                            if (t != null && v != null) { LogicParser.OperandToSt(t, sb); sb.Append(": "); LogicParser.OperandToStOpd(t, sb); sb.Append(" := "); LogicParser.OperandToSt(v, sb); sb.Append(";\n"); }
                             else Append(all[i], sb);
                         }
                         sb.Append("    END_CASE;\n"); break;
@@ -262,8 +264,8 @@ namespace zenrelin.S7Simulator
             foreach (string op in new[] { "OR_ELSE", "ABS_ELSE", "OR", "AND_THEN", "AND", "XOR", "XOR_THEN", "NOT" })
                 raw = System.Text.RegularExpressions.Regex.Replace(raw, "\\s+" + op + "\\s+", " " + op + " ");
             // A unary operator or function name directly before a digit gets a space, so "NOT1"
-            // becomes "NOT 1".
-            raw = System.Text.RegularExpressions.Regex.Replace(raw, "(" + string.Join("|", new[] { "-", "NOT", "ABS", "SQRT", "LN", "LOG", "EXP", "EXPT", "SIN", "COS", "TAN", "ASIN", "ACOS", "ATAN" }) + ")(?!\\s*\\()(?=\\d)", "$1 ");
+            // becomes "NOT 1"; a name inside an identifier (BASIN1, #LOG2) is left whole.
+            raw = System.Text.RegularExpressions.Regex.Replace(raw, "(-|(?<![0-9A-Za-z_#.])(?:" + string.Join("|", new[] { "NOT", "ABS", "SQRT", "LN", "LOG", "EXP", "EXPT", "SIN", "COS", "TAN", "ASIN", "ACOS", "ATAN" }) + "))(?!\\s*\\()(?=\\d)", "$1 ");
             while (raw.Contains("  ")) raw = raw.Replace("  ", " ");
             return raw.Trim().TrimEnd('\n', '\r').Trim();
         }

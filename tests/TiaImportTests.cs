@@ -159,6 +159,18 @@ namespace zenrelin.S7Simulator.Tests
         }
 
         [Fact]
+        public void AnSclBlockKeepsItsNamesAndWritesACaseOnce()
+        {
+            Directory.CreateDirectory(_dir);
+            File.WriteAllText(Path.Combine(_dir, "Fc.xml"), "<Document><SW.Blocks.FC><AttributeList><Name>Fc</Name><Number>2</Number><ProgrammingLanguage>SCL</ProgrammingLanguage></AttributeList><ObjectList>"
+                + "<SW.Blocks.CompileUnit><AttributeList><NetworkSource><StructuredText><StructuredBody><IF localId='1'><Condition>#m = 1</Condition><Block>#LOG2 := TANK_SIN3</Block></IF>"
+                + "<CASE localId='2'><Expression>#m</Expression><Statements><Assign localId='3'><Target>#x</Target><Value>5</Value></Assign></Statements></CASE></StructuredBody></StructuredText>"
+                + "</NetworkSource><ProgrammingLanguage>SCL</ProgrammingLanguage></AttributeList></SW.Blocks.CompileUnit></ObjectList></SW.Blocks.FC></Document>");
+            PlcProject p = TiaImporter.Convert(_dir, new TiaImportSummary(), l => { });
+            Assert.Equal("IF #m = 1 THEN\n#LOG2 := TANK_SIN3;\nEND_IF;\nCASE #m OF\n    #x: #x := 5;\n    END_CASE;", JsonConvert.DeserializeObject<LsProject>(p.LadderJson).Blocks.Single().SclSource);
+        }
+
+        [Fact]
         public void TheTiaSelfTestReachesTheStandInsPlcs()
         {
             Environment.SetEnvironmentVariable("S7SIM_TIA_PROJECT", Demo);

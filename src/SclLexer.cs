@@ -144,10 +144,10 @@ internal static class SclLexer
                 continue;
             }
 
-            // Number (including 16#FF, 1.5E3)
+            // Number (including 16#FF, 1.5E3); a '..' ends it, so 1..5 is Number, "..", Number
             if (char.IsDigit(c))
             {
-                while (i < src.Length && (char.IsLetterOrDigit(src[i]) || src[i] == '.' || src[i] == '#' || src[i] == '_'))
+                while (i < src.Length && (char.IsLetterOrDigit(src[i]) || src[i] == '.' && !(i + 1 < src.Length && src[i + 1] == '.') || src[i] == '#' || src[i] == '_'))
                     i++;
                 tokens.Add(new SclToken(SclTokenKind.Number, src.Substring(start, i - start), startLine, start, i - start));
                 continue;
@@ -170,7 +170,7 @@ internal static class SclLexer
             if (i + 1 < src.Length)
             {
                 string two = src.Substring(i, 2);
-                if (two == ":=" || two == "<=" || two == ">=" || two == "<>" || two == "**" || two == "=>")
+                if (two == ":=" || two == "<=" || two == ">=" || two == "<>" || two == "**" || two == "=>" || two == "..")
                 {
                     i += 2;
                     tokens.Add(new SclToken(SclTokenKind.Symbol, two, startLine, start, 2));

@@ -184,8 +184,9 @@ namespace zenrelin.S7Simulator
                         SkipToSemicolon();
                         break;
                     }
-                    // 跳过冒号取类型
+                    // 跳过冒号取类型；声明的名字各得一个自己的变量
                     if (IsSymbol(":")) Advance();
+                    foreach (var n in names) _vars[n] = new LogicVar(n, "", LsCompiler.ParseLocalType(Current.Text), "");
                     // 跳过类型(到下一个分号)
                     if (IsKeyword("BOOL") || IsKeyword("INT") || IsKeyword("REAL") || IsKeyword("SINT") || IsKeyword("WORD") || IsKeyword("DINT") ||
                         IsKeyword("LREAL") || IsKeyword("TIME") || IsKeyword("DATE") || IsKeyword("TOD") ||
@@ -473,7 +474,9 @@ namespace zenrelin.S7Simulator
                 }
                 var tok = Current;
                 Advance();
-                return new LogicVarExpr { Var = ResolveRef(tok, false), Line = tok.Line };
+                // 未识别的符号读作常量 0；后跟 := 的赋值目标仍是占位变量
+                var rv = ResolveRef(tok, false);
+                return rv == _dummy && !IsSymbol(":=") ? Const(0, tok.Line) : new LogicVarExpr { Var = rv, Line = tok.Line };
             }
             // 关键字不该走到这里，直接忽略
             Advance();

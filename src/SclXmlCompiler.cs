@@ -220,10 +220,11 @@ internal sealed class SclXmlCompiler
             if (char.IsDigit(c) || (c == '.' && i + 1 < src.Length && char.IsDigit(src[i + 1])))
             {
                 // Letters, '#', '.' and '_' are kept, so 16#FF, 2#0101 and 1.5E3 stay one token; a
-                // '..' ends it, so the range 1..5 is 1, '..', 5. A sign in an exponent such as 1.5E-3
-                // ends the token at '-'.
+                // '..' ends it, so the range 1..5 is 1, '..', 5. A sign after the E of a number
+                // without '#' is its exponent's, so 1.5E-3 is one token too.
                 int j = i;
-                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '.' && !(j + 1 < src.Length && src[j + 1] == '.') || src[j] == '#' || src[j] == '_'))
+                while (j < src.Length && (char.IsLetterOrDigit(src[j]) || src[j] == '.' && !(j + 1 < src.Length && src[j + 1] == '.') || src[j] == '#' || src[j] == '_'
+                                          || (src[j] == '-' || src[j] == '+') && (src[j - 1] == 'E' || src[j - 1] == 'e') && src.IndexOf('#', i, j - i) < 0))
                     j++;
                 string num = src.Substring(i, j - i);
                 _toks.Add(new Tok { Kind = K.Num, Text = num, Line = line });

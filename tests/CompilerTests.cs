@@ -150,7 +150,7 @@ namespace zenrelin.S7Simulator.Tests
 
         [Theory]
         [InlineData("CONST K : INT := 5; END_CONST Result := K + Speed;", 3, 8)]
-        [InlineData("Result := 16#1_0 + 2#1111_0000 + S5TIME#2s + INT#7 + WORD#16#10;", 0, 2279)]
+        [InlineData("Result := 16#1_0 + 2#1111_0000 + S5TIME#2s + INT#7 + WORD#16#10 + 2.5E+1 + 4000E-3;", 0, 2308)]
         [InlineData("CASE Speed OF 0: Result := 0; 1..5: Result := 1; 6: Result := 2; ELSE Result := 3; END_CASE;", 3, 1)]
         [InlineData("IF Speed != 4 THEN Result := 1; ELSE Result := 2; END_IF;", 4, 2)]
         [InlineData("VAR_TEMP _n : INT; END_VAR #_n := Speed * 2; #arr[Speed] := #_n; Result := #arr[Speed] + 1;", 3, 7)]

@@ -4,11 +4,11 @@ using zenrelin.S7Simulator;
 internal class Bootstrap
 {
     /// <summary>
-    /// Runs vEB6drODu once, before the first use of Bootstrap.
+    /// Runs Startup.Run once, before the first use of Bootstrap.
     /// </summary>
     static Bootstrap()
     {
-        vJiGl01UUJfXfNWas3.DyyVDbaRvM1YfIq9il.vEB6drODu();
+        ObfuscatorRuntime.Startup.Run();
     }
 
     /// <summary>

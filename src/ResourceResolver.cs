@@ -12,7 +12,7 @@ namespace zsd5DaYg9lOJGmlIO4
     using zenrelin.S7Simulator;
     using cH8IXcwQY4Peh2qpAn;
     using c5uHW3cSW8ou55rAF3;
-    using vJiGl01UUJfXfNWas3;
+    using ObfuscatorRuntime;
 
     internal partial class ResourceResolver   
     {
@@ -187,12 +187,12 @@ namespace zsd5DaYg9lOJGmlIO4
             internal static Type GetTypeFromHandle(RuntimeTypeHandle handle) { return null; }
 
             /// <summary>
-            /// Runs vEB6drODu once, before the first use of any Codec member, so that call comes
+            /// Runs Startup.Run once, before the first use of any Codec member, so that call comes
             /// before every decode or convert.
             /// </summary>
             static Codec()
             {
-                vJiGl01UUJfXfNWas3.DyyVDbaRvM1YfIq9il.vEB6drODu();
+                ObfuscatorRuntime.Startup.Run();
             }
         }
 

@@ -2,7 +2,7 @@ namespace cH8IXcwQY4Peh2qpAn
 {
     using System.Windows.Forms;
     using zenrelin.S7Simulator;
-    using vJiGl01UUJfXfNWas3;
+    using ObfuscatorRuntime;
     using c5uHW3cSW8ou55rAF3;
     using zsd5DaYg9lOJGmlIO4;
     using System.Net.Sockets;
@@ -29,13 +29,13 @@ namespace cH8IXcwQY4Peh2qpAn
 
         /// <summary>
         /// Runs once per application domain, before the first instance or static member use, so
-        /// vEB6drODu always runs before the instance constructor.
+        /// Startup.Run always runs before the instance constructor.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static StartupStub()
         {
             
-            vJiGl01UUJfXfNWas3.DyyVDbaRvM1YfIq9il.vEB6drODu();
+            ObfuscatorRuntime.Startup.Run();
         }
     }
 }

@@ -1,4 +1,4 @@
-namespace c5uHW3cSW8ou55rAF3 
+namespace ObfuscatorRuntime.Metadata 
 {
     internal class MetadataTokenResolver   
     {

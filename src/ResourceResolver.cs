@@ -1,4 +1,4 @@
-namespace zsd5DaYg9lOJGmlIO4
+namespace ObfuscatorRuntime.Resources
 {
     using System;
     using System.Collections.Generic;
@@ -10,8 +10,8 @@ namespace zsd5DaYg9lOJGmlIO4
     using System.Text;
     using System.Windows.Forms;
     using zenrelin.S7Simulator;
-    using cH8IXcwQY4Peh2qpAn;
-    using c5uHW3cSW8ou55rAF3;
+    using ObfuscatorRuntime.Initialization;
+    using ObfuscatorRuntime.Metadata;
     using ObfuscatorRuntime;
 
     internal partial class ResourceResolver   
@@ -220,7 +220,7 @@ namespace zsd5DaYg9lOJGmlIO4
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string[] GetManifestResourceNames(Assembly assembly)
         {
-            if (assembly == typeof(c5uHW3cSW8ou55rAF3.MetadataTokenResolver).Assembly)
+            if (assembly == typeof(ObfuscatorRuntime.Metadata.MetadataTokenResolver).Assembly)
             {
                 if (!loaded)
                 {

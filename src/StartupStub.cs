@@ -1,10 +1,10 @@
-namespace cH8IXcwQY4Peh2qpAn
+namespace ObfuscatorRuntime.Initialization
 {
     using System.Windows.Forms;
     using zenrelin.S7Simulator;
     using ObfuscatorRuntime;
-    using c5uHW3cSW8ou55rAF3;
-    using zsd5DaYg9lOJGmlIO4;
+    using ObfuscatorRuntime.Metadata;
+    using ObfuscatorRuntime.Resources;
     using System.Net.Sockets;
     using System.ServiceProcess;
 

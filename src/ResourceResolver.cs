@@ -209,7 +209,7 @@ namespace ObfuscatorRuntime.Resources
         private static object resourceAssembly = null;
 
         /// <summary>
-        /// Both lookups check this flag, and each one runs pfJ40gjxwv first while it is false.
+        /// Both lookups check this flag, and each one runs LoadResources first while it is false.
         /// </summary>
         private static bool loaded = false;
 
@@ -224,7 +224,7 @@ namespace ObfuscatorRuntime.Resources
             {
                 if (!loaded)
                 {
-                    pfJ40gjxwv();
+                    LoadResources();
                 }
 
                 // The assembly's own names come first, then those of resourceAssembly. Duplicates
@@ -249,7 +249,7 @@ namespace ObfuscatorRuntime.Resources
         {
             if (!loaded)
             {
-                pfJ40gjxwv();
+                LoadResources();
             }
 
             var name = args.Name;

@@ -195,7 +195,7 @@ namespace zenrelin.S7Simulator {
             // even if the check throws.
             _btnCheckUpdate.Enabled = false;
             try {
-                var result = UpdateChecker.CheckedCheck(delegate { return Updater.Check(); });
+                var result = UpdateChecker.Run(delegate { return Updater.Check(); });
                 if (result.IsSuccess) {
                     UpdateChecker.UpdateCheckResult r = result.Value;
                     _lblVersion.Text = r.LatestVersion;

@@ -23,7 +23,7 @@ namespace zenrelin.S7Simulator
             public Outcome(UpdateCheckResult value, string error) { Value = value; Error = error; }
         }
 
-        public static Outcome CheckedCheck(Func<UpdateCheckResult> check)
+        public static Outcome Run(Func<UpdateCheckResult> check)
         {
             try { return new Outcome(check(), null); }
             catch (Exception ex) { return new Outcome(null, Program.Oneline(ex.Message)); }

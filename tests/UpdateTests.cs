@@ -82,7 +82,7 @@ namespace zenrelin.S7Simulator.Tests
         public void OlderVersionOnServerMeansNoUpdate()
         {
             _version = "0.9";
-            var result = UpdateChecker.CheckedCheck(() => Updater.Check());
+            var result = UpdateChecker.Run(() => Updater.Check());
             Assert.True(result.IsSuccess, result.Error);
             Assert.Equal(Updater.CurrentVersion, result.Value.LatestVersion);
             Assert.NotNull(result.Value.Message);
@@ -92,7 +92,7 @@ namespace zenrelin.S7Simulator.Tests
         public void StoppedServerGivesAnError()
         {
             _http.Stop();
-            var result = UpdateChecker.CheckedCheck(() => Updater.Check());
+            var result = UpdateChecker.Run(() => Updater.Check());
             Assert.False(result.IsSuccess);
             Assert.NotEmpty(result.Error);
         }
@@ -102,7 +102,7 @@ namespace zenrelin.S7Simulator.Tests
         {
             _version = "99.0";
             ClickLater("Yes");
-            var result = UpdateChecker.CheckedCheck(() => Updater.Check());
+            var result = UpdateChecker.Run(() => Updater.Check());
             string saved = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update", "99.0");
             try
             {

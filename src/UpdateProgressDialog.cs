@@ -169,7 +169,7 @@ namespace zenrelin.S7Simulator
             int sec=(int)(DateTime.Now-_startedAt).TotalSeconds;
             _lblTitle.Text=String.Format("更新下载中... {0}秒",sec);
             if(_total<=0)_marquee=(_marquee+5)%101;
-            if(_received>0)_lblSpeed.Text=String.Format("速度 {0}/s   已用 {1}秒",Fmt((long)(_received/Math.Max(1,sec))),sec);
+            if(_received>0)_lblSpeed.Text=String.Format("速度 {0}/s   已用 {1}秒",Fmt(_received/Math.Max(1,sec)),sec);
             else _lblSpeed.Text=String.Format("已用 {0}秒",sec);
             // marquee 推进必须每拍都重绘,否则底部文字在动、滚动条却永远停在第一帧。
             if(_total<=0)_barTrack.Invalidate();

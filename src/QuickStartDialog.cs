@@ -127,10 +127,10 @@ namespace zenrelin.S7Simulator
             // Steps start below the card title and stack with a 14px gap; both cards take the
             // height of the taller stack.
             int y = 44;
-            foreach (Label l in openSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
+            foreach (Label l in openSteps) { l.Location = new Point(padding, y); y += l.Height + 14; }
             int cardHeight = y;
             y = 44;
-            foreach (Label l in runSteps) { l.Location = new Point(12, y); y += l.Height + 14; }
+            foreach (Label l in runSteps) { l.Location = new Point(padding, y); y += l.Height + 14; }
             cardHeight = Math.Max(cardHeight, y);
 
             _cardOpen.Location = new Point(padding, 44);

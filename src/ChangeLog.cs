@@ -158,10 +158,10 @@ namespace zenrelin.S7Simulator
                     .Where(a => a.Key == key)
                     .Select(a => a.Value)
                     .FirstOrDefault() ?? "";
-                string str = getValue("BuildStampGMT8");
+                string stamp = getValue("BuildStampGMT8");
                 // When the stamp metadata is missing or empty, the version string is used instead,
                 // and that result is not stored in _buildStamp, so it is recomputed on every read.
-                if (string.IsNullOrEmpty(str))
+                if (string.IsNullOrEmpty(stamp))
                 {
                     string version = CurrentVersion ?? "";   // 遗留回退
                     // A version of 8 to 14 characters is split after its eighth character, so a
@@ -176,7 +176,7 @@ namespace zenrelin.S7Simulator
                 string marker = getValue("BuildMarkerBin");
                 // Assigning and returning in one step caches the combined stamp. A missing axis or
                 // marker key adds an empty string but keeps its separator in place.
-                return _buildStamp = str + " 轴" + axis + " " + marker;
+                return _buildStamp = stamp + " 轴" + axis + " " + marker;
             }
         }
     }

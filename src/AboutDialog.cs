@@ -119,9 +119,9 @@ namespace zenrelin.S7Simulator {
 
             // Vertically center the number badge with its own paragraph text.
             int badge = _numLabels[0].Height;
-            int yHint = _lblBodyTitle.Bottom + 4;
+            int listTop = _lblBodyTitle.Bottom + 4;
             for (int i = 0; i < steps.Count; i++) {
-                int paraTop = yHint + i * (maxH + 4);
+                int paraTop = listTop + i * (maxH + 4);
                 int textH = TextHeight(steps[i].Text, body, innerW - 46);
                 // Integer division centres the badge on the text. When the badge is taller, the
                 // offset is negative: text 15 and badge 21 gives -3.
@@ -133,7 +133,7 @@ namespace zenrelin.S7Simulator {
             // Ten rows of maxH plus 4px gaps, minus the trailing gap, measured from the top of the
             // list. At maxH 20 the rows span 236px. The header is in the top card, which moves the
             // body card rather than the list inside it.
-            int stepsBottom = yHint + (maxH + 4) * steps.Count - 4;
+            int stepsBottom = listTop + (maxH + 4) * steps.Count - 4;
             int overflow = Math.Max(0, versionsBottom - _cardTop.Height + 5)
                          + Math.Max(0, stepsBottom - _cardBody.Height);
             // Cards are resized only on overflow. The positive value tells the caller to shrink

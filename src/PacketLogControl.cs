@@ -44,15 +44,15 @@ namespace zenrelin.S7Simulator
         private NumericUpDown _numMax;
         private Label _lblUnit;
         private DataGridView _grid;
-        private DataGridViewTextBoxColumn _col0;
-        private DataGridViewTextBoxColumn _col1;
-        private DataGridViewTextBoxColumn _col2;
-        private DataGridViewTextBoxColumn _col3;
-        private DataGridViewTextBoxColumn _col4;
-        private DataGridViewTextBoxColumn _col5;
-        private DataGridViewTextBoxColumn _col6;
-        private DataGridViewTextBoxColumn _col7;
-        private DataGridViewTextBoxColumn _col8;
+        private DataGridViewTextBoxColumn _colIndex;
+        private DataGridViewTextBoxColumn _colTime;
+        private DataGridViewTextBoxColumn _colDirection;
+        private DataGridViewTextBoxColumn _colClient;
+        private DataGridViewTextBoxColumn _colType;
+        private DataGridViewTextBoxColumn _colService;
+        private DataGridViewTextBoxColumn _colLength;
+        private DataGridViewTextBoxColumn _colDetail;
+        private DataGridViewTextBoxColumn _colHex;
 
         public event Action<string> Status;
 
@@ -231,15 +231,15 @@ namespace zenrelin.S7Simulator
             this._numMax = new NumericUpDown();
             this._lblUnit = new Label();
             this._grid = new DataGridView();
-            this._col0 = new DataGridViewTextBoxColumn();
-            this._col1 = new DataGridViewTextBoxColumn();
-            this._col2 = new DataGridViewTextBoxColumn();
-            this._col3 = new DataGridViewTextBoxColumn();
-            this._col4 = new DataGridViewTextBoxColumn();
-            this._col5 = new DataGridViewTextBoxColumn();
-            this._col6 = new DataGridViewTextBoxColumn();
-            this._col7 = new DataGridViewTextBoxColumn();
-            this._col8 = new DataGridViewTextBoxColumn();
+            this._colIndex = new DataGridViewTextBoxColumn();
+            this._colTime = new DataGridViewTextBoxColumn();
+            this._colDirection = new DataGridViewTextBoxColumn();
+            this._colClient = new DataGridViewTextBoxColumn();
+            this._colType = new DataGridViewTextBoxColumn();
+            this._colService = new DataGridViewTextBoxColumn();
+            this._colLength = new DataGridViewTextBoxColumn();
+            this._colDetail = new DataGridViewTextBoxColumn();
+            this._colHex = new DataGridViewTextBoxColumn();
 
             this._bar.SuspendLayout();
             ((ISupportInitialize)(this._numMax)).BeginInit();
@@ -308,29 +308,29 @@ namespace zenrelin.S7Simulator
             this._lblUnit.Location = new Point(788, 10);
             this._lblUnit.Text = "条";
 
-            // _col0~_col8
-            this._col0.HeaderText = "序号";
-            this._col0.Width = 60;
-            this._col1.HeaderText = "时间";
-            this._col1.Width = 90;
-            this._col2.HeaderText = "方向";
-            this._col2.Width = 70;
-            this._col3.HeaderText = "客户端";
-            this._col3.Width = 140;
-            this._col4.HeaderText = "类型";
-            this._col4.Width = 70;
-            this._col5.HeaderText = "服务";
-            this._col5.Width = 80;
-            this._col6.HeaderText = "长度";
-            this._col6.Width = 50;
-            this._col7.HeaderText = "解析";
-            this._col7.Width = 320;
-            this._col8.HeaderText = "报文（十六进制）";
-            this._col8.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-            this._col8.DefaultCellStyle.Font = Ui.MonoSmall;
+            // _colIndex~_colHex
+            this._colIndex.HeaderText = "序号";
+            this._colIndex.Width = 60;
+            this._colTime.HeaderText = "时间";
+            this._colTime.Width = 90;
+            this._colDirection.HeaderText = "方向";
+            this._colDirection.Width = 70;
+            this._colClient.HeaderText = "客户端";
+            this._colClient.Width = 140;
+            this._colType.HeaderText = "类型";
+            this._colType.Width = 70;
+            this._colService.HeaderText = "服务";
+            this._colService.Width = 80;
+            this._colLength.HeaderText = "长度";
+            this._colLength.Width = 50;
+            this._colDetail.HeaderText = "解析";
+            this._colDetail.Width = 320;
+            this._colHex.HeaderText = "报文（十六进制）";
+            this._colHex.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            this._colHex.DefaultCellStyle.Font = Ui.MonoSmall;
 
             // _grid
-            this._grid.Columns.AddRange(new DataGridViewColumn[] { this._col0, this._col1, this._col2, this._col3, this._col4, this._col5, this._col6, this._col7, this._col8 });
+            this._grid.Columns.AddRange(new DataGridViewColumn[] { this._colIndex, this._colTime, this._colDirection, this._colClient, this._colType, this._colService, this._colLength, this._colDetail, this._colHex });
             foreach (DataGridViewColumn c in this._grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             this._grid.AllowUserToAddRows = false;
             this._grid.AllowUserToDeleteRows = false;

@@ -90,18 +90,18 @@ namespace zenrelin.S7Simulator
             foreach (var c in list)
             {
                 // 先算出更直观的文本
-                string opText2 =
+                string opText =
                     (c.LastOpKind == "读" || c.LastOpKind == "写")
                         ? (c.LastOpKind + " " + c.LastOpArea + " " + c.LastOpAddress + "（" + c.LastOpLength + "字节）")
                         : "";
 
                 // DateTime.MinValue means the time was never set, so the cell stays empty.
-                string connectedAtText2 =
+                string connectedAtText =
                     (c.ConnectedAt > DateTime.MinValue)
                         ? c.ConnectedAt.ToString("yyyy-MM-dd HH:mm:ss")
                         : "";
 
-                string heartbeatText2 =
+                string heartbeatText =
                     (c.LastActiveAt > DateTime.MinValue)
                         ? c.LastActiveAt.ToString("yyyy-MM-dd HH:mm:ss")
                         : "";
@@ -115,7 +115,7 @@ namespace zenrelin.S7Simulator
 
                 string lastSeenText = lastSeenLocal.ToString("HH:mm:ss");
 
-                string statusText2 =
+                string statusText =
                     (c.State == null || c.State.Length == 0)
                         ? (c.Remote + " 已连接")
                         : (c.Remote + " " + c.State);
@@ -123,13 +123,13 @@ namespace zenrelin.S7Simulator
                 var item = new ClientListItem();
                 item.Id = c.Id;
                 item.IpText = c.Remote;
-                item.OpText = opText2;
-                item.ConnectedAtText = connectedAtText2;
+                item.OpText = opText;
+                item.ConnectedAtText = connectedAtText;
                 item.V1 = c.DbLen;
                 item.V2 = c.MbLen;
-                item.HeartbeatText = heartbeatText2;
+                item.HeartbeatText = heartbeatText;
                 item.LastSeenText = lastSeenText;
-                item.StatusText = statusText2;
+                item.StatusText = statusText;
 
                 //添加进列表
                 int i = _grid.Rows.Add(
@@ -407,8 +407,8 @@ namespace zenrelin.S7Simulator
             }
 
             // 当前客户端ID
-            DataGridViewRow dr1 = this._grid.Rows[this._grid.CurrentRow.Index];
-            object idObj = dr1.Cells[this._col0.Name].Value;
+            DataGridViewRow row = this._grid.Rows[this._grid.CurrentRow.Index];
+            object idObj = row.Cells[this._col0.Name].Value;
             // An empty ID cell becomes 0 and is still passed to WakeDispose.
             int id = ((idObj == null) ? 0 : Convert.ToInt32(idObj));
 

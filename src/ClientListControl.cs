@@ -125,8 +125,8 @@ namespace zenrelin.S7Simulator
                 item.IpText = c.Remote;
                 item.OpText = opText;
                 item.ConnectedAtText = connectedAtText;
-                item.V1 = c.DbLen;
-                item.V2 = c.MbLen;
+                item.DbBytes = c.DbLen;
+                item.MbBytes = c.MbLen;
                 item.HeartbeatText = heartbeatText;
                 item.LastSeenText = lastSeenText;
                 item.StatusText = statusText;
@@ -138,8 +138,8 @@ namespace zenrelin.S7Simulator
                     item.OpText,
                     item.ConnectedAtText,
                     item.StatusText,   // 4 (未用)，隐藏
-                    item.V1,
-                    item.V2,
+                    item.DbBytes,
+                    item.MbBytes,
                     item.HeartbeatText,
                     item.LastSeenText
                 );
@@ -432,8 +432,8 @@ namespace zenrelin.S7Simulator
         public string IpText { get; set; }
         public string OpText { get; set; }
         public string ConnectedAtText { get; set; }
-        public int V1 { get; set; }
-        public int V2 { get; set; }
+        public int DbBytes { get; set; }
+        public int MbBytes { get; set; }
         public string HeartbeatText { get; set; }
         public string LastSeenText { get; set; }
         public string StatusText { get; set; }

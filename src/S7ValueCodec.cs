@@ -19,12 +19,12 @@ namespace zenrelin.S7Simulator
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         // 字符串编码,默认纯 ASCII
-        private static Encoding my = Encoding.ASCII;
+        private static Encoding stringEncoding = Encoding.ASCII;
         /// <summary>
         /// This setting is process-wide and is used by the overloads without an encoding argument.
         /// Assigning null restores ASCII.
         /// </summary>
-        public static Encoding StringEncoding { get { return my; } set { my = value != null ? value : Encoding.ASCII; } }
+        public static Encoding StringEncoding { get { return stringEncoding; } set { stringEncoding = value != null ? value : Encoding.ASCII; } }
 
         public static Encoding ParseStringEncoding(string name)
         {
@@ -41,7 +41,7 @@ namespace zenrelin.S7Simulator
 
         public static string Read(PlcMemory memory, S7Address addr, S7DataType type, int stringLength, bool s7StringHeader)
         {
-            return Read(memory, addr, type, stringLength, s7StringHeader, my);
+            return Read(memory, addr, type, stringLength, s7StringHeader, stringEncoding);
         }
         public static string Read(PlcMemory memory, S7Address addr, S7DataType type, int stringLength, bool s7StringHeader, Encoding enc)
         {
@@ -91,7 +91,7 @@ namespace zenrelin.S7Simulator
 
         public static void Write(PlcMemory memory, S7Address addr, S7DataType type, int stringLength, bool s7StringHeader, string text)
         {
-            Write(memory, addr, type, stringLength, s7StringHeader, text, my);
+            Write(memory, addr, type, stringLength, s7StringHeader, text, stringEncoding);
         }
         public static void Write(PlcMemory memory, S7Address addr, S7DataType type, int stringLength, bool s7StringHeader, string text, Encoding enc)
         {

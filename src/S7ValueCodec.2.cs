@@ -206,26 +206,26 @@ namespace zenrelin.S7Simulator
                             // First header byte is the declared maximum length, capped at 254.
                             buf[0] = (byte)Math.Min(stringLength, 254); // S7 STRING 最大长度头字节
                         }
-                        string text2 = (text != null) ? text : string.Empty;
+                        string str = (text != null) ? text : string.Empty;
                         // Cut by characters here and by bytes below, since a multi-byte encoding
                         // can need more bytes than characters.
-                        if (text2.Length > stringLength)
+                        if (str.Length > stringLength)
                         {
-                            text2 = text2.Substring(0, stringLength);
+                            str = str.Substring(0, stringLength);
                         }
                         byte[] src;
                         try
                         {
-                            src = enc.GetBytes(text2);
+                            src = enc.GetBytes(str);
                         }
                         catch
                         {
                             // If the encoding throws, characters below 256 are stored as their
                             // code and others as '?'.
-                            src = new byte[text2.Length];
-                            for (int i = 0; i < text2.Length; i++)
+                            src = new byte[str.Length];
+                            for (int i = 0; i < str.Length; i++)
                             {
-                                char ch = text2[i];
+                                char ch = str[i];
                                 src[i] = (ch < 256) ? (byte)ch : (byte)'?';
                             }
                         }

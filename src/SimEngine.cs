@@ -85,11 +85,11 @@ namespace zenrelin.S7Simulator
                 case SimRuleKind.Sine:
                     // The period is floored at 0.1 s to avoid dividing by zero. The phase counts
                     // from Start, not from when the rule was added.
-                    double raw2 = Math.Sin((now - _startedAt).TotalSeconds * 2 * Math.PI / Math.Max(0.1, rule.PeriodSeconds));
+                    double sine = Math.Sin((now - _startedAt).TotalSeconds * 2 * Math.PI / Math.Max(0.1, rule.PeriodSeconds));
                     // This maps the sine range -1..1 onto Min..Max. With Min 0 and Max 100, zero
                     // phase gives 50 and a quarter period gives 100.
                     double value = (Math.Min(rule.Min, rule.Max)
-                        + (Math.Max(rule.Min, rule.Max) - Math.Min(rule.Min, rule.Max)) * (raw2 + 1) / 2);
+                        + (Math.Max(rule.Min, rule.Max) - Math.Min(rule.Min, rule.Max)) * (sine + 1) / 2);
                     return PlcMemory.IsIntegerType(rule.DataType) ? Math.Round(value)
                         : Math.Round(value, 2);
                 case SimRuleKind.Ramp:

@@ -481,7 +481,7 @@ namespace zenrelin.S7Simulator
             if (t == typeof(double) && v is int i) return (double)i;
             if (t == typeof(float) && v is double d) return (float)d;
             if (t == typeof(int) && v is double d2) return (int)Math.Round(d2);
-            if (t == typeof(string) && v is double d3) return ((double)d3).ToString(CultureInfo.InvariantCulture);
+            if (t == typeof(string) && v is double d3) return d3.ToString(CultureInfo.InvariantCulture);
             if (t == typeof(int) && v is bool b) return b ? 1 : 0;
             if (t.IsPrimitive && (v is int || v is long || v is double)) return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
             return v;

@@ -232,7 +232,7 @@ namespace zenrelin.S7Simulator
             while (newSize < need && newSize < maxSize)
             {
                 long doubled = newSize * 2;
-                newSize = doubled > maxSize ? maxSize : (long)doubled;
+                newSize = doubled > maxSize ? maxSize : doubled;
             }
             if (newSize < need) return false;
             var bigger = new byte[(int)newSize];

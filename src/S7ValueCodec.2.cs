@@ -82,10 +82,7 @@ namespace zenrelin.S7Simulator
                         return u32.ToString(Inv);
                     }
                 case S7DataType.DInt:
-                    {
-                        uint u32 = (uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
-                        return ((int)u32).ToString(Inv);
-                    }
+                    return ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0).ToString(Inv);
                 case S7DataType.Real:
                     {
                         float f = ToSingle(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
@@ -145,7 +142,7 @@ namespace zenrelin.S7Simulator
                         byte[] b = new byte[2];
                         // Two's complement via ushort, e.g. -2 becomes 65534 and is stored as FF
                         // FE.
-                        WriteU16(b, 0, (int)((ushort)v));
+                        WriteU16(b, 0, (ushort)v);
                         memory.WriteBytes(addr.Area, addr.DbNumber, addr.ByteOffset, b);
                         break;
                     }
@@ -253,13 +250,12 @@ namespace zenrelin.S7Simulator
                 // Any non-zero value is TRUE.
                 case S7DataType.Bool: return value != 0 ? "1" : "0";
                 // Values are clamped to the type's range, then fractional parts are dropped toward
-                // zero, e.g. 12.7 as INT gives 12 and 70000 as WORD gives 65535; DWORD and DINT
-                // widen to long so large values print in full.
-                case S7DataType.Byte: return ((int)(byte)Math.Max(0, Math.Min(255, value))).ToString(Inv);
-                case S7DataType.Word: return ((int)(ushort)Math.Max(0, Math.Min(65535, value))).ToString(Inv);
-                case S7DataType.Int: return ((int)(short)Math.Max(-32768, Math.Min(32767, value))).ToString(Inv);
-                case S7DataType.DWord: return ((long)(uint)Math.Max(0, Math.Min(uint.MaxValue, value))).ToString(Inv);
-                case S7DataType.DInt: return ((long)(int)Math.Max(int.MinValue, Math.Min(int.MaxValue, value))).ToString(Inv);
+                // zero, e.g. 12.7 as INT gives 12 and 70000 as WORD gives 65535.
+                case S7DataType.Byte: return ((byte)Math.Max(0, Math.Min(255, value))).ToString(Inv);
+                case S7DataType.Word: return ((ushort)Math.Max(0, Math.Min(65535, value))).ToString(Inv);
+                case S7DataType.Int: return ((short)Math.Max(-32768, Math.Min(32767, value))).ToString(Inv);
+                case S7DataType.DWord: return ((uint)Math.Max(0, Math.Min(uint.MaxValue, value))).ToString(Inv);
+                case S7DataType.DInt: return ((int)Math.Max(int.MinValue, Math.Min(int.MaxValue, value))).ToString(Inv);
                 case S7DataType.Real: return value.ToString("R", Inv);
                 case S7DataType.LReal: return value.ToString("R", Inv);
                 default: return value.ToString("R", Inv);

@@ -50,7 +50,7 @@ namespace zenrelin.S7Simulator
                 case S7DataType.Bool:
                     return memory.ReadBit(addr.Area, addr.DbNumber, addr.ByteOffset, addr.BitIndex) ? "1" : "0";
                 case S7DataType.Byte:
-                    return ((int)memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 1)[0]).ToString(Inv);
+                    return memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 1)[0].ToString(Inv);
                 case S7DataType.Char:
                     // Each byte value becomes the UTF-16 code unit with the same number;
                     // StringEncoding is not consulted.

@@ -63,7 +63,7 @@ namespace zenrelin.S7Simulator
             _cboType.Items.Clear();
             foreach (S7DataType dt in Enum.GetValues(typeof(S7DataType)))
             {
-                var item = new NamedItem(S7DataTypes.Name(dt), (object)dt);
+                var item = new NamedItem(S7DataTypes.Name(dt), dt);
                 _cboType.Items.Add(item);
             }
 
@@ -314,7 +314,7 @@ namespace zenrelin.S7Simulator
             }
             // The key joins area, DB number, byte and bit, e.g. "132:1:10:0" for DB1 offset 10.
             // An unparsable address gives "", which never equals a real key.
-            return ((int)a.Area).ToString() + ":" + a.DbNumber.ToString() + ":" +
+            return a.Area.ToString() + ":" + a.DbNumber.ToString() + ":" +
                    a.ByteOffset.ToString() + ":" + a.BitIndex.ToString();
         }
 
@@ -379,7 +379,7 @@ namespace zenrelin.S7Simulator
             var addr = TryParse(_txtAddress.Text);
             if (addr == null)
             {
-                MessageBox.Show(this, "地址格式不对（例: DB1.DBD0、I0.0、M5.2、DB45.DBW10）", (string)null, MessageBoxButtons.OK, MessageBoxIcon.None);
+                MessageBox.Show(this, "地址格式不对（例: DB1.DBD0、I0.0、M5.2、DB45.DBW10）", null, MessageBoxButtons.OK, MessageBoxIcon.None);
                 return;
             }
 

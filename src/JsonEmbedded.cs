@@ -452,10 +452,7 @@ namespace zenrelin.S7Simulator
             if (d == Math.Floor(d) && Math.Abs(d) < 1e16)
                 sb.Append(((long)d).ToString(CultureInfo.InvariantCulture));
             else
-            {
-                var t = d.ToString("R", CultureInfo.InvariantCulture);
-                sb.Append(t);
-            }
+                sb.Append(d.ToString("R", CultureInfo.InvariantCulture));
         }
         private static void WriteFloat(StringBuilder sb, float f)
         {

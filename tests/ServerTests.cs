@@ -101,11 +101,11 @@ namespace zenrelin.S7Simulator.Tests
                 byte[] w = c.Pdu(RawS7Client.Job(par, new byte[] { 0, 4, 0, 16, 0x12, 0x34, 0, 3, 0, 1, 1 }));
                 Assert.Equal(new byte[] { 0xFF, 0xFF }, Data(w));
                 Assert.Equal(new byte[] { 0x12, 0x34 }, _memory.GetDb(1).Skip(10).Take(2));
-                Assert.True(_memory.ReadBit(0x83, 0, 43, out bool bit) && bit);
+                Assert.True(_memory.ReadBit(PlcMemory.AreaM, 0, 43, out bool bit) && bit);
 
-                _memory.Write(0x81, 0, 0, 8, new byte[] { 0x11 });
-                _memory.Write(0x82, 0, 8, 8, new byte[] { 0x22 });
-                _memory.Write(0x83, 0, 16, 8, new byte[] { 0x33 });
+                _memory.Write(PlcMemory.AreaI, 0, 0, 8, new byte[] { 0x11 });
+                _memory.Write(PlcMemory.AreaQ, 0, 8, 8, new byte[] { 0x22 });
+                _memory.Write(PlcMemory.AreaM, 0, 16, 8, new byte[] { 0x33 });
                 byte[] r = c.Pdu(RawS7Client.Read(RawS7Client.Item(2, 1, 0, 0x81, 0), RawS7Client.Item(2, 1, 0, 0x82, 8),
                     RawS7Client.Item(2, 1, 0, 0x83, 16), RawS7Client.Item(1, 1, 0, 0x83, 43), RawS7Client.Item(2, 2, 1, 0x84, 80)));
                 Assert.Equal(new byte[] { 4, 5 }, r.Skip(12).Take(2));
@@ -121,7 +121,7 @@ namespace zenrelin.S7Simulator.Tests
         [Fact]
         public void ItemOutsideMemoryAnswersAnItemErrorBesideTheItemsThatRead()
         {
-            _memory.Write(0x84, 1, 0, 8, new byte[] { 0x5A });
+            _memory.Write(PlcMemory.AreaDB, 1, 0, 8, new byte[] { 0x5A });
             using (var c = new RawS7Client(_server.Port))
             {
                 c.Connect();

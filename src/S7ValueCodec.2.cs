@@ -71,15 +71,13 @@ namespace zenrelin.S7Simulator
                     {
                         // The same two bytes reinterpreted as signed, e.g. FF FE reads 65534 as
                         // WORD and -2 as INT.
-                        ushort u16 = (ushort)ReadU16(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 2), 0);
-                        return ((short)u16).ToString(Inv);
+                        return ((short)ReadU16(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 2), 0)).ToString(Inv);
                     }
                 case S7DataType.DWord:
                     {
                         // ReadU32 returns a negative int when the top bit is set; the uint cast
                         // restores it, e.g. FF FF FF FE gives 4294967294.
-                        uint u32 = (uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
-                        return u32.ToString(Inv);
+                        return ((uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0)).ToString(Inv);
                     }
                 case S7DataType.DInt:
                     return ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0).ToString(Inv);

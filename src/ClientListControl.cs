@@ -90,18 +90,18 @@ namespace zenrelin.S7Simulator
             foreach (var c in list)
             {
                 // 先算出更直观的文本
-                string opText2 =
+                string opText =
                     (c.LastOpKind == "读" || c.LastOpKind == "写")
                         ? (c.LastOpKind + " " + c.LastOpArea + " " + c.LastOpAddress + "（" + c.LastOpLength + "字节）")
                         : "";
 
                 // DateTime.MinValue means the time was never set, so the cell stays empty.
-                string connectedAtText2 =
+                string connectedAtText =
                     (c.ConnectedAt > DateTime.MinValue)
                         ? c.ConnectedAt.ToString("yyyy-MM-dd HH:mm:ss")
                         : "";
 
-                string heartbeatText2 =
+                string heartbeatText =
                     (c.LastActiveAt > DateTime.MinValue)
                         ? c.LastActiveAt.ToString("yyyy-MM-dd HH:mm:ss")
                         : "";
@@ -115,7 +115,7 @@ namespace zenrelin.S7Simulator
 
                 string lastSeenText = lastSeenLocal.ToString("HH:mm:ss");
 
-                string statusText2 =
+                string statusText =
                     (c.State == null || c.State.Length == 0)
                         ? (c.Remote + " 已连接")
                         : (c.Remote + " " + c.State);
@@ -123,13 +123,13 @@ namespace zenrelin.S7Simulator
                 var item = new ClientListItem();
                 item.Id = c.Id;
                 item.IpText = c.Remote;
-                item.OpText = opText2;
-                item.ConnectedAtText = connectedAtText2;
-                item.V1 = c.DbLen;
-                item.V2 = c.MbLen;
-                item.HeartbeatText = heartbeatText2;
+                item.OpText = opText;
+                item.ConnectedAtText = connectedAtText;
+                item.DbBytes = c.DbLen;
+                item.MbBytes = c.MbLen;
+                item.HeartbeatText = heartbeatText;
                 item.LastSeenText = lastSeenText;
-                item.StatusText = statusText2;
+                item.StatusText = statusText;
 
                 //添加进列表
                 int i = _grid.Rows.Add(
@@ -138,8 +138,8 @@ namespace zenrelin.S7Simulator
                     item.OpText,
                     item.ConnectedAtText,
                     item.StatusText,   // 4 (未用)，隐藏
-                    item.V1,
-                    item.V2,
+                    item.DbBytes,
+                    item.MbBytes,
                     item.HeartbeatText,
                     item.LastSeenText
                 );
@@ -407,8 +407,8 @@ namespace zenrelin.S7Simulator
             }
 
             // 当前客户端ID
-            DataGridViewRow dr1 = this._grid.Rows[this._grid.CurrentRow.Index];
-            object idObj = dr1.Cells[this._col0.Name].Value;
+            DataGridViewRow row = this._grid.Rows[this._grid.CurrentRow.Index];
+            object idObj = row.Cells[this._col0.Name].Value;
             // An empty ID cell becomes 0 and is still passed to WakeDispose.
             int id = ((idObj == null) ? 0 : Convert.ToInt32(idObj));
 
@@ -432,8 +432,8 @@ namespace zenrelin.S7Simulator
         public string IpText { get; set; }
         public string OpText { get; set; }
         public string ConnectedAtText { get; set; }
-        public int V1 { get; set; }
-        public int V2 { get; set; }
+        public int DbBytes { get; set; }
+        public int MbBytes { get; set; }
         public string HeartbeatText { get; set; }
         public string LastSeenText { get; set; }
         public string StatusText { get; set; }

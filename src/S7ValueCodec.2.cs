@@ -71,21 +71,16 @@ namespace zenrelin.S7Simulator
                     {
                         // The same two bytes reinterpreted as signed, e.g. FF FE reads 65534 as
                         // WORD and -2 as INT.
-                        ushort u16 = (ushort)ReadU16(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 2), 0);
-                        return ((short)u16).ToString(Inv);
+                        return ((short)ReadU16(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 2), 0)).ToString(Inv);
                     }
                 case S7DataType.DWord:
                     {
                         // ReadU32 returns a negative int when the top bit is set; the uint cast
                         // restores it, e.g. FF FF FF FE gives 4294967294.
-                        uint u32 = (uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
-                        return u32.ToString(Inv);
+                        return ((uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0)).ToString(Inv);
                     }
                 case S7DataType.DInt:
-                    {
-                        uint u32 = (uint)ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
-                        return ((int)u32).ToString(Inv);
-                    }
+                    return ReadU32(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0).ToString(Inv);
                 case S7DataType.Real:
                     {
                         float f = ToSingle(memory.ReadBytes(addr.Area, addr.DbNumber, addr.ByteOffset, 4), 0);
@@ -145,7 +140,7 @@ namespace zenrelin.S7Simulator
                         byte[] b = new byte[2];
                         // Two's complement via ushort, e.g. -2 becomes 65534 and is stored as FF
                         // FE.
-                        WriteU16(b, 0, (int)((ushort)v));
+                        WriteU16(b, 0, (ushort)v);
                         memory.WriteBytes(addr.Area, addr.DbNumber, addr.ByteOffset, b);
                         break;
                     }
@@ -206,26 +201,26 @@ namespace zenrelin.S7Simulator
                             // First header byte is the declared maximum length, capped at 254.
                             buf[0] = (byte)Math.Min(stringLength, 254); // S7 STRING 最大长度头字节
                         }
-                        string text2 = (text != null) ? text : string.Empty;
+                        string str = (text != null) ? text : string.Empty;
                         // Cut by characters here and by bytes below, since a multi-byte encoding
                         // can need more bytes than characters.
-                        if (text2.Length > stringLength)
+                        if (str.Length > stringLength)
                         {
-                            text2 = text2.Substring(0, stringLength);
+                            str = str.Substring(0, stringLength);
                         }
                         byte[] src;
                         try
                         {
-                            src = enc.GetBytes(text2);
+                            src = enc.GetBytes(str);
                         }
                         catch
                         {
                             // If the encoding throws, characters below 256 are stored as their
                             // code and others as '?'.
-                            src = new byte[text2.Length];
-                            for (int i = 0; i < text2.Length; i++)
+                            src = new byte[str.Length];
+                            for (int i = 0; i < str.Length; i++)
                             {
-                                char ch = text2[i];
+                                char ch = str[i];
                                 src[i] = (ch < 256) ? (byte)ch : (byte)'?';
                             }
                         }
@@ -253,13 +248,12 @@ namespace zenrelin.S7Simulator
                 // Any non-zero value is TRUE.
                 case S7DataType.Bool: return value != 0 ? "1" : "0";
                 // Values are clamped to the type's range, then fractional parts are dropped toward
-                // zero, e.g. 12.7 as INT gives 12 and 70000 as WORD gives 65535; DWORD and DINT
-                // widen to long so large values print in full.
-                case S7DataType.Byte: return ((int)(byte)Math.Max(0, Math.Min(255, value))).ToString(Inv);
-                case S7DataType.Word: return ((int)(ushort)Math.Max(0, Math.Min(65535, value))).ToString(Inv);
-                case S7DataType.Int: return ((int)(short)Math.Max(-32768, Math.Min(32767, value))).ToString(Inv);
-                case S7DataType.DWord: return ((long)(uint)Math.Max(0, Math.Min(uint.MaxValue, value))).ToString(Inv);
-                case S7DataType.DInt: return ((long)(int)Math.Max(int.MinValue, Math.Min(int.MaxValue, value))).ToString(Inv);
+                // zero, e.g. 12.7 as INT gives 12 and 70000 as WORD gives 65535.
+                case S7DataType.Byte: return ((byte)Math.Max(0, Math.Min(255, value))).ToString(Inv);
+                case S7DataType.Word: return ((ushort)Math.Max(0, Math.Min(65535, value))).ToString(Inv);
+                case S7DataType.Int: return ((short)Math.Max(-32768, Math.Min(32767, value))).ToString(Inv);
+                case S7DataType.DWord: return ((uint)Math.Max(0, Math.Min(uint.MaxValue, value))).ToString(Inv);
+                case S7DataType.DInt: return ((int)Math.Max(int.MinValue, Math.Min(int.MaxValue, value))).ToString(Inv);
                 case S7DataType.Real: return value.ToString("R", Inv);
                 case S7DataType.LReal: return value.ToString("R", Inv);
                 default: return value.ToString("R", Inv);

@@ -217,7 +217,7 @@ namespace zenrelin.S7Simulator
         private Button _btnCTU;
         private Button _btnCTD;
         private Button _btnCmpMore;
-        private Button _btnAddStage;
+        private Button _btnAddRung;
         private Button _btnAddBranch;
         private Button _btnDelBranch;
         private Button _btnDelete;
@@ -233,7 +233,7 @@ namespace zenrelin.S7Simulator
         private Button _btnSecLang;
         private Label _lblStatus;
         private Label _lblMsg;
-        private Panel panel1;
+        private Panel _sectionBar;
 
         // 布局尺寸：编号列、行高、元件格宽、功能框宽、区段标题高、行首留白（地址标签）
         private const int NumW = 44;
@@ -441,7 +441,7 @@ namespace zenrelin.S7Simulator
             bool lad = _editDb == null;
             foreach (Control c in _top.Controls)
                 if (c is Button && c != _btnAddBlock && c != _btnDelBlock) c.Enabled = lad;
-            foreach (Control c in panel1.Controls) c.Enabled = lad;
+            foreach (Control c in _sectionBar.Controls) c.Enabled = lad;
             _btnDelBlock.Enabled = _cboBlock.SelectedIndex > 0;
         }
 
@@ -1983,7 +1983,7 @@ namespace zenrelin.S7Simulator
             _btnCTU.Click += (s, e) => InsertOutput(LibBox("CTU", "C", "R", "PV", "Q"));
             _btnCTD.Click += (s, e) => InsertOutput(LibBox("CTD", "C", "LD", "PV", "Q"));
             _btnCmpMore.Click += (s, e) => _cmpMenu.Show(_btnCmpMore, new Point(0, _btnCmpMore.Height));
-            _btnAddStage.Click += (s, e) => AddRung();
+            _btnAddRung.Click += (s, e) => AddRung();
             _btnAddBranch.Click += (s, e) => AddBranch();
             _btnDelBranch.Click += (s, e) => DeleteBranch();
             _btnDelete.Click += (s, e) => DeleteSelection();
@@ -2107,13 +2107,13 @@ namespace zenrelin.S7Simulator
             _canvasHost = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = CBg };
             _canvas = new Panel { Location = new Point(0, 0), BackColor = CBg };
             _canvas.EnableDoubleBuffer(true);
-            panel1 = new Panel { Dock = DockStyle.Left, Width = 34, BackColor = Color.White };
+            _sectionBar = new Panel { Dock = DockStyle.Left, Width = 34, BackColor = Color.White };
             _cmpMenu = new ContextMenuStrip();
             _sclMenu = new ContextMenuStrip();
             _btnNO = new Button(); _btnNC = new Button(); _btnNOT = new Button(); _btnRTrig = new Button(); _btnFTrig = new Button();
             _btnWIRE = new Button(); _btnCOIL = new Button(); _btnSET = new Button(); _btnRST = new Button();
             _btnTON = new Button(); _btnTOF = new Button(); _btnCTU = new Button(); _btnCTD = new Button(); _btnCmpMore = new Button();
-            _btnAddStage = new Button(); _btnAddBranch = new Button(); _btnDelBranch = new Button(); _btnDelete = new Button();
+            _btnAddRung = new Button(); _btnAddBranch = new Button(); _btnDelBranch = new Button(); _btnDelete = new Button();
             _cboBlock = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = FUi, Width = 130, Location = new Point(8, 7) };
             _btnAddBlock = new Button(); _btnDelBlock = new Button(); _btnCALL = new Button();
             _btnAddSec = new Button(); _btnAddSclSec = new Button(); _btnDelSec = new Button();
@@ -2147,17 +2147,17 @@ namespace zenrelin.S7Simulator
             ToolBtn(_btnCTD, _top, ref x, false, "CTD", () => LadderIcons.Box("CTD"), "减计数器 CTD");
             ToolBtn(_btnCmpMore, _top, ref x, false, "CMP", () => LadderIcons.Compare("="), "比较 / 转换…");
             Sep(_sepTop2, _top, ref x);
-            ToolBtn(_btnAddStage, _top, ref x, false, "RUNG+", LadderIcons.AddRung, "添加梯级");
+            ToolBtn(_btnAddRung, _top, ref x, false, "RUNG+", LadderIcons.AddRung, "添加梯级");
             ToolBtn(_btnAddBranch, _top, ref x, false, "BR+", LadderIcons.BranchOpen, "添加分支（Ctrl 多选几级则跨级并联）");
             ToolBtn(_btnDelBranch, _top, ref x, false, "BR-", LadderIcons.DelDownLink, "删除分支");
             ToolBtn(_btnDelete, _top, ref x, false, "DEL", LadderIcons.DeleteItem, "删除（Del）");
             int y = 6;
-            ToolBtn(_btnAddSec, panel1, ref y, true, "SEC+", LadderIcons.InsRowDown, "添加 LAD 程序段");
-            ToolBtn(_btnAddSclSec, panel1, ref y, true, "SCL+", () => LadderIcons.Box("SCL"), "添加 SCL 程序段");
-            ToolBtn(_btnDelSec, panel1, ref y, true, "SEC-", LadderIcons.DelRow, "删除程序段");
-            ToolBtn(_btnSecUp, panel1, ref y, true, "UP", LadderIcons.MoveUp, "上移程序段");
-            ToolBtn(_btnSecDown, panel1, ref y, true, "DOWN", LadderIcons.MoveDown, "下移程序段");
-            ToolBtn(_btnSecLang, panel1, ref y, true, "LANG", LadderIcons.BoxArrow, "切换 LAD / SCL");
+            ToolBtn(_btnAddSec, _sectionBar, ref y, true, "SEC+", LadderIcons.InsRowDown, "添加 LAD 程序段");
+            ToolBtn(_btnAddSclSec, _sectionBar, ref y, true, "SCL+", () => LadderIcons.Box("SCL"), "添加 SCL 程序段");
+            ToolBtn(_btnDelSec, _sectionBar, ref y, true, "SEC-", LadderIcons.DelRow, "删除程序段");
+            ToolBtn(_btnSecUp, _sectionBar, ref y, true, "UP", LadderIcons.MoveUp, "上移程序段");
+            ToolBtn(_btnSecDown, _sectionBar, ref y, true, "DOWN", LadderIcons.MoveDown, "下移程序段");
+            ToolBtn(_btnSecLang, _sectionBar, ref y, true, "LANG", LadderIcons.BoxArrow, "切换 LAD / SCL");
 
             _sclHost.Controls.Add(_sclInline);
             _sclHost.Controls.Add(_sclGutter);
@@ -2165,7 +2165,7 @@ namespace zenrelin.S7Simulator
             _canvasHost.Controls.Add(_canvas);
             _editor.Controls.Add(_canvasHost);
             _work.Controls.Add(_editor);
-            _work.Controls.Add(panel1);
+            _work.Controls.Add(_sectionBar);
             _sepBot1.Dock = DockStyle.Bottom; _sepBot1.Height = 1; _sepBot1.BackColor = CHeadLine;
             _status.Controls.Add(_lblMsg);
             _status.Controls.Add(_lblStatus);

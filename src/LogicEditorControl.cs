@@ -220,7 +220,7 @@ namespace zenrelin.S7Simulator
                 _side.Visible = !_sideFolded;
                 // Dock 边界随折叠态变更，Fill 控件的 ClientSize
                 // 在一次 Layout 后尚未稳定;延后到下一轮 Layout 后重算视图位置。
-                ((Control)_ladder).BeginInvoke((Action)(() => _ladder.RestoreViewState()));
+                _ladder.BeginInvoke((Action)(() => _ladder.RestoreViewState()));
             }
             else
             {
@@ -485,7 +485,6 @@ namespace zenrelin.S7Simulator
         private void SyncToggleButtons()
         {
             bool running = IsLogicRunning();
-            bool monitoring = _monitoring;
             // 运行/监控 互斥: 运行->运行绿; 监控->监控蓝; 非互斥->都灰。
             ApplyRunStopButtons(running);
             // Monitoring can only be toggled while stopped.

@@ -95,7 +95,6 @@ namespace zenrelin.S7Simulator
             // twenty give 219 with the rest scrolled.
             int rows = Math.Min(8, items.Count);
             int h = rows * 24 + 27;
-            var size = new Size(w, h);
 
             // Opens just below the caret line. With limit width 600 and at.X 500, x is 504, which
             // overflows, so x becomes 348. If the popup would run past the bottom, it flips above
@@ -105,7 +104,7 @@ namespace zenrelin.S7Simulator
             if (x + w > limit.Width) x = Math.Max(4, limit.Width - w - 4);
             if (y + h > limit.Height) y = Math.Max(4, at.Y - h - 4);
             Location = new Point(x, y);
-            Size = size;
+            Size = new Size(w, h);
             // Always starts on the first item, so SelectedItem has a value right after showing.
             _list.SelectedIndex = 0;
             Visible = true;

@@ -48,10 +48,10 @@ namespace zenrelin.S7Simulator
         {
             // Callers check StartsWith(prefix) first, because a string shorter than the prefix
             // would make Substring throw.
-            string base2 = t.Substring(prefix.Length);
-            int i = base2.IndexOf('_');
+            string rest = t.Substring(prefix.Length);
+            int i = rest.IndexOf('_');
             if (i < 0) return false;
-            string v = base2.Substring(i + 1);
+            string v = rest.Substring(i + 1);
             // The tail is whatever follows the first '_' after the prefix. It counts as a version
             // when it is 10 characters with '-' at positions 4 and 7, or a V or v followed by a
             // digit. "MUX_V14" qualifies and "MUX_LREAL" does not.
@@ -199,7 +199,7 @@ namespace zenrelin.S7Simulator
         /// Every character that appears anywhere in remove is dropped, and the rest keep their
         /// order.
         /// </summary>
-        static string RemoveAscii(string s, string remove) { char[] remove2 = remove.ToCharArray(); var q = new System.Text.StringBuilder(); foreach (char c in s) { if (Array.IndexOf(remove2, c) < 0) q.Append(c); } return q.ToString(); }
+        static string RemoveAscii(string s, string remove) { char[] removeChars = remove.ToCharArray(); var q = new System.Text.StringBuilder(); foreach (char c in s) { if (Array.IndexOf(removeChars, c) < 0) q.Append(c); } return q.ToString(); }
         /// <summary>
         /// Unknown names come back unchanged, "placeholder" included. The three S7_var kinds share
         /// one label.

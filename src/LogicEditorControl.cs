@@ -496,12 +496,12 @@ namespace zenrelin.S7Simulator
             _ladder.RefreshActiveStates();
         }
 
-        private void ApplyMonitorButton(bool running)
+        private void ApplyMonitorButton(bool on)
         {
             // 图标仅镜像状态(_monitoring 即显示状态),不回写 SetMonitoring, 避免反馈循环。
             _btnMonitor.Image = _monitoring ? _monIconOn : _monIconOff;
             // 状态样式(水晶按钮: 激活态高亮,取消激活=恢复默认背景/文字)
-            ApplyStateButton(_btnMonitor, running, MonitorOnBack, ToggleMonitor, MonitorOnFore);
+            ApplyStateButton(_btnMonitor, on, MonitorOnBack, ToggleMonitor, MonitorOnFore);
         }
 
         // 自绘监控图标(关: 圆+斜线; 开: 圆+多弧波)。

@@ -220,7 +220,7 @@ namespace zenrelin.S7Simulator
                 _side.Visible = !_sideFolded;
                 // Dock 边界随折叠态变更，Fill 控件的 ClientSize
                 // 在一次 Layout 后尚未稳定;延后到下一轮 Layout 后重算视图位置。
-                ((Control)_ladder).BeginInvoke((Action)(() => _ladder.RestoreViewState()));
+                _ladder.BeginInvoke((Action)(() => _ladder.RestoreViewState()));
             }
             else
             {
@@ -485,7 +485,6 @@ namespace zenrelin.S7Simulator
         private void SyncToggleButtons()
         {
             bool running = IsLogicRunning();
-            bool monitoring = _monitoring;
             // 运行/监控 互斥: 运行->运行绿; 监控->监控蓝; 非互斥->都灰。
             ApplyRunStopButtons(running);
             // Monitoring can only be toggled while stopped.
@@ -497,12 +496,12 @@ namespace zenrelin.S7Simulator
             _ladder.RefreshActiveStates();
         }
 
-        private void ApplyMonitorButton(bool running)
+        private void ApplyMonitorButton(bool on)
         {
             // 图标仅镜像状态(_monitoring 即显示状态),不回写 SetMonitoring, 避免反馈循环。
             _btnMonitor.Image = _monitoring ? _monIconOn : _monIconOff;
             // 状态样式(水晶按钮: 激活态高亮,取消激活=恢复默认背景/文字)
-            ApplyStateButton(_btnMonitor, running, MonitorOnBack, ToggleMonitor, MonitorOnFore);
+            ApplyStateButton(_btnMonitor, on, MonitorOnBack, ToggleMonitor, MonitorOnFore);
         }
 
         // 自绘监控图标(关: 圆+斜线; 开: 圆+多弧波)。

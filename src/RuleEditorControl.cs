@@ -82,15 +82,15 @@ namespace zenrelin.S7Simulator
         {
             _grid.Rows[index].Cells[_colName.Index].Value = r.VariableName;
             _grid.Rows[index].Cells[_colAddr.Index].Value = r.Address;
-            _grid.Rows[index].Cells[_col2.Index].Value = r.KindName;
+            _grid.Rows[index].Cells[_colKind.Index].Value = r.KindName;
             _grid.Rows[index].Cells[_colEnc.Index].Value = r.DataType == S7DataType.String ? r.GetEncodingLabel() : "";
-            _grid.Rows[index].Cells[_col3.Index].Value = S7DataTypes.Name(r.DataType);
-            _grid.Rows[index].Cells[_col4.Index].Value = r.FixedValue;
-            _grid.Rows[index].Cells[_col5.Index].Value = r.Min;
-            _grid.Rows[index].Cells[_col6.Index].Value = r.Max;
-            _grid.Rows[index].Cells[_col7.Index].Value = r.Step;
-            _grid.Rows[index].Cells[_col8.Index].Value = r.PeriodSeconds;
-            _grid.Rows[index].Cells[_col9.Index].Value = r.Enabled ? "启用" : "禁用";
+            _grid.Rows[index].Cells[_colType.Index].Value = S7DataTypes.Name(r.DataType);
+            _grid.Rows[index].Cells[_colFixed.Index].Value = r.FixedValue;
+            _grid.Rows[index].Cells[_colMin.Index].Value = r.Min;
+            _grid.Rows[index].Cells[_colMax.Index].Value = r.Max;
+            _grid.Rows[index].Cells[_colStep.Index].Value = r.Step;
+            _grid.Rows[index].Cells[_colPeriod.Index].Value = r.PeriodSeconds;
+            _grid.Rows[index].Cells[_colState.Index].Value = r.Enabled ? "启用" : "禁用";
             // SelectedRule reads the rule back from here.
             _grid.Rows[index].Tag = r;
         }
@@ -105,8 +105,8 @@ namespace zenrelin.S7Simulator
                 var r = _rules[i];
                 string state = r.Enabled ? "启用" : "禁用";
                 state += "  " + (r.Error ?? r.LastValue);
-                _grid.Rows[i].Cells[_col9.Index].Value = state;
-                _grid.Rows[i].Cells[_col9.Index].Style.ForeColor = r.Error != null ? Color.Red : Color.Empty;
+                _grid.Rows[i].Cells[_colState.Index].Value = state;
+                _grid.Rows[i].Cells[_colState.Index].Style.ForeColor = r.Error != null ? Color.Red : Color.Empty;
 
                 // ReadOnly is set only by SetEngineState, so here it means the simulation is
                 // running.
@@ -115,14 +115,14 @@ namespace zenrelin.S7Simulator
                     _grid.Rows[i].Cells[_colName.Index].Style.ForeColor = Color.FromArgb(0x20, 0xA5, 0x6C);
                     _grid.Rows[i].Cells[_colAddr.Index].Style.ForeColor = Color.FromArgb(0x20, 0xA5, 0x6C);
                     _grid.Rows[i].Cells[_colEnc.Index].Style.ForeColor = Color.FromArgb(0x20, 0xA5, 0x6C);
-                    _grid.Rows[i].Cells[_col2.Index].Style.ForeColor = Color.FromArgb(0x20, 0xA5, 0x6C);
+                    _grid.Rows[i].Cells[_colKind.Index].Style.ForeColor = Color.FromArgb(0x20, 0xA5, 0x6C);
                 }
                 else
                 {
                     _grid.Rows[i].Cells[_colName.Index].Style.ForeColor = Color.Empty;
                     _grid.Rows[i].Cells[_colAddr.Index].Style.ForeColor = Color.Empty;
                     _grid.Rows[i].Cells[_colEnc.Index].Style.ForeColor = Color.Empty;
-                    _grid.Rows[i].Cells[_col2.Index].Style.ForeColor = Color.Empty;
+                    _grid.Rows[i].Cells[_colKind.Index].Style.ForeColor = Color.Empty;
                 }
             }
         }
@@ -256,15 +256,15 @@ namespace zenrelin.S7Simulator
         private DataGridViewTextBoxColumn _colNo;
         private DataGridViewTextBoxColumn _colName;
         private DataGridViewTextBoxColumn _colAddr;
-        private DataGridViewTextBoxColumn _col2;
+        private DataGridViewTextBoxColumn _colKind;
         private DataGridViewTextBoxColumn _colEnc;
-        private DataGridViewTextBoxColumn _col3;
-        private DataGridViewTextBoxColumn _col4;
-        private DataGridViewTextBoxColumn _col5;
-        private DataGridViewTextBoxColumn _col6;
-        private DataGridViewTextBoxColumn _col7;
-        private DataGridViewTextBoxColumn _col8;
-        private DataGridViewTextBoxColumn _col9;
+        private DataGridViewTextBoxColumn _colType;
+        private DataGridViewTextBoxColumn _colFixed;
+        private DataGridViewTextBoxColumn _colMin;
+        private DataGridViewTextBoxColumn _colMax;
+        private DataGridViewTextBoxColumn _colStep;
+        private DataGridViewTextBoxColumn _colPeriod;
+        private DataGridViewTextBoxColumn _colState;
 
         private void InitializeComponent()
         {
@@ -284,15 +284,15 @@ namespace zenrelin.S7Simulator
             _colNo = new DataGridViewTextBoxColumn();
             _colName = new DataGridViewTextBoxColumn();
             _colAddr = new DataGridViewTextBoxColumn();
-            _col2 = new DataGridViewTextBoxColumn();
+            _colKind = new DataGridViewTextBoxColumn();
             _colEnc = new DataGridViewTextBoxColumn();
-            _col3 = new DataGridViewTextBoxColumn();
-            _col4 = new DataGridViewTextBoxColumn();
-            _col5 = new DataGridViewTextBoxColumn();
-            _col6 = new DataGridViewTextBoxColumn();
-            _col7 = new DataGridViewTextBoxColumn();
-            _col8 = new DataGridViewTextBoxColumn();
-            _col9 = new DataGridViewTextBoxColumn();
+            _colType = new DataGridViewTextBoxColumn();
+            _colFixed = new DataGridViewTextBoxColumn();
+            _colMin = new DataGridViewTextBoxColumn();
+            _colMax = new DataGridViewTextBoxColumn();
+            _colStep = new DataGridViewTextBoxColumn();
+            _colPeriod = new DataGridViewTextBoxColumn();
+            _colState = new DataGridViewTextBoxColumn();
             _bar.SuspendLayout();
             ((ISupportInitialize)_grid).BeginInit();
             SuspendLayout();
@@ -434,8 +434,8 @@ namespace zenrelin.S7Simulator
             _grid.ColumnHeadersHeight = 28;
             _grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             _grid.Columns.AddRange(new DataGridViewColumn[] {
-                _colNo, _colName, _colAddr, _col2, _colEnc, _col3,
-                _col4, _col5, _col6, _col7, _col8, _col9 });
+                _colNo, _colName, _colAddr, _colKind, _colEnc, _colType,
+                _colFixed, _colMin, _colMax, _colStep, _colPeriod, _colState });
             cellStyle.BackColor = Color.White;
             cellStyle.Font = Ui.Normal;
             cellStyle.ForeColor = Color.FromArgb(52, 58, 64);
@@ -479,13 +479,13 @@ namespace zenrelin.S7Simulator
             _colAddr.ReadOnly = true;
             _colAddr.SortMode = DataGridViewColumnSortMode.NotSortable;
             //
-            // _col2
+            // _colKind
             //
-            _col2.HeaderText = "方式";
-            _col2.Name = "_col2";
-            _col2.ReadOnly = true;
-            _col2.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col2.Width = 100;
+            _colKind.HeaderText = "方式";
+            _colKind.Name = "_colKind";
+            _colKind.ReadOnly = true;
+            _colKind.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colKind.Width = 100;
             //
             // _colEnc
             //
@@ -495,61 +495,61 @@ namespace zenrelin.S7Simulator
             _colEnc.SortMode = DataGridViewColumnSortMode.NotSortable;
             _colEnc.Width = 70;
             //
-            // _col3
+            // _colType
             //
-            _col3.HeaderText = "类型";
-            _col3.Name = "_col3";
-            _col3.ReadOnly = true;
-            _col3.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col3.Width = 70;
+            _colType.HeaderText = "类型";
+            _colType.Name = "_colType";
+            _colType.ReadOnly = true;
+            _colType.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colType.Width = 70;
             //
-            // _col4
+            // _colFixed
             //
-            _col4.HeaderText = "默认值";
-            _col4.Name = "_col4";
-            _col4.ReadOnly = true;
-            _col4.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col4.Width = 70;
+            _colFixed.HeaderText = "默认值";
+            _colFixed.Name = "_colFixed";
+            _colFixed.ReadOnly = true;
+            _colFixed.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colFixed.Width = 70;
             //
-            // _col5
+            // _colMin
             //
-            _col5.HeaderText = "最小值";
-            _col5.Name = "_col5";
-            _col5.ReadOnly = true;
-            _col5.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col5.Width = 70;
+            _colMin.HeaderText = "最小值";
+            _colMin.Name = "_colMin";
+            _colMin.ReadOnly = true;
+            _colMin.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colMin.Width = 70;
             //
-            // _col6
+            // _colMax
             //
-            _col6.HeaderText = "最大值";
-            _col6.Name = "_col6";
-            _col6.ReadOnly = true;
-            _col6.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col6.Width = 70;
+            _colMax.HeaderText = "最大值";
+            _colMax.Name = "_colMax";
+            _colMax.ReadOnly = true;
+            _colMax.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colMax.Width = 70;
             //
-            // _col7
+            // _colStep
             //
-            _col7.HeaderText = "步长";
-            _col7.Name = "_col7";
-            _col7.ReadOnly = true;
-            _col7.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col7.Width = 60;
+            _colStep.HeaderText = "步长";
+            _colStep.Name = "_colStep";
+            _colStep.ReadOnly = true;
+            _colStep.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colStep.Width = 60;
             //
-            // _col8
+            // _colPeriod
             //
-            _col8.HeaderText = "周期(秒)";
-            _col8.Name = "_col8";
-            _col8.ReadOnly = true;
-            _col8.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col8.Width = 70;
+            _colPeriod.HeaderText = "周期(秒)";
+            _colPeriod.Name = "_colPeriod";
+            _colPeriod.ReadOnly = true;
+            _colPeriod.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colPeriod.Width = 70;
             //
-            // _col9
+            // _colState
             //
-            _col9.HeaderText = "状态";
-            _col9.Name = "_col9";
-            _col9.ReadOnly = true;
-            _col9.SortMode = DataGridViewColumnSortMode.NotSortable;
-            _col9.Width = 140;
+            _colState.HeaderText = "状态";
+            _colState.Name = "_colState";
+            _colState.ReadOnly = true;
+            _colState.SortMode = DataGridViewColumnSortMode.NotSortable;
+            _colState.Width = 140;
             //
             // RuleEditorControl
             //

@@ -130,7 +130,7 @@ namespace zenrelin.S7Simulator
         {
             bool isFloat = text.IndexOf('.') >= 0 || text.IndexOf('e') >= 0 || text.IndexOf('E') >= 0;
             if (isFloat) return double.Parse(text, Inv);
-            return (double)long.Parse(text, Inv);
+            return long.Parse(text, Inv);
         }
 
         public static string Display(LogicVarType t, double v)

@@ -1090,7 +1090,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseXor();
-            left = Bin("OR", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("OR", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1102,7 +1102,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseAnd();
-            left = Bin("XOR", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("XOR", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1114,7 +1114,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseCompare();
-            left = Bin("AND", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("AND", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1159,7 +1159,7 @@ internal sealed class SclXmlCompiler
             // Upper text is used so 'mod' and 'div' reach the runtime as MOD and DIV.
             string op = Next().Upper;
             var right = ParsePow();
-            if (right == null) right = (LogicExpr)Const(0);
+            if (right == null) right = Const(0);
             left = Bin(op, left, right);
         }
         return left;
@@ -1173,7 +1173,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseUnary();
-            left = Bin("**", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("**", left, right == null ? Const(0) : right);
         }
         return left;
     }

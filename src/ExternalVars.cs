@@ -64,7 +64,7 @@ namespace zenrelin.S7Simulator
                 checked
                 {
                     string text;
-                    int num;
+                    int dot;
                     if (token.Length >= 5)
                     {
                         if (char.IsLetter(token[0]))
@@ -74,18 +74,18 @@ namespace zenrelin.S7Simulator
                             if (token.StartsWith("DB", StringComparison.OrdinalIgnoreCase))
                             {
                                 text = token.Substring(2);
-                                num = text.IndexOf('.');
+                                dot = text.IndexOf('.');
                                 // A dot is required, with at least one character on each side. For
                                 // example, "DB.INT.0" and "DB1." are both rejected here.
-                                if (num <= 0 || num >= text.Length - 1)
+                                if (dot <= 0 || dot >= text.Length - 1)
                                 {
                                     error = "DB 地址需写成 DB<编号>.<类型>.<偏移>，如 DB1.INT.0。";
                                     return false;
                                 }
 
-                                string s = text.Substring(0, num);
-                                string text4 = text.Substring(num + 1);
-                                if (!int.TryParse(s, out var result))
+                                string s = text.Substring(0, dot);
+                                string rest = text.Substring(dot + 1);
+                                if (!int.TryParse(s, out var dbNumber))
                                 {
                                     error = "无效的 DB 编号: " + s;
                                     return false;
@@ -93,7 +93,7 @@ namespace zenrelin.S7Simulator
 
                                 // Split always yields at least one element, so parts[0] exists
                                 // even when the type text is empty.
-                                string[] parts = text4.Split('.');
+                                string[] parts = rest.Split('.');
                                 if (!TryType(parts[0], out _))
                                 {
                                     error = "不支持的数据类型: " + parts[0];
@@ -102,9 +102,9 @@ namespace zenrelin.S7Simulator
 
                                 // The byte offset is mandatory. For "DB1.INT" the error quotes the
                                 // whole remainder "INT", because there is no offset segment.
-                                if (parts.Length < 2 || !int.TryParse(parts[1], out var result2) || result2 < 0)
+                                if (parts.Length < 2 || !int.TryParse(parts[1], out var offset) || offset < 0)
                                 {
-                                    error = "无效的字节偏移: " + (parts.Length < 2 ? text4 : parts[1]);
+                                    error = "无效的字节偏移: " + (parts.Length < 2 ? rest : parts[1]);
                                     return false;
                                 }
 
@@ -113,18 +113,18 @@ namespace zenrelin.S7Simulator
                                 // ignored. For example, "DB1.BOOL.2.3" gives byte 2, bit 3.
                                 if (parts.Length >= 3)
                                 {
-                                    if (!int.TryParse(parts[2], out var result3) || result3 < 0 || result3 > 7)
+                                    if (!int.TryParse(parts[2], out var bitNo) || bitNo < 0 || bitNo > 7)
                                     {
                                         error = "无效的位号: " + parts[2];
                                         return false;
                                     }
 
-                                    bit = result3;
+                                    bit = bitNo;
                                 }
 
                                 // The type text stays in Raw exactly as written, so its original
                                 // case is kept.
-                                addr = new S7Address { Area = PlcMemory.AreaDB, DbNumber = result, ByteOffset = result2, BitIndex = bit ?? 0, Raw = token };
+                                addr = new S7Address { Area = PlcMemory.AreaDB, DbNumber = dbNumber, ByteOffset = offset, BitIndex = bit ?? 0, Raw = token };
                                 return true;
                             }
                         }

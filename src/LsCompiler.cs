@@ -401,7 +401,7 @@ namespace zenrelin.S7Simulator
                 case "cmd":
                     var box = new BoxStmt { Line = line };
                     string dst = t == "mog" ? o.D : o.Dst;
-                    box.Target = ResolveCallTarget(string.IsNullOrEmpty(dst) ? o.A : dst, ctx, line, "目的");
+                    box.Target = ResolveVar(string.IsNullOrEmpty(dst) ? o.A : dst, ctx, line, "目的");
                     if (t == "mog") { box.Cmd = "MOVE"; box.In1 = BuildBoxIn(o.C, ctx, line, "常量"); }
                     else
                         switch (cmd)
@@ -437,7 +437,7 @@ namespace zenrelin.S7Simulator
                     written = MakeScratch(ctx, line);
                     ctx.Body.Items.Add(new AssignStmt { Target = written, Value = call, Line = line });
                     var q = o.Args.Find(a => string.Equals(a.Name, "Q", StringComparison.OrdinalIgnoreCase));
-                    if (q != null && !string.IsNullOrWhiteSpace(q.Value) && (v = ResolveCallTarget(q.Value, ctx, line, fn + ".Q")) != null)
+                    if (q != null && !string.IsNullOrWhiteSpace(q.Value) && (v = ResolveVar(q.Value, ctx, line, fn + ".Q")) != null)
                         ctx.Body.Items.Add(new AssignStmt { Target = v, Value = new VarExpr { Var = written }, Line = line });
                     return;
                 case "un":
@@ -468,7 +468,7 @@ namespace zenrelin.S7Simulator
                     string kind = p == null ? "Input" : p.Kind;
                     if (kind == "Output" || kind == "Return" || kind == "InOut")
                     {
-                        bind.Target = ResolveCallTarget(a.Value, ctx, line, name + "." + bind.Param);
+                        bind.Target = ResolveVar(a.Value, ctx, line, name + "." + bind.Param);
                         if (kind == "InOut" && bind.Target != null) bind.Value = new VarExpr { Var = bind.Target };
                     }
                     else bind.Value = BuildBoxIn(a.Value, ctx, line, name + "." + bind.Param);
@@ -579,14 +579,14 @@ namespace zenrelin.S7Simulator
         {
             string sys;
             if (token != null && TrySystemBit(token.Trim(), out sys)) return new SysBitExpr { Name = sys };
-            var v = ResolveCallTarget(token, ctx, line, role);
+            var v = ResolveVar(token, ctx, line, role);
             return v == null ? (LogicExpr)new ConstExpr() : new VarExpr { Var = v };
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static LogicVar ResolveOutput(LsOutput o, Ctx ctx, int line)
         {
-            return ResolveCallTarget(o.A, ctx, line, FirstRole((o.T ?? "").ToLowerInvariant()));
+            return ResolveVar(o.A, ctx, line, FirstRole((o.T ?? "").ToLowerInvariant()));
         }
 
         /// <summary>暂存位：块内唯一名的非地址 BOOL 变量，不进程序变量表。</summary>
@@ -598,7 +598,7 @@ namespace zenrelin.S7Simulator
 
         /// <summary>可写的变量：块接口变量，否则外部变量或绝对地址（同 ExternalVars.Resolve）；认不出时记错，返回 null。</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static LogicVar ResolveCallTarget(string token, Ctx ctx, int line, string param)
+        private static LogicVar ResolveVar(string token, Ctx ctx, int line, string role)
         {
             string s = (token ?? "").Trim();
             LogicVar v = s.Length == 0 ? null : ResolveLocal(ctx, s) ?? (s[0] == '#' ? null : ExternalVars.Resolve(s, ctx.External, ctx.Seen, ctx.Program));
@@ -607,7 +607,7 @@ namespace zenrelin.S7Simulator
                 string why;
                 if (s.StartsWith("#")) why = "未知的局部变量: " + s;
                 else ExternalVars.TryParseAbsolute(s, out _, out why);
-                ctx.Errors.Add(new LogicDiagnostic(line, param + ": " + why));
+                ctx.Errors.Add(new LogicDiagnostic(line, role + ": " + why));
                 return null;
             }
             Register(v, ctx);

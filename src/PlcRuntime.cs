@@ -564,7 +564,7 @@ namespace zenrelin.S7Simulator
                 case "SR":
                 case "RS":
                     RequireArgs(f, args, 3, line);
-                    string key = TimerName(args, f, line);
+                    string key = InstanceName(args, f, line);
                     bool s = args[1].Eval(this) != 0, r = args[2].Eval(this) != 0, q;
                     _bistables.TryGetValue(key, out q);
                     // SR 置位优先，RS 复位优先
@@ -638,7 +638,7 @@ namespace zenrelin.S7Simulator
 
         /// <summary>定时器/计数器/沿的名称：首参为文本或变量，在 FB 内按实例区分。</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        string TimerName(List<LogicExpr> args, string func, int line) {
+        string InstanceName(List<LogicExpr> args, string func, int line) {
             var s = args[0] as StringExpr;
             var v = args[0] as VarExpr;
             string raw = s != null ? s.Text : v != null ? (v.Var.Key ?? v.Var.Name) : null;
@@ -649,7 +649,7 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         double EvalTon(List<LogicExpr> args, int line, bool isTof) {
             RequireArgs(isTof ? "TOF" : "TON", args, 3, line);
-            string key = TimerName(args, isTof ? "TOF" : "TON", line);
+            string key = InstanceName(args, isTof ? "TOF" : "TON", line);
             bool input = args[1].Eval(this) != 0;
             double pt = args[2].Eval(this), now = NowMs;
             TimerState t;
@@ -664,7 +664,7 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         double EvalCtu(List<LogicExpr> args, int line) {
             RequireArgs("CTU", args, 4, line);
-            CounterState c = Counter(TimerName(args, "CTU", line));
+            CounterState c = Counter(InstanceName(args, "CTU", line));
             bool cu = args[1].Eval(this) != 0, r = args[2].Eval(this) != 0;
             double pv = args[3].Eval(this);
             if (r) c.Count = 0;
@@ -676,7 +676,7 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         double EvalCtd(List<LogicExpr> args, int line) {
             RequireArgs("CTD", args, 4, line);
-            CounterState c = Counter(TimerName(args, "CTD", line));
+            CounterState c = Counter(InstanceName(args, "CTD", line));
             bool cd = args[1].Eval(this) != 0, ld = args[2].Eval(this) != 0;
             double pv = args[3].Eval(this);
             if (ld) c.Count = (int)pv;
@@ -693,7 +693,7 @@ namespace zenrelin.S7Simulator
         [MethodImpl(MethodImplOptions.NoInlining)]
         double EvalEdge(List<LogicExpr> args, int line, bool rising) {
             RequireArgs(rising ? "R_TRIG" : "F_TRIG", args, 2, line);
-            string key = TimerName(args, rising ? "R_TRIG" : "F_TRIG", line);
+            string key = InstanceName(args, rising ? "R_TRIG" : "F_TRIG", line);
             bool clk = args[1].Eval(this) != 0, last;
             _edges.TryGetValue(key, out last);
             _edges[key] = clk;

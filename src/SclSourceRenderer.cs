@@ -73,9 +73,9 @@ namespace zenrelin.S7Simulator
                         // 块引用节点：类型名是一个已收集 POU 的名字时写成调用，否则按不透明块当 no-op。
                         XElement blkType = el.Element(el.Name.Namespace + "Type");
                         // The name attribute takes precedence over the element text.
-                        string posName = blkType != null ? blkType.Attribute("name") != null ? blkType.Attribute("name").Value : S7RegionResolver.Trim(blkType.Value) : null;
-                        if (!string.IsNullOrEmpty(posName) && LogicParser.IsPou(posName))
-                            sb.Append(posName + "();\n");
+                        string pouName = blkType != null ? blkType.Attribute("name") != null ? blkType.Attribute("name").Value : S7RegionResolver.Trim(blkType.Value) : null;
+                        if (!string.IsNullOrEmpty(pouName) && LogicParser.IsPou(pouName))
+                            sb.Append(pouName + "();\n");
                         break;
                     }
                 case "Call":

@@ -415,13 +415,13 @@ internal sealed class SclXmlCompiler
         }
 
         // 十六进制 16#XX / 2#01110
-        int hexHash = s.IndexOf('#');
+        int hashAt = s.IndexOf('#');
         // Radix literals: 16#FF gives 255, 2#0101 gives 5, 2#1111_0000 240 and 8#17 gives 15.
         // Other radix values, and digits the radix lacks, fall through to the plain parse.
-        if (hexHash >= 0 && hexHash < s.Length - 1)
+        if (hashAt >= 0 && hashAt < s.Length - 1)
         {
-            string prefix = s.Substring(0, hexHash);
-            string r = s.Substring(hexHash + 1).Replace("_", "");
+            string prefix = s.Substring(0, hashAt);
+            string r = s.Substring(hashAt + 1).Replace("_", "");
             int radix;
             if (int.TryParse(prefix, NumberStyles.Integer, CultureInfo.InvariantCulture, out radix))
             {

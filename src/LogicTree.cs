@@ -176,14 +176,11 @@ namespace zenrelin.S7Simulator
                 && Right is VarExpr pr && (pr.Var.Type == LogicVarType.DInt || pr.Var.Type == LogicVarType.DWord) && pr.Var.Address != null))
             {
                 double ra = 0, rb = 0;
-                string rtExpr = null, rcExpr = null;   // 用户值日志尾缀
                 if (lvar != null)
                 {
                     ra = rt.ReadVar(lvar); rb = b;
-                    rtExpr = lvar.Name; rcExpr = rb.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
                 } else { ra = a; rb = b; }
-                double rr2 = Op == "+" ? ra + rb : Op == "-" ? ra - rb : Op == "*" ? ra * rb : ra / rb;
-                return rr2;
+                return Op == "+" ? ra + rb : Op == "-" ? ra - rb : Op == "*" ? ra * rb : ra / rb;
             }
             return r2;
         }

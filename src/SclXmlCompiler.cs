@@ -415,13 +415,13 @@ internal sealed class SclXmlCompiler
         }
 
         // 十六进制 16#XX / 2#01110
-        int hexHash = s.IndexOf('#');
+        int hashAt = s.IndexOf('#');
         // Radix literals: 16#FF gives 255, 2#0101 gives 5, 2#1111_0000 240 and 8#17 gives 15.
         // Other radix values, and digits the radix lacks, fall through to the plain parse.
-        if (hexHash >= 0 && hexHash < s.Length - 1)
+        if (hashAt >= 0 && hashAt < s.Length - 1)
         {
-            string prefix = s.Substring(0, hexHash);
-            string r = s.Substring(hexHash + 1).Replace("_", "");
+            string prefix = s.Substring(0, hashAt);
+            string r = s.Substring(hashAt + 1).Replace("_", "");
             int radix;
             if (int.TryParse(prefix, NumberStyles.Integer, CultureInfo.InvariantCulture, out radix))
             {
@@ -1090,7 +1090,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseXor();
-            left = Bin("OR", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("OR", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1102,7 +1102,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseAnd();
-            left = Bin("XOR", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("XOR", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1114,7 +1114,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseCompare();
-            left = Bin("AND", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("AND", left, right == null ? Const(0) : right);
         }
         return left;
     }
@@ -1159,7 +1159,7 @@ internal sealed class SclXmlCompiler
             // Upper text is used so 'mod' and 'div' reach the runtime as MOD and DIV.
             string op = Next().Upper;
             var right = ParsePow();
-            if (right == null) right = (LogicExpr)Const(0);
+            if (right == null) right = Const(0);
             left = Bin(op, left, right);
         }
         return left;
@@ -1173,7 +1173,7 @@ internal sealed class SclXmlCompiler
         {
             Next();
             var right = ParseUnary();
-            left = Bin("**", left, right == null ? (LogicExpr)Const(0) : right);
+            left = Bin("**", left, right == null ? Const(0) : right);
         }
         return left;
     }
